@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Rentator.Core.Common;
 
 namespace Rentator.Core.Studio;
 

@@ -1,0 +1,28 @@
+namespace Rentator.Core.Studio;
+
+// The project file stores enums as numbers: members are only ever added at the end.
+
+public enum LayerKind { Text, Shape, Media, Image, Video, Audio, Character, Group }
+
+public enum AssetKind { Unknown, Image, Gif, Video, CapturedVideo, Audio, Font, Vector, Caption, Archive, Live2DModel, Character, Template, Package }
+
+public enum TrackKind { Visual, Audio, Caption }
+
+public enum EffectKind { Shadow, Glow, ColorAdjust, Feather, Mask, Crop, ClipSpeed, Opacity, BackgroundRemovalResult, Blur }
+
+public enum TransitionKind { Cut, Fade, Slide, Wipe, Zoom, Blur, Doodle, Pop, Reveal, Typewriter }
+
+public enum ExportFormat { Mp4, WebM, Gif, PngSequence, TransparentWebM }
+
+public enum MotionRenderMethod { Standard, Rgb, Yuv444, PixelPreciseFrames }
+
+public enum RenderQueueStatus { Queued, Rendering, Completed, Failed }
+
+public enum EditorCommandScope { ScenePreview }
+
+public enum AiToolKind { SceneBuilder, BackgroundRemoval, ImageCleanup, Captioning, AssetSuggestions }
+
+/// <summary>
+/// Scene generator time keys store these names as text.
+/// </summary>
+public enum AiProjectAnimationEasing { Linear, CubicIn, CubicOut, CubicInOut, SineInOut, BackOut, BounceOut }
