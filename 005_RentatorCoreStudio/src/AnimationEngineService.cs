@@ -72,6 +72,7 @@ public sealed class AnimationEngineService
         "cubicinout" => t < .5 ? 4 * t * t * t : 1 - Math.Pow(-2 * t + 2, 3) / 2,
         "backout" => 1 + 2.70158 * Math.Pow(t - 1, 3) + 1.70158 * Math.Pow(t - 1, 2),
         "bounceout" => BounceOut(t),
+        "sineinout" => -(Math.Cos(Math.PI * t) - 1) / 2,
         _ => 1 - Math.Pow(1 - t, 3)
     };
 

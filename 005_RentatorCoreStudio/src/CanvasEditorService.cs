@@ -232,7 +232,7 @@ public sealed class CanvasEditorService
         return (Math.Round(x, 2), Math.Round(y, 2), Math.Round(width, 2), Math.Round(height, 2), didSnap);
     }
 
-    public (double X, double Y, bool Snapped) Snap(Studio.StudioProject project, Studio.Layer layer, double x, double y)
+    public (double X, double Y, bool Snapped) Snap(StudioProject project, Layer layer, double x, double y)
     {
         if (!project.Canvas.SnapToGuides)
         {
@@ -258,7 +258,7 @@ public sealed class CanvasEditorService
 
         // Only layers in the same scene as the moved layer contribute targets; the id match
         // ignores case.
-        foreach (var other in project.Scenes.FirstOrDefault(scene => scene.Layers.Any(candidate => candidate.Id.Equals(layer.Id, StringComparison.OrdinalIgnoreCase)))?.Layers.Where(candidate => !candidate.Id.Equals(layer.Id, StringComparison.OrdinalIgnoreCase)) ?? Enumerable.Empty<Studio.Layer>())
+        foreach (var other in project.Scenes.FirstOrDefault(scene => scene.Layers.Any(candidate => candidate.Id.Equals(layer.Id, StringComparison.OrdinalIgnoreCase)))?.Layers.Where(candidate => !candidate.Id.Equals(layer.Id, StringComparison.OrdinalIgnoreCase)) ?? Enumerable.Empty<Layer>())
         {
             AddLayerAlignmentTargets(horizontalTargets, other.X, other.Width, layer.Width, canvas.Width);
             AddLayerAlignmentTargets(verticalTargets, other.Y, other.Height, layer.Height, canvas.Height);

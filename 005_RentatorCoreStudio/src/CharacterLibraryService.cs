@@ -23,7 +23,7 @@ public sealed class CharacterLibraryService
                 DefaultDuration = action.DefaultDuration,
                 SmoothTransition = action.SmoothTransition,
                 PreviewPath = action.PreviewPath,
-                PreviewKeyframes = action.PreviewKeyframes.ToList()
+                PreviewKeyframes = action.PreviewKeyframes.Select(frame => new Keyframe { At = frame.At, Property = frame.Property, Value = frame.Value, Easing = frame.Easing }).ToList()
             }).ToList();
             avatar.AssetPackageId = project.CharacterPackages[0].Id;
             avatar.RigKind = project.CharacterPackages[0].Characters[0].RigKind;

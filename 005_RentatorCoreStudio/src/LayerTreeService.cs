@@ -22,7 +22,7 @@ public sealed class LayerTreeService
             .Where(layer => string.IsNullOrWhiteSpace(query)
                 || layer.Name.Contains(query, StringComparison.OrdinalIgnoreCase)
                 || layer.Kind.ToString().Contains(query, StringComparison.OrdinalIgnoreCase))
-            .Where(layer => string.IsNullOrWhiteSpace(layer.ParentGroupId) || !groups.ContainsKey(layer.ParentGroupId))
+            .Where(layer => !groups.ContainsKey(layer.ParentGroupId ?? "") && !groups.ContainsKey(layer.GroupId ?? ""))
             .Select(layer => BuildNode(layer, scene, selection, 0))
             .ToList();
     }

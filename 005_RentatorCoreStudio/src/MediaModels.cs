@@ -65,5 +65,8 @@ public sealed class LipsyncMetadata
 {
     public bool Enabled { get; set; }
     public string VoiceProfile { get; set; } = "";
-    public Dictionary<string, string> PhonemeMap { get; set; } = [];
+    public Dictionary<string, string> PhonemeMap { get; set; } = new()
+    {
+        ["AA"] = "AI", ["EH"] = "E", ["OW"] = "O", ["M"] = "MBP", ["F"] = "FV", ["L"] = "L", ["UW"] = "U", ["REST"] = "Rest"
+    };
 }

@@ -3,8 +3,8 @@ namespace Rentator.Core.Studio;
 public sealed class Scene
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
-    public string Name { get; set; } = "";
-    public TimeSpan Duration { get; set; }
+    public string Name { get; set; } = "Scene 1";
+    public TimeSpan Duration { get; set; } = TimeSpan.FromSeconds(8);
     public List<Layer> Layers { get; set; } = [];
     public List<SceneMarker> Markers { get; set; } = [];
     public TransitionInstance? OutTransition { get; set; }

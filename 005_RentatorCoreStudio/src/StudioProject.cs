@@ -98,7 +98,7 @@ public sealed class SelectionState
 /// </summary>
 public sealed class LayoutSettings
 {
-    public double LeftPanelWidth { get; set; } = 280;
+    public double LeftPanelWidth { get; set; } = 320;
     public double InspectorWidth { get; set; } = 320;
     public double TimelineHeight { get; set; } = 240;
     public bool IsInspectorOpen { get; set; } = true;

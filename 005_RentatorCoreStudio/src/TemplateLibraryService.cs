@@ -97,7 +97,8 @@ namespace Rentator.Core.Studio
 
         /// <summary>
         /// Throws if the id is unknown or the starter project has no scene. Only the first scene is
-        /// imported, but every timeline track of the starter is added with new track and clip ids.
+        /// imported, but every timeline track of the starter is added with new track and clip ids;
+        /// the scene's layers get new ids too, and clips and group members follow them.
         /// </summary>
         public Scene ImportIntoCurrentProject(StudioProject project, string templateId, IReadOnlyDictionary<string, string>? replacements = null)
         {
@@ -108,6 +109,10 @@ namespace Rentator.Core.Studio
             var scene = source.Scenes.First();
             scene.Id = Guid.NewGuid().ToString("N");
             scene.Name = template.Name + " scene";
+            var layerIds = scene.Layers.ToDictionary(layer => layer.Id, _ => Guid.NewGuid().ToString("N"));
+            string? Renewed(string? id) => id is not null && layerIds.TryGetValue(id, out var renewed) ? renewed : id;
+            foreach (var layer in scene.Layers)
+                (layer.Id, layer.ParentGroupId, layer.GroupId) = (layerIds[layer.Id], Renewed(layer.ParentGroupId), Renewed(layer.GroupId));
             project.Scenes.Add(scene);
             // Media assets already present by id are kept; only missing ones are added.
             foreach (var asset in source.MediaAssets.Where(asset => project.MediaAssets.All(item => item.Id != asset.Id)))
@@ -121,6 +126,7 @@ namespace Rentator.Core.Studio
                 foreach (var clip in track.Clips)
                 {
                     clip.Id = Guid.NewGuid().ToString("N");
+                    clip.LayerId = Renewed(clip.LayerId);
                     clip.SourceTemplateId = template.Id;
                 }
 

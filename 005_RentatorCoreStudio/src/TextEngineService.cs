@@ -24,7 +24,7 @@ public sealed class TextEngineService
     {
         // Characters per line are estimated from font size at 0.56 em each, with at least 4 units
         // per character; e.g. width 280 at size 50 fits 10.
-        var maxCharacters = Math.Max(1, (int)Math.Floor(availableWidth / Math.Max(4, formatting.FontSize * .56)));
+        var maxCharacters = Math.Max(1, (int)Math.Floor(availableWidth / Math.Max(4, formatting.FontSize * 56 / 100)));
         var lines = new List<string>();
         var line = new StringBuilder();
         foreach (var word in text.Split(' ', StringSplitOptions.RemoveEmptyEntries))
@@ -33,13 +33,13 @@ public sealed class TextEngineService
             // current line.
             if (word.Length > maxCharacters)
             {
-                if (line.Length > 0) { lines.Add(line.ToString()); line.Clear(); }
+                if (line.Length > 0) { lines.Add(line.ToString().Trim()); line.Clear(); }
                 for (var offset = 0; offset < word.Length; offset += maxCharacters)
                     lines.Add(word.Substring(offset, Math.Min(maxCharacters, word.Length - offset)));
                 continue;
             }
-            // The +1 counts the trailing space already appended after each word.
-            if (line.Length + word.Length + 1 > maxCharacters)
+            // The line already ends with the space that separates it from this word.
+            if (line.Length > 0 && line.Length + word.Length > maxCharacters)
             {
                 lines.Add(line.ToString().Trim()); line.Clear();
             }
