@@ -19,6 +19,12 @@ public sealed class DesktopDiagnosticsService(string appDataRoot)
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
 
+    private readonly JsonSerializerOptions _logLineOptions = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
+    };
+
     public string AppDataRoot { get; } = appDataRoot;
     public string DiagnosticsRoot => Path.Combine(AppDataRoot, "Diagnostics");
     public string LogsRoot => Path.Combine(DiagnosticsRoot, "Logs");
@@ -42,11 +48,11 @@ public sealed class DesktopDiagnosticsService(string appDataRoot)
             Context = context?.ToDictionary(pair => pair.Key, pair => pair.Value) ?? new Dictionary<string, string>()
         };
         // One JSON Lines file per UTC day, for example 20240315.jsonl. Entries from the same day
-        // append to it, so each entry must stay on a single line even though WriteIndented is set.
+        // append to it, so each entry is written without indentation to stay on a single line.
         var path = Path.Combine(LogsRoot, $"{DateTimeOffset.UtcNow:yyyyMMdd}.jsonl");
         // Redaction runs on the serialized text, so masking depends on the JSON shape "key":
         // "value" that the Redact pattern expects.
-        await File.AppendAllTextAsync(path, Redact(JsonSerializer.Serialize(entry, _jsonOptions)) + Environment.NewLine, cancellationToken);
+        await File.AppendAllTextAsync(path, Redact(JsonSerializer.Serialize(entry, _logLineOptions)) + Environment.NewLine, cancellationToken);
         return path;
     }
 

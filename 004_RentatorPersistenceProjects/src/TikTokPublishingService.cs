@@ -95,19 +95,19 @@ public sealed class TikTokPublishingService
             return TikTokConnectionSnapshot.Disconnected("TikTok is not connected yet.", configuration.PortalBaseUrl);
         }
 
-        // A connection with an expired refresh token still reports IsConnected, but with
-        // CanRefresh false and a reconnect message.
+        // A connection with an expired refresh token still reports IsConnected, but with a
+        // reconnect message.
         var refreshValid = token.RefreshTokenExpiresAtUtc > DateTimeOffset.UtcNow;
         var message = refreshValid
             ? $"Connected TikTok account {FormatOpenId(token.OpenId)}."
             : "TikTok refresh token expired. Reconnect the account.";
 
         return new TikTokConnectionSnapshot(
+            IsConfigured: true,
             IsConnected: true,
-            CanRefresh: refreshValid,
             OpenId: token.OpenId,
             Scope: token.Scope,
-            Message: message,
+            Detail: message,
             AccessTokenExpiresAtUtc: token.AccessTokenExpiresAtUtc,
             RefreshTokenExpiresAtUtc: token.RefreshTokenExpiresAtUtc,
             PortalBaseUrl: configuration.PortalBaseUrl);
