@@ -84,7 +84,7 @@ public sealed class AiAssistedToolService
     /// </summary>
     public Scene AcceptSceneBuilder(StudioProject project, AiAssistRequest request)
     {
-        if (request.Tool != AiToolKind.SceneBuilderHelper)
+        if (request.Tool != AiToolKind.SceneBuilder)
         {
             throw new InvalidOperationException("The request is not a scene-builder request.");
         }
@@ -115,7 +115,7 @@ public sealed class AiAssistedToolService
                     Effects =
                     [
                         EffectPresetCatalog.Defaults().First(item => item.Kind == EffectKind.Blur),
-                        EffectPresetCatalog.Defaults().First(item => item.Kind == EffectKind.Recolor)
+                        EffectPresetCatalog.Defaults().First(item => item.Kind == EffectKind.ColorAdjust)
                     ],
                     EntranceTransition = TransitionPresetCatalog.Defaults().First(item => item.Kind == TransitionKind.Typewriter),
                     Metadata = { ["generatedBy"] = "AI scene builder", ["prompt"] = source }
@@ -129,8 +129,8 @@ public sealed class AiAssistedToolService
                     Width = 760,
                     Height = 360,
                     Icon = "S",
-                    Effects = [EffectPresetCatalog.Defaults().First(item => item.Kind == EffectKind.DropShadow)],
-                    EntranceTransition = TransitionPresetCatalog.Defaults().First(item => item.Kind == TransitionKind.FadeIn),
+                    Effects = [EffectPresetCatalog.Defaults().First(item => item.Kind == EffectKind.Shadow)],
+                    EntranceTransition = TransitionPresetCatalog.Defaults().First(item => item.Kind == TransitionKind.Fade),
                     Metadata = { ["generatedBy"] = "AI scene builder", ["role"] = "editable visual placeholder" }
                 }
             ]
@@ -204,7 +204,7 @@ public sealed class AiAssistedToolService
         // If the requested asset is missing, cleanup falls back to the first image, GIF or vector
         // asset in the library, which may not be the one the user previewed.
         var source = project.MediaAssets.FirstOrDefault(item => item.Id == request.SourceAssetId)
-            ?? project.MediaAssets.FirstOrDefault(item => item.Kind is AssetKind.Image or AssetKind.GIF or AssetKind.VectorGraphics)
+            ?? project.MediaAssets.FirstOrDefault(item => item.Kind is AssetKind.Image or AssetKind.Gif or AssetKind.Vector)
             ?? throw new InvalidOperationException("Image cleanup needs an image, GIF, or vector asset.");
         var result = new MediaAsset
         {
@@ -236,7 +236,7 @@ public sealed class AiAssistedToolService
 
     public IReadOnlyList<MediaAsset> AcceptAssetSuggestions(StudioProject project, AiAssistRequest request)
     {
-        if (request.Tool != AiToolKind.GeneratedAssetHelper)
+        if (request.Tool != AiToolKind.AssetSuggestions)
         {
             throw new InvalidOperationException("The request is not an asset-suggestions request.");
         }
@@ -301,7 +301,7 @@ public sealed class AiAssistedToolService
         var sourceAsset = project.MediaAssets.FirstOrDefault(item => item.Id == sourceAssetId);
         return toolKind switch
         {
-            AiToolKind.SceneBuilderHelper =>
+            AiToolKind.SceneBuilder =>
             [
                 Proposal("AI scene mood board", AssetKind.Image, "AI scene builder", $"Concept board for {TrimForName(source, 54)}"),
                 Proposal("AI scene caption draft", AssetKind.Caption, "AI scene builder", "Editable caption and beat structure")
@@ -314,14 +314,14 @@ public sealed class AiAssistedToolService
             [
                 Proposal((sourceAsset?.Name ?? "Selected visual") + " cleanup duplicate", sourceAsset?.Kind ?? AssetKind.Image, "AI results", "Non-destructive cleaned asset with crop/mask/color metadata")
             ],
-            AiToolKind.CaptionAssist =>
+            AiToolKind.Captioning =>
             [
                 Proposal("Caption draft from prompt", AssetKind.Caption, "AI captions", "Manual transcript fallback remains editable")
             ],
-            AiToolKind.GeneratedAssetHelper =>
+            AiToolKind.AssetSuggestions =>
             [
                 Proposal("Suggested background plate", AssetKind.Image, "AI suggestions", $"Background match for {TrimForName(source, 42)}"),
-                Proposal("Suggested accent graphic", AssetKind.VectorGraphics, "AI suggestions", "Vector accent inserted as an editable media layer"),
+                Proposal("Suggested accent graphic", AssetKind.Vector, "AI suggestions", "Vector accent inserted as an editable media layer"),
                 Proposal("Suggested sound cue", AssetKind.Audio, "AI suggestions", "Short audio helper queued as a timeline clip")
             ],
             _ => []

@@ -158,6 +158,10 @@ internal sealed class GlslTransitionShaderFrameRenderer : IDisposable
                 _bindingsLoaded = true;
             }
 
+            // RGB rows are packed three bytes wide (width*3 need not be a multiple of 4).
+            GL.PixelStore(PixelStoreParameter.UnpackAlignment, 1);
+            GL.PixelStore(PixelStoreParameter.PackAlignment, 1);
+
             _vertexArray = GL.GenVertexArray();
             _vertexBuffer = GL.GenBuffer();
             GL.BindVertexArray(_vertexArray);
@@ -361,7 +365,7 @@ internal sealed class GlslTransitionShaderFrameRenderer : IDisposable
     {
         var stride = width * 3;
         var pixels = new byte[stride * height];
-        // Rows are packed three bytes wide, which needs a pack alignment that divides width*3.
+        // Rows are packed three bytes wide; EnsureContext sets the pack alignment to 1.
         GL.ReadPixels(0, 0, width, height, PixelFormat.Rgb, PixelType.UnsignedByte, pixels);
         FlipRowsInPlace(pixels, stride, height);
         return pixels;

@@ -32,7 +32,8 @@ public static class EffectPresetCatalog
         new() { Kind = EffectKind.Crop, Name = "Social crop", Parameters = { ["left"] = 0, ["top"] = 0, ["right"] = 0, ["bottom"] = 0 } },
         new() { Kind = EffectKind.ClipSpeed, Name = "Gentle speed ramp", Parameters = { ["speed"] = 1.15 } },
         new() { Kind = EffectKind.Opacity, Name = "Opacity fade", Parameters = { ["from"] = 0, ["to"] = 1 }, IsKeyframed = true },
-        new() { Kind = EffectKind.BackgroundRemovalResult, Name = "Background removal alpha", Parameters = { ["edgeFeather"] = 2, ["previewMatte"] = 1 } }
+        new() { Kind = EffectKind.BackgroundRemovalResult, Name = "Background removal alpha", Parameters = { ["edgeFeather"] = 2, ["previewMatte"] = 1 } },
+        new() { Kind = EffectKind.Blur, Name = "Soft focus blur", Parameters = { ["radius"] = 6 } }
     ];
 }
 
@@ -68,7 +69,8 @@ public static class TransitionPresetCatalog
         Preset(TransitionKind.Blur, "Blur dissolve", 460, "Auto", "CubicOut", true),
         Preset(TransitionKind.Doodle, "Hand reveal", 760, "LeftToRight", "SineInOut", false),
         Preset(TransitionKind.Pop, "Object pop", 260, "Center", "BackOut", false),
-        Preset(TransitionKind.Reveal, "Mask reveal", 480, "Bottom", "CubicOut", true)
+        Preset(TransitionKind.Reveal, "Mask reveal", 480, "Bottom", "CubicOut", true),
+        Preset(TransitionKind.Typewriter, "Typewriter", 900, "LeftToRight", "Linear", false)
     ];
 
     /// <summary>
