@@ -296,7 +296,7 @@ public sealed class ObjectMotionEngineService
     /// Unlisted names, including "CubicOut", fall to the cubic-out default. BackOut exceeds 1 and
     /// BackIn dips below 0, so positions overshoot rest.
     /// </summary>
-    private static double Ease(double t, string easing) => easing.ToLowerInvariant() switch
+    internal static double Ease(double t, string easing) => easing.ToLowerInvariant() switch
     {
         "linear" => t,
         "cubicin" => t * t * t,

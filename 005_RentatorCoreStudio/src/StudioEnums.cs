@@ -26,3 +26,21 @@ public enum AiToolKind { SceneBuilder, BackgroundRemoval, ImageCleanup, Captioni
 /// Scene generator time keys store these names as text.
 /// </summary>
 public enum AiProjectAnimationEasing { Linear, CubicIn, CubicOut, CubicInOut, SineInOut, BackOut, BounceOut }
+
+/// <summary>
+/// The layer properties a clip's <see cref="LayerPropertyAnimation"/> keys; Transform is position,
+/// scale and rotation together.
+/// </summary>
+[Flags]
+public enum LayerAnimationProperty
+{
+    None = 0,
+    Position = 1,
+    Scale = 2,
+    Opacity = 4,
+    Rotation = 8,
+    Fill = 16,
+    Blur = 32,
+    PositionScale = Position | Scale,
+    Transform = Position | Scale | Rotation
+}

@@ -41,6 +41,7 @@ public sealed class TimelineClip
     public int PreviewFrameWidth { get; set; }
     public int PreviewFrameHeight { get; set; }
     public int PreviewFrameCount { get; set; }
+    public LayerPropertyAnimation? LayerAnimation { get; set; }
 }
 
 /// <summary>
@@ -100,10 +101,121 @@ public sealed class Keyframe
     public string Easing { get; set; } = "Linear";
 }
 
+/// <summary>
+/// Per-clip animation of the clip's layer: time keys (clip-local) holding values for the enabled
+/// properties.
+/// </summary>
+public sealed class LayerPropertyAnimation
+{
+    public bool IsEnabled { get; set; }
+    public LayerAnimationProperty EnabledProperties { get; set; }
+    public List<LayerAnimationTimeKey> TimeKeys { get; set; } = [];
+    public string? SelectedTimeKeyId { get; set; }
+}
+
+/// <summary>
+/// One key of a <see cref="LayerPropertyAnimation"/>; <see cref="Easing"/> shapes the approach to
+/// this key from the one before.
+/// </summary>
+public sealed class LayerAnimationTimeKey
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public TimeSpan At { get; set; }
+    public string Easing { get; set; } = "Linear";
+    public bool IsBoundary { get; set; }
+    public LayerAnimationValues Values { get; set; } = new();
+}
+
+/// <summary>
+/// Values a key holds; null means the key does not key that property.
+/// </summary>
+public sealed class LayerAnimationValues
+{
+    public double? X { get; set; }
+    public double? Y { get; set; }
+    public double? ScaleX { get; set; }
+    public double? ScaleY { get; set; }
+    public double? Opacity { get; set; }
+    public double? Rotation { get; set; }
+    public double? BlurRadius { get; set; }
+    public string? FillColor { get; set; }
+}
+
 public static class LayerAnimationEvaluator
 {
     /// <summary>
-    /// The layer's state at <paramref name="offset"/> into the clip.
+    /// The layer's state at <paramref name="offset"/> into the clip: the layer's own values, with
+    /// each property the clip's enabled animation keys taken from its keys. Before the first key
+    /// holding a value the first value applies, after the last the last; between two keys the
+    /// value moves with the later key's easing. Fill colours (#RRGGBB or #AARRGGBB) blend per
+    /// channel.
     /// </summary>
-    public static LayerAnimationState Evaluate(Layer layer, TimelineClip clip, TimeSpan offset) => LayerAnimationState.FromLayer(layer);
+    public static LayerAnimationState Evaluate(Layer layer, TimelineClip clip, TimeSpan offset)
+    {
+        var state = LayerAnimationState.FromLayer(layer);
+        var animation = clip.LayerAnimation;
+        if (animation is not { IsEnabled: true } || animation.EnabledProperties == LayerAnimationProperty.None)
+            return state;
+
+        var keys = animation.TimeKeys.OrderBy(key => key.At).ToList();
+        var enabled = animation.EnabledProperties;
+        double Number(LayerAnimationProperty property, Func<LayerAnimationValues, double?> value, double own) =>
+            enabled.HasFlag(property) && Segment(keys, offset, key => value(key.Values).HasValue) is { } segment
+                ? value(segment.From.Values)!.Value + (value(segment.To.Values)!.Value - value(segment.From.Values)!.Value) * segment.Progress
+                : own;
+
+        var fill = state.FillColor;
+        if (enabled.HasFlag(LayerAnimationProperty.Fill) &&
+            Segment(keys, offset, key => !string.IsNullOrWhiteSpace(key.Values.FillColor)) is { } fillSegment)
+            fill = BlendColor(fillSegment.From.Values.FillColor!, fillSegment.To.Values.FillColor!, fillSegment.Progress);
+
+        return new LayerAnimationState(
+            Number(LayerAnimationProperty.Position, values => values.X, state.X),
+            Number(LayerAnimationProperty.Position, values => values.Y, state.Y),
+            Number(LayerAnimationProperty.Scale, values => values.ScaleX, state.ScaleX),
+            Number(LayerAnimationProperty.Scale, values => values.ScaleY, state.ScaleY),
+            Number(LayerAnimationProperty.Opacity, values => values.Opacity, state.Opacity),
+            Number(LayerAnimationProperty.Rotation, values => values.Rotation, state.Rotation),
+            Number(LayerAnimationProperty.Blur, values => values.BlurRadius, state.BlurRadius),
+            fill);
+    }
+
+    /// <summary>
+    /// The keys around <paramref name="offset"/> among those that hold the property, and the eased
+    /// progress between them; null when no key holds it.
+    /// </summary>
+    private static (LayerAnimationTimeKey From, LayerAnimationTimeKey To, double Progress)? Segment(
+        List<LayerAnimationTimeKey> keys, TimeSpan offset, Func<LayerAnimationTimeKey, bool> holds)
+    {
+        var held = keys.Where(holds).ToList();
+        if (held.Count == 0)
+            return null;
+        var next = held.FindIndex(key => key.At > offset);
+        if (next <= 0)
+            return next == 0 ? (held[0], held[0], 0) : (held[^1], held[^1], 0);
+        var from = held[next - 1];
+        var to = held[next];
+        var t = (offset - from.At).TotalMilliseconds / Math.Max(1e-6, (to.At - from.At).TotalMilliseconds);
+        return (from, to, ObjectMotionEngineService.Ease(Math.Clamp(t, 0, 1), to.Easing ?? "Linear"));
+    }
+
+    private static string BlendColor(string from, string to, double t)
+    {
+        if (t <= 0 || !TryParseArgb(from, out var a) || !TryParseArgb(to, out var b))
+            return t < 1 ? from : to;
+        var mixed = a.Zip(b, (x, y) => (byte)Math.Clamp(Math.Round(x + (y - x) * t), 0, 255)).ToArray();
+        return "#" + Convert.ToHexString(mixed);
+    }
+
+    private static bool TryParseArgb(string value, out byte[] argb)
+    {
+        var hex = value.Trim().TrimStart('#');
+        argb = [];
+        if (hex.Length == 6)
+            hex = "FF" + hex;
+        if (hex.Length != 8 || !hex.All(Uri.IsHexDigit))
+            return false;
+        argb = Convert.FromHexString(hex);
+        return true;
+    }
 }
