@@ -78,31 +78,10 @@ public static unsafe class GL
     public static int GenTexture() => GenName("glGenTextures");
     public static int GenVertexArray() => GenName("glGenVertexArrays");
 
-    public static void GetProgram(int program, GetProgramParameterName name, out int value)
-    {
-        int result;
-        ((delegate* unmanaged<int, int, int*, void>)P("glGetProgramiv"))(program, (int)name, &result);
-        value = result;
-    }
-
-    public static string GetProgramInfoLog(int program)
-    {
-        GetProgram(program, (GetProgramParameterName)InfoLogLength, out var length);
-        return ReadInfoLog("glGetProgramInfoLog", program, length);
-    }
-
-    public static void GetShader(int shader, ShaderParameter name, out int value)
-    {
-        int result;
-        ((delegate* unmanaged<int, int, int*, void>)P("glGetShaderiv"))(shader, (int)name, &result);
-        value = result;
-    }
-
-    public static string GetShaderInfoLog(int shader)
-    {
-        GetShader(shader, (ShaderParameter)InfoLogLength, out var length);
-        return ReadInfoLog("glGetShaderInfoLog", shader, length);
-    }
+    public static void GetProgram(int program, GetProgramParameterName name, out int value) => value = GetInteger("glGetProgramiv", program, (int)name);
+    public static string GetProgramInfoLog(int program) => ReadInfoLog("glGetProgramInfoLog", program, GetInteger("glGetProgramiv", program, InfoLogLength));
+    public static void GetShader(int shader, ShaderParameter name, out int value) => value = GetInteger("glGetShaderiv", shader, (int)name);
+    public static string GetShaderInfoLog(int shader) => ReadInfoLog("glGetShaderInfoLog", shader, GetInteger("glGetShaderiv", shader, InfoLogLength));
 
     public static int GetUniformLocation(int program, string name)
     {
@@ -158,6 +137,13 @@ public static unsafe class GL
         int name;
         ((delegate* unmanaged<int, int*, void>)P(function))(1, &name);
         return name;
+    }
+
+    private static int GetInteger(string function, int name, int parameter)
+    {
+        int value;
+        ((delegate* unmanaged<int, int, int*, void>)P(function))(name, parameter, &value);
+        return value;
     }
 
     private static void DeleteNames(string function, int name) => ((delegate* unmanaged<int, int*, void>)P(function))(1, &name);
