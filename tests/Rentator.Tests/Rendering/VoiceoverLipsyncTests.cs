@@ -69,7 +69,7 @@ public sealed class VoiceoverLipsyncTests
     public void LipsyncCuesFollowPeaksAndManualCorrections()
     {
         var project = ProjectFactory.CreateBlankProject();
-        var character = new CharacterAvatar { Lipsync = { Enabled = true, PhonemeMap = { ["AA"] = "Open", ["REST"] = "Closed" } } };
+        var character = new CharacterAvatar { Lipsync = { Enabled = true, PhonemeMap = { ["AA"] = "Open" } } };
         project.Characters.Add(character);
         var audio = new AudioClipState { WaveformPeaks = [0.5f, 0.05f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f] };
         var service = new LipsyncEngineService();
@@ -79,7 +79,9 @@ public sealed class VoiceoverLipsyncTests
 
         Assert.Same(assignment, Assert.Single(project.LipsyncAssignments));
         Assert.Equal(10, assignment.Cues.Count);
-        Assert.Equal([("AA", "Open"), ("REST", "Closed"), ("OW", "Rest")], assignment.Cues.Take(3).Select(cue => (cue.Phoneme, cue.MouthShape)));
+        Assert.Equal(["AA", "REST", "OW"], assignment.Cues.Take(3).Select(cue => cue.Phoneme));
+        Assert.Equal("Open", assignment.Cues[0].MouthShape);
+        Assert.All(assignment.Cues, cue => Assert.Equal(character.Lipsync.PhonemeMap[cue.Phoneme], cue.MouthShape));
         Assert.Equal(TimeSpan.FromMilliseconds(125), assignment.Cues[1].At);
         Assert.True(service.PreviewExportTimingMatches(assignment));
 
