@@ -104,7 +104,7 @@ public sealed class ModelingService : IDisposable
             summary = new JsonObject { ["objects"] = new JsonArray(), ["materials"] = new JsonArray(), ["statistics"] = new JsonObject { ["triangles"] = 0, ["vertices"] = 0, ["objects"] = 0 } };
         else if (objectId is null)
             summary = JsonNode.Parse(await File.ReadAllTextAsync(RevisionFile(d, head, "summary.json"), cancellationToken))!.AsObject();
-        else { var request = Request(d, head, "inspect"); request["objectId"] = objectId; summary = await _worker.ExecuteAsync(request, cancellationToken: cancellationToken); }
+        else { var request = Request(d, head, "inspect"); request["objectId"] = objectId; summary = await _worker.ExecuteAsync(request, token: cancellationToken); }
         summary["documentId"] = d.Id; summary["name"] = d.Name; summary["documentPath"] = d.Path; summary["revision"] = head;
         summary["previewPath"] = head is null ? null : RevisionFile(d, head, "preview.glb");
         summary["references"] = JsonSerializer.SerializeToNode(d.References, Json);
