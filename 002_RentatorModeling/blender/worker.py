@@ -149,14 +149,18 @@ def summary():
             "statistics": statistics()}
 
 
-def texture(path, colorspace="sRGB"):
-    """Copies an image into the model's texture folder and loads it from there."""
+def store(path):
+    """Copies an image file into the model's texture folder and returns its path there."""
     root = REQUEST["textureRoot"]
     os.makedirs(root, exist_ok=True)
     target = os.path.join(root, os.path.basename(path))
     if os.path.abspath(path) != os.path.abspath(target):
         shutil.copyfile(path, target)
-    image = bpy.data.images.load(target, check_existing=True)
+    return target
+
+
+def texture(path, colorspace="sRGB"):
+    image = bpy.data.images.load(store(path), check_existing=True)
     image.colorspace_settings.name = colorspace
     return image
 
@@ -166,7 +170,7 @@ def collect_textures():
     for image in bpy.data.images:
         path = bpy.path.abspath(image.filepath) if image.source == "FILE" and not image.packed_file else ""
         if path and os.path.exists(path):
-            image.filepath = texture(path, image.colorspace_settings.name).filepath
+            image.filepath = store(path)
 
 
 # ---- operations (the catalogue ModelingCapabilities lists) ----
@@ -240,6 +244,7 @@ def duplicate(op):
 
 def parent(op):
     o = find(op["object"])
+    bpy.context.view_layer.update()  # world matrices catch up with this batch's edits
     world = o.matrix_world.copy()
     o.parent = find(op["parent"]) if op.get("parent") else None
     o.matrix_world = world

@@ -83,7 +83,7 @@ internal static class ModelingCapabilities
           "levels": "LOD levels: ratios (default [1, 0.5, 0.2]) or objects whose keys override these options for one level; 1-8 levels",
           "ratio": "share of triangles to keep, 0-1",
           "targetTriangles": "triangle budget for the whole asset; overrides ratio",
-          "simplification": "errorBounded (default: meshoptimizer, stops at maxError) | collapse (Blender's collapse decimation, stronger, no error bound)",
+          "simplification": "errorBounded (default: meshoptimizer, stops at maxError and keeps normal and UV seams, so flat-shaded faces stay) | collapse (Blender's collapse decimation, stronger, no error bound)",
           "maxError": "errorBounded only: largest error as a share of the mesh radius, 0-1, default 0.01",
           "lockBorders": "errorBounded only: keep mesh borders in place",
           "protectObjects": "[object id, ...] left at full detail",

@@ -40,6 +40,11 @@ public sealed class ModelingEditTests : IDisposable
         Assert.Equal(revision, unchanged["revision"]!.GetValue<string>());
         Assert.Equal(0.5, unchanged["object"]!["location"]![1]!.GetValue<double>());
 
+        var broken = Path.Combine(_kit.Root, "broken.glb");
+        await File.WriteAllTextAsync(broken, "not a model");
+        var refused = await _kit.FinishAsync(_kit.Service.Import(id, revision, broken));
+        Assert.Equal("Blender failed: Error: Bad glTF: json error: Expecting value: line 1 column 1 (char 0)", refused["error"]!.GetValue<string>());
+
         var obj = Path.Combine(_kit.Root, "tetra.obj");
         await File.WriteAllTextAsync(obj, "o Tetra\nv 0 0 0\nv 1 0 0\nv 0 1 0\nv 0 0 1\nf 1 3 2\nf 1 2 4\nf 1 4 3\nf 2 3 4\n");
         var imported = await _kit.FinishAsync(_kit.Service.Import(id, revision, obj));

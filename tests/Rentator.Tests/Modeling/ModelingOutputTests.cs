@@ -13,7 +13,7 @@ public sealed class ModelingOutputTests : IDisposable
     {
         var id = await _kit.CreateAsync("Props");
         await _kit.ApplyAsync(id, null, """
-            [ { "op": "add_primitive", "type": "uv_sphere", "id": "ball", "segments": 48 },
+            [ { "op": "add_primitive", "type": "uv_sphere", "id": "ball", "segments": 48 }, { "op": "shade", "object": "ball" },
               { "op": "add_primitive", "type": "cube", "id": "base", "location": [0, -0.75, 0], "scale": [2, 0.5, 2] } ]
             """);
         return id;
