@@ -58,6 +58,21 @@ public sealed class Layer
     public TextLayerFormatting? TextFormatting { get; set; }
     public CharacterActionState? CharacterAction { get; set; }
     public DoodleRevealSettings? DoodleReveal { get; set; }
+    /// <summary>Only bitmap media layers use it; null means no colour is keyed out.</summary>
+    public TransparentColorKeySettings? TransparentColorKey { get; set; }
+}
+
+/// <summary>
+/// Makes one colour of an image layer transparent. Tolerance and softness are fractions (0 to 1) of
+/// the largest RGB distance: pixels within the tolerance become transparent, those within the
+/// softness band beyond it fade.
+/// </summary>
+public sealed class TransparentColorKeySettings
+{
+    public bool IsEnabled { get; set; }
+    public string? Color { get; set; } = "#FFFF00FF";
+    public double Tolerance { get; set; } = 0.08;
+    public double Softness { get; set; } = 0.04;
 }
 
 /// <summary>

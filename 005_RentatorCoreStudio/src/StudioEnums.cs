@@ -2,9 +2,9 @@ namespace Rentator.Core.Studio;
 
 // The project file stores enums as numbers: members are only ever added at the end.
 
-public enum LayerKind { Text, Shape, Media, Image, Video, Audio, Character, Group }
+public enum LayerKind { Text, Shape, Media, Image, Video, Audio, Character, Group, Camera }
 
-public enum AssetKind { Unknown, Image, Gif, Video, CapturedVideo, Audio, Font, Vector, Caption, Archive, Live2DModel, Character, Template, Package }
+public enum AssetKind { Unknown, Image, Gif, Video, CapturedVideo, Audio, Font, Vector, Caption, Archive, Live2DModel, Character, Template, Package, Lottie, Animation, Text, Script, Data }
 
 public enum TrackKind { Visual, Audio, Caption }
 

@@ -15,9 +15,8 @@ public sealed class MediaAssetIconConverter : IValueConverter
         return kind is AssetKind ? kind switch
         {
             AssetKind.Video => "\uF03D",
-            AssetKind.AudioMusic => "\uF001",
-            AssetKind.VoiceDialogue => "\uF118",
-            AssetKind.Sound or AssetKind.Unknown or AssetKind.Animation => "\uF03E",
+            AssetKind.Audio => "\uF001",
+            AssetKind.Unknown or AssetKind.Animation => "\uF03E",
             AssetKind.Text => "\uF031",
             AssetKind.Script or AssetKind.Data => "\uF49E",
             _ => "\uF15B",

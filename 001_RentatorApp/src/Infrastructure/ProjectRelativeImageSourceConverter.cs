@@ -15,9 +15,9 @@ public sealed class ProjectRelativeImageSourceConverter : IMultiValueConverter
 {
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
     {
-        var projectPath = values.ElementAtOrDefault(0) as string;
-        var relativePath = values.ElementAtOrDefault(1) as string;
-        return ProjectImageCache.Load(projectPath, relativePath);
+        var mediaPath = values.ElementAtOrDefault(0) as string;
+        var projectFolder = values.ElementAtOrDefault(1) as string;
+        return ProjectImageCache.Load(mediaPath, projectFolder);
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) =>
@@ -28,15 +28,15 @@ public sealed class TransparentColorImageSourceConverter : IMultiValueConverter
 {
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
     {
-        var projectPath = values.ElementAtOrDefault(0) as string;
-        var relativePath = values.ElementAtOrDefault(1) as string;
+        var mediaPath = values.ElementAtOrDefault(0) as string;
+        var projectFolder = values.ElementAtOrDefault(1) as string;
         var enabled = ReadBool(values.ElementAtOrDefault(2));
         var color = values.ElementAtOrDefault(3) as string;
         // Missing or unreadable tolerance and softness fall back to the same defaults as the
         // settings overload of Apply.
         var tolerance = ReadDouble(values.ElementAtOrDefault(4), 0.08);
         var softness = ReadDouble(values.ElementAtOrDefault(5), 0.04);
-        return TransparentColorKeyBitmapProcessor.Apply(ProjectImageCache.Load(projectPath, relativePath), enabled, color, tolerance, softness);
+        return TransparentColorKeyBitmapProcessor.Apply(ProjectImageCache.Load(mediaPath, projectFolder), enabled, color, tolerance, softness);
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) =>
@@ -154,12 +154,12 @@ public sealed class ProjectRelativeImageAspectWidthConverter : IMultiValueConver
 {
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
     {
-        var projectPath = values.ElementAtOrDefault(0) as string;
-        var relativePath = values.ElementAtOrDefault(1) as string;
+        var mediaPath = values.ElementAtOrDefault(0) as string;
+        var projectFolder = values.ElementAtOrDefault(1) as string;
         // The converter parameter sets the target height; when it is absent or unparsable, 32 is
         // used.
         var height = ReadDouble(parameter, 32);
-        var image = ProjectImageCache.Load(projectPath, relativePath);
+        var image = ProjectImageCache.Load(mediaPath, projectFolder);
         // Zero width, rather than a fallback size, hides the slot when the image can't be loaded.
         if (image is null || image.PixelWidth <= 0 || image.PixelHeight <= 0)
             return 0d;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Rentator.Persistence.Ai;
 
 namespace Rentator.App.Services;
 

@@ -83,6 +83,7 @@ public sealed partial class CaptionSyncTextItem : ObservableObject
     public string DurationLabel => MarkedStart is { } start && MarkedEnd is { } end
         ? (end - start).ToString(@"mm\:ss\.ff")
         : "—";
+    public bool IsComplete => MarkedStart is not null && MarkedEnd is not null;
 
     public void MarkStart(TimeSpan time)
     {

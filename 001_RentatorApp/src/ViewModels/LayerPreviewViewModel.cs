@@ -185,11 +185,11 @@ public sealed class LayerPreviewViewModel : ObservableObject
     /// True for both media kinds even without a source path; the stricter checks below also need a
     /// path and a matching asset kind.
     /// </summary>
-    public bool IsMediaLayer => Kind is LayerKind.BitmapMedia or LayerKind.VideoMedia;
+    public bool IsMediaLayer => Kind is LayerKind.Media or LayerKind.Image or LayerKind.Video;
 
     public bool IsBitmapMediaLayer => IsMediaLayer
         && !string.IsNullOrWhiteSpace(MediaSourcePath)
-        && MediaKind is AssetKind.Png or AssetKind.Jpeg;
+        && MediaKind is AssetKind.Image;
 
     public bool IsVideoMediaLayer => IsMediaLayer
         && !string.IsNullOrWhiteSpace(MediaSourcePath)
@@ -201,7 +201,7 @@ public sealed class LayerPreviewViewModel : ObservableObject
 
 
     /// <summary>
-    /// A media layer with no usable path, or with an asset kind other than Png, Jpeg, Video or
+    /// A media layer with no usable path, or with an asset kind other than Image, Video or
     /// Lottie, falls through to the placeholder.
     /// </summary>
     public bool UseMediaPlaceholder => IsMediaLayer && !IsBitmapMediaLayer && !IsVideoMediaLayer && !IsLottieMediaLayer;
