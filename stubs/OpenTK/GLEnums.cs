@@ -1,6 +1,7 @@
 // Stand-in for OpenTK 4's OpenGL4 enums (only the members Rentator calls), with OpenGL's values.
 namespace OpenTK.Graphics.OpenGL4;
 
+public enum All { False = 0, True = 1 }
 public enum BufferTarget { ArrayBuffer = 0x8892 }
 public enum BufferUsageHint { StaticDraw = 0x88E4 }
 [Flags] public enum ClearBufferMask { ColorBufferBit = 0x4000 }
@@ -9,8 +10,8 @@ public enum FramebufferAttachment { ColorAttachment0 = 0x8CE0 }
 public enum FramebufferErrorCode { FramebufferComplete = 0x8CD5 }
 public enum FramebufferTarget { Framebuffer = 0x8D40 }
 public enum GetProgramParameterName { LinkStatus = 0x8B82 }
-public enum PixelFormat { Rgb = 0x1907 }
-public enum PixelInternalFormat { Rgb = 0x1907 }
+public enum PixelFormat { Rgb = 0x1907, Bgra = 0x80E1 }
+public enum PixelInternalFormat { Rgb = 0x1907, Rgba = 0x1908 }
 public enum PixelStoreParameter { UnpackAlignment = 0x0CF5, PackAlignment = 0x0D05 }
 public enum PixelType { UnsignedByte = 0x1401 }
 public enum PrimitiveType { TriangleStrip = 0x0005 }
