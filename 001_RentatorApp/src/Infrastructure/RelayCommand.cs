@@ -3,26 +3,12 @@ using System.Windows.Input;
 namespace Rentator.App.Infrastructure;
 
 /// <summary>
-/// An ICommand that runs a delegate, with or without the command parameter. CanExecute is
-/// re-queried both when WPF suggests it (focus, input) and when <see cref="RaiseCanExecuteChanged"/>
-/// is called.
+/// What the two relay commands share: CanExecute is re-queried both when WPF suggests it (focus,
+/// input) and when <see cref="RaiseCanExecuteChanged"/> is called.
 /// </summary>
-public sealed class RelayCommand : ICommand
+public abstract class CommandBase : ICommand
 {
-    private readonly Action<object?> _execute;
-    private readonly Func<object?, bool>? _canExecute;
     private EventHandler? _canExecuteChanged;
-
-    public RelayCommand(Action execute, Func<bool>? canExecute = null)
-        : this(_ => execute(), canExecute is null ? null : _ => canExecute())
-    {
-    }
-
-    public RelayCommand(Action<object?> execute, Func<object?, bool>? canExecute = null)
-    {
-        _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-        _canExecute = canExecute;
-    }
 
     public event EventHandler? CanExecuteChanged
     {
@@ -38,15 +24,39 @@ public sealed class RelayCommand : ICommand
         }
     }
 
-    public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
+    public abstract bool CanExecute(object? parameter);
 
-    public void Execute(object? parameter)
+    public abstract void Execute(object? parameter);
+
+    public void RaiseCanExecuteChanged() => _canExecuteChanged?.Invoke(this, EventArgs.Empty);
+}
+
+/// <summary>
+/// An ICommand that runs a delegate, with or without the command parameter.
+/// </summary>
+public sealed class RelayCommand : CommandBase
+{
+    private readonly Action<object?> _execute;
+    private readonly Func<object?, bool>? _canExecute;
+
+    public RelayCommand(Action execute, Func<bool>? canExecute = null)
+        : this(_ => execute(), canExecute is null ? null : _ => canExecute())
+    {
+    }
+
+    public RelayCommand(Action<object?> execute, Func<object?, bool>? canExecute = null)
+    {
+        _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+        _canExecute = canExecute;
+    }
+
+    public override bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
+
+    public override void Execute(object? parameter)
     {
         if (CanExecute(parameter))
             _execute(parameter);
     }
-
-    public void RaiseCanExecuteChanged() => _canExecuteChanged?.Invoke(this, EventArgs.Empty);
 }
 
 /// <summary>
@@ -54,11 +64,10 @@ public sealed class RelayCommand : ICommand
 /// execute, so a second click does not start the work twice. Exceptions are not caught here: they
 /// surface on the dispatcher like those of any event handler.
 /// </summary>
-public sealed class AsyncRelayCommand : ICommand
+public sealed class AsyncRelayCommand : CommandBase
 {
     private readonly Func<object?, Task> _execute;
     private readonly Func<object?, bool>? _canExecute;
-    private EventHandler? _canExecuteChanged;
     private bool _isExecuting;
 
     public AsyncRelayCommand(Func<Task> execute, Func<bool>? canExecute = null)
@@ -72,23 +81,9 @@ public sealed class AsyncRelayCommand : ICommand
         _canExecute = canExecute;
     }
 
-    public event EventHandler? CanExecuteChanged
-    {
-        add
-        {
-            CommandManager.RequerySuggested += value;
-            _canExecuteChanged += value;
-        }
-        remove
-        {
-            CommandManager.RequerySuggested -= value;
-            _canExecuteChanged -= value;
-        }
-    }
+    public override bool CanExecute(object? parameter) => !_isExecuting && (_canExecute?.Invoke(parameter) ?? true);
 
-    public bool CanExecute(object? parameter) => !_isExecuting && (_canExecute?.Invoke(parameter) ?? true);
-
-    public async void Execute(object? parameter)
+    public override async void Execute(object? parameter)
     {
         if (!CanExecute(parameter))
             return;
@@ -105,6 +100,4 @@ public sealed class AsyncRelayCommand : ICommand
             RaiseCanExecuteChanged();
         }
     }
-
-    public void RaiseCanExecuteChanged() => _canExecuteChanged?.Invoke(this, EventArgs.Empty);
 }
