@@ -67,16 +67,16 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         startInfo.ArgumentList.Add("-t"); startInfo.ArgumentList.Add(FormatFfmpegSeconds(duration.TotalSeconds));
         startInfo.ArgumentList.Add("-c:v");
         if (plan.Format == ExportFormat.Webm) {
-            // PerceptualHighQuality keeps full chroma resolution (yuv444p). Other methods use
+            // Yuv444 keeps full chroma resolution (yuv444p). Other methods use
             // yuv420p.
-            startInfo.ArgumentList.Add("libvpx-vp9"); startInfo.ArgumentList.Add("-pix_fmt"); startInfo.ArgumentList.Add(motionRenderMethod == MotionRenderMethod.PerceptualHighQuality ? "yuv444p" : "yuv420p");
+            startInfo.ArgumentList.Add("libvpx-vp9"); startInfo.ArgumentList.Add("-pix_fmt"); startInfo.ArgumentList.Add(motionRenderMethod == MotionRenderMethod.Yuv444 ? "yuv444p" : "yuv420p");
         }
-        else if (motionRenderMethod == MotionRenderMethod.PreservedLossless) {
+        else if (motionRenderMethod == MotionRenderMethod.Rgb) {
             // libx264rgb is lossless and keeps RGB data without YUV conversion.
             startInfo.ArgumentList.Add("libx264rgb"); startInfo.ArgumentList.Add("-pix_fmt"); startInfo.ArgumentList.Add("bgr0");
         }
         else {
-            startInfo.ArgumentList.Add("libx264"); startInfo.ArgumentList.Add("-pix_fmt"); startInfo.ArgumentList.Add(motionRenderMethod == MotionRenderMethod.PerceptualHighQuality ? "yuv444p" : "yuv420p");
+            startInfo.ArgumentList.Add("libx264"); startInfo.ArgumentList.Add("-pix_fmt"); startInfo.ArgumentList.Add(motionRenderMethod == MotionRenderMethod.Yuv444 ? "yuv444p" : "yuv420p");
         }
         // The bitrate is floored at 1 Mbps and written without trailing zeros. For example, 2.5
         // becomes "2.5M" and 0.3 becomes "1M".
@@ -95,7 +95,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         try {
             for (var frameIndex = 0; frameIndex < frameCount; frameIndex++) {
                 var time = TimeSpan.FromSeconds(frameIndex / (double)fps);
-                var overlay = RenderCanvasOverlayPixels(time, plan.Width, plan.Height, includeMedia: true, frameQuantizedPath: motionRenderMethod == MotionRenderMethod.FrameQuantized);
+                var overlay = RenderCanvasOverlayPixels(time, plan.Width, plan.Height, includeMedia: true, frameQuantizedPath: motionRenderMethod == MotionRenderMethod.PixelPreciseFrames);
                 await rawFrames.WriteAsync(overlay);
                 // Frame rendering fills the 0.04–0.96 range in proportion to the number of frames
                 // written.

@@ -180,9 +180,9 @@ public sealed partial class MainWindowViewModel
         // than silently ignoring those options.
         if (profile.TransparentBackground || profile.ApplyWatermark) throw new NotSupportedException("The shared canvas video exporter does not support transparent-background or watermark profiles. Disable these options explicitly.");
         if (profile.Width <= 0 || profile.Height <= 0 || profile.FramesPerSecond <= 0 || !Enum.IsDefined(profile.MotionRenderMethod)) throw new ArgumentException("Invalid dimensions, frame rate or motion render method.");
-        // Even width and height are required only for the StandardVideo and FeatheredOverlay
-        // motion methods.
-        if (profile.MotionRenderMethod is MotionRenderMethod.StandardVideo or MotionRenderMethod.FeatheredOverlay && (profile.Width % 2 != 0 || profile.Height % 2 != 0)) throw new ArgumentException("Standard video export requires even width and height.");
+        // Even width and height are required only for the Standard and PixelPreciseFrames motion
+        // methods, whose yuv420p video halves the chroma in both directions.
+        if (profile.MotionRenderMethod is MotionRenderMethod.Standard or MotionRenderMethod.PixelPreciseFrames && (profile.Width % 2 != 0 || profile.Height % 2 != 0)) throw new ArgumentException("Standard video export requires even width and height.");
 
         Directory.CreateDirectory(Path.GetDirectoryName(absoluteOutput)!);
         var plan = new ExportPipelineService().BuildRenderPlan(Project, profile, absoluteOutput);
