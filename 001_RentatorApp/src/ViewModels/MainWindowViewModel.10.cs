@@ -8,7 +8,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using Rentator.App.Services;
 using Rentator.App.Infrastructure;
-using Rentator.App.Models;
 using Rentator.Core;
 using Rentator.Core.Studio;
 using Rentator.Persistence.Projects;

@@ -11,22 +11,11 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Web.WebView2.Core;
 using NAudio.CoreAudioApi;
 using SkiaSharp;
-using Rentator.App.Collections;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.Core.AspectRatios;
-using Rentator.Core.Cameras;
-using Rentator.Core.Generation;
-using Rentator.Core.Maintenance;
-using Rentator.Core.Models;
-using Rentator.Core.Primitives;
-using Rentator.Core.Persistence.Workspaces.Importers;
-using Rentator.Core.Rendering.Scenes;
-using Rentator.Core.Scripting;
 using Rentator.Core.Studio;
 using Rentator.Persistence.Projects;
 using Stopwatch = System.Diagnostics.Stopwatch;
-using Rentator.Rendering.OpenTK;
 
 namespace Rentator.App.ViewModels;
 

@@ -20,23 +20,9 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.App.Themes;
-using Rentator.Core.Documents;
-using Rentator.Core.Writing;
-using Rentator.Core.Canvas;
-using Rentator.Core.Dialogue;
-using Rentator.Core.JsonEditing;
-using Rentator.Core.Raw;
-using Rentator.Core.Scenes;
-using Rentator.Core.Scripts;
-using Rentator.Core.Sprites;
 using Rentator.Core.Studio;
-using Rentator.Core.Styles;
-using Rentator.Core.Tools;
-using Rentator.Core.Video;
 using Rentator.Rendering;
 using Rentator.Persistence;
-using Rentator.Sprites.Abstractions;
 
 namespace Rentator.App.ViewModels;
 

@@ -15,9 +15,7 @@ using System.Windows.Threading;
 using Rentator.App.Services;
 using Rentator.App.Infrastructure;
 using Rentator.Persistence.Projects;
-using Rentator.Core.Assets;
 using Rentator.Core.Studio;
-using Rentator.Core.VideoEditor;
 
 namespace Rentator.App.ViewModels;
 

@@ -7,10 +7,8 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Threading;
-using Rentator.App.Commands;
 using Rentator.App.Infrastructure;
 using Rentator.Core.Studio;
-using Rentator.Core.Validation;
 using Rentator.Persistence;
 using Rentator.Rendering;
 

@@ -14,7 +14,6 @@ using Rentator.App.Infrastructure;
 using Rentator.App.Services;
 using Rentator.Core.Studio;
 using Rentator.Persistence.Projects;
-using Rentator.Rendering.Canvas;
 using Rentator.Rendering.Preview;
 
 namespace Rentator.App.ViewModels;

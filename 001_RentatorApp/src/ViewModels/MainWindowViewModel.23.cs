@@ -12,7 +12,6 @@ using Rentator.App.Services;
 using Rentator.Core;
 using Rentator.Core.Studio;
 using Rentator.Rendering;
-using Rentator.Rendering.Base;
 using Rentator.Rendering.Preview;
 
 namespace Rentator.App.ViewModels;

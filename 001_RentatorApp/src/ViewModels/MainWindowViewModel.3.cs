@@ -6,10 +6,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows.Input;
-using Rentator.App.Commands;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.Core.Library;
 using Rentator.Core.Studio;
 
 namespace Rentator.App.ViewModels;

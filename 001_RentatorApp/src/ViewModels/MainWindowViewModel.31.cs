@@ -1,11 +1,6 @@
 using System.Text.Json;
 using Rentator.App.Infrastructure;
-using Rentator.Core.Collaboration.DesignToVideo;
-using Rentator.Core.Collaboration.Remotion;
-using Rentator.Core.Collaboration.SignalR;
 using Rentator.Core.Studio;
-using Rentator.Core.Subtitles;
-using Rentator.Persistence.Studio;
 using Rentator.Rendering.Preview;
 
 namespace Rentator.App.ViewModels;

@@ -20,15 +20,9 @@ using System.Security.Cryptography;
 using Microsoft.AspNetCore.SignalR.Client;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.App.Services.Skia;
-using Rentator.App.Services.Generation;
-using Rentator.Core.Generation;
 using Rentator.Core.Studio;
-using Rentator.Core.Studio.Procedural;
 using Rentator.Modeling;
 using Rentator.Persistence;
-using Rentator.Rendering.Ai;
-using Rentator.Rendering.Clips;
 using Rentator.Rendering.Preview;
 
 namespace Rentator.App.ViewModels;

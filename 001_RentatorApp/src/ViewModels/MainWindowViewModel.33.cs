@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Rentator.App.Infrastructure;
-using Rentator.App.Views;
 using Rentator.Core.Studio;
 using Rentator.Persistence;
 

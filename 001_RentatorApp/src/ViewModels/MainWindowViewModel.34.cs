@@ -12,7 +12,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Win32;
 using Rentator.App.Infrastructure;
-using Rentator.Core.Extensions;
 using Rentator.Core.Studio;
 using Rentator.Persistence;
 using Rentator.Rendering;

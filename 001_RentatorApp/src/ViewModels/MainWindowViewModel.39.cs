@@ -3,20 +3,10 @@ using System.Text.Json;
 using System.Windows;
 using System.Runtime.InteropServices;
 using Rentator.App.Infrastructure;
-using Rentator.App.Models;
 using Rentator.App.Services;
-using Rentator.Core.Aggregates;
-using Rentator.Core.Catalog;
-using Rentator.Core.Entities;
-using Rentator.Core.ValueObjects;
-using Rentator.Core.Farms;
-using Rentator.Core.Input;
 using Rentator.Core.Studio;
-using Rentator.Persistence.Catalog;
-using Rentator.Persistence.Farms;
 using Rentator.Persistence.Projects;
 using Rentator.Rendering;
-using Rentator.Modeling.Editing;
 
 namespace Rentator.App.ViewModels;
 

@@ -5,11 +5,8 @@ using System.Windows.Controls;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Win32;
 using NAudio.Wave;
-using Rentator.App.Components;
-using Rentator.App.Assistant;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.Core.Assistant;
 using Rentator.Core.Studio;
 using Rentator.Rendering.Preview;
 

@@ -12,18 +12,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
-using Rentator.App.Commands;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.Persistence.Captions;
 using Rentator.Persistence.Projects;
-using Rentator.Persistence.Rendering;
-using Rentator.Persistence.Timelines;
 using Rentator.Core.Studio;
 using Rentator.Rendering;
-using Rentator.Rendering.Effects;
-using Rentator.Rendering.Exports;
-using Rentator.Rendering.Text;
 
 namespace Rentator.App.ViewModels;
 

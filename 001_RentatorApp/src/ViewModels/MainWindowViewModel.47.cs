@@ -10,20 +10,7 @@ using System.Text.Json;
 using System.Windows;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.App.Workspace;
-using Rentator.App.Views;
-using Rentator.Core.Collaboration;
-using Rentator.Core.Documents;
-using Rentator.Core.Rendering;
 using Rentator.Core.Studio;
-using Rentator.Core.AI;
-using Rentator.Persistence.Project;
-using Rentator.Persistence.Timeline;
-using Rentator.Rendering.PackageMediaTranslation;
-using Rentator.Rendering.Recording;
-using Rentator.Rendering.Storyboards;
-using Rentator.Rendering.Timeline;
-using Rentator.Rendering.Transitions;
 
 namespace Rentator.App.ViewModels;
 

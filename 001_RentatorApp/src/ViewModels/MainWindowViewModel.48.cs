@@ -21,14 +21,7 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.Core.Commands;
-using Rentator.Core.Assets;
-using Rentator.Core.Entitlements;
-using Rentator.Core.Media;
-using Rentator.Core.Adult;
-using Rentator.Core.Presets;
 using Rentator.Core.Studio;
-using Rentator.Persistence.Settings;
 
 namespace Rentator.App.ViewModels;
 
@@ -398,5 +391,5 @@ public sealed partial class MainWindowViewModel
     /// </summary>
     private sealed record DeletedLayerSnapshot(Layer Layer, int Index);
 
-    private sealed record DeletedClipSnapshot(TimelineTrack Track, TimelineClip Clip, int Index);
+    private sealed partial record DeletedClipSnapshot(TimelineTrack Track, TimelineClip Clip, int Index);
 }

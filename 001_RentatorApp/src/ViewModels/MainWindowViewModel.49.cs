@@ -51,7 +51,7 @@ namespace Rentator.App.ViewModels
             string LayerId,
             string TimelineClipId);
 
-        private sealed partial record RecoveredAiProjectMediaPlacement(TimelineTrack Track, TimelineClip Clip, MediaAsset Asset);
+        private sealed partial record RecoveredAiProjectMediaPlacement;
 
         #endregion
     }

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Rentator.App.Infrastructure;
 using Rentator.Core.Studio;
-using Rentator.Persistence.Repositories;
 using Rentator.Rendering;
 using OpenTK.Mathematics;
 using NAudio.Wave;

@@ -10,18 +10,12 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.App.Models;
-using Rentator.Core.Timeline;
-using Rentator.Rendering.Llm;
-using Rentator.Core.Media;
-using Rentator.Core.SourceParsing;
-using Rentator.Core.Nodes;
 using Rentator.Persistence;
 
 namespace Rentator.App.ViewModels {
     public sealed partial class MainWindowViewModel : ObservableObject {
 
-        private sealed partial record GeneratedMediaStatusDefinition(string ProviderName, string StatusKey, string ErrorKey, string ElapsedSecondsKey);
+        private sealed partial record GeneratedMediaStatusDefinition;
 
         private sealed partial record GoogleVeoGenerationOptions(
             string ApiKey,
@@ -34,7 +28,7 @@ namespace Rentator.App.ViewModels {
             double EstimatedCostUsd,
             string MediaRoot,
             bool IsGlobalMedia,
-            GoogleVeoReferenceImage ReferenceImage,
+            GoogleVeoReferenceImage? ReferenceImage,
             GoogleVeoReferenceVideo? ReferenceVideo = null,
             GoogleVeoVertexExtensionOptions? VertexExtension = null,
             string Transport = "gemini-interactions",

@@ -5,22 +5,7 @@ namespace Rentator.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject
 {
-    private sealed partial record GoogleVeoGenerationOptions(
-        string ApiKey,
-        string Model,
-        string AspectRatio,
-        string Resolution,
-        int DurationSeconds,
-        int Width,
-        int Height,
-        double EstimatedCostUsd,
-        string MediaRoot,
-        bool IsGlobalMedia,
-        GoogleVeoReferenceImage? ReferenceImage,
-        GoogleVeoReferenceVideo? ReferenceVideo,
-        GoogleVeoVertexExtensionOptions? VertexExtension,
-        string Transport,
-        string ProviderId);
+    private sealed partial record GoogleVeoGenerationOptions;
 
     /// <summary>
     /// Path and MimeType travel together so the file can be sent with its declared media type;

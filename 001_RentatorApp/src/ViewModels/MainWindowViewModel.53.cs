@@ -3,8 +3,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows;
 using Rentator.App.Infrastructure;
-using Rentator.App.Models;
-using Rentator.Core.Interfaces;
 using Rentator.Persistence;
 using Rentator.Rendering;
 

@@ -4,9 +4,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using Microsoft.Win32;
-using Rentator.App.Editors.Rendering;
 using Rentator.App.Infrastructure;
-using Rentator.App.Views;
 using Rentator.Persistence;
 
 namespace Rentator.App.ViewModels;

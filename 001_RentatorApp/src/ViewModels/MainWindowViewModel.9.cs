@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using Rentator.App.Commands;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
 using Rentator.Core.Studio;

@@ -2,8 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.Core.Agent;
-using Rentator.Core.Projects;
 using Rentator.Core.Studio;
 
 namespace Rentator.App.ViewModels;

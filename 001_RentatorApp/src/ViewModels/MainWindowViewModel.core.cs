@@ -1,8 +1,6 @@
 using System.Text.Json;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.Core.Geometry;
-using Rentator.Core.Services;
 using Rentator.Core.Studio;
 using Rentator.Persistence;
 using Rentator.Rendering.Preview;

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
-using Rentator.App.Views;
 using Rentator.Core.Studio;
 using Rentator.Persistence.Projects;
 using Rentator.Rendering.Preview;
