@@ -349,7 +349,7 @@ public static class VisualQaRunner
         // step from the original state.
         var beforeTransform = viewModel.SnapshotCanvasTransform(layer);
 
-        viewModel.SelectLayerFromCanvas(layer, additive: false);
+        viewModel.SelectLayerFromCanvas(layer, addToSelection: false);
         // The move and the resize are applied as live mouse updates. Only the commit records
         // history, so a single Undo should restore X, Y, size and rotation together.
         viewModel.ApplyCanvasMouseTransform(layer, startX + 24, startY + 18, layer.Width, layer.Height, layer.Rotation, "Move");
@@ -376,7 +376,7 @@ public static class VisualQaRunner
             viewModel.RedoCommand.Execute(null);
         }
 
-        viewModel.SelectTimelineClip(clip, additive: false);
+        viewModel.SelectTimelineClip(clip, addToSelection: false);
         viewModel.ScrubTimelineRatio(0.42);
         // The trim shifts the start by 120 ms and shortens the duration by the same 120 ms, so the
         // clip end stays where it was.
@@ -553,7 +553,7 @@ public static class VisualQaRunner
             var clipCountBeforeSplit = splitTrack.Clips.Count;
             var originalDuration = splitClip.Duration;
 
-            viewModel.SelectTimelineClip(splitClip, additive: false);
+            viewModel.SelectTimelineClip(splitClip, addToSelection: false);
             viewModel.TimelineScrubSeconds = splitAt.TotalSeconds;
             if (viewModel.SplitClipCommand.CanExecute(null))
             {
@@ -707,8 +707,8 @@ public static class VisualQaRunner
             return;
         }
 
-        viewModel.SelectLayerFromCanvas(layersToGroup[0], additive: false);
-        viewModel.SelectLayerFromCanvas(layersToGroup[1], additive: true);
+        viewModel.SelectLayerFromCanvas(layersToGroup[0], addToSelection: false);
+        viewModel.SelectLayerFromCanvas(layersToGroup[1], addToSelection: true);
         if (!viewModel.GroupSelectedLayersCommand.CanExecute(null))
         {
             result.Checks.Add(VisualQaCheckResult.Fail("group-composite-preview", "Group command was not executable after additive layer selection."));

@@ -475,7 +475,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 layer,
                 property,
                 animationKey => update(layer, animationKey, rounded),
-                createMissingComponents: true))
+                updateStatus: true))
         {
             return;
         }

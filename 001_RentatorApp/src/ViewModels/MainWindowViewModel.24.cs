@@ -253,7 +253,7 @@ public sealed partial class MainWindowViewModel : Rentator.App.Infrastructure.Ob
             _timelineEditingService.Scrub(Project, clip.Start + offset);
         }
         NotifyLayerAnimationProperties();
-        RefreshPlaybackFrame(preservePlayback: true);
+        RefreshPlaybackFrame(selectionChanged: true);
         StatusMessage = $"Selected {key.TimeLabel} animation timekey.";
     }
 
@@ -298,7 +298,7 @@ public sealed partial class MainWindowViewModel : Rentator.App.Infrastructure.Ob
         SortLayerAnimationTimeKeys(clip.LayerAnimation); clip.LayerAnimation.SelectedTimeKeyId = key.Id;
         UpdateLayerAnimationTimeKeySelection(clip);
         clip.NotifyLayerAnimationChanged();
-        RefreshPlaybackFrame(preservePlayback: false);
+        RefreshPlaybackFrame(selectionChanged: false);
     }
 
     public void CommitAnimationTimeKeyMove(TimelineClip clip, LayerAnimationTimeKey key, TimeSpan originalAt)
@@ -316,7 +316,7 @@ public sealed partial class MainWindowViewModel : Rentator.App.Infrastructure.Ob
         RefreshCollections();
     }
 
-    private bool TryUpdateAnimationPropertyAtCurrentTime(Layer layer, LayerAnimationProperty property, Action<LayerAnimationTimeKey> update, bool updateStatus)
+    private bool TryUpdateAnimationPropertyAtCurrentTime(Layer layer, LayerAnimationProperty property, Action<LayerAnimationTimeKey> update, bool updateStatus = true)
     {
         var clip = SelectedClip ?? ActiveClipForLayer(layer.Id);
         // This only edits when the clip belongs to this layer and the property is animated. A
@@ -347,7 +347,7 @@ public sealed partial class MainWindowViewModel : Rentator.App.Infrastructure.Ob
         UpdateLayerAnimationTimeKeySelection(clip);
         Project.CommandHistory.IsDirty = true;
         clip.NotifyLayerAnimationChanged();
-        RefreshPlaybackFrame(preservePlayback: false);
+        RefreshPlaybackFrame(selectionChanged: false);
         NotifySelectedVisualProperties();
         NotifySelectedTextFormattingProperties();
         NotifyLayerAnimationProperties();
@@ -360,6 +360,6 @@ public sealed partial class MainWindowViewModel : Rentator.App.Infrastructure.Ob
         var layer = SelectedLayer; var clip = SelectedClip ?? ActiveClipForSelectedLayer(); var key = SelectedAnimationTimeKey;
         // The key is only edited when the property is enabled on the clip's animation.
         if (layer is null || clip is null || key is null || !clip.LayerAnimation.EnabledProperties.HasFlag(property)) return;
-        update(key); Project.CommandHistory.IsDirty = true; clip.NotifyLayerAnimationChanged(); RefreshPlaybackFrame(preservePlayback: false); NotifyLayerAnimationProperties();
+        update(key); Project.CommandHistory.IsDirty = true; clip.NotifyLayerAnimationChanged(); RefreshPlaybackFrame(selectionChanged: false); NotifyLayerAnimationProperties();
     }
 }

@@ -84,7 +84,7 @@ public sealed partial class MainWindowViewModel
         var firstChild = ActiveScene.Layers.FirstOrDefault(layer => layer.ParentGroupId == group.Id || layer.GroupId == group.Id);
         if (firstChild is not null)
         {
-            _canvasEditorService.SelectLayer(Project, firstChild.Id, append: false);
+            _canvasEditorService.SelectLayer(Project, firstChild.Id, addToSelection: false);
         }
         else
         {
@@ -110,7 +110,7 @@ public sealed partial class MainWindowViewModel
         var selectedGroup = ActiveScene.Layers.FirstOrDefault(layer => layer.Id.Equals(closingGroupId, StringComparison.OrdinalIgnoreCase));
         if (selectedGroup is not null)
         {
-            _canvasEditorService.SelectLayer(Project, selectedGroup.Id, append: false);
+            _canvasEditorService.SelectLayer(Project, selectedGroup.Id, addToSelection: false);
         }
         else
         {
@@ -191,7 +191,7 @@ public sealed partial class MainWindowViewModel
         RefreshTimelineClipScopeVisibility();
         groupClip.IsVisibleInEditorScope = true;
         PlaceClipInFirstAvailableTrack(Project.TimelineTracks, groupClip, trackIndex);
-        _canvasEditorService.SelectLayer(Project, group.Id, append: false);
+        _canvasEditorService.SelectLayer(Project, group.Id, addToSelection: false);
         return group;
     }
 

@@ -230,6 +230,17 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private static TimelineClip CloneTimelineClip(TimelineClip clip)
         => CloneValue(clip);
 
+    private static TimelineClip CloneTimelineClip(TimelineClip clip, string name, TimeSpan start, TimeSpan inPoint, TimeSpan duration)
+    {
+        var clone = CloneValue(clip);
+        clone.Name = name;
+        clone.Start = start;
+        clone.InPoint = inPoint;
+        clone.Duration = duration;
+        clone.OutPoint = inPoint + duration;
+        return clone;
+    }
+
     private static MediaAsset CloneMediaAsset(MediaAsset asset)
         => CloneValue(asset);
 

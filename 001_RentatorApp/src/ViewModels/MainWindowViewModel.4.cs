@@ -150,7 +150,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // When an animated opacity keyframe can be written at the current time, the static
             // layer opacity is left unchanged. This stops the edit from moving the whole
             // animation.
-            if (TryUpdateAnimationPropertyAtCurrentTime(layer, LayerAnimationProperty.Opacity, key => key.Values.Opacity = Math.Clamp(RoundTransform(opacity), 0, 1), raiseNoOpClipChanged: true))
+            if (TryUpdateAnimationPropertyAtCurrentTime(layer, LayerAnimationProperty.Opacity, key => key.Values.Opacity = Math.Clamp(RoundTransform(opacity), 0, 1), updateStatus: true))
             {
                 return;
             }
@@ -180,7 +180,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
 
             var blur = Math.Clamp(value, 0, 64);
-            if (TryUpdateAnimationPropertyAtCurrentTime(layer, LayerAnimationProperty.Blur, key => key.Values.BlurRadius = RoundTransform(blur), raiseNoOpClipChanged: true))
+            if (TryUpdateAnimationPropertyAtCurrentTime(layer, LayerAnimationProperty.Blur, key => key.Values.BlurRadius = RoundTransform(blur), updateStatus: true))
             {
                 return;
             }
@@ -270,7 +270,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             // Invalid input falls back to the default grey rather than being rejected.
             var color = NormalizeColor(value, "#FF64748B");
-            if (TryUpdateAnimationPropertyAtCurrentTime(layer, LayerAnimationProperty.FillColor, key => key.Values.FillColor = color, raiseNoOpClipChanged: true))
+            if (TryUpdateAnimationPropertyAtCurrentTime(layer, LayerAnimationProperty.FillColor, key => key.Values.FillColor = color, updateStatus: true))
             {
                 return;
             }

@@ -90,7 +90,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 scene.VideoJob.IsReady &&
                 scene.VideoJob.Asset is { } sceneVideo)
             {
-                var videoPlacement = AddMediaAssetToCanvas(sceneVideo, sceneStart, null, null, true, trackIndex: sceneTrackIndex);
+                var videoPlacement = AddMediaAssetToCanvas(sceneVideo, sceneStart, null, null, true, preferredTimelineTrackIndex: sceneTrackIndex);
                 if (videoPlacement is not null)
                 {
                     SetGeneratedVideoTimelineClip(sceneVideo, sceneStart, visualSceneDuration, scheduledSceneDuration);
@@ -155,7 +155,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     audio,
                     message.Text,
                     speechSpeed);
-                var messagePlacement = AddMediaAssetToCanvas(audio, messageStart, null, null, false, trackIndex: narrationTrackIndex);
+                var messagePlacement = AddMediaAssetToCanvas(audio, messageStart, null, null, false, preferredTimelineTrackIndex: narrationTrackIndex);
                 if (messagePlacement is null)
                 {
                     // Still advance by this message's length, so later messages and captions keep
@@ -203,7 +203,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 null,
                 null,
                 true,
-                trackIndex: sceneTrackIndex);
+                preferredTimelineTrackIndex: sceneTrackIndex);
             if (mergePlacement is not null)
             {
                 var clip = FindTimelineClip(mergePlacement.TrackId, mergePlacement.ClipId);
@@ -252,7 +252,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 null,
                 null,
                 false,
-                trackIndex: musicTrackIndex);
+                preferredTimelineTrackIndex: musicTrackIndex);
             if (musicPlacement is not null)
             {
                 TrimGeneratedTimelineClip(
@@ -304,7 +304,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             null,
             null,
             true,
-            trackIndex: imageTrackIndex);
+            preferredTimelineTrackIndex: imageTrackIndex);
         if (placement is null)
         {
             return;

@@ -293,7 +293,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
 
         return activeClip is not null
-            || ClipsInTimelineTransitionsAtTime(renderTime).Any(clip =>
+            || ClipsInTimelineTransitionsAtTime(renderTime, false).Any(clip =>
                 string.Equals(clip.LayerId, layer.Id, StringComparison.OrdinalIgnoreCase));
     }
 

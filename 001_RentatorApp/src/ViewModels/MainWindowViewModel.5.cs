@@ -167,7 +167,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 return;
             }
 
-            _transformToolService.Scale(layer, scale, scale);
+            _transformToolService.Scale(layer, scale, scale, true);
             RefreshTextFormattingPreview();
         }
     }

@@ -348,15 +348,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public int ExportWidth
     {
         get => _exportWidth;
-        // Setting the width passes preserveAspectRatio: true and setting the height passes false,
-        // so only a width edit asks SetExportSize to keep the aspect ratio.
-        set => SetExportSize(value, preserveAspectRatio: true);
+        // Setting the width passes isWidthChanged: true and setting the height passes false, so
+        // SetExportSize derives the other dimension from the one edited.
+        set => SetExportSize(value, isWidthChanged: true);
     }
 
     public int ExportHeight
     {
         get => _exportHeight;
-        set => SetExportSize(value, preserveAspectRatio: false);
+        set => SetExportSize(value, isWidthChanged: false);
     }
 
     /// <summary>

@@ -399,11 +399,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // environment variable, before the portal credential refresh below runs.
         EnsureProviderPreference(DeepSeekProviderId, "RENTATOR_DEEPSEEK_API_KEY");
         // Portal credentials and generation configuration are refreshed before the last-used
-        // prompts are restored. showStatus: false keeps these startup refreshes from writing to
+        // prompts are restored. updateStatus: false keeps these startup refreshes from writing to
         // the status line.
-        await RefreshPortalProviderCredentialsAsync(showStatus: false);
+        await RefreshPortalProviderCredentialsAsync(updateStatus: false);
         await RefreshPortalGenerationConfigurationAsync();
-        await RefreshTikTokConnectionStateAsync(showStatus: false);
+        await RefreshTikTokConnectionStateAsync(updateStatus: false);
         // Restores the last-used generation inputs from preferences so each dialog opens with what
         // the user typed before.
         GenerateVideoPrompt = Preferences.LastGoogleVeoPrompt;

@@ -365,7 +365,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Project.Canvas.Width / 2,
             Project.Canvas.Height / 2,
             preferredTrackIndex,
-            refreshRenderer: false);
+            updateTimelineScrub: false);
         if (placement is null)
         {
             return;

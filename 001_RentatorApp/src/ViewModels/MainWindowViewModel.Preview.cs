@@ -126,7 +126,7 @@ public sealed partial class MainWindowViewModel
         OnPropertyChanged(nameof(IsTransparentPreview));
     }
 
-    private void RefreshPlaybackFrame(bool selectionChanged)
+    private void RefreshPlaybackFrame(bool selectionChanged = false)
     {
         // The order matters: scope and visibility are fixed first, then ActiveLayers is filled,
         // and transitions are built before layer previews. This keeps the active transition clip
@@ -297,8 +297,8 @@ public sealed partial class MainWindowViewModel
             yield break;
         }
 
-        var width = (int)Math.Round(Project.Canvas.Width);
-        var height = (int)Math.Round(Project.Canvas.Height);
+        var width = Project.Canvas.Width;
+        var height = Project.Canvas.Height;
         if (width <= 0 || height <= 0)
         {
             yield break;
