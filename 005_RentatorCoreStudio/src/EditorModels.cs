@@ -80,6 +80,9 @@ public sealed class ContextualTip
 /// </summary>
 public sealed class FirstLaunchCheck
 {
+    public string Name { get; set; } = "";
+    public bool Passed { get; set; }
+    public string Detail { get; set; } = "";
 }
 
 public sealed class AiProjectVoiceDocument

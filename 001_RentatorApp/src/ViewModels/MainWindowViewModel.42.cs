@@ -189,7 +189,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
             _renderQueue.EnqueueBatch(Project, profiles, Path.Combine(ProjectFolder, "Exports"));
             // The cache root is the project folder, so render caches stay beside the project.
-            await _renderQueue.ProcessSequentiallyAsync(Project, cacheRoot: ProjectFolder);
+            await _renderQueue.ProcessSequentiallyAsync(Project, projectFolder: ProjectFolder);
             RefreshCollections();
             StatusMessage = $"Processed {profiles.Count} queued exports with history and diagnostics.";
         });

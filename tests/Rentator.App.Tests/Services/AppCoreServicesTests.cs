@@ -1,0 +1,139 @@
+using System.Diagnostics;
+using Rentator.App.Services;
+using Rentator.Core.Studio;
+
+namespace Rentator.App.Tests.Services;
+
+/// <summary>
+/// The services the main view model is built with, called as the view model calls them. Media
+/// and render tests need ffmpeg/ffprobe on PATH.
+/// </summary>
+public sealed class AppCoreServicesTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("rentator-services-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    private string MakeMedia(string name, string source)
+    {
+        var path = Path.Combine(_root, name);
+        Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", source, "-t", "1", "-frames:v", name.EndsWith(".png") ? "1" : "25", path])!.WaitForExit();
+        return path;
+    }
+
+    [Fact]
+    public async Task MediaLibrary_ImportsIntoTheProjectAndTheGlobalLibrary_AndEditsEntries()
+    {
+        var video = MakeMedia("intro.mp4", "testsrc=size=64x36:rate=25");
+        var image = MakeMedia("logo.png", "color=red:size=40x20");
+        var projectFolder = Path.Combine(_root, "project");
+        var project = ProjectFactory.CreateBlankProject();
+        var library = new MediaLibraryService();
+
+        var asset = Assert.Single(await library.ImportAsync(project, projectFolder, [video, Path.Combine(_root, "none.mp4")], new Progress<double>()));
+        Assert.Equal((AssetKind.Video, "Media/intro.mp4", 64), (asset.Kind, asset.ProjectRelativePath, asset.Width));
+        Assert.Equal(1, asset.Duration!.Value.TotalSeconds, 1);
+        MediaLibraryService.EnsureVideoFilmstrip(projectFolder, asset);
+        Assert.Equal(("ok", "12"), (asset.Metadata["filmstripStatus"], asset.Metadata["filmstripFrameCount"]));
+        Assert.True(File.Exists(Path.Combine(projectFolder, asset.Metadata["filmstripPath"])));
+
+        // Global media: the view model relinks a placeholder into the global media root.
+        var global = new MediaAsset { Name = "Logo" };
+        Assert.True(library.Relink(global, image, Path.Combine(_root, "GlobalMedia")));
+        Assert.Equal((AssetKind.Image, 40, "Media/logo.png"), (global.Kind, global.Width, global.ProjectRelativePath));
+        Assert.False(library.Relink(global, Path.Combine(_root, "gone.png"), _root));
+
+        library.SetFolder(asset, @"\Clips\Intro/");
+        library.ToggleFavorite(asset);
+        Assert.Equal("Clips/Intro", asset.Folder);
+        Assert.Same(asset, Assert.Single(library.Search(project.MediaAssets, "INTRO video", AssetKind.Video, true, "Clips", null)));
+        Assert.Empty(library.Search(project.MediaAssets, "", null, false, "Clip", null));
+
+        var layer = new Layer { AssetId = asset.Id };
+        project.Scenes[0].Layers.Add(layer);
+        project.TimelineTracks[0].Clips.AddRange([new TimelineClip { LayerId = layer.Id }, new TimelineClip { AssetId = asset.Id }]);
+        var result = library.DeleteAsset(project, asset, projectFolder, deleteOwnedFile: true);
+        Assert.Equal(new MediaDeleteResult(1, 2, true), result);
+        Assert.Empty(project.MediaAssets);
+        Assert.False(File.Exists(library.BuildRevealInExplorerPath(asset, projectFolder)));
+    }
+
+    [Fact]
+    public async Task Preferences_AndOnboarding_AreSavedAndLoadedBack_WithoutTypedKeys()
+    {
+        var service = new AppPreferencesService(_root);
+        var preferences = await service.LoadPreferencesAsync();
+        preferences.Theme = "Light";
+        preferences.Providers.Add(new ProviderPreference { ProviderId = "fish-audio", PendingCredentialValue = "typed-secret" });
+        await service.SavePreferencesAsync(preferences);
+        var onboarding = await service.LoadOnboardingAsync();
+        OnboardingWorkflow.CompleteStep(onboarding, onboarding.ActiveStepId);
+        await service.SaveOnboardingAsync(onboarding);
+
+        var loaded = await new AppPreferencesService(_root).LoadPreferencesAsync();
+        Assert.Equal(("Light", "fish-audio"), (loaded.Theme, loaded.Providers.Single().ProviderId));
+        Assert.DoesNotContain("typed-secret", File.ReadAllText(Path.Combine(_root, "preferences.json")));
+        Assert.Equal(1, (await service.LoadOnboardingAsync()).Steps.Count(step => step.IsComplete));
+    }
+
+    [Fact]
+    public async Task RenderQueue_RendersAQueuedJobThroughTheCompositorAndFfmpeg()
+    {
+        var project = ProjectFactory.CreateBlankProject("Queue Demo");
+        var profile = new ExportQualityProfile { Id = "tiny", Name = "Tiny", Format = ExportFormat.Mp4, Width = 63, Height = 36, FramesPerSecond = 5 };
+        var queue = new BackgroundRenderQueueService();
+        var item = Assert.Single(queue.EnqueueBatch(project, [profile], Path.Combine(_root, "Exports")));
+        project.RenderQueue.Add(new RenderQueueItem { ProfileId = "unknown", OutputPath = "x.mp4" });
+
+        await queue.ProcessSequentiallyAsync(project, null, CancellationToken.None, _root);
+
+        Assert.Equal(Path.Combine(_root, "Exports", "Queue Demo-tiny.mp4"), item.OutputPath);
+        Assert.Equal((RenderQueueStatus.Completed, 40, true), (item.Status, item.FramesRendered, item.ProducedPlayableOutput));
+        Assert.Equal("Completed", project.ExportHistory.Single().Status);
+        Assert.Equal(RenderQueueStatus.Failed, project.RenderQueue[1].Status);
+    }
+
+    [Fact]
+    public void GenerationConfigurationCache_RoundTrips_AndTreatsAGarbledFileAsEmpty()
+    {
+        var cache = new DesktopGenerationConfigurationCache(_root);
+        Assert.Null(cache.Load());
+        cache.Save(new DesktopGenerationConfigurationResponse(7, DateTimeOffset.UnixEpoch,
+            [new("veo", "video", "google", "veo", "veo-3", "Veo 3", true, true, ["720p"], [8], 0.5m, null, true, false)]));
+
+        var loaded = new DesktopGenerationConfigurationCache(_root).Load()!;
+        Assert.Equal((7, "veo-3", 8), (loaded.Revision, loaded.Models[0].ModelId, loaded.Models[0].DurationsSeconds[0]));
+        File.WriteAllText(Path.Combine(_root, "Cache", "generation-configuration.json"), "{");
+        Assert.Null(cache.Load());
+    }
+
+    [Fact]
+    public async Task Credentials_ABlankKeyIsNotStored_AndAMissingReferenceIsReported()
+    {
+        var service = new ProviderCredentialReferenceService(_root);
+        var preferences = new AppPreferences();
+        await service.SaveLocalCredentialAsync(preferences, "fish-audio", "  ");
+        var provider = preferences.Providers.Single();
+        Assert.Equal((false, "Enter an API key before saving."), (provider.HasLocalCredential, provider.LastTestResult));
+
+        provider.CredentialEnvironmentVariable = "RENTATOR_TEST_UNSET_KEY";
+        Assert.Equal("Environment variable RENTATOR_TEST_UNSET_KEY is not set.", service.TestCredentialReference(provider));
+        Assert.False(provider.HasCredentialReference);
+    }
+
+    [Fact]
+    public void FirstLaunchChecks_FlagAnUnwritableProjectsRoot_AndTheInstallerPlanIsRecorded()
+    {
+        var blocker = Path.Combine(_root, "file");
+        File.WriteAllText(blocker, "");
+        var preferences = new AppPreferences { Storage = { ProjectsRoot = Path.Combine(blocker, "Projects") } };
+
+        var checks = new FirstLaunchService().Evaluate(preferences, _root, AppContext.BaseDirectory);
+        Assert.Equal(new[] { true, false, true }, checks.Select(check => check.Passed));
+        Assert.True(Directory.Exists(Path.Combine(_root, "GlobalMedia")));
+
+        var plan = new InstallerPlanningService(_root).Plan();
+        Assert.Contains(plan.Prerequisites, item => item.Name == "FFmpeg");
+        Assert.True(File.Exists(Path.Combine(_root, plan.DevInstallSimulationPath)));
+    }
+}
