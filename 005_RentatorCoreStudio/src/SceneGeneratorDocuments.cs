@@ -60,3 +60,27 @@ public sealed class SceneGeneratorTimeKeyDocument
     /// </summary>
     public string Easing { get; set; } = nameof(AiProjectAnimationEasing.CubicInOut);
 }
+
+/// <summary>
+/// The scene generator's plan as saved in the project (StudioProject.SceneGeneratorComposition):
+/// the shared direction, the layers and which layer was selected.
+/// </summary>
+public sealed class SceneGeneratorCompositionDocument
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Brief { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Summary { get; set; } = "";
+    public string MediaFolder { get; set; } = "";
+    public string ArtDirection { get; set; } = "";
+    public string Palette { get; set; } = "";
+    public string Lighting { get; set; } = "";
+    public string Camera { get; set; } = "";
+    public string NegativePrompt { get; set; } = "";
+    public int Seed { get; set; }
+    public double DurationSeconds { get; set; }
+    public bool HasStartedMediaGeneration { get; set; }
+    public bool HasBeenAddedToProject { get; set; }
+    public string? SelectedElementId { get; set; }
+    public List<SceneGeneratorElementDocument> Elements { get; set; } = [];
+}

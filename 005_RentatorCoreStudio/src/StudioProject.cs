@@ -40,6 +40,10 @@ public sealed class StudioProject
     public List<RenderQueueItem> RenderQueue { get; set; } = [];
     public List<ExportHistoryEntry> ExportHistory { get; set; } = [];
     public List<ProjectVariant> Variants { get; set; } = [];
+    /// <summary>
+    /// The scene generator's current plan; null when there is none.
+    /// </summary>
+    public SceneGeneratorCompositionDocument? SceneGeneratorComposition { get; set; }
 }
 
 public sealed class ProjectSettings

@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         double width = Math.Round(canvasWidth * element.WidthRatio, 3);
         double height = Math.Round(canvasHeight * element.HeightRatio, 3);
 
-        var media = Project.MediaAssets.FirstOrDefault(asset => Path.GetFullPath(asset.SourcePath) == Path.GetFullPath(element.Job.MediaPath));
+        var media = Project.MediaAssets.FirstOrDefault(asset => Path.GetFullPath(asset.SourcePath) == Path.GetFullPath(element.Job.Asset!.SourcePath));
         if (element.RequiresAlpha && media?.Width is > 0 && media.Height is > 0)
         {
             double scale = Math.Min(width / media.Width!.Value, height / media.Height!.Value);

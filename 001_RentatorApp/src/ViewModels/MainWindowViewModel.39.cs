@@ -355,9 +355,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var allVideoRequests = plan.Scenes.Select(item => new AiProjectSceneVideoRequest
             {
                 Scene = item,
-                Source = item.Source,
-                ReferenceImagePath = item.ReferenceImagePath,
-                ReferenceVideoPath = item.ReferenceVideoPath,
+                Source = ResolveAiProjectSceneVideoSource(plan, item),
+                ReferenceImagePath = ResolveAiProjectSceneVideoReferenceImagePath(plan, item),
+                ReferenceVideoPath = ResolveAiProjectSceneVideoReferenceVideoPath(plan, item),
                 Catalog = ResolveAiProjectCatalogSelection(item)
             }).ToList();
             // A Veo key is resolved only when a scene actually needs it: either AI generation or a
@@ -373,7 +373,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var remoteVideoRequests = new List<AiProjectSceneVideoRequest>();
             var catalogVideoRequests = new List<AiProjectSceneVideoRequest>();
             var remoteNarrationRequests = new List<AiProjectNarrationRequest>();
-            (AiProjectCoverImageGenerationOptions Options, Rentator.Core.Studio.MediaAsset Placeholder)? coverImageRequest = null;
+            (ModelsLabImageGenerationOptions Options, Rentator.Core.Studio.MediaAsset Placeholder)? coverImageRequest = null;
             // On a partial retry, the cover job is left as it is unless "cover" is among the
             // requested ids. It is marked not requested only on a full run.
             if (AiProjectGenerateCoverImage && ShouldGenerateRemoteMediaAsset(requestedAssetIds, "cover"))
@@ -526,7 +526,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 }
                 // The first new track is selected only when no existing job is selected, so a
                 // user's earlier choice is kept.
-                if (!plan.MusicJobs.Any(job => job.IsSelected))
+                if (!plan.MusicJobs.Any(job => job.IsSelectedForProject))
                 {
                     plan.SelectedMusicJobId = musicJobs.FirstOrDefault()?.Id;
                 }
