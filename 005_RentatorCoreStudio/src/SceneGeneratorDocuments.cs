@@ -62,7 +62,8 @@ public sealed class SceneGeneratorTimeKeyDocument
 }
 
 /// <summary>
-/// The scene generator's plan as the project keeps it, beside the AI project composition.
+/// The scene generator's plan as saved in the project (StudioProject.SceneGeneratorComposition):
+/// the shared direction, the layers and which layer was selected.
 /// </summary>
 public sealed class SceneGeneratorCompositionDocument
 {
