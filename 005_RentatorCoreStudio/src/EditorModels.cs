@@ -80,12 +80,20 @@ public sealed class ContextualTip
 /// </summary>
 public sealed class FirstLaunchCheck
 {
+    public bool Passed { get; set; }
 }
 
 public sealed class AiProjectVoiceDocument
 {
+    public string VoiceId { get; set; } = "";
+    public string Name { get; set; } = "";
+    public List<string> Tags { get; set; } = [];
+    public string PreviewAudioPath { get; set; } = "";
 }
 
 public sealed class AiProjectMessageDocument
 {
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Text { get; set; } = "";
+    public AiProjectGeneratedMediaReference Audio { get; set; } = new();
 }

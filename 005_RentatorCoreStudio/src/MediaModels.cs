@@ -25,6 +25,7 @@ public sealed class MediaAsset
     public bool IsMissing { get; set; }
     public string MissingReason { get; set; } = "";
     public DateTimeOffset? LastVerifiedAt { get; set; }
+    public DateTimeOffset ImportedAt { get; set; } = DateTimeOffset.UtcNow;
 }
 
 public sealed class AudioClipState
@@ -56,6 +57,8 @@ public sealed class CharacterAvatar
     public string RigKind { get; set; } = "";
     public string ActiveActionId { get; set; } = "idle";
     public LipsyncMetadata Lipsync { get; set; } = new();
+    public double HeadScale { get; set; } = 1;
+    public double BodyScale { get; set; } = 1;
 }
 
 /// <summary>

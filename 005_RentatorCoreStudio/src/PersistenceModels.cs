@@ -11,11 +11,18 @@ public sealed class ProjectSnapshot
     public string ProjectRelativePath { get; set; } = "";
     public string ConflictNotes { get; set; } = "";
     public bool IsRestorable { get; set; } = true;
+    public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
 }
 
 public sealed class ProjectIntegrityReport
 {
     public List<ProjectIntegrityFinding> Findings { get; set; } = [];
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool HasErrors => Findings.Any(finding => finding.Severity == "Error");
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int MissingAssetCount => Findings.Count(finding => finding.Code == "MissingAsset");
 }
 
 public sealed class ProjectIntegrityFinding

@@ -60,6 +60,7 @@ public sealed class Layer
     public DoodleRevealSettings? DoodleReveal { get; set; }
     /// <summary>Only bitmap media layers use it; null means no colour is keyed out.</summary>
     public TransparentColorKeySettings? TransparentColorKey { get; set; }
+    public CaptionLayerReference? CaptionReference { get; set; }
 }
 
 /// <summary>

@@ -40,6 +40,14 @@ public sealed class StudioProject
     public List<RenderQueueItem> RenderQueue { get; set; } = [];
     public List<ExportHistoryEntry> ExportHistory { get; set; } = [];
     public List<ProjectVariant> Variants { get; set; } = [];
+    public List<CaptionTrackDocument> Captions { get; set; } = [];
+    /// <summary>
+    /// Lines of "time (ISO 8601)\tsource\tmessage", oldest first.
+    /// </summary>
+    public List<string> History { get; set; } = [];
+    public string LastExportOutputPath { get; set; } = "";
+    public AiProjectCompositionDocument? AiProjectComposition { get; set; }
+    public SceneGeneratorCompositionDocument? SceneGeneratorComposition { get; set; }
 }
 
 public sealed class ProjectSettings
@@ -50,6 +58,7 @@ public sealed class ProjectSettings
     public PerformanceSettings Performance { get; set; } = new();
     public LayoutSettings Layout { get; set; } = new();
     public bool ReducedMotion { get; set; }
+    public string Theme { get; set; } = "Dark";
 }
 
 /// <summary>
@@ -71,6 +80,8 @@ public sealed class CanvasSettings
     public bool SnapToGuides { get; set; } = true;
     public double SnapTolerance { get; set; } = 8;
     public bool ShowGrid { get; set; }
+    public bool ShowGuides { get; set; }
+    public bool ShowSafeZones { get; set; }
 }
 
 /// <summary>

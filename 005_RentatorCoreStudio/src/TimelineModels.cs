@@ -7,13 +7,16 @@ public sealed class TimelineTrack
     public TrackKind Kind { get; set; }
     public List<TimelineClip> Clips { get; set; } = [];
     public List<TimelineTransition> Transitions { get; set; } = [];
+    public bool IsMuted { get; set; }
+    public bool IsSolo { get; set; }
+    public int DragZIndex { get; set; }
 }
 
 /// <summary>
 /// A clip on a track. <see cref="Start"/> is timeline time; keyframe, motion and reveal times are
 /// local to the clip. In and out points are offsets into the source media.
 /// </summary>
-public sealed class TimelineClip
+public sealed class TimelineClip : System.ComponentModel.INotifyPropertyChanged
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public string Name { get; set; } = "";
@@ -42,6 +45,27 @@ public sealed class TimelineClip
     public int PreviewFrameHeight { get; set; }
     public int PreviewFrameCount { get; set; }
     public LayerPropertyAnimation? LayerAnimation { get; set; }
+    public string? CaptionSegmentId { get; set; }
+    public LayerKind? ContentKind { get; set; }
+    public AssetKind? MediaKind { get; set; }
+    public bool IsVisibleInEditorScope { get; set; } = true;
+    public bool IsDragPreviewSource { get; set; }
+    public int DragLaneOffset { get; set; }
+    public int TimelineOverlapZIndex { get; set; }
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public IReadOnlyList<LayerAnimationTimeKey> LayerAnimationTimeKeys => LayerAnimation?.TimeKeys ?? [];
+
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+    /// <summary>
+    /// Tells whoever shows the clip that its layer animation was edited in place.
+    /// </summary>
+    public void NotifyLayerAnimationChanged()
+    {
+        PropertyChanged?.Invoke(this, new(nameof(LayerAnimation)));
+        PropertyChanged?.Invoke(this, new(nameof(LayerAnimationTimeKeys)));
+    }
 }
 
 /// <summary>
@@ -61,6 +85,8 @@ public sealed class TimelineTransition
     public TimeSpan Duration { get; set; }
     public bool UsesOverlap { get; set; }
     public Dictionary<string, string> Metadata { get; set; } = [];
+    public string PreviewPath { get; set; } = "";
+    public string PreviewVideoPath { get; set; } = "";
 }
 
 /// <summary>
@@ -68,6 +94,13 @@ public sealed class TimelineTransition
 /// </summary>
 public sealed class RevealEffectInstance
 {
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string AssetId { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string VideoPath { get; set; } = "";
+    public string PreviewPath { get; set; } = "";
+    public bool IsSelected { get; set; }
+    public Dictionary<string, string> Metadata { get; set; } = [];
     public bool IsEnabled { get; set; } = true;
     public bool RevealEnabled { get; set; } = true;
     public bool ConcealEnabled { get; set; }
@@ -77,6 +110,7 @@ public sealed class RevealEffectInstance
     public string PreviewStripPath { get; set; } = "";
     public int PreviewStripFrameCount { get; set; }
     public int PreviewStripFrameWidth { get; set; }
+    public int PreviewStripFrameHeight { get; set; }
 }
 
 /// <summary>
@@ -84,6 +118,8 @@ public sealed class RevealEffectInstance
 /// </summary>
 public sealed class MotionInstance
 {
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public bool IsSelected { get; set; }
     public string PresetId { get; set; } = "";
     public string Phase { get; set; } = "In";
     public string Category { get; set; } = "";
@@ -124,6 +160,16 @@ public sealed class LayerAnimationTimeKey
     public string Easing { get; set; } = "Linear";
     public bool IsBoundary { get; set; }
     public LayerAnimationValues Values { get; set; } = new();
+    public bool IsSelected { get; set; }
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string TimeLabel => At.ToString(@"mm\:ss\.ff");
+
+    /// <summary>
+    /// The start and end keys stay while the animation exists.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool CanDelete => !IsBoundary;
 }
 
 /// <summary>

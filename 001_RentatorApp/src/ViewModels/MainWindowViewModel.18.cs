@@ -604,9 +604,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Height = asset.Kind == AssetKind.Audio ? audioLayerHeight : height
         };
         layer.Metadata["assetKind"] = asset.Kind.ToString();
-        layer.Metadata["previewFill"] = asset.Kind == AssetKind.Other ? "#050505"
+        layer.Metadata["previewFill"] = asset.Kind == AssetKind.Unknown ? "#050505"
             : asset.Kind == AssetKind.Video ? "#111827" : "#24313C";
-        layer.Metadata["previewAccent"] = asset.Kind == AssetKind.Other ? "#FACC15"
+        layer.Metadata["previewAccent"] = asset.Kind == AssetKind.Unknown ? "#FACC15"
             : asset.Kind == AssetKind.Video ? "#38BDF8" : "#4EA1D3";
         AttachLayerToActiveGroup(layer);
         var trackKind = asset.Kind == AssetKind.Audio ? TrackKind.Audio : TrackKind.Visual;
@@ -670,7 +670,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _commandHistory.Execute(
             Project,
             $"Add {asset.Name} to canvas",
-            asset.Kind == AssetKind.Audio ? EditorCommandScope.AudioClip : EditorCommandScope.Layer,
+            asset.Kind == AssetKind.Audio ? EditorCommandScope.Audio : EditorCommandScope.Layer,
             () =>
             {
                 if (addedProjectReference)

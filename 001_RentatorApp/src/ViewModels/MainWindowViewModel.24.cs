@@ -324,7 +324,7 @@ public sealed partial class MainWindowViewModel : Rentator.App.Infrastructure.Ob
         if (clip is null || !string.Equals(clip.LayerId, layer.Id, StringComparison.OrdinalIgnoreCase) || clip.LayerAnimation is not { IsEnabled: true } animation || !animation.EnabledProperties.HasFlag(property)) return false;
         if (property == LayerAnimationProperty.Fill && layer.Kind != LayerKind.Shape) return false;
         // Blur applies only to media layers whose asset is an image or an SVG.
-        if (property == LayerAnimationProperty.Blur && !(layer.Kind == LayerKind.Media && ResolveMediaAsset(layer.AssetId)?.Kind is AssetKind.Image or AssetKind.Svg)) return false;
+        if (property == LayerAnimationProperty.Blur && !(layer.Kind == LayerKind.Media && ResolveMediaAsset(layer.AssetId)?.Kind is AssetKind.Image or AssetKind.Vector)) return false;
         var localTime = LocalTimeForClip(clip);
         // This mutates the live animation in place. Edits here mark the project dirty but add no
         // undo entry.

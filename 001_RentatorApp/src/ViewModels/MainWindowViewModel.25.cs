@@ -183,7 +183,7 @@ public sealed partial class MainWindowViewModel
             : Math.Max(0, Project.TimelineTracks.FindIndex(track => track.Clips.Contains(selectedClips[0])));
         if (Project.TimelineTracks.Count == 0)
         {
-            Project.TimelineTracks.Add(new TimelineTrack { Name = "Timeline row", Kind = TrackKind.Layer });
+            Project.TimelineTracks.Add(new TimelineTrack { Name = "Timeline row", Kind = TrackKind.Visual });
         }
 
         // Scope visibility is refreshed first, and then the new clip is forced visible, because it

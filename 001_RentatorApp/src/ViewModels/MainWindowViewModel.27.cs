@@ -81,7 +81,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _commandHistory.Execute(
             Project,
             commandName,
-            EditorCommandScope.TimelineEdit,
+            EditorCommandScope.Timeline,
             () =>
             {
                 // Clips are removed before layers, and undo restores layers before clips. This

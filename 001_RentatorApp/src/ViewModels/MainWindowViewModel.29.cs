@@ -249,7 +249,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // instance. Each one can then be edited independently.
         var newLayerTransition = CloneTransition(definition);
         var newClipTransition = CloneTransition(definition);
-        _commandHistory.Execute(Project, "Apply transition " + definition.Name, EditorCommandScope.TimelineClip,
+        _commandHistory.Execute(Project, "Apply transition " + definition.Name, EditorCommandScope.Clip,
             () =>
             {
                 if (layer != null)
@@ -280,7 +280,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     }
     private void GenerateDoodle()
     {
-        var layer = ActiveScene.Layers.FirstOrDefault(item => item.Kind is LayerKind.Image or LayerKind.ShapeGroup or LayerKind.Text);
+        var layer = ActiveScene.Layers.FirstOrDefault(item => item.Kind is LayerKind.Image or LayerKind.Shape or LayerKind.Text);
         if (layer == null)
         {
             return;

@@ -367,7 +367,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// case-insensitively; voiceover layers never animate. The selected clip wins over the layer's
     /// active clip.
     /// </summary>
-    public bool IsSelectedClipAnimatable => SelectedLayer is { Kind: not LayerKind.Voiceover } layer
+    public bool IsSelectedClipAnimatable => SelectedLayer is { Kind: not LayerKind.Audio } layer
         && (SelectedClip ?? ActiveClipForSelectedLayer()) is { } clip
         && string.Equals(clip.LayerId, layer.Id, StringComparison.OrdinalIgnoreCase);
     /// <summary>

@@ -6,7 +6,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
     private async Task ExportVideoAsync(string outputPath) {
         // The profile is built on the fly from the current export settings with a fixed 30 fps.
         // Any format other than WEBM or MOV maps to MP4.
-        var profile = new ExportQualityProfile { Id = $"direct-{Guid.NewGuid():N}", Name = $"{ExportVideoFormat} {ExportWidth}x{ExportHeight}", Format = ExportVideoFormat switch { "WEBM" => ExportFormat.Webm, "MOV" => ExportFormat.Mov, _ => ExportFormat.Mp4 }, Width = ExportWidth, Height = ExportHeight, FramesPerSecond = 30, BitrateMbps = ExportBitrateMbps, MixdownAudio = true, ApplyWatermark = false, MotionRenderMethod = SelectedExportMotionRenderMethod?.Method ?? default(MotionRenderMethod) };
+        var profile = new ExportQualityProfile { Id = $"direct-{Guid.NewGuid():N}", Name = $"{ExportVideoFormat} {ExportWidth}x{ExportHeight}", Format = ExportVideoFormat switch { "WEBM" => ExportFormat.WebM, "MOV" => ExportFormat.Mov, _ => ExportFormat.Mp4 }, Width = ExportWidth, Height = ExportHeight, FramesPerSecond = 30, BitrateMbps = ExportBitrateMbps, MixdownAudio = true, ApplyWatermark = false, MotionRenderMethod = SelectedExportMotionRenderMethod?.Method ?? default(MotionRenderMethod) };
         // The profile is added only for the length of this export and removed in the finally
         // block, whether the export succeeds or fails.
         Project.ExportProfiles.Add(profile);
@@ -66,7 +66,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         }
         startInfo.ArgumentList.Add("-t"); startInfo.ArgumentList.Add(FormatFfmpegSeconds(duration.TotalSeconds));
         startInfo.ArgumentList.Add("-c:v");
-        if (plan.Format == ExportFormat.Webm) {
+        if (plan.Format == ExportFormat.WebM) {
             // Yuv444 keeps full chroma resolution (yuv444p). Other methods use
             // yuv420p.
             startInfo.ArgumentList.Add("libvpx-vp9"); startInfo.ArgumentList.Add("-pix_fmt"); startInfo.ArgumentList.Add(motionRenderMethod == MotionRenderMethod.Yuv444 ? "yuv444p" : "yuv420p");
@@ -81,7 +81,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         // The bitrate is floored at 1 Mbps and written without trailing zeros. For example, 2.5
         // becomes "2.5M" and 0.3 becomes "1M".
         startInfo.ArgumentList.Add("-b:v"); startInfo.ArgumentList.Add(Math.Max(1, plan.BitrateMbps).ToString("0.##", CultureInfo.InvariantCulture) + "M");
-        startInfo.ArgumentList.Add("-c:a"); startInfo.ArgumentList.Add(plan.Format == ExportFormat.Webm ? "libopus" : "aac");
+        startInfo.ArgumentList.Add("-c:a"); startInfo.ArgumentList.Add(plan.Format == ExportFormat.WebM ? "libopus" : "aac");
         // +faststart moves the MP4 index to the front of the file so playback can begin before the
         // whole file is read.
         if (plan.Format == ExportFormat.Mp4) { startInfo.ArgumentList.Add("-movflags"); startInfo.ArgumentList.Add("+faststart"); }
@@ -133,7 +133,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         // stream does not fail the command.
         startInfo.ArgumentList.Add("-map"); startInfo.ArgumentList.Add("0:a?");
         startInfo.ArgumentList.Add("-t"); startInfo.ArgumentList.Add(FormatFfmpegSeconds(duration.TotalSeconds));
-        if (plan.Format == ExportFormat.Webm) {
+        if (plan.Format == ExportFormat.WebM) {
             startInfo.ArgumentList.Add("-c:v"); startInfo.ArgumentList.Add("libvpx-vp9"); startInfo.ArgumentList.Add("-b:v"); startInfo.ArgumentList.Add(Math.Max(1, plan.BitrateMbps).ToString("0.##", CultureInfo.InvariantCulture) + "M"); startInfo.ArgumentList.Add("-c:a"); startInfo.ArgumentList.Add("libopus");
         }
         else {

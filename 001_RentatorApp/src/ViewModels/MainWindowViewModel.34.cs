@@ -197,7 +197,7 @@ namespace Rentator.App.ViewModels
             TimelineTrack track = new TimelineTrack
             {
                 Name = "Scene camera",
-                Kind = TrackKind.Layer
+                Kind = TrackKind.Visual
             };
             track.Clips.Add(clip);
             // The camera track goes to index 0, ahead of every image track added for the scene.

@@ -13,8 +13,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // This is a quick exit when the project holds no video layer and no video clip. Recovery
         // also needs a Veo-tagged video clip below, so passing this check does not yet promise a
         // result.
-        if (!Project.Scenes.Any(scene => scene.Layers.Any(layer => layer.Type == LayerType.Video)) &&
-            !Project.TimelineTracks.Any(track => track.Clips.Any(clip => clip.Kind == TrackKind.Video)))
+        if (!Project.Scenes.Any(scene => scene.Layers.Any(layer => layer.Kind == LayerKind.Video)) &&
+            !Project.TimelineTracks.Any(track => track.Clips.Any(clip => clip.MediaKind == AssetKind.Video)))
         {
             return null;
         }
@@ -57,8 +57,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Music is detected from the media library rather than the timeline, so unplaced music is
         // recovered too. The earliest created track supplies the plan's music prompt.
         var recoveredMusic = Project.MediaAssets
-            .Where(asset => asset.Kind == MediaAssetKind.Audio && asset.Metadata.ContainsKey(SunoPromptMetadataKey))
-            .OrderBy(asset => asset.CreatedAt)
+            .Where(asset => asset.Kind == AssetKind.Audio && asset.Metadata.ContainsKey(SunoPromptMetadataKey))
+            .OrderBy(asset => asset.ImportedAt)
             .ToList();
         var recovered = new AiProjectCompositionDocument
         {
@@ -89,9 +89,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // 17.999 s match and a marker at 18 s does not.
             var annotation = Project.Scenes
                 .SelectMany(scene => scene.Markers)
-                .FirstOrDefault(marker => marker.Kind == SceneMarkerKind.Annotation &&
-                                          marker.Time >= sceneStart &&
-                                          marker.Time < sceneEnd);
+                .FirstOrDefault(marker => marker.At >= sceneStart &&
+                                          marker.At < sceneEnd);
             var prompt = placement.Asset.Metadata.GetValueOrDefault(GoogleVeoPromptMetadataKey) ?? "";
             var scene = new AiProjectSceneDocument
             {
@@ -114,9 +113,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     Audio = CreateRecoveredAiProjectMediaReference(narration, FishAudioStatusMetadataKey, FishAudioErrorMetadataKey, "Narration")
                 };
                 var voiceover = Project.VoiceoverSegments.FirstOrDefault(segment =>
-                    segment.Asset is AudioAsset audio && string.Equals(audio.AssetId, narration.Asset.Id, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(segment.AudioAssetId, narration.Asset.Id, StringComparison.OrdinalIgnoreCase));
                 var audioClip = Project.AudioClips.FirstOrDefault(clip =>
-                    string.Equals(clip.AssetId, narration.Asset.Id, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(clip.SourceAssetId, narration.Asset.Id, StringComparison.OrdinalIgnoreCase));
                 message.Audio.VoiceoverSegmentId = voiceover?.Id;
                 message.Audio.AudioClipId = audioClip?.Id;
                 AttachRecoveredCaptionReference(message.Audio, narration.Clip.Start);
@@ -136,7 +135,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 ? CreateRecoveredAiProjectMediaReference(music, SunoStatusMetadataKey, SunoErrorMetadataKey, music.Name)
                 : CreateRecoveredAiProjectMediaReference(new RecoveredAiProjectMediaPlacement(placement.track, placement.clip, music), SunoStatusMetadataKey, SunoErrorMetadataKey, music.Name);
             var phaseAudioClip = Project.AudioClips.FirstOrDefault(clip =>
-                string.Equals(clip.AssetId, music.Id, StringComparison.OrdinalIgnoreCase));
+                string.Equals(clip.SourceAssetId, music.Id, StringComparison.OrdinalIgnoreCase));
             musicReference.AudioClipId = phaseAudioClip?.Id;
             recovered.Music.Add(musicReference);
         }

@@ -254,7 +254,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // An animated fill wins only when the evaluator returns a non-empty colour. Otherwise
             // the stored previewFill is used, and then a default grey.
             return (SelectedClip ?? ActiveClipForLayer(layer.Id)) is { LayerAnimation: { IsEnabled: true } animation } clip
-                && animation.EnabledProperties.HasFlag(LayerAnimationProperty.FillColor)
+                && animation.EnabledProperties.HasFlag(LayerAnimationProperty.Fill)
                 && LayerAnimationEvaluator.Evaluate(layer, clip, LocalTimeForClip(clip)).FillColor is { Length: > 0 } animatedFill
                 ? animatedFill
                 : layer.Metadata.TryGetValue("previewFill", out var value)
@@ -270,7 +270,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             // Invalid input falls back to the default grey rather than being rejected.
             var color = NormalizeColor(value, "#FF64748B");
-            if (TryUpdateAnimationPropertyAtCurrentTime(layer, LayerAnimationProperty.FillColor, key => key.Values.FillColor = color, raiseNoOpClipChanged: true))
+            if (TryUpdateAnimationPropertyAtCurrentTime(layer, LayerAnimationProperty.Fill, key => key.Values.FillColor = color, raiseNoOpClipChanged: true))
             {
                 return;
             }

@@ -23,7 +23,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var coverTextTrackIndex = EnsureAiProjectTrack("AI cover text", TrackKind.Video, 0);
         var captionTrackIndex = EnsureAiProjectTrack(
             "AI captions",
-            TrackKind.Text,
+            TrackKind.Caption,
             1);
         var sceneLineEffectTrackIndex = EnsureAiProjectTrack(
             "AI scene line effects",

@@ -41,7 +41,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     asset = _aiTools.AcceptImageCleanup(Project, request);
                     StatusMessage = $"Accepted image-cleanup preview and inserted '{asset.Name}'.";
                     break;
-                case AiToolKind.AssetEnhancement:
+                case AiToolKind.AssetSuggestions:
                     IReadOnlyList<MediaAsset> suggestions = _aiTools.AcceptAssetSuggestions(Project, request);
                     StatusMessage = $"Accepted {suggestions.Count} asset helper suggestions.";
                     break;
@@ -287,16 +287,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // The sample file is placed next to the current project folder, in its parent
             // directory, and named after the workflow title.
             string samplePath = Path.Combine(Path.GetDirectoryName(ProjectFolder)!, $"{workflow.Title}.xzyns");
-            StudioProject sample = DesktopExperienceCatalog.CreateSampleProject(workflow);
+            StudioProject sample = SampleProjectFactory.CreateSampleProject(workflow);
             sample.History.Add($"{DateTimeOffset.UtcNow:O}\tSample\tCreated {workflow.Title} from onboarding sample workflow.");
             // The sample is saved before it replaces Project, so _projectLocation points at the
             // new file; if the save throws, the current project stays loaded.
             _projectLocation = await _projectStorage.SaveAutosaveAsync(sample, samplePath);
             Project = sample;
             ProjectFolder = Path.GetDirectoryName(samplePath)!;
-            // The sample id is added as a completed step; a repeated sample can add it again if
-            // the set type allows duplicates.
-            OnboardingState.CompletedStepIds.Add(workflow.SampleId);
+            // The sample id is recorded as a completed step; a repeated sample keeps one entry.
+            OnboardingWorkflow.CompleteStep(OnboardingState, workflow.Id);
             await _preferencesService.SaveOnboardingAsync(OnboardingState);
             RefreshCollections();
             StatusMessage = $"Created sample project from {workflow.Title}.";

@@ -229,7 +229,7 @@ public sealed partial class MainWindowViewModel
             // appeared at the destination during rendering, the move throws and the job fails
             // instead of replacing it.
             File.Move(partial, job.OutputPath, overwrite: false);
-            job.OutputBytes = size; job.ProducedPlayableOutput = true; job.Progress = 1; job.Status = RenderQueueStatus.Succeeded;
+            job.OutputBytes = size; job.ProducedPlayableOutput = true; job.Progress = 1; job.Status = RenderQueueStatus.Completed;
             AddDirectExportHistory("Video", job.OutputPath, "MCP export through the shared frame-by-frame editor canvas renderer.");
             CompleteExportProgress();
         }

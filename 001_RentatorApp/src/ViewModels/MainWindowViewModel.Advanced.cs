@@ -347,7 +347,7 @@ public sealed partial class MainWindowViewModel
         ApplyTimelineClipBounds(clip, start, duration, inPoint, outPoint);
         // A row always exists to receive the clip, even when the track list is empty.
         if (tracks.Count == 0)
-            tracks.Add(new TimelineTrack { Name = "Timeline row", Kind = TrackKind.Media });
+            tracks.Add(new TimelineTrack { Name = "Timeline row", Kind = TrackKind.Visual });
         var safeTrackIndex = Math.Clamp(trackIndex, 0, tracks.Count - 1);
         var safeClipIndex = Math.Clamp(clipIndex, 0, tracks[safeTrackIndex].Clips.Count);
         tracks[safeTrackIndex].Clips.Insert(safeClipIndex, clip);
@@ -373,7 +373,7 @@ public sealed partial class MainWindowViewModel
 
         ApplyTimelineClipBounds(clip, start, duration, inPoint, outPoint);
         if (tracks.Count == 0)
-            tracks.Add(new TimelineTrack { Name = "Timeline row", Kind = TrackKind.Media });
+            tracks.Add(new TimelineTrack { Name = "Timeline row", Kind = TrackKind.Visual });
 
         var safeTrackIndex = Math.Clamp(requestedTrackIndex, 0, tracks.Count - 1);
         var targetStart = clip.Start;
@@ -405,7 +405,7 @@ public sealed partial class MainWindowViewModel
     private static void PlaceClipInFirstAvailableTrack(List<TimelineTrack> tracks, TimelineClip clip, int preferredIndex)
     {
         if (tracks.Count == 0)
-            tracks.Add(new TimelineTrack { Name = "Timeline row", Kind = TrackKind.Media });
+            tracks.Add(new TimelineTrack { Name = "Timeline row", Kind = TrackKind.Visual });
 
         var safePreferredIndex = Math.Clamp(preferredIndex, 0, tracks.Count - 1);
         for (var index = safePreferredIndex; index < tracks.Count; index++)
@@ -424,7 +424,7 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
-        tracks.Insert(safePreferredIndex, new TimelineTrack { Name = "Timeline row", Kind = clip.WaveformPeaks.Count > 0 ? TrackKind.Audio : TrackKind.Media });
+        tracks.Insert(safePreferredIndex, new TimelineTrack { Name = "Timeline row", Kind = clip.WaveformPeaks.Count > 0 ? TrackKind.Audio : TrackKind.Visual });
         InsertClipSorted(tracks[safePreferredIndex], clip);
     }
 

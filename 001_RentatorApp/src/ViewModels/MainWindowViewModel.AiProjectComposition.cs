@@ -142,7 +142,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var layer = new Layer
         {
             Name = name,
-            Kind = LayerKind.Rectangle,
+            Kind = LayerKind.Shape,
             X = x,
             Y = y,
             Width = width,

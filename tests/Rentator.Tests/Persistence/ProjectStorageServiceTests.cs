@@ -187,6 +187,8 @@ public sealed class ProjectStorageServiceTests : IDisposable
 
         Assert.Equal(new[] { "MissingScene", "MissingAsset", "MissingThumbnail", "MissingAsset", "BrokenAssetReference", "SnapshotPathMissing", "SnapshotMissing" },
             report.Findings.Select(finding => finding.Code));
+        Assert.Equal((true, 2), (report.HasErrors, report.MissingAssetCount));
+        Assert.False(_storage.DiagnoseIntegrity(new StudioProject { Scenes = [new Scene()], Snapshots = [new ProjectSnapshot()] }, folder).HasErrors);
         Assert.All(project.Snapshots, snapshot => Assert.False(snapshot.IsRestorable));
         await Assert.ThrowsAsync<FileNotFoundException>(() => _storage.RestoreSnapshotAsync(project.Snapshots[1], folder, Path.Combine(folder, "Gaps.xzynproj")));
 

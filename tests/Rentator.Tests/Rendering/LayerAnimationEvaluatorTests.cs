@@ -35,4 +35,11 @@ public sealed class LayerAnimationEvaluatorTests
         clip.LayerAnimation.IsEnabled = false;
         Assert.Equal(LayerAnimationState.FromLayer(layer), LayerAnimationEvaluator.Evaluate(layer, clip, TimeSpan.FromSeconds(seconds)));
     }
+
+    [Fact]
+    public void KeysAreLabelledByTime_AndOnlyInnerKeysCanBeDeleted()
+    {
+        var inner = new LayerAnimationTimeKey { At = TimeSpan.FromMilliseconds(65_430) };
+        Assert.Equal(("01:05.43", true, false), (inner.TimeLabel, inner.CanDelete, new LayerAnimationTimeKey { IsBoundary = true }.CanDelete));
+    }
 }
