@@ -14,7 +14,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // also needs a Veo-tagged video clip below, so passing this check does not yet promise a
         // result.
         if (!Project.Scenes.Any(scene => scene.Layers.Any(layer => layer.Kind == LayerKind.Video)) &&
-            !Project.TimelineTracks.Any(track => track.Clips.Any(clip => clip.Kind == TrackKind.Video)))
+            !Project.TimelineTracks.Any(track => track.Clips.Any(clip => clip.MediaKind == AssetKind.Video)))
         {
             return null;
         }
@@ -58,7 +58,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // recovered too. The earliest created track supplies the plan's music prompt.
         var recoveredMusic = Project.MediaAssets
             .Where(asset => asset.Kind == AssetKind.Audio && asset.Metadata.ContainsKey(SunoPromptMetadataKey))
-            .OrderBy(asset => asset.CreatedAt)
+            .OrderBy(asset => asset.ImportedAt)
             .ToList();
         var recovered = new AiProjectCompositionDocument
         {
@@ -115,7 +115,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 var voiceover = Project.VoiceoverSegments.FirstOrDefault(segment =>
                     string.Equals(segment.AudioAssetId, narration.Asset.Id, StringComparison.OrdinalIgnoreCase));
                 var audioClip = Project.AudioClips.FirstOrDefault(clip =>
-                    string.Equals(clip.AssetId, narration.Asset.Id, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(clip.SourceAssetId, narration.Asset.Id, StringComparison.OrdinalIgnoreCase));
                 message.Audio.VoiceoverSegmentId = voiceover?.Id;
                 message.Audio.AudioClipId = audioClip?.Id;
                 AttachRecoveredCaptionReference(message.Audio, narration.Clip.Start);
@@ -135,7 +135,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 ? CreateRecoveredAiProjectMediaReference(music, SunoStatusMetadataKey, SunoErrorMetadataKey, music.Name)
                 : CreateRecoveredAiProjectMediaReference(new RecoveredAiProjectMediaPlacement(placement.track, placement.clip, music), SunoStatusMetadataKey, SunoErrorMetadataKey, music.Name);
             var phaseAudioClip = Project.AudioClips.FirstOrDefault(clip =>
-                string.Equals(clip.AssetId, music.Id, StringComparison.OrdinalIgnoreCase));
+                string.Equals(clip.SourceAssetId, music.Id, StringComparison.OrdinalIgnoreCase));
             musicReference.AudioClipId = phaseAudioClip?.Id;
             recovered.Music.Add(musicReference);
         }
