@@ -313,8 +313,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 // so a shared row survives undo.
                 RemoveEmptyQuickAddVisualTrack(track, createdTrack);
             },
-            before: $"Text layers: {ActiveScene.Layers.Count(item => item.Kind == LayerKind.Text)}.",
-            after: $"Rich text layer created without automatic motion and with placeholder-safe text.");
+            beforeSummary: $"Text layers: {ActiveScene.Layers.Count(item => item.Kind == LayerKind.Text)}.",
+            afterSummary: $"Rich text layer created without automatic motion and with placeholder-safe text.");
         RefreshCollections();
         StatusMessage = "Added editable rich text layer without automatic motion.";
     }
@@ -406,8 +406,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 }
                 RemoveEmptyQuickAddVisualTrack(track, createdTrack);
             },
-            before: $"Shape layers: {ActiveScene.Layers.Count(item => item.Kind == LayerKind.Shape)}.",
-            after: $"{shapeDefinition.Item1} shape created on the visual timeline.");
+            beforeSummary: $"Shape layers: {ActiveScene.Layers.Count(item => item.Kind == LayerKind.Shape)}.",
+            afterSummary: $"{shapeDefinition.Item1} shape created on the visual timeline.");
         RefreshCollections();
         StatusMessage = $"Added editable {shapeDefinition.Item1.ToLowerInvariant()} shape.";
     }
@@ -454,8 +454,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 }
                 RemoveEmptyQuickAddVisualTrack(track, createdTrack);
             },
-            before: "Camera not present.",
-            after: "Camera created with a canvas-matched frame.");
+            beforeSummary: "Camera not present.",
+            afterSummary: "Camera created with a canvas-matched frame.");
         RefreshCollections();
         StatusMessage = "Added camera. Animate Position, Scale, or Rotation to control the scene framing.";
     }

@@ -186,14 +186,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 _timelineEditingService.SelectClip(Project, clip.Id);
                 _inspectorDrawerService.BuildForSelection(Project);
             },
-            redo: () =>
+            execute: () =>
             {
                 RestoreTimelineTracks(afterTracks);
                 _timelineEditingService.SelectClip(Project, clip.Id);
                 _inspectorDrawerService.BuildForSelection(Project);
             },
-            beforeState: $"{clip.Name}: timeline row {sourceRow + 1}.",
-            afterState: insertedNewRow
+            beforeSummary: $"{clip.Name}: timeline row {sourceRow + 1}.",
+            afterSummary: insertedNewRow
                 ? $"{clip.Name}: inserted a new timeline row at {targetRow + 1}."
                 : $"{clip.Name}: moved to timeline row {targetRow + 1}.");
         RefreshCollections();
@@ -267,14 +267,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 _canvasEditorService.SelectLayer(Project, layer.Id);
                 _inspectorDrawerService.BuildForSelection(Project);
             },
-            redo: () =>
+            execute: () =>
             {
                 ApplyLayerTransformSnapshot(layer, target);
                 _canvasEditorService.SelectLayer(Project, layer.Id);
                 _inspectorDrawerService.BuildForSelection(Project);
             },
-            beforeState: FormatTransformSummary(layer.Name, original),
-            afterState: FormatTransformSummary(layer.Name, target));
+            beforeSummary: FormatTransformSummary(layer.Name, original),
+            afterSummary: FormatTransformSummary(layer.Name, target));
         RefreshCollections();
         StatusMessage = mode switch
         {
@@ -449,7 +449,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
                 _inspectorDrawerService.BuildForSelection(Project);
             },
-            redo: () =>
+            execute: () =>
             {
                 var originalTrack = Project.TimelineTracks.FirstOrDefault(item => item.Id == trackId);
                 var originalClip = originalTrack?.Clips.FirstOrDefault(item => item.Id == clipId);
@@ -483,8 +483,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 _timelineEditingService.SelectClip(Project, originalClip.Id);
                 _inspectorDrawerService.BuildForSelection(Project);
             },
-            beforeState: $"{clip.Name}: {clip.Start:mm\\:ss\\.ff} - {clipEnd:mm\\:ss\\.ff}.",
-            afterState: $"{clip.Name} split at playhead {splitAt:mm\\:ss\\.ff}.");
+            beforeSummary: $"{clip.Name}: {clip.Start:mm\\:ss\\.ff} - {clipEnd:mm\\:ss\\.ff}.",
+            afterSummary: $"{clip.Name} split at playhead {splitAt:mm\\:ss\\.ff}.");
         RefreshCollections();
         // created is only set when redo actually split the clip; if not, the plain message is
         // shown.
@@ -646,14 +646,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 _timelineEditingService.SelectClip(Project, clip.Id);
                 _inspectorDrawerService.BuildForSelection(Project);
             },
-            redo: () =>
+            execute: () =>
             {
                 RestoreMotions(clip, afterMotions);
                 _timelineEditingService.SelectClip(Project, clip.Id);
                 _inspectorDrawerService.BuildForSelection(Project);
             },
-            beforeState: $"{clip.Name}: {beforeMotions.Count} motion(s).",
-            afterState: $"{clip.Name}: {preset.Phase} {preset.Name}.");
+            beforeSummary: $"{clip.Name}: {beforeMotions.Count} motion(s).",
+            afterSummary: $"{clip.Name}: {preset.Phase} {preset.Name}.");
         RefreshCollections();
         StatusMessage = $"Applied {preset.Phase} motion {preset.Name} to {clip.Name}.";
     }
@@ -679,9 +679,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             $"Remove {motion.Phase} motion",
             EditorCommandScope.TimelineOrSelection,
             undo: () => RestoreMotions(clip, beforeMotions),
-            redo: () => RestoreMotions(clip, afterMotions),
-            beforeState: $"{clip.Name}: {beforeMotions.Count} motion(s).",
-            afterState: $"{clip.Name}: {afterMotions.Count} motion(s).");
+            execute: () => RestoreMotions(clip, afterMotions),
+            beforeSummary: $"{clip.Name}: {beforeMotions.Count} motion(s).",
+            afterSummary: $"{clip.Name}: {afterMotions.Count} motion(s).");
         RefreshCollections();
         StatusMessage = $"Removed {motion.Name} motion from {clip.Name}.";
     }

@@ -98,7 +98,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Project,
             $"Create {preset.AspectRatio} variant",
             EditorCommandScope.Timeline,
-            redo: () => variant = SocialVariantFactory.CreateVariant(Project, preset),
+            execute: () => variant = SocialVariantFactory.CreateVariant(Project, preset),
             undo: () =>
             {
                 if (variant is not null) Project.Variants.Remove(variant);
@@ -107,8 +107,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 Project.Canvas.ActiveSocialPresetId = oldPreset;
                 Project.Canvas.SafeZones = oldSafeZones;
             },
-            before: $"{oldWidth} x {oldHeight} canvas.",
-            after: $"{preset.Width} x {preset.Height} canvas with safe zones and adaptation checklist.");
+            beforeSummary: $"{oldWidth} x {oldHeight} canvas.",
+            afterSummary: $"{preset.Width} x {preset.Height} canvas with safe zones and adaptation checklist.");
 
         OnPropertyChanged(nameof(CanvasSizeLabel));
         RefreshCollections();

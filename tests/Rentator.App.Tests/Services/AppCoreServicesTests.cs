@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Rentator.App.Services;
 using Rentator.Core.Studio;
+using Rentator.Rendering.Preview;
 
 namespace Rentator.App.Tests.Services;
 
@@ -91,6 +92,26 @@ public sealed class AppCoreServicesTests : IDisposable
         Assert.Equal((RenderQueueStatus.Completed, 40, true), (item.Status, item.FramesRendered, item.ProducedPlayableOutput));
         Assert.Equal("Completed", project.ExportHistory.Single().Status);
         Assert.Equal(RenderQueueStatus.Failed, project.RenderQueue[1].Status);
+    }
+
+    [Fact]
+    public async Task VideoRender_MixesTimelineAudioIntoTheBaseVideo_AndClampsAFrameToTheTimeline()
+    {
+        var project = ProjectFactory.CreateBlankProject("Render Demo");
+        var tone = MakeMedia("tone.wav", "sine=frequency=440");
+        var asset = new MediaAsset { Name = "tone", Kind = AssetKind.Audio, SourcePath = tone };
+        project.MediaAssets.Add(asset);
+        project.TimelineTracks.Add(new TimelineTrack { Kind = TrackKind.Audio, Clips = [new TimelineClip { AssetId = asset.Id, Start = TimeSpan.FromSeconds(0.2), Duration = TimeSpan.FromSeconds(0.5) }] });
+        var profile = new ExportQualityProfile { Id = "tiny", Name = "Tiny", Format = ExportFormat.Mp4, Width = 64, Height = 36, FramesPerSecond = 5, MixdownAudio = true };
+        var plan = new ExportPipelineService().BuildRenderPlan(project, profile, Path.Combine(_root, "base.mp4"));
+        var render = new DesktopVideoRenderService();
+
+        await render.RenderAsync(project, plan, null, CancellationToken.None, _root);
+        var frame = await render.RenderFrameImageAsync(project, plan, 9999, Path.Combine(_root, "frame.png"), CancellationToken.None, _root);
+
+        var probe = Process.Start(new ProcessStartInfo("ffprobe", ["-v", "error", "-show_entries", "stream=codec_type", "-of", "csv=p=0", plan.OutputPath]) { RedirectStandardOutput = true })!;
+        Assert.Equal(["video", "audio"], probe.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries));
+        Assert.Equal((plan.Duration.TotalSeconds, true), (frame.RenderedTimeSeconds, frame.Bytes > 0));
     }
 
     [Fact]
