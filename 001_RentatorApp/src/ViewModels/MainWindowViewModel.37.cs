@@ -623,8 +623,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // descriptor is already Ready. When regeneratedAssetIds is null (a fresh full
             // generation) the comparison is null, not false, so every file is appended even if a
             // retained descriptor says Ready.
-            if (regeneratedAssetIds?.Contains(file.Descriptor.Id) == false &&
-                retainedMedia.TryGetValue(file.Descriptor.Id, out var retainedAsset) &&
+            if (regeneratedAssetIds?.Contains(file.Asset.Id) == false &&
+                retainedMedia.TryGetValue(file.Asset.Id, out var retainedAsset) &&
                 string.Equals(
                     retainedAsset.Status,
                     "Ready",

@@ -28,9 +28,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var sceneLineEffectTrackIndex = EnsureAiProjectTrack(
             "AI scene line effects",
             TrackKind.Video,
-            compatibilityReferenceTrackIndex: 2);
-        var coverImageTrackIndex = EnsureAiProjectTrack("AI cover image", TrackKind.Video, compatibilityReferenceTrackIndex: 3);
-        var sceneTrackIndex = EnsureAiProjectTrack("AI generated scenes", TrackKind.Video, compatibilityReferenceTrackIndex: 4);
+            preferredInsertIndex: 2);
+        var coverImageTrackIndex = EnsureAiProjectTrack("AI cover image", TrackKind.Video, preferredInsertIndex: 3);
+        var sceneTrackIndex = EnsureAiProjectTrack("AI generated scenes", TrackKind.Video, preferredInsertIndex: 4);
         var narrationTrackIndex = EnsureAiProjectTrack("AI narration", TrackKind.Audio);
         var musicTrackIndex = EnsureAiProjectTrack("AI instrumental music", TrackKind.Audio);
         var captionTrack = Project.TimelineTracks[captionTrackIndex];

@@ -291,9 +291,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             sample.History.Add($"{DateTimeOffset.UtcNow:O}\tSample\tCreated {workflow.Title} from onboarding sample workflow.");
             // The sample is saved before it replaces Project, so _projectLocation points at the
             // new file; if the save throws, the current project stays loaded.
-            _projectLocation = await _projectStorage.SaveAutosaveAsync(sample, samplePath);
+            _projectLocation = await _projectStorage.SaveAsAsync(sample, samplePath);
             Project = sample;
-            ProjectFolder = Path.GetDirectoryName(samplePath)!;
             // The sample id is recorded as a completed step; a repeated sample keeps one entry.
             OnboardingWorkflow.CompleteStep(OnboardingState, workflow.Id);
             await _preferencesService.SaveOnboardingAsync(OnboardingState);
