@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Threading;
 using Rentator.App.Infrastructure;
+using Rentator.App.Services;
 using Rentator.Core.Studio;
 using Rentator.Persistence;
 using Rentator.Rendering;
@@ -595,5 +596,312 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         asset.Metadata["rentator.googleVeo.outputGcsUri"] = outputGcsUri;
         return nameElement.GetString()!;
+    }
+
+    /// <summary>
+    /// Runs one video job for a placeholder asset: under a portal credit reservation it starts the
+    /// provider request (or, given existingOperationName, polls that operation again), waits for
+    /// it and downloads the clip, then fits the clip to the requested canvas and imports it over
+    /// the placeholder. Failures are recorded on the asset, never thrown.
+    /// </summary>
+    private async Task GenerateGoogleVeoVideoInBackgroundAsync(
+        MediaAsset asset,
+        string prompt,
+        GoogleVeoGenerationOptions options,
+        string? existingOperationName = null,
+        bool useSilentPrompt = false)
+    {
+        var tempPath = "";
+        var normalizedPath = "";
+        try
+        {
+            asset.Metadata.Remove(GoogleVeoErrorMetadataKey);
+            asset.Metadata.Remove(GoogleVeoFilterReasonMetadataKey);
+            SetGoogleVeoAssetStatus(asset, "generating", $"Generating {asset.Name} with the video provider.");
+            // One reservation covers the whole job, including the one-time silent retry below, so
+            // a job that ends without a video is not charged.
+            tempPath = await RunPortalBilledOperationAsync(
+                CreateCreditReservationRequest(
+                    options.ProviderId,
+                    options.ReferenceVideo is null ? "video" : "video-extension",
+                    options.Model,
+                    "second",
+                    options.DurationSeconds,
+                    Width: options.Width,
+                    Height: options.Height,
+                    Count: 1,
+                    InputSizeUnits: prompt.Length,
+                    Description: $"Video generation: {asset.Name}",
+                    Metadata: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+                    {
+                        ["assetId"] = asset.Id,
+                        ["scope"] = options.IsGlobalMedia ? "global" : "project",
+                        ["resolution"] = options.Resolution,
+                        ["aspectRatio"] = options.AspectRatio,
+                        ["transport"] = options.Transport
+                    }),
+                () => RequestVideoAsync());
+
+            SetGoogleVeoAssetStatus(asset, "downloading", $"Importing {asset.Name}.");
+            normalizedPath = await NormalizeGoogleVeoVideoToCanvasAsync(tempPath, asset, options);
+            var metadataSnapshot = new Dictionary<string, string>(asset.Metadata, StringComparer.OrdinalIgnoreCase);
+            var folderSnapshot = asset.Folder;
+            var tagsSnapshot = asset.Tags.ToList();
+            if (!_mediaLibrary.Relink(asset, normalizedPath, options.MediaRoot))
+            {
+                throw new IOException("The generated video file could not be imported into the media folder.");
+            }
+
+            asset.Folder = folderSnapshot;
+            asset.Tags = tagsSnapshot.Concat(["video", "ai-generated", "ai-video"]).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(item => item, StringComparer.OrdinalIgnoreCase).ToList();
+            foreach (var item in metadataSnapshot.Where(item => item.Key.StartsWith("rentator.googleVeo.", StringComparison.OrdinalIgnoreCase)))
+            {
+                asset.Metadata[item.Key] = item.Value;
+            }
+
+            asset.Metadata[GoogleVeoStatusMetadataKey] = "ready";
+            asset.Metadata["rentator.googleVeo.completedAt"] = DateTimeOffset.UtcNow.ToString("O");
+            asset.Metadata.Remove(GoogleVeoErrorMetadataKey);
+            MediaLibraryService.EnsureVideoFilmstrip(options.MediaRoot, asset);
+            if (options.IsGlobalMedia)
+            {
+                _preferencesService.SavePreferencesAsync(Preferences);
+            }
+            else
+            {
+                DiagnoseProject();
+            }
+
+            RefreshCollections();
+            RaiseMediaAssetCommandStateChanged();
+            StatusMessage = $"{asset.Name} is ready.";
+        }
+        catch (Exception exception) when (
+            exception is DesktopPortalAuthException or HttpRequestException or IOException or JsonException or InvalidOperationException or TaskCanceledException or TimeoutException)
+        {
+            var message = CompactMediaGenerationError(exception.Message);
+            asset.Metadata[GoogleVeoErrorMetadataKey] = message;
+            SetGoogleVeoAssetStatus(asset, "failed", $"Video generation failed for {asset.Name}: {message}");
+        }
+        finally
+        {
+            DeleteTemporaryFile(tempPath);
+            // Canvas normalization returns its input when it cannot run; that file is deleted once.
+            if (!string.Equals(tempPath, normalizedPath, StringComparison.OrdinalIgnoreCase))
+            {
+                DeleteTemporaryFile(normalizedPath);
+            }
+        }
+
+        async Task<string> RequestVideoAsync()
+        {
+            try
+            {
+                return await RequestOnceAsync(useSilentPrompt, existingOperationName);
+            }
+            catch (InvalidOperationException) when (
+                !useSilentPrompt
+                && !asset.Metadata.ContainsKey(GoogleVeoAudioRetryMetadataKey)
+                && asset.Metadata.TryGetValue(GoogleVeoFilterReasonMetadataKey, out var filterReason)
+                && filterReason.Contains("audio", StringComparison.OrdinalIgnoreCase))
+            {
+                // A clip rejected for its generated audio is asked for once more as a silent clip;
+                // the flag keeps a later retry of the same asset from looping.
+                asset.Metadata[GoogleVeoAudioRetryMetadataKey] = "true";
+                asset.Metadata.Remove(GoogleVeoFilterReasonMetadataKey);
+                asset.Metadata.Remove(GoogleVeoOperationMetadataKey);
+                SetGoogleVeoAssetStatus(asset, "generating", $"Retrying {asset.Name} as a silent clip.");
+                return await RequestOnceAsync(true, null);
+            }
+        }
+
+        async Task<string> RequestOnceAsync(bool silent, string? operationName)
+        {
+            string videoUri;
+            if (options.ReferenceVideo is not null)
+            {
+                // Extension always runs on Vertex: the prepared source goes to cloud storage first.
+                var vertex = options.VertexExtension ?? throw new InvalidOperationException("Configure video extension cloud project and storage before extending a video.");
+                if (string.IsNullOrWhiteSpace(operationName))
+                {
+                    var preparedPath = await PrepareGoogleVeoExtensionReferenceVideoAsync(options.ReferenceVideo.Path, asset, options);
+                    try
+                    {
+                        var accessToken = await ResolveGoogleCloudAccessTokenAsync();
+                        var inputUri = BuildGoogleVeoExtensionInputGcsUri(vertex.StorageUri, asset);
+                        await UploadGoogleCloudStorageObjectAsync(inputUri, preparedPath, options.ReferenceVideo.MimeType, accessToken);
+                        operationName = await StartGoogleVeoVideoExtensionAsync(prompt, options, inputUri, BuildGoogleVeoExtensionOutputGcsUri(vertex.StorageUri, asset), accessToken, silent);
+                    }
+                    finally
+                    {
+                        DeleteTemporaryFile(preparedPath);
+                    }
+
+                    asset.Metadata[GoogleVeoOperationMetadataKey] = operationName;
+                }
+
+                videoUri = await PollGoogleVeoVideoExtensionUriAsync(operationName, asset, options);
+            }
+            else if (options.Transport.Equals("vertex-veo", StringComparison.OrdinalIgnoreCase))
+            {
+                if (string.IsNullOrWhiteSpace(operationName))
+                {
+                    operationName = await StartGoogleVeoVertexGenerationAsync(prompt, asset, options, silent);
+                    asset.Metadata[GoogleVeoOperationMetadataKey] = operationName;
+                }
+
+                videoUri = await PollGoogleVeoVideoExtensionUriAsync(operationName, asset, options);
+            }
+            else if (options.Transport.Equals("gemini-interactions", StringComparison.OrdinalIgnoreCase))
+            {
+                // The interactions endpoint answers with the finished clip, so there is no
+                // operation to record or poll.
+                return await GenerateGeminiOmniVideoAsync(prompt, asset, options, silent);
+            }
+            else
+            {
+                if (string.IsNullOrWhiteSpace(operationName))
+                {
+                    operationName = await StartGoogleVeoVideoGenerationAsync(prompt, options, silent);
+                    asset.Metadata[GoogleVeoOperationMetadataKey] = operationName;
+                }
+
+                videoUri = await PollGoogleVeoVideoUriAsync(operationName, asset, options);
+            }
+
+            SetGoogleVeoAssetStatus(asset, "downloading", $"Downloading {asset.Name}.");
+            var targetPath = Path.Combine(Path.GetTempPath(), "RentatorVeo", BuildSafeFileName(asset.Name) + "-" + asset.Id + ".mp4");
+            Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
+            await DownloadGoogleVeoResultVideoAsync(videoUri, options, targetPath);
+            return targetPath;
+        }
+    }
+
+    private void SetGoogleVeoAssetStatus(MediaAsset asset, string status, string message)
+    {
+        SetGeneratedMediaAssetStatus(asset, GoogleVeoStatusMetadataKey, status, message);
+    }
+
+    /// <summary>
+    /// Asks for a picture-only clip: the editor lays its own narration and music over generated
+    /// video, and generated speech or music is also what the provider's audio filter rejects.
+    /// </summary>
+    private static string BuildSilentGoogleVeoPrompt(string prompt)
+    {
+        var trimmed = prompt.Trim();
+        var separator = trimmed.Length == 0 || ".!?".Contains(trimmed[^1]) ? " " : ". ";
+        return (trimmed + separator + "Silent video: no dialogue, no narration, no music and no sound effects.").Trim();
+    }
+
+    /// <summary>
+    /// Longer clips take longer to render: the wait is 8 minutes plus one minute per requested
+    /// second, so a 4 s clip may take 12 minutes and an 8 s clip 16.
+    /// </summary>
+    private static TimeSpan GoogleVeoPollTimeoutForDuration(int durationSeconds)
+    {
+        return TimeSpan.FromMinutes(8 + Math.Max(0, durationSeconds));
+    }
+
+    /// <summary>
+    /// Reads the message out of an error body. The whole response ({"error":{"message":…}}), the
+    /// bare error object ({"message":…}) and OAuth errors ({"error":"…","error_description":…})
+    /// are understood. A body that is not JSON, or has no message, gives the fallback, and with no
+    /// fallback the compacted body.
+    /// </summary>
+    private static string ExtractGoogleAiError(string content, string? fallback)
+    {
+        var fallbackText = string.IsNullOrWhiteSpace(fallback) ? CompactMessage(content) : fallback.Trim();
+        if (string.IsNullOrWhiteSpace(content))
+        {
+            return fallbackText;
+        }
+
+        try
+        {
+            using var document = JsonDocument.Parse(content);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return fallbackText;
+            }
+
+            if (root.TryGetProperty("error", out var error))
+            {
+                if (error.ValueKind == JsonValueKind.String)
+                {
+                    return root.TryGetProperty("error_description", out var description)
+                           && description.ValueKind == JsonValueKind.String
+                           && !string.IsNullOrWhiteSpace(description.GetString())
+                        ? description.GetString()!.Trim()
+                        : error.GetString() ?? fallbackText;
+                }
+
+                if (error.ValueKind == JsonValueKind.Object)
+                {
+                    root = error;
+                }
+            }
+
+            return root.TryGetProperty("message", out var message)
+                   && message.ValueKind == JsonValueKind.String
+                   && !string.IsNullOrWhiteSpace(message.GetString())
+                ? message.GetString()!.Trim()
+                : fallbackText;
+        }
+        catch (JsonException)
+        {
+            return fallbackText;
+        }
+    }
+
+    /// <summary>
+    /// Collects the content-filter reasons of a finished operation from every
+    /// "raiMediaFilteredReasons" list in it, wherever the provider nests it. With a filtered count
+    /// but no reasons a generic sentence is returned; with neither, null.
+    /// </summary>
+    private static string? FindGoogleVeoFilteredReason(JsonElement element)
+    {
+        var reasons = new List<string>();
+        var filteredCount = 0;
+        Collect(element);
+        if (reasons.Count > 0)
+        {
+            return string.Join(" ", reasons.Distinct(StringComparer.Ordinal));
+        }
+
+        return filteredCount > 0
+            ? $"The provider's content filter blocked {filteredCount} generated video(s)."
+            : null;
+
+        void Collect(JsonElement current)
+        {
+            if (current.ValueKind == JsonValueKind.Object)
+            {
+                foreach (var property in current.EnumerateObject())
+                {
+                    if (property.NameEquals("raiMediaFilteredReasons") && property.Value.ValueKind == JsonValueKind.Array)
+                    {
+                        reasons.AddRange(property.Value.EnumerateArray()
+                            .Where(item => item.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(item.GetString()))
+                            .Select(item => item.GetString()!.Trim()));
+                    }
+                    else if (property.NameEquals("raiMediaFilteredCount") && property.Value.ValueKind == JsonValueKind.Number && property.Value.TryGetInt32(out var count))
+                    {
+                        filteredCount += count;
+                    }
+                    else
+                    {
+                        Collect(property.Value);
+                    }
+                }
+            }
+            else if (current.ValueKind == JsonValueKind.Array)
+            {
+                foreach (var child in current.EnumerateArray())
+                {
+                    Collect(child);
+                }
+            }
+        }
     }
 }

@@ -735,4 +735,107 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         return tags;
     }
+
+    /// <summary>
+    /// The provider renders only 16:9 or 9:16, so a portrait canvas asks for 9:16 and every other
+    /// canvas, square included, for 16:9; the clip is cropped to the canvas afterwards. Without a
+    /// requested resolution the canvas decides: a short side of 1080 or more asks for 1080p,
+    /// anything smaller for 720p.
+    /// </summary>
+    private static GoogleVeoCanvasOptions BuildGoogleVeoCanvasOptions(int width, int height, string resolution = "")
+    {
+        string aspectRatio = height > width ? "9:16" : "16:9";
+        string normalizedResolution = string.IsNullOrWhiteSpace(resolution)
+            ? Math.Min(width, height) >= 1080 ? "1080p" : "720p"
+            : NormalizeGoogleVeoResolution(resolution);
+        return new GoogleVeoCanvasOptions(aspectRatio, normalizedResolution);
+    }
+
+    /// <summary>
+    /// "1080p" (or "1080") stays 1080p; every other value becomes 720p, the only other output the
+    /// provider frame sizes know.
+    /// </summary>
+    private static string NormalizeGoogleVeoResolution(string? resolution)
+    {
+        return (resolution ?? "").Trim().TrimEnd('p', 'P') == "1080" ? "1080p" : "720p";
+    }
+
+    /// <summary>
+    /// Snaps a requested length to the selected model's durations (the built-in 4, 6 and 8 s when
+    /// it lists none). 1080p is rendered only at the longest one; otherwise the nearest wins, the
+    /// shorter on a tie: 5 becomes 4 and 7 becomes 6.
+    /// </summary>
+    private int NormalizeGoogleVeoDuration(int durationSeconds, string resolution)
+    {
+        IReadOnlyList<int> allowed = SelectedVideoModelOption().DurationsSeconds.Count == 0
+            ? DefaultGoogleVeoDurationOptions
+            : SelectedVideoModelOption().DurationsSeconds;
+        if (NormalizeGoogleVeoResolution(resolution) == "1080p")
+        {
+            return allowed.Max();
+        }
+
+        return allowed.OrderBy(item => Math.Abs(item - durationSeconds)).ThenBy(item => item).First();
+    }
+
+    /// <summary>
+    /// A blank model means the default; a listed model id is returned in its listed spelling; any
+    /// other id is kept as given (trimmed), so a stored model that is no longer listed survives.
+    /// </summary>
+    private string NormalizeGoogleVeoModel(string? model)
+    {
+        string trimmed = model?.Trim() ?? "";
+        if (trimmed.Length == 0)
+        {
+            return GoogleVeoDefaultModel;
+        }
+
+        return VideoModelOptions().FirstOrDefault(option => option.ModelId.Equals(trimmed, StringComparison.OrdinalIgnoreCase))?.ModelId ?? trimmed;
+    }
+
+    /// <summary>
+    /// Per-second price of the model (the selected model when the id is not listed) at the
+    /// resolution, times the duration: 8 s of a 0.10 USD/s model is 0.80 USD.
+    /// </summary>
+    private double EstimateGoogleVeoCostUsd(string model, string resolution, int durationSeconds)
+    {
+        GoogleVeoModelOption option = VideoModelOptions().FirstOrDefault(item => item.ModelId.Equals(model, StringComparison.OrdinalIgnoreCase))
+            ?? SelectedVideoModelOption();
+        double usdPerSecond = NormalizeGoogleVeoResolution(resolution) == "1080p"
+            ? option.UsdPerSecond1080p
+            : option.UsdPerSecond720p;
+        return usdPerSecond * Math.Max(0, durationSeconds);
+    }
+
+    private static int ReadGoogleVeoMetadataInt(MediaAsset asset, string key, int fallback)
+    {
+        return asset.Metadata.TryGetValue(key, out string? value)
+               && int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed)
+            ? parsed
+            : fallback;
+    }
+
+    /// <summary>
+    /// The first non-blank value among the named environment variables, in the order given, or "".
+    /// On Windows the user's stored variables are read after the process environment, so a key
+    /// set after the app started is still found.
+    /// </summary>
+    private static string ResolveGoogleAiSetting(params string[] names)
+    {
+        foreach (string name in names)
+        {
+            string? value = Environment.GetEnvironmentVariable(name);
+            if (string.IsNullOrWhiteSpace(value) && OperatingSystem.IsWindows())
+            {
+                value = Environment.GetEnvironmentVariable(name, EnvironmentVariableTarget.User);
+            }
+
+            if (!string.IsNullOrWhiteSpace(value))
+            {
+                return value.Trim();
+            }
+        }
+
+        return "";
+    }
 }

@@ -794,4 +794,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
             preferredTimelineTrackIndex);
         return true;
     }
+
+    /// <summary>
+    /// Only a video-provider asset whose last run failed can be retried; queued, generating and
+    /// ready clips cannot.
+    /// </summary>
+    private static bool CanRetryGoogleVeoAsset(MediaAsset asset)
+    {
+        return asset.Metadata.TryGetValue(GoogleVeoStatusMetadataKey, out var status)
+            && status.Equals("failed", StringComparison.OrdinalIgnoreCase);
+    }
 }
