@@ -230,7 +230,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         // Clearing existing content is safe here because the project was just
                         // created blank; auto review is skipped so the imported plan is added
                         // exactly as generated.
-                        await AddAiProjectPlanToProjectAsync(AiProjectPlan, applyAutoReview: false);
+                        await AddAiProjectPlanToProjectAsync(AiProjectPlan);
                     }
                 }
                 PersistAiProjectComposition();

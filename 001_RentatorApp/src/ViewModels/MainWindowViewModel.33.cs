@@ -697,6 +697,25 @@ public sealed partial class MainWindowViewModel : ObservableObject
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 
+    /// <summary>
+    /// Every scene generator command depends on the plan and the two busy flags, so all of them
+    /// are re-queried together with the plan properties read from the same state.
+    /// </summary>
+    void OnSceneGeneratorCommandAvailabilityChanged()
+    {
+        OnPropertyChanged(nameof(IsSceneGeneratorPlanEditable));
+        OnPropertyChanged(nameof(SceneGeneratorPlanSummary));
+        foreach (var command in new[]
+                 {
+                     OpenSceneGeneratorCommand, CloseSceneGeneratorCommand, GenerateScenePlanCommand, GenerateSceneMediaCommand,
+                     AddSceneGeneratorToProjectCommand, PreviewSceneGeneratorElementCommand, SelectSceneGeneratorElementCommand,
+                     GenerateSceneGeneratorElementMediaCommand
+                 })
+        {
+            (command as CommandBase)?.RaiseCanExecuteChanged();
+        }
+    }
+
     static string CompactSceneGeneratorCaption(string caption)
     {
         // Tabs and line breaks are collapsed into single spaces before the length check.

@@ -560,6 +560,16 @@ namespace Rentator.App.ViewModels
             return string.IsNullOrWhiteSpace(firstWords) ? "Generated scene" : firstWords;
         }
 
+        /// <summary>
+        /// The first wordCount whitespace-separated words, joined by single spaces, with trailing
+        /// punctuation removed: "A misty forest, at dawn" with 3 gives "A misty forest".
+        /// </summary>
+        private static string FirstPromptWords(string text, int wordCount)
+        {
+            var words = (text ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Take(Math.Max(0, wordCount));
+            return string.Join(' ', words).TrimEnd('.', ',', ';', ':', '!', '?', '-');
+        }
+
         private static string DefaultSceneElementName(string? role, int index)
         {
             string normalized = (role ?? "").Trim().ToLowerInvariant();

@@ -152,6 +152,32 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// A planned key placed at its share of the clip duration. The first key and a key at the end
+    /// are the animation's boundaries; the values carry only the animated properties.
+    /// </summary>
+    private static LayerAnimationTimeKey CreateSceneGeneratorLayerAnimationTimeKey(
+        TimeSpan duration,
+        LayerAnimationProperty properties,
+        double atRatio,
+        double x,
+        double y,
+        double scale,
+        double opacity,
+        double rotation,
+        double blurRadius,
+        int index)
+    {
+        var ratio = Math.Clamp(atRatio, 0d, 1d);
+        return new LayerAnimationTimeKey
+        {
+            At = TimeSpan.FromMilliseconds(Math.Round(duration.TotalMilliseconds * ratio)),
+            IsBoundary = index == 0 || ratio >= 1d,
+            Easing = "CubicInOut",
+            Values = BuildSceneGeneratorAnimationValues(properties, x, y, scale, opacity, rotation, blurRadius)
+        };
+    }
+
     private static LayerAnimationValues BuildSceneGeneratorAnimationValues(
         LayerAnimationProperty properties,
         double x,

@@ -328,7 +328,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         progress?.Report(new App.Services.RemoteGenerationExecutionProgress("Planning", 98m, $"Plan prepared with {plan.Scenes.Count} scene(s)."));
         // A freshly planned result always asks the receiver to clear existing content.
-        return BuildRemoteGenerationPlan(plan, clearExisting: true);
+        return BuildRemoteGenerationPlan(plan, true);
     }
 
     public async Task<App.Services.RemoteGenerationExecutionResult> ExecuteRemoteGenerationAsync(Guid jobId, App.Services.DesktopGenerationRequest request, IProgress<App.Services.RemoteGenerationExecutionProgress>? progress, CancellationToken cancellationToken)
@@ -412,7 +412,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             TimelineDurationSeconds,
             plan.TikTokSocialCopy,
             plan.FacebookSocialCopy,
-            BuildRemoteGenerationPlan(plan, clearExisting: request.Plan is null),
+            BuildRemoteGenerationPlan(plan, request.Plan is null),
             mediaFiles);
     }
 }

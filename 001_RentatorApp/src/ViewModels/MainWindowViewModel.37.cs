@@ -318,7 +318,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             78,
             $"Preparing {mediaFiles.Count} catalog candidate(s) for review."));
         return new RemoteGenerationMediaExecutionResult(
-            BuildRemoteGenerationPlan(plan, includeMusicTracks: false),
+            BuildRemoteGenerationPlan(plan, false),
             mediaFiles);
     }
 

@@ -132,6 +132,30 @@ public sealed partial class MainWindowViewModel : ObservableObject
             plan.SceneVideoSource.Equals("Custom image", StringComparison.OrdinalIgnoreCase) ? plan.SceneVideoReferenceImagePath : null,
             plan.SceneVideoSource.Equals("Video extension", StringComparison.OrdinalIgnoreCase) ? plan.SceneVideoReferenceVideoPath : null);
 
+    /// <summary>
+    /// With inheritSceneVideoSource every scene is sent as "Same as project", so the plan-level
+    /// source decides; otherwise the scene's own source is sent, with only the id or path that
+    /// source uses.
+    /// </summary>
+    private static RemoteGenerationScene BuildRemoteGenerationScene(AiProjectScenePlanViewModel scene, bool inheritSceneVideoSource)
+    {
+        var source = inheritSceneVideoSource
+            ? "Same as project"
+            : AiProjectVideoSourceOptions.Normalize(scene.VideoSource, true);
+        return new RemoteGenerationScene(
+            scene.Id,
+            scene.Number,
+            scene.Title,
+            scene.Description,
+            scene.VideoPrompt,
+            scene.DurationSeconds,
+            scene.Messages.Select(message => new RemoteGenerationMessage(message.Id, message.Text)).ToList(),
+            source,
+            source.Equals("Catalog", StringComparison.OrdinalIgnoreCase) ? scene.VideoCatalogId : null,
+            source.Equals("Custom image", StringComparison.OrdinalIgnoreCase) ? scene.VideoReferenceImagePath : null,
+            source.Equals("Video extension", StringComparison.OrdinalIgnoreCase) ? scene.VideoReferenceVideoPath : null);
+    }
+
     private void ApplyRemoteGenerationPlan(RemoteGenerationPlan source, DesktopGenerationRequest request)
     {
         var socialCopy = source.SocialCopy ?? new RemoteGenerationSocialCopy("", "");

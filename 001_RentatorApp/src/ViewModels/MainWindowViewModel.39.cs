@@ -342,14 +342,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         try
         {
             var mediaRoot = ProjectFolder;
-            var allVideoRequests = plan.Scenes.Select(item => new AiProjectSceneVideoRequest
-            {
-                Scene = item,
-                Source = item.Source,
-                ReferenceImagePath = item.ReferenceImagePath,
-                ReferenceVideoPath = item.ReferenceVideoPath,
-                Catalog = ResolveAiProjectCatalogSelection(item)
-            }).ToList();
+            var allVideoRequests = plan.Scenes.Select(item => new AiProjectSceneVideoRequest(
+                item,
+                ResolveAiProjectSceneVideoSource(plan, item),
+                ResolveAiProjectCatalogSelection(item),
+                ResolveAiProjectSceneVideoReferenceImagePath(plan, item),
+                ResolveAiProjectSceneVideoReferenceVideoPath(plan, item))).ToList();
             // A Veo key is resolved only when a scene actually needs it: either AI generation or a
             // custom image as the source. Otherwise an empty string is passed.
             var veoApiKey = AiProjectGenerateVideos && allVideoRequests.Any(item =>
@@ -569,7 +567,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 ? TrackAiProjectMusicJobsAsync(musicJobs, () => ExecuteAiProjectMusicJobsAsync(musicJobs, musicOptions), () => OnAiProjectMediaJobsGenerationStarted(plan.MusicJobs, videoJobs, audioJobs, coverImageJobs))
                 : Task.CompletedTask;
             var coverImageFinishTask = coverImageRequest is { } coverImage && plan.CoverImageJob.Asset is not null
-                ? TrackAiProjectJobAsync(plan.CoverImageJob, () => ExecuteAiProjectSingleJobAsync(plan.CoverImageJob, () => GenerateModelsLabImageAsync(coverImage.Options, plan.CoverImagePrompt)), () => OnAiProjectMediaJobsGenerationStarted(plan.MusicJobs, videoJobs, audioJobs, coverImageJobs))
+                ? TrackAiProjectJobAsync(plan.CoverImageJob, () => ExecuteAiProjectSingleJobAsync(plan.CoverImageJob, () => GenerateModelsLabImageInBackgroundAsync(coverImage.Placeholder, plan.CoverImagePrompt, coverImage.Options)), () => OnAiProjectMediaJobsGenerationStarted(plan.MusicJobs, videoJobs, audioJobs, coverImageJobs))
                 : Task.CompletedTask;
 
             // All groups run concurrently and are awaited together. Plan state is refreshed only
@@ -619,4 +617,229 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private static bool ShouldGenerateRemoteMediaAsset(IReadOnlySet<string> requestedAssetIds, string assetId)
         => requestedAssetIds == null || requestedAssetIds.Contains(assetId);
+
+    private (IReadOnlyCollection<AiProjectMediaJobViewModel> Videos, IReadOnlyCollection<AiProjectMediaJobViewModel> Audio, IReadOnlyCollection<AiProjectMediaJobViewModel> Music, IReadOnlyCollection<AiProjectMediaJobViewModel> Cover) _aiProjectMediaJobGroups =
+        ([], [], [], []);
+
+    /// <summary>
+    /// Keeps the job groups of the current run, so later job updates can report against the same
+    /// lists, and shows how many of them have settled.
+    /// </summary>
+    private void OnAiProjectMediaJobsGenerationStarted(
+        IReadOnlyCollection<AiProjectMediaJobViewModel> musicJobs,
+        IReadOnlyCollection<AiProjectMediaJobViewModel> videoJobs,
+        IReadOnlyCollection<AiProjectMediaJobViewModel> audioJobs,
+        IReadOnlyCollection<AiProjectMediaJobViewModel> coverImageJobs)
+    {
+        _aiProjectMediaJobGroups = (videoJobs, audioJobs, musicJobs, coverImageJobs);
+        var jobs = videoJobs.Concat(audioJobs).Concat(musicJobs).Concat(coverImageJobs).ToList();
+        if (jobs.Count > 0 && IsAiProjectMediaGenerating)
+        {
+            StatusMessage = $"Generating project media: {jobs.Count(job => job.IsTerminal)}/{jobs.Count} item(s) finished, {jobs.Count(job => job.IsReady)} ready.";
+        }
+
+        AiProjectPlan?.RefreshGenerationState();
+        OnAiProjectCommandAvailabilityChanged();
+    }
+
+    private void OnAiProjectMediaJobChanged(IProgress<RemoteGenerationExecutionProgress> remoteProgress)
+    {
+        var groups = _aiProjectMediaJobGroups;
+        OnAiProjectMediaJobsGenerationStarted(groups.Music, groups.Videos, groups.Audio, groups.Cover);
+        ReportRemoteMediaProgress(remoteProgress, groups.Videos, groups.Audio, groups.Music, groups.Cover);
+    }
+
+    /// <summary>
+    /// Runs one scene through the video provider into the placeholder the setup attached to its
+    /// job. The request settings are read back from the placeholder; the key, media root and scope
+    /// of this run replace the stored ones.
+    /// </summary>
+    private async Task ExecuteAiProjectSceneVideoJobAsync(
+        AiProjectSceneVideoRequest request,
+        string apiKey,
+        string prompt,
+        bool generateVideos,
+        bool isGlobalMedia,
+        string mediaRoot,
+        bool replaceGeneratedMedia,
+        IProgress<RemoteGenerationExecutionProgress> remoteProgress)
+    {
+        var job = request.Scene.VideoJob;
+        if (!generateVideos || job.Asset is not { } asset)
+        {
+            MarkAiProjectJobNotRequested(job);
+            return;
+        }
+
+        await TrackAiProjectJobAsync(
+            job,
+            () =>
+            {
+                var options = BuildGoogleVeoGenerationOptions(asset);
+                options = options with
+                {
+                    ApiKey = options.Transport.Equals("vertex-veo", StringComparison.OrdinalIgnoreCase) ? "" : apiKey,
+                    MediaRoot = mediaRoot,
+                    IsGlobalMedia = isGlobalMedia
+                };
+                return GenerateGoogleVeoVideoInBackgroundAsync(asset, prompt, options, null, true);
+            },
+            () => OnAiProjectMediaJobChanged(remoteProgress));
+    }
+
+    private async Task ExecuteAiProjectCatalogVideoJobAsync(AiProjectSceneVideoRequest request)
+    {
+        var job = request.Scene.VideoJob;
+        if (job.Asset is not { } asset || request.Catalog is not { } catalog)
+        {
+            job.Status = "Failed";
+            job.Detail = "Select a media catalog for this scene before generating media.";
+            return;
+        }
+
+        await TrackAiProjectJobAsync(
+            job,
+            () => GenerateCatalogVideoInBackgroundAsync(asset, request.Scene, catalog),
+            () => OnAiProjectMediaJobChanged(null));
+    }
+
+    /// <summary>
+    /// The narration text is read back from the placeholder, which stored it when it was queued.
+    /// </summary>
+    private async Task ExecuteAiProjectAudioJobAsync(AiProjectMediaJobViewModel job, FishAudioGenerationOptions options)
+    {
+        if (job.Asset is not { } asset
+            || !asset.Metadata.TryGetValue(FishAudioTextMetadataKey, out var text)
+            || string.IsNullOrWhiteSpace(text))
+        {
+            job.Status = "Failed";
+            job.Detail = "The narration has no text to generate.";
+            return;
+        }
+
+        await TrackAiProjectJobAsync(
+            job,
+            () => GenerateFishAudioInBackgroundAsync(asset, text, options),
+            () => OnAiProjectMediaJobChanged(null));
+    }
+
+    /// <summary>
+    /// One provider request fills every placeholder of the batch. Prompt, style and title come from
+    /// the first placeholder, since the batch was queued with one set.
+    /// </summary>
+    private async Task ExecuteAiProjectMusicJobsAsync(IReadOnlyList<AiProjectMediaJobViewModel> jobs, SunoMusicGenerationOptions options)
+    {
+        var assets = jobs.Where(job => job.Asset is not null).Select(job => job.Asset!).ToList();
+        if (assets.Count == 0)
+        {
+            return;
+        }
+
+        var metadata = assets[0].Metadata;
+        await GenerateSunoMusicInBackgroundAsync(
+            assets,
+            metadata.TryGetValue(SunoPromptMetadataKey, out var prompt) ? prompt : AiProjectPlan?.InstrumentalMusicPrompt ?? "",
+            metadata.TryGetValue(SunoStyleMetadataKey, out var style) ? style : "",
+            metadata.TryGetValue(SunoTitleMetadataKey, out var title) ? title : "AI project music",
+            options);
+        foreach (var job in jobs)
+        {
+            job.RefreshState();
+        }
+    }
+
+    private async Task ExecuteAiProjectSingleJobAsync(AiProjectMediaJobViewModel job, Func<Task> operation)
+    {
+        await operation();
+        job.RefreshState();
+        AiProjectPlan?.RefreshGenerationState();
+    }
+
+    private MediaCatalog ResolveAiProjectCatalogSelection(AiProjectScenePlanViewModel scene)
+        => AiProjectPlan is null ? null : ResolveAiProjectSceneCatalog(AiProjectPlan, scene);
+
+    /// <summary>
+    /// Blank entries are dropped and at most four messages are kept, each compacted like the other
+    /// plan text.
+    /// </summary>
+    private static List<string> ExtractAiProjectMessageSegments(IEnumerable<string> messages)
+        => (messages ?? Enumerable.Empty<string>())
+            .Where(message => !string.IsNullOrWhiteSpace(message))
+            .Select(message => CompactAiProjectText(message, ""))
+            .Take(4)
+            .ToList();
+
+    /// <summary>
+    /// Runs of spaces and tabs become one space and blank lines are removed, while line breaks are
+    /// kept (headlines and social copy use them). Blank text gives the compacted fallback.
+    /// </summary>
+    private static string CompactAiProjectText(string value, string fallback)
+    {
+        var lines = (value ?? "")
+            .Replace("\r\n", "\n")
+            .Split(['\n', '\r'])
+            .Select(line => string.Join(' ', line.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries)))
+            .Where(line => line.Length > 0)
+            .ToList();
+        return lines.Count > 0
+            ? string.Join("\n", lines)
+            : fallback is null ? "" : CompactAiProjectText(fallback, null);
+    }
+
+    /// <summary>
+    /// Errors are shown on one line: whitespace collapses and messages over 280 characters are cut
+    /// to 277 plus an ellipsis.
+    /// </summary>
+    private static string CompactAiProjectError(string message)
+    {
+        var normalized = string.Join(' ', (message ?? "").Split([' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries));
+        if (normalized.Length == 0)
+        {
+            return "The AI service did not return a usable response.";
+        }
+
+        return normalized.Length <= 280 ? normalized : normalized[..277] + "...";
+    }
+
+    /// <summary>
+    /// Scene videos last 4, 6 or 8 seconds; any other value becomes 4, as on the scene itself.
+    /// </summary>
+    private static int NormalizeAiProjectDuration(int durationSeconds) => durationSeconds is 6 or 8 ? durationSeconds : 4;
+
+    /// <summary>
+    /// Accepts an opaque six-digit hex colour with or without "#" and returns it as upper-case
+    /// "#RRGGBB"; anything else gives the fallback.
+    /// </summary>
+    private static string NormalizeAiProjectCoverColor(string value, string fallback)
+    {
+        var hex = (value ?? "").Trim().TrimStart('#');
+        return hex.Length == 6 && hex.All(Uri.IsHexDigit)
+            ? "#" + hex.ToUpperInvariant()
+            : fallback;
+    }
+
+    private static string BuildDefaultTikTokSocialCopy(string projectName)
+    {
+        var name = string.IsNullOrWhiteSpace(projectName) ? "New video" : projectName.Trim();
+        var hashtag = new string(name.Where(char.IsLetterOrDigit).ToArray());
+        return string.IsNullOrEmpty(hashtag)
+            ? $"{name}\nWatch until the end and follow for more.\n#video #fyp"
+            : $"{name}\nWatch until the end and follow for more.\n#{hashtag} #video #fyp";
+    }
+
+    private static string BuildDefaultFacebookSocialCopy(string projectName)
+    {
+        var name = string.IsNullOrWhiteSpace(projectName) ? "New video" : projectName.Trim();
+        return $"{name}\n\nWe made this short video for you. Watch it, tell us what you think in the comments and share it with someone who will enjoy it.";
+    }
+
+    /// <summary>
+    /// Follows the cover rules the planner is given: an English, photorealistic vertical still with
+    /// the upper half kept clear for the headline and no text of any kind in the image.
+    /// </summary>
+    private static string BuildAiProjectFallbackCoverImagePrompt(string brief)
+        => "Photorealistic vertical cover image that represents this video: "
+            + CompactAiProjectText(brief, "a short story video")
+            + ". Keep the upper half calm and uncluttered as a clear title-safe area; place the main subject and the action in the lower half. "
+            + "Cohesive cinematic lighting. No text, letters, words, numerals, logos or watermarks.";
 }

@@ -787,4 +787,84 @@ private void ConfirmClearProject()
     RefreshCollections();
     StatusMessage = "Cleared the project. Save to persist the empty project.";
 }
+
+/// <summary>
+/// Every AI project command reads the plan and the busy flags, so all of them are re-queried
+/// together, along with the plan properties computed from the same state.
+/// </summary>
+private void OnAiProjectCommandAvailabilityChanged()
+{
+    OnPropertyChanged(nameof(IsAiProjectPlanEditable));
+    OnPropertyChanged(nameof(HasAiProjectMediaGenerationSelection));
+    foreach (var command in new[]
+             {
+                 OpenAiProjectVoicePickerCommand, AddAiProjectVoiceCommand, RemoveAiProjectVoiceCommand, PlayAiProjectPlanVoicePreviewCommand,
+                 GenerateAiProjectPlanCommand, SelectAiProjectSceneCommand, OpenAiProjectMediaGenerationOptionsCommand, StartAiProjectMediaGenerationCommand,
+                 OpenAiProjectSceneEditorCommand, RetryAiProjectSceneVideoCommand, RetryAiProjectCoverImageCommand, OpenAiProjectCatalogCandidatesCommand,
+                 CloseAiProjectCatalogCandidatesCommand, AddMoreAiProjectCatalogCandidatesCommand, SelectAiProjectCatalogCandidateCommand, AddAiProjectMessageCommand,
+                 OpenAiProjectMessageEditorCommand, RemoveAiProjectMessageCommand, RegenerateAiProjectMessageCommand, OpenAiProjectAddConfirmationCommand,
+                 BrowseAiProjectFinalVideoCommand, BrowseAiProjectVideoReferenceImageCommand, BrowseAiProjectVideoReferenceVideoCommand, BrowseAiProjectCoverReferenceImageCommand,
+                 CopyAiProjectSocialCopyCommand, ConfirmAiProjectAddToProjectCommand, PreviewAiProjectMediaCommand, SelectAiProjectMusicCommand, CloseAiProjectComposerCommand
+             })
+    {
+        (command as CommandBase)?.RaiseCanExecuteChanged();
+    }
+}
+
+/// <summary>
+/// The picker may open for any scene while the plan is editable; a scene that is not set to a
+/// catalog is told so when the command runs. A second session cannot start while one is open or
+/// loading, nor while the scene video is still being produced.
+/// </summary>
+private bool CanOpenAiProjectCatalogCandidates(AiProjectScenePlanViewModel scene) =>
+    IsAiProjectPlanEditable
+        && !IsAiProjectCatalogCandidatesOpen
+        && !IsAiProjectCatalogCandidateLoading
+        && CanRegenerateAiProjectJob(scene.VideoJob);
+
+/// <summary>
+/// The parameter names the platform, "TikTok" or "Facebook".
+/// </summary>
+private string ResolveAiProjectSocialCopy(object parameter) =>
+    parameter is string platform && AiProjectPlan is { } plan
+        ? platform.Equals("TikTok", StringComparison.OrdinalIgnoreCase) ? plan.TikTokSocialCopy
+            : platform.Equals("Facebook", StringComparison.OrdinalIgnoreCase) ? plan.FacebookSocialCopy
+            : ""
+        : "";
+
+private bool CanCopyAiProjectSocialCopy(object parameter) => !string.IsNullOrWhiteSpace(ResolveAiProjectSocialCopy(parameter));
+
+private void CopyAiProjectSocialCopy(object parameter)
+{
+    var text = ResolveAiProjectSocialCopy(parameter);
+    if (string.IsNullOrWhiteSpace(text))
+    {
+        return;
+    }
+
+    CopyTextToClipboard(text.Trim(), $"{parameter} copy");
+}
+
+private void SelectAiProjectMusic(object parameter)
+{
+    if (parameter is not AiProjectMediaJobViewModel job || AiProjectPlan is not { } plan || !plan.MusicJobs.Contains(job))
+    {
+        return;
+    }
+
+    plan.SelectedMusicJobId = job.Id;
+    plan.RefreshGenerationState();
+    PersistAiProjectComposition();
+    OnAiProjectCommandAvailabilityChanged();
+    StatusMessage = $"{job.Label} will be used as the project music.";
+}
+
+/// <summary>
+/// Scene video assets are named after their scene, for example "Scene 2 - Sunrise"; a scene
+/// without a title is just "Scene 2".
+/// </summary>
+private static string BuildAiProjectSceneVideoAssetName(AiProjectScenePlanViewModel scene) =>
+    string.IsNullOrWhiteSpace(scene.Title)
+        ? $"Scene {scene.Number}"
+        : $"Scene {scene.Number} - {scene.Title.Trim()}";
 }

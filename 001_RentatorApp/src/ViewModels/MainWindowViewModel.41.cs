@@ -751,4 +751,29 @@ public sealed partial class MainWindowViewModel : ObservableObject
         Project.TimelineTracks.Insert(index, track);
         return track;
     }
+
+    /// <summary>
+    /// The narration's own length in the source file. Without a probed duration it is estimated
+    /// from the text at 2.5 words per second, never below one second.
+    /// </summary>
+    private static TimeSpan ResolveAiProjectNarrationDuration(MediaAsset audio, string text)
+    {
+        if (audio.Duration is { } duration && duration > TimeSpan.Zero)
+        {
+            return duration;
+        }
+
+        var words = (text ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
+        return TimeSpan.FromSeconds(Math.Max(1.0, Math.Round(words / 2.5, 3)));
+    }
+
+    /// <summary>
+    /// The time the narration occupies on the timeline when played at speechSpeed: 6 s of speech
+    /// at speed 1.5 takes 4 s. The speed is held to 0.1–4.0.
+    /// </summary>
+    private static TimeSpan ResolveAiProjectSpeechPresentationDuration(MediaAsset audio, string text, double speechSpeed)
+    {
+        var sourceDuration = ResolveAiProjectNarrationDuration(audio, text);
+        return TimeSpan.FromMilliseconds(Math.Round(sourceDuration.TotalMilliseconds / Math.Clamp(speechSpeed, 0.1, 4.0)));
+    }
 }
