@@ -184,7 +184,7 @@ public sealed class ProviderCredentialReferenceService
         return provider;
     }
 
-    private async Task<Dictionary<string, string>> ReadStoreAsync()
+    public async Task<Dictionary<string, string>> ReadStoreAsync()
     {
         if (!File.Exists(_storePath))
         {

@@ -223,7 +223,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 ApplyRemoteGenerationPlan(remoteProject.Plan, request);
                 if (remoteProject.MediaJobId is not null && remoteProject.Media is { Count: > 0 })
                 {
-                    await ImportRemoteGenerationMediaAsync(request);
+                    await ImportRemoteGenerationMediaAsync(request, null, default);
                     if (AiProjectPlan?.CanAddToProject == true)
                     {
                         AiProjectClearExisting = true;

@@ -198,9 +198,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         previewOptions.VoiceId,
                         "character",
                         Math.Max(1, text.Length),
-                        quantity: text.Length,
-                        sourceName: $"Voice preview: {voice.Name}",
-                        metadata: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+                        InputSizeUnits: text.Length,
+                        Description: $"Voice preview: {voice.Name}",
+                        Metadata: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                         {
                             ["voiceId"] = voice.VoiceId
                         }),
@@ -722,5 +722,31 @@ public sealed partial class MainWindowViewModel : ObservableObject
         RaiseMediaAssetCommandStateChanged();
         StatusMessage = options.IsGlobalMedia ? $"Queued global AI narration: {asset.Name}." : $"Queued AI narration: {asset.Name}.";
         return asset;
+    }
+
+    // Generated asset names take the first six words of the prompt after a kind prefix; a blank
+    // prompt leaves the prefix alone.
+    private static string BuildGeneratedVideoName(string prompt)
+    {
+        return ("AI video " + string.Join(' ', prompt.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Take(6))).Trim();
+    }
+
+    private static string BuildGeneratedImageName(string prompt)
+    {
+        return ("AI image " + string.Join(' ', prompt.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Take(6))).Trim();
+    }
+
+    private static string BuildGeneratedAudioName(string text)
+    {
+        return ("AI narration " + string.Join(' ', text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Take(6))).Trim();
+    }
+
+    /// <summary>
+    /// The scene title names a catalog video; the video prompt stands in when the title is blank.
+    /// </summary>
+    private static string BuildCatalogVideoName(string videoPrompt, string title)
+    {
+        var source = string.IsNullOrWhiteSpace(title) ? videoPrompt : title;
+        return ("Catalog video " + string.Join(' ', source.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Take(6))).Trim();
     }
 }

@@ -451,4 +451,136 @@ public sealed partial class MainWindowViewModel : ObservableObject
             throw new InvalidOperationException("The music generation service did not return a task id.");
         return taskId;
     }
+
+    private static string BuildGeneratedMusicName(string title)
+    {
+        // The first six words of the title follow the "AI music" prefix; a blank title leaves the
+        // prefix alone.
+        return ("AI music " + string.Join(' ', title.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Take(6))).Trim();
+    }
+
+    /// <summary>
+    /// Writes the provider status on the asset and the message on the status line, then refreshes
+    /// the media list so the asset's badge follows the job.
+    /// </summary>
+    private void SetGeneratedMediaAssetStatus(MediaAsset asset, string statusMetadataKey, string status, string message)
+    {
+        asset.Metadata[statusMetadataKey] = status;
+        StatusMessage = message;
+        RefreshMediaSearch();
+        RaiseMediaAssetCommandStateChanged();
+    }
+
+    private static DesktopCreditReservationRequest CreateCreditReservationRequest(
+        string providerId,
+        string operation,
+        string model,
+        string unitKind,
+        decimal units,
+        int? Width = null,
+        int? Height = null,
+        int? Count = null,
+        int? InputSizeUnits = null,
+        string? Description = null,
+        IReadOnlyDictionary<string, string>? Metadata = null)
+    {
+        return new DesktopCreditReservationRequest(
+            providerId,
+            operation,
+            model,
+            unitKind,
+            units,
+            Width: Width,
+            Height: Height,
+            OutputCount: Count,
+            InputCharacters: InputSizeUnits,
+            Description: Description,
+            Metadata: Metadata);
+    }
+
+    /// <summary>
+    /// Reserves the credits first, so a refused reservation (the portal's message travels in the
+    /// DesktopPortalAuthException) stops before the provider is called. The reservation is
+    /// finalized when the operation returns and released when it throws.
+    /// </summary>
+    private async Task<T> RunPortalBilledOperationAsync<T>(
+        DesktopCreditReservationRequest reservationRequest,
+        Func<Task<T>> operation,
+        Func<T, string>? resultValue = null,
+        Func<T, IReadOnlyDictionary<string, string>>? chargeResultMetadata = null,
+        Func<T, PortalTokenUsage?>? tokenUsage = null)
+    {
+        if (_portalAuthService is null)
+            throw new DesktopPortalAuthException("Sign in to Rentator Portal to use AI generation.");
+
+        var reservation = await _portalAuthService.ReserveCreditsAsync(reservationRequest);
+        T result;
+        try
+        {
+            result = await operation();
+        }
+        catch (Exception exception)
+        {
+            try
+            {
+                await _portalAuthService.FinalizeCreditsAsync(
+                    reservation.OperationId,
+                    new DesktopCreditFinalizationRequest(
+                        false,
+                        0,
+                        "",
+                        reservationRequest.Description ?? reservationRequest.Operation,
+                        new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["error"] = CompactMessage(exception.Message) }));
+            }
+            catch (Exception releaseException) when (releaseException is DesktopPortalAuthException or HttpRequestException or TaskCanceledException)
+            {
+                // The provider failure is what the caller reports; a release the portal did not
+                // take is left for the portal to expire.
+            }
+            throw;
+        }
+
+        var usage = tokenUsage?.Invoke(result);
+        await _portalAuthService.FinalizeCreditsAsync(
+            reservation.OperationId,
+            new DesktopCreditFinalizationRequest(
+                true,
+                null,
+                resultValue?.Invoke(result) ?? "",
+                reservationRequest.Description ?? reservationRequest.Operation,
+                chargeResultMetadata?.Invoke(result) ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
+                usage?.PromptTokens,
+                usage?.CompletionTokens));
+        return result;
+    }
+
+    /// <summary>
+    /// Temporary files are best effort: a blank path is skipped and a file that cannot be deleted
+    /// stays behind without failing the caller's finally block.
+    /// </summary>
+    private static void DeleteTemporaryFile(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+            return;
+        try
+        {
+            if (File.Exists(path))
+                File.Delete(path);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// An HTML challenge page is replaced by a short explanation; any other message is compacted.
+    /// </summary>
+    private static string CompactMediaGenerationError(string message)
+    {
+        return IsCloudflareHtmlResponse(message)
+            ? "The provider answered with a browser challenge page instead of a result. Try again later."
+            : CompactMessage(message);
+    }
+
+    private static string CompactExternalGenerationError(string message) => CompactMediaGenerationError(message);
 }

@@ -786,4 +786,489 @@ public sealed partial class MainWindowViewModel : ObservableObject
         frame.Freeze();
         return frame;
     }
+
+    /// <summary>
+    /// Keeps letters, digits, spaces, hyphens and underscores, collapses runs of whitespace and
+    /// caps the result at 60 characters. A name with nothing safe in it gives an empty string.
+    /// </summary>
+    private static string BuildSafeFileName(string name)
+    {
+        var kept = new string((name ?? "").Select(item => char.IsLetterOrDigit(item) || item is '-' or '_' ? item : ' ').ToArray());
+        var safe = string.Join(' ', kept.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        return safe.Length <= 60 ? safe : safe[..60].TrimEnd();
+    }
+
+    private static async Task<string> BuildImageDataUriAsync(string imagePath)
+    {
+        var mimeType = Path.GetExtension(imagePath).ToLowerInvariant() switch
+        {
+            ".jpg" or ".jpeg" => "image/jpeg",
+            ".webp" => "image/webp",
+            _ => "image/png"
+        };
+        return $"data:{mimeType};base64,{Convert.ToBase64String(await File.ReadAllBytesAsync(imagePath))}";
+    }
+
+    private static BitmapSource ConvertBitmapFormat(BitmapSource source, PixelFormat format)
+    {
+        if (source.Format == format)
+        {
+            return source;
+        }
+
+        var converted = new FormatConvertedBitmap(source, format, null, 0);
+        converted.Freeze();
+        return converted;
+    }
+
+    /// <summary>
+    /// Samples the mask border, which is background in a cut-out mask. A bright border means the
+    /// mask marks the subject in black, so its luminance has to be inverted to act as alpha.
+    /// </summary>
+    private static bool ShouldInvertAlphaMask(byte[] maskPixels, int width, int height, int stride)
+    {
+        long luminanceSum = 0;
+        var count = 0;
+        void AddSample(int x, int y)
+        {
+            var offset = y * stride + x * 4;
+            luminanceSum += (maskPixels[offset] * 29 + maskPixels[offset + 1] * 150 + maskPixels[offset + 2] * 77) >> 8;
+            count++;
+        }
+
+        for (var x = 0; x < width; x++)
+        {
+            AddSample(x, 0);
+            if (height > 1) AddSample(x, height - 1);
+        }
+        for (var y = 1; y < height - 1; y++)
+        {
+            AddSample(0, y);
+            if (width > 1) AddSample(width - 1, y);
+        }
+
+        return count > 0 && luminanceSum / count > 127;
+    }
+
+    /// <summary>
+    /// Whole seconds only: "45s", "2m 30s", "6m", "1h 5m".
+    /// </summary>
+    private static string FormatDuration(TimeSpan duration)
+    {
+        var value = TimeSpan.FromSeconds(Math.Max(0, Math.Floor(duration.TotalSeconds)));
+        if (value.TotalHours >= 1)
+        {
+            return $"{(int)value.TotalHours}h {value.Minutes}m";
+        }
+        if (value.TotalMinutes >= 1)
+        {
+            return value.Seconds == 0 ? $"{value.Minutes}m" : $"{value.Minutes}m {value.Seconds}s";
+        }
+        return $"{value.Seconds}s";
+    }
+
+    /// <summary>
+    /// Looks for the first non-blank string property of that name, checking an object's own
+    /// properties before descending into its children, so the shallowest match wins.
+    /// An empty string means not found.
+    /// </summary>
+    private static string FindFirstJsonStringProperty(JsonElement element, string propertyName)
+    {
+        if (element.ValueKind == JsonValueKind.Object)
+        {
+            foreach (var property in element.EnumerateObject())
+            {
+                if (property.NameEquals(propertyName) &&
+                    property.Value.ValueKind == JsonValueKind.String &&
+                    !string.IsNullOrWhiteSpace(property.Value.GetString()))
+                {
+                    return property.Value.GetString()!;
+                }
+            }
+            foreach (var property in element.EnumerateObject())
+            {
+                var nested = FindFirstJsonStringProperty(property.Value, propertyName);
+                if (!string.IsNullOrEmpty(nested))
+                {
+                    return nested;
+                }
+            }
+        }
+        else if (element.ValueKind == JsonValueKind.Array)
+        {
+            foreach (var item in element.EnumerateArray())
+            {
+                var nested = FindFirstJsonStringProperty(item, propertyName);
+                if (!string.IsNullOrEmpty(nested))
+                {
+                    return nested;
+                }
+            }
+        }
+
+        return "";
+    }
+
+    private static int ReadJsonInt(JsonElement element, string propertyName, int fallback)
+    {
+        if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty(propertyName, out var value))
+        {
+            return fallback;
+        }
+
+        return value.ValueKind switch
+        {
+            JsonValueKind.Number when value.TryGetInt32(out var number) => number,
+            JsonValueKind.String when int.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) => parsed,
+            _ => fallback
+        };
+    }
+
+    /// <summary>
+    /// Takes the provider's own message from a JSON error body (errorMessage, message, error,
+    /// detail, msg, in that order, at any depth; a bare "success" is not an error message); a body
+    /// without one gives the fallback.
+    /// </summary>
+    private static string ExtractGeneratedMediaError(string responseBody, string fallback)
+    {
+        if (string.IsNullOrWhiteSpace(responseBody) || IsCloudflareHtmlResponse(responseBody))
+        {
+            return fallback;
+        }
+
+        try
+        {
+            using var document = JsonDocument.Parse(responseBody);
+            foreach (var name in new[] { "errorMessage", "message", "error", "detail", "msg" })
+            {
+                var message = FindFirstJsonStringProperty(document.RootElement, name);
+                if (!string.IsNullOrWhiteSpace(message) && !message.Trim().Equals("success", StringComparison.OrdinalIgnoreCase))
+                {
+                    return CompactMessage(message);
+                }
+            }
+        }
+        catch (JsonException)
+        {
+        }
+
+        return fallback;
+    }
+
+    /// <summary>
+    /// Reads the track list (data.response.sunoData) of a record-info answer. Items that are not
+    /// objects are skipped; an item still streaming has an empty AudioUrl.
+    /// </summary>
+    private static IReadOnlyList<SunoMusicResult> ExtractSunoMusicResults(JsonElement root)
+    {
+        JsonElement? FindArray(JsonElement element)
+        {
+            if (element.ValueKind != JsonValueKind.Object)
+            {
+                return null;
+            }
+            foreach (var property in element.EnumerateObject())
+            {
+                if (property.NameEquals("sunoData") && property.Value.ValueKind == JsonValueKind.Array)
+                {
+                    return property.Value;
+                }
+            }
+            foreach (var property in element.EnumerateObject())
+            {
+                if (FindArray(property.Value) is { } nested)
+                {
+                    return nested;
+                }
+            }
+            return null;
+        }
+
+        if (FindArray(root) is not { } tracks)
+        {
+            return [];
+        }
+
+        return tracks.EnumerateArray()
+            .Where(item => item.ValueKind == JsonValueKind.Object)
+            .Select(item => new SunoMusicResult(
+                ReadJsonString(item, "id"),
+                ReadJsonString(item, "audioUrl"),
+                ReadJsonString(item, "sourceAudioUrl"),
+                ReadJsonString(item, "imageUrl"),
+                ReadJsonString(item, "title"),
+                ReadJsonDouble(item, "duration")))
+            .ToList();
+    }
+
+    /// <summary>
+    /// A challenge page from the provider's Cloudflare front: HTML that names Cloudflare or its
+    /// challenge scripts.
+    /// </summary>
+    private static bool IsCloudflareHtmlResponse(string responseBody)
+    {
+        var text = responseBody.TrimStart();
+        return text.StartsWith('<') &&
+            (text.Contains("cloudflare", StringComparison.OrdinalIgnoreCase) ||
+             text.Contains("cf-ray", StringComparison.OrdinalIgnoreCase) ||
+             text.Contains("challenge-platform", StringComparison.OrdinalIgnoreCase));
+    }
+
+    private static bool IsHttpOrHttpsUrl(string value)
+    {
+        return Uri.TryCreate(value, UriKind.Absolute, out var uri) &&
+            (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+    }
+
+    private static string ExtractModelsLabImageResponseError(string responseBody, int statusCode)
+    {
+        if (IsCloudflareHtmlResponse(responseBody))
+        {
+            return $"The image provider answered HTTP {statusCode} with a browser challenge page instead of a result. Try again later.";
+        }
+
+        try
+        {
+            using var document = JsonDocument.Parse(responseBody);
+            var root = document.RootElement;
+            // ModelsLab sends its message as "message" (sometimes spelled "messege"), either as
+            // text or as an object of field errors.
+            foreach (var name in new[] { "message", "messege", "error", "tip" })
+            {
+                if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var value))
+                {
+                    var text = value.ValueKind == JsonValueKind.String
+                        ? value.GetString() ?? ""
+                        : string.Join(" ", Flatten(value));
+                    if (!string.IsNullOrWhiteSpace(text))
+                    {
+                        return CompactMessage(text);
+                    }
+                }
+            }
+        }
+        catch (JsonException)
+        {
+        }
+
+        return $"The image provider returned HTTP {statusCode}.";
+
+        static IEnumerable<string> Flatten(JsonElement element)
+        {
+            switch (element.ValueKind)
+            {
+                case JsonValueKind.String:
+                    yield return element.GetString() ?? "";
+                    break;
+                case JsonValueKind.Array:
+                    foreach (var item in element.EnumerateArray().SelectMany(Flatten))
+                        yield return item;
+                    break;
+                case JsonValueKind.Object:
+                    foreach (var item in element.EnumerateObject().SelectMany(property => Flatten(property.Value)))
+                        yield return item;
+                    break;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A queued or processing answer is fetched again from {fetchPath}/{id} every few seconds (the
+    /// provider's eta, 2 to 15 s) until it succeeds, fails or the timeout passes.
+    /// </summary>
+    private static async Task<string> WaitForModelsLabResultAsync(
+        string responseBody,
+        string apiKey,
+        string fetchPath,
+        TimeSpan timeout)
+    {
+        var startedAt = DateTimeOffset.UtcNow;
+        while (true)
+        {
+            string status;
+            string id;
+            double eta;
+            using (var document = JsonDocument.Parse(responseBody))
+            {
+                var root = document.RootElement;
+                status = ReadJsonString(root, "status");
+                id = ReadJsonString(root, "id");
+                eta = ReadJsonDouble(root, "eta") ?? 5;
+            }
+
+            if (status.Equals("error", StringComparison.OrdinalIgnoreCase) ||
+                status.Equals("failed", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new HttpRequestException(ExtractModelsLabImageResponseError(responseBody, 200));
+            }
+            if (!status.Equals("processing", StringComparison.OrdinalIgnoreCase) &&
+                !status.Equals("queued", StringComparison.OrdinalIgnoreCase))
+            {
+                return responseBody;
+            }
+            if (string.IsNullOrWhiteSpace(id))
+            {
+                throw new InvalidOperationException("The image provider queued the job without an id to fetch it by.");
+            }
+            if (DateTimeOffset.UtcNow - startedAt >= timeout)
+            {
+                throw new TimeoutException($"The image provider did not finish within {FormatDuration(timeout)}.");
+            }
+
+            await Task.Delay(TimeSpan.FromSeconds(Math.Clamp(eta, 2, 15)));
+            using var request = new HttpRequestMessage(
+                HttpMethod.Post,
+                $"https://modelslab.com/api/v6/{fetchPath}/{Uri.EscapeDataString(id)}");
+            request.Content = new StringContent(JsonSerializer.Serialize(new { key = apiKey }, GeneratedMediaJsonOptions), Encoding.UTF8, "application/json");
+            using var response = await GoogleAiHttpClient.SendAsync(request);
+            responseBody = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode || IsCloudflareHtmlResponse(responseBody))
+            {
+                throw new HttpRequestException(ExtractModelsLabImageResponseError(responseBody, (int)response.StatusCode));
+            }
+        }
+    }
+
+    /// <summary>
+    /// The first non-blank string in "output" (an array or a single string).
+    /// </summary>
+    private static string ExtractFirstModelsLabOutputString(string responseBody)
+    {
+        using var document = JsonDocument.Parse(responseBody);
+        if (document.RootElement.ValueKind == JsonValueKind.Object &&
+            document.RootElement.TryGetProperty("output", out var output))
+        {
+            var first = output.ValueKind == JsonValueKind.Array
+                ? output.EnumerateArray()
+                    .Where(item => item.ValueKind == JsonValueKind.String)
+                    .Select(item => item.GetString() ?? "")
+                    .FirstOrDefault(item => !string.IsNullOrWhiteSpace(item))
+                : output.ValueKind == JsonValueKind.String ? output.GetString() : null;
+            if (!string.IsNullOrWhiteSpace(first))
+            {
+                return first.Trim();
+            }
+        }
+
+        throw new InvalidOperationException("The image provider finished without returning an output.");
+    }
+
+    /// <summary>
+    /// The output image, or when "output" is empty the provider's proxy or future links, or a
+    /// single "link"/"url".
+    /// </summary>
+    private static string ExtractModelsLabImageReference(string responseBody)
+    {
+        using var document = JsonDocument.Parse(responseBody);
+        var root = document.RootElement;
+        if (root.ValueKind == JsonValueKind.Object)
+        {
+            foreach (var name in new[] { "output", "proxy_links", "future_links", "link", "url" })
+            {
+                if (!root.TryGetProperty(name, out var value))
+                {
+                    continue;
+                }
+                var reference = value.ValueKind == JsonValueKind.Array
+                    ? value.EnumerateArray()
+                        .Where(item => item.ValueKind == JsonValueKind.String)
+                        .Select(item => item.GetString() ?? "")
+                        .FirstOrDefault(item => !string.IsNullOrWhiteSpace(item))
+                    : value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+                if (!string.IsNullOrWhiteSpace(reference))
+                {
+                    return reference.Trim();
+                }
+            }
+        }
+
+        throw new InvalidOperationException("The image provider did not return an image.");
+    }
+
+    /// <summary>
+    /// Only http(s) results are kept on the asset; a data URI is not stored, and an earlier URL is
+    /// removed so the asset never points at a previous result.
+    /// </summary>
+    private static void RememberModelsLabOutputUrl(MediaAsset asset, string imageReference)
+    {
+        if (IsHttpOrHttpsUrl(imageReference))
+        {
+            asset.Metadata[ModelsLabOutputUrlMetadataKey] = imageReference;
+        }
+        else
+        {
+            asset.Metadata.Remove(ModelsLabOutputUrlMetadataKey);
+        }
+    }
+
+    /// <summary>
+    /// Writes a data URI or downloads a URL into the ModelsLab temp folder as
+    /// {name}-{id}{suffix}{extension}, the extension following the image type.
+    /// </summary>
+    private static async Task<string> DownloadModelsLabImageReferenceAsync(MediaAsset asset, string imageReference, string suffix)
+    {
+        byte[] bytes;
+        string mimeType;
+        if (imageReference.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
+        {
+            var comma = imageReference.IndexOf(',');
+            if (comma < 0)
+            {
+                throw new InvalidOperationException("The image provider returned an unreadable data URI.");
+            }
+            mimeType = imageReference[5..comma].Split(';')[0];
+            try
+            {
+                bytes = Convert.FromBase64String(imageReference[(comma + 1)..]);
+            }
+            catch (FormatException exception)
+            {
+                throw new InvalidOperationException("The image provider returned an unreadable data URI.", exception);
+            }
+        }
+        else
+        {
+            if (!IsHttpOrHttpsUrl(imageReference))
+            {
+                throw new InvalidOperationException("The image provider returned an output that is neither a URL nor an image.");
+            }
+            using var response = await GoogleAiHttpClient.GetAsync(imageReference);
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new HttpRequestException($"The image download returned HTTP {(int)response.StatusCode}.");
+            }
+            bytes = await response.Content.ReadAsByteArrayAsync();
+            mimeType = response.Content.Headers.ContentType?.MediaType ?? "";
+            if (mimeType.Contains("html", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new HttpRequestException(ExtractModelsLabImageResponseError(Encoding.UTF8.GetString(bytes), (int)response.StatusCode));
+            }
+            if (!mimeType.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
+            {
+                mimeType = Path.GetExtension(new Uri(imageReference).AbsolutePath).ToLowerInvariant() switch
+                {
+                    ".jpg" or ".jpeg" => "image/jpeg",
+                    ".webp" => "image/webp",
+                    _ => "image/png"
+                };
+            }
+        }
+
+        if (bytes.Length == 0)
+        {
+            throw new IOException("The image provider returned an empty image.");
+        }
+
+        var extension = mimeType.ToLowerInvariant() switch
+        {
+            "image/jpeg" or "image/jpg" => ".jpg",
+            "image/webp" => ".webp",
+            _ => ".png"
+        };
+        var directory = Path.Combine(Path.GetTempPath(), "RentatorModelsLab");
+        Directory.CreateDirectory(directory);
+        var path = Path.Combine(directory, BuildSafeFileName(asset.Name) + "-" + asset.Id + suffix + extension);
+        await File.WriteAllBytesAsync(path, bytes);
+        return path;
+    }
 }

@@ -663,4 +663,256 @@ Use only visible concepts. Do not invent proper names. Keep every array under 10
             match.PublicUrl,
             match.StartSec.ToString("0.###", CultureInfo.InvariantCulture),
             match.EndSec.ToString("0.###", CultureInfo.InvariantCulture));
+
+    /// <summary>
+    /// A string property as text and a number as its JSON text; anything else, or an element that
+    /// is not an object, gives an empty string.
+    /// </summary>
+    private static string ReadJsonString(JsonElement element, string propertyName)
+    {
+        if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty(propertyName, out var value))
+        {
+            return "";
+        }
+
+        return value.ValueKind switch
+        {
+            JsonValueKind.String => value.GetString() ?? "",
+            JsonValueKind.Number => value.GetRawText(),
+            _ => ""
+        };
+    }
+
+    /// <summary>
+    /// A number, or a string holding an invariant-culture number; null when absent or unreadable.
+    /// </summary>
+    private static double? ReadJsonDouble(JsonElement element, string propertyName)
+    {
+        if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty(propertyName, out var value))
+        {
+            return null;
+        }
+
+        return value.ValueKind switch
+        {
+            JsonValueKind.Number when value.TryGetDouble(out var number) => number,
+            JsonValueKind.String when double.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) => parsed,
+            _ => null
+        };
+    }
+
+    /// <summary>
+    /// Line breaks and runs of whitespace become single spaces, and a message longer than 240
+    /// characters is cut to 237 with an ellipsis.
+    /// </summary>
+    private static string CompactMessage(string message)
+    {
+        var normalized = string.Join(' ', (message ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+        return normalized.Length <= 240 ? normalized : normalized[..237] + "...";
+    }
+
+    /// <summary>
+    /// The last exchanges of planning requests that asked for history, oldest first; requests made
+    /// with includeHistory see them between the system prompt and their own prompt.
+    /// </summary>
+    private readonly List<Dictionary<string, string>> _deepSeekHistory = [];
+
+    /// <summary>
+    /// Asks the planning model for one JSON object and deserializes it into T. Each model call is
+    /// billed through the portal with its token usage. The fast pass runs without thinking and its
+    /// raw content goes to onFastResult before parsing; when it does not parse or validate and
+    /// careful is set, one more pass runs with thinking enabled. A reply cut off at maxTokens is
+    /// continued in up to two more parts when allowMultipartRepair is set. webSearchEnabled lets
+    /// the model use the provider's web search tool.
+    /// </summary>
+    private async Task<T> RequestDeepSeekJsonAsync<T>(
+        string systemPrompt,
+        string userPrompt,
+        int maxTokens = 4000,
+        bool allowMultipartRepair = true,
+        bool careful = false,
+        Func<T, T>? validate = null,
+        Action<string>? onFastResult = null,
+        bool includeHistory = true,
+        bool webSearchEnabled = false)
+    {
+        var provider = Preferences.Providers.FirstOrDefault(item =>
+            item.ProviderId.Equals(DeepSeekProviderId, StringComparison.OrdinalIgnoreCase));
+        var apiKey = ResolveProviderCredential(provider);
+        if (string.IsNullOrWhiteSpace(apiKey))
+        {
+            apiKey = ResolveGoogleAiSetting(new[] { provider?.CredentialEnvironmentVariable ?? "", "RENTATOR_DEEPSEEK_API_KEY", "DEEPSEEK_API_KEY" }
+                .Where(name => !string.IsNullOrWhiteSpace(name))
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToArray());
+        }
+        if (string.IsNullOrWhiteSpace(apiKey))
+        {
+            throw new InvalidOperationException("The planning service API key was not found. Configure the text provider in Settings.");
+        }
+
+        var messages = new List<Dictionary<string, string>> { new() { ["role"] = "system", ["content"] = systemPrompt } };
+        if (includeHistory)
+        {
+            messages.AddRange(_deepSeekHistory);
+        }
+        messages.Add(new() { ["role"] = "user", ["content"] = userPrompt });
+
+        async Task<(string Content, string FinishReason, int? PromptTokens, int? CompletionTokens, int? ReasoningTokens)> SendAsync(
+            List<Dictionary<string, string>> passMessages,
+            bool thinking)
+        {
+            var body = new Dictionary<string, object>
+            {
+                ["model"] = DeepSeekDefaultModel,
+                ["messages"] = passMessages,
+                ["max_tokens"] = maxTokens,
+                ["response_format"] = new Dictionary<string, string> { ["type"] = "json_object" },
+                ["thinking"] = new Dictionary<string, string> { ["type"] = thinking ? "enabled" : "disabled" }
+            };
+            if (webSearchEnabled)
+            {
+                body["tools"] = new[] { new Dictionary<string, string> { ["type"] = "deepseek_web_search", ["name"] = "deepseek_web_search" } };
+            }
+
+            using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.deepseek.com/chat/completions");
+            request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + apiKey);
+            request.Content = new StringContent(JsonSerializer.Serialize(body, GeneratedMediaJsonOptions), System.Text.Encoding.UTF8, "application/json");
+            using var timeoutSource = new CancellationTokenSource(DeepSeekRequestTimeout);
+            HttpResponseMessage response;
+            try
+            {
+                response = await DeepSeekHttpClient.SendAsync(request, timeoutSource.Token);
+            }
+            catch (OperationCanceledException) when (timeoutSource.IsCancellationRequested)
+            {
+                throw new TimeoutException($"The planning service did not respond within {DeepSeekRequestTimeout.TotalMinutes:0} minutes.");
+            }
+
+            using (response)
+            {
+                var raw = await response.Content.ReadAsStringAsync();
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new HttpRequestException(ExtractGeneratedMediaError(raw, $"The planning service returned HTTP {(int)response.StatusCode}."));
+                }
+
+                using var document = JsonDocument.Parse(raw);
+                var root = document.RootElement;
+                var choice = root.TryGetProperty("choices", out var choices) && choices.ValueKind == JsonValueKind.Array && choices.GetArrayLength() > 0
+                    ? choices[0]
+                    : default;
+                var message = choice.ValueKind == JsonValueKind.Object && choice.TryGetProperty("message", out var messageElement)
+                    ? messageElement
+                    : default;
+                var usage = root.TryGetProperty("usage", out var usageElement) ? usageElement : default;
+                int? Tokens(JsonElement element, string name) =>
+                    element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) &&
+                    value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var count)
+                        ? count
+                        : null;
+                var details = usage.ValueKind == JsonValueKind.Object && usage.TryGetProperty("completion_tokens_details", out var detailsElement)
+                    ? detailsElement
+                    : default;
+                return (
+                    ReadJsonString(message, "content"),
+                    ReadJsonString(choice, "finish_reason"),
+                    Tokens(usage, "prompt_tokens"),
+                    Tokens(usage, "completion_tokens"),
+                    Tokens(details, "reasoning_tokens"));
+            }
+        }
+
+        async Task<DeepSeekJsonCompletion<T>> RunPassAsync(bool thinking, Action<string>? rawContentReceived)
+        {
+            var passMessages = messages.ToList();
+            var content = "";
+            var finishReason = "";
+            int? promptTokens = null;
+            int? completionTokens = null;
+            int? reasoningTokens = null;
+            for (var part = 1; ; part++)
+            {
+                var reply = await RunPortalBilledOperationAsync(
+                    CreateCreditReservationRequest(
+                        DeepSeekProviderId,
+                        thinking ? "planning-careful" : "planning",
+                        DeepSeekDefaultModel,
+                        "token",
+                        maxTokens,
+                        Count: 1,
+                        InputSizeUnits: passMessages.Sum(item => item["content"].Length),
+                        Description: "Planning request",
+                        Metadata: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+                        {
+                            ["part"] = part.ToString(CultureInfo.InvariantCulture),
+                            ["webSearch"] = webSearchEnabled ? "true" : "false"
+                        }) with { MaxTokens = maxTokens },
+                    () => SendAsync(passMessages, thinking),
+                    tokenUsage: result => new PortalTokenUsage(result.PromptTokens ?? 0, result.CompletionTokens ?? 0));
+                content += reply.Content;
+                finishReason = reply.FinishReason;
+                promptTokens = reply.PromptTokens is null ? promptTokens : (promptTokens ?? 0) + reply.PromptTokens;
+                completionTokens = reply.CompletionTokens is null ? completionTokens : (completionTokens ?? 0) + reply.CompletionTokens;
+                reasoningTokens = reply.ReasoningTokens is null ? reasoningTokens : (reasoningTokens ?? 0) + reply.ReasoningTokens;
+                if (finishReason != "length" || !allowMultipartRepair || part >= 3)
+                {
+                    break;
+                }
+
+                // The part so far goes back as the assistant's turn and the model continues it.
+                passMessages.Add(new() { ["role"] = "assistant", ["content"] = reply.Content });
+                passMessages.Add(new() { ["role"] = "user", ["content"] = "Continue the JSON exactly where it stopped. Do not repeat anything already written." });
+            }
+
+            rawContentReceived?.Invoke(content);
+            var start = content.IndexOf('{');
+            var end = content.LastIndexOf('}');
+            if (start < 0 || end <= start)
+            {
+                throw new DeepSeekJsonResponseException(finishReason == "length"
+                    ? "The planning service reply was cut off before the JSON ended."
+                    : "The planning service did not return a JSON object.");
+            }
+
+            T value;
+            try
+            {
+                value = JsonSerializer.Deserialize<T>(content[start..(end + 1)], GeneratedMediaJsonOptions)
+                    ?? throw new DeepSeekJsonResponseException("The planning service returned an empty JSON value.");
+            }
+            catch (JsonException exception)
+            {
+                throw new DeepSeekJsonResponseException(finishReason == "length"
+                    ? "The planning service reply was cut off before the JSON ended."
+                    : "The planning service returned JSON that does not match the expected shape.", exception);
+            }
+
+            var completion = new DeepSeekJsonCompletion<T>(value, content, promptTokens, completionTokens, reasoningTokens, finishReason);
+            return validate is null ? completion : completion with { Value = validate(completion.Value) };
+        }
+
+        DeepSeekJsonCompletion<T> result;
+        try
+        {
+            result = await RunPassAsync(false, onFastResult);
+        }
+        catch (InvalidOperationException) when (careful)
+        {
+            result = await RunPassAsync(true, null);
+        }
+
+        if (includeHistory)
+        {
+            _deepSeekHistory.Add(new() { ["role"] = "user", ["content"] = userPrompt });
+            _deepSeekHistory.Add(new() { ["role"] = "assistant", ["content"] = result.Content });
+            // Three exchanges are kept, so the history stays a bounded part of the prompt.
+            if (_deepSeekHistory.Count > 6)
+            {
+                _deepSeekHistory.RemoveRange(0, _deepSeekHistory.Count - 6);
+            }
+        }
+
+        return result.Value;
+    }
 }

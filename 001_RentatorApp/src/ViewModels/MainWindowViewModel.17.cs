@@ -735,4 +735,86 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         return tags;
     }
+
+    private string ResolveSunoApiKey()
+    {
+        var candidates = new List<string>();
+        ProviderPreference? provider = Preferences.Providers.FirstOrDefault(item =>
+            item.ProviderId.Equals(SunoProviderId, StringComparison.OrdinalIgnoreCase));
+        string inlineCredential = ResolveProviderCredential(provider);
+        if (!string.IsNullOrWhiteSpace(inlineCredential))
+        {
+            return inlineCredential;
+        }
+
+        if (!string.IsNullOrWhiteSpace(provider?.CredentialEnvironmentVariable))
+        {
+            candidates.Add(provider.CredentialEnvironmentVariable);
+        }
+        candidates.AddRange([
+            "RENTATOR_SUNO_API_KEY",
+            "SUNO_API_KEY"
+        ]);
+
+        string apiKey = ResolveGoogleAiSetting(candidates.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
+        if (string.IsNullOrWhiteSpace(apiKey))
+        {
+            throw new InvalidOperationException("The music generation key was not found. Configure the music provider in Settings.");
+        }
+
+        return apiKey;
+    }
+
+    /// <summary>
+    /// The credential held for the provider entry itself: the portal's key when the portal manages
+    /// the provider, else the protected local key. Environment variables are left to the callers.
+    /// An empty string means none.
+    /// </summary>
+    private string ResolveProviderCredential(ProviderPreference? provider)
+    {
+        if (provider is null)
+        {
+            return "";
+        }
+
+        if (provider.HasPortalCredential)
+        {
+            string portalKey = _portalCredentialCache.ResolveSecret(provider.ProviderId);
+            if (!string.IsNullOrWhiteSpace(portalKey))
+            {
+                return portalKey;
+            }
+        }
+
+        if (provider.HasLocalCredential)
+        {
+            try
+            {
+                return _credentialReferences.ReadStoreAsync().GetAwaiter().GetResult()
+                    .GetValueOrDefault(provider.ProviderId) ?? "";
+            }
+            catch (Exception exception) when (exception is System.Security.Cryptography.CryptographicException or IOException or UnauthorizedAccessException or JsonException)
+            {
+                return "";
+            }
+        }
+
+        return "";
+    }
+
+    /// <summary>
+    /// The folder itself, then each parent up to the root. A blank root gives nothing.
+    /// </summary>
+    private static IEnumerable<string> WalkUpFolders(string root)
+    {
+        if (string.IsNullOrWhiteSpace(root))
+        {
+            yield break;
+        }
+
+        for (DirectoryInfo? folder = new(Path.GetFullPath(root)); folder is not null; folder = folder.Parent)
+        {
+            yield return folder.FullName;
+        }
+    }
 }

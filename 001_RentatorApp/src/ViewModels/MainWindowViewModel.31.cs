@@ -424,8 +424,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             width,
             height,
             mediaRoot,
-            ReuseExisting: false,
-            InitImage: referenceUrl);
+            IsGlobalMedia: false,
+            ReferenceImagePath: referenceUrl);
     }
 
     private static IEnumerable<string> TokenizeCatalogText(string text)

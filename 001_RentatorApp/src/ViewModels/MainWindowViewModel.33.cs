@@ -199,8 +199,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 dimensions.Width,
                 dimensions.Height,
                 ProjectFolder,
-                saveLocally: false,
-                localFolderPath: null);
+                IsGlobalMedia: false,
+                ReferenceImagePath: null);
         }
         catch (InvalidOperationException ex)
         {
@@ -274,8 +274,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 dimensions.Width,
                 dimensions.Height,
                 ProjectFolder,
-                saveLocally: false,
-                localFolderPath: null);
+                IsGlobalMedia: false,
+                ReferenceImagePath: null);
         }
         catch (InvalidOperationException ex)
         {
@@ -421,13 +421,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     "image-reference",
                     ModelsLabSceneReferenceModel,
                     "megapixel",
-                    estimatedCost: Math.Max(0.25m, (options.Width * options.Height) / 1000000m),
-                    width: options.Width,
-                    height: options.Height,
-                    quantity: 1,
-                    inputCharacterCount: prompt.Length + negativePrompt.Length,
-                    reason: $"Reference image generation: {element.Name}",
-                    metadata: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+                    Math.Max(0.25m, (options.Width * options.Height) / 1000000m),
+                    Width: options.Width,
+                    Height: options.Height,
+                    Count: 1,
+                    InputSizeUnits: prompt.Length + negativePrompt.Length,
+                    Description: $"Reference image generation: {element.Name}",
+                    Metadata: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                     {
                         ["assetId"] = asset.Id,
                         ["sceneElement"] = element.Name
@@ -456,13 +456,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 "image-text",
                 options.Model,
                 "megapixel",
-                estimatedCost: Math.Max(0.25m, (options.Width * options.Height) / 1000000m),
-                width: options.Width,
-                height: options.Height,
-                quantity: 1,
-                inputCharacterCount: prompt.Length + negativePrompt.Length,
-                reason: $"Scene image generation: {element.Name}",
-                metadata: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+                Math.Max(0.25m, (options.Width * options.Height) / 1000000m),
+                Width: options.Width,
+                Height: options.Height,
+                Count: 1,
+                InputSizeUnits: prompt.Length + negativePrompt.Length,
+                Description: $"Scene image generation: {element.Name}",
+                Metadata: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {
                     ["assetId"] = asset.Id,
                     ["sceneElement"] = element.Name

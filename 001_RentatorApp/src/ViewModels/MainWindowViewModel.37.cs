@@ -269,15 +269,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         "Ready",
                         detail,
                         scene.Id,
-                        SourceKind: "Catalog",
+                        null,
+                        Source: "Catalog",
                         CatalogId: catalog.Id,
                         FileName: Path.GetFileName(path),
                         ContentType: GetRemoteGenerationContentType(path),
-                        FileSizeBytes: new FileInfo(path).Length,
+                        Bytes: new FileInfo(path).Length,
                         CandidateRank: optionNumber,
-                        CandidateConfidence: match.Score,
-                        CandidateStartSec: match.StartSec,
-                        CandidateEndSec: match.EndSec,
+                        CandidateScore: match.Score,
+                        CandidateStartSeconds: match.StartSec,
+                        CandidateEndSeconds: match.EndSec,
                         CandidateVideoName: match.VideoName);
                     mediaFiles.Add(new RemoteGenerationMediaFile(descriptor, path));
                 }

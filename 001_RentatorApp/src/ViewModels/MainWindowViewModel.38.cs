@@ -17,10 +17,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var plan = AiProjectPlan;
         if (plan is null) { return; }
 
-        // includeSameAsProject is false because the plan level has no parent to inherit from.
+        // allowSameAsProject is false because the plan level has no parent to inherit from.
         // Reference fields for the other sources are blanked so that stale values do not travel
         // with a changed source.
-        var source = AiProjectVideoSourceOptions.Normalize(request.SceneVideoSource, includeSameAsProject: false);
+        var source = AiProjectVideoSourceOptions.Normalize(request.SceneVideoSource, allowSameAsProject: false);
         plan.SceneVideoSource = source;
         plan.SceneVideoCatalogId = source.Equals("Catalog", StringComparison.OrdinalIgnoreCase) ? request.SceneVideoCatalogId : null;
         plan.SceneVideoReferenceImagePath = source.Equals("Custom image", StringComparison.OrdinalIgnoreCase)
@@ -127,7 +127,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 plan.CoverBackplateColor,
                 plan.CoverSupportingTextColor),
             plan.Scenes.Select(scene => BuildRemoteGenerationScene(scene, inheritSceneVideoSource)).ToList(),
-            AiProjectVideoSourceOptions.Normalize(plan.SceneVideoSource, includeSameAsProject: false),
+            AiProjectVideoSourceOptions.Normalize(plan.SceneVideoSource, allowSameAsProject: false),
             plan.SceneVideoSource.Equals("Catalog", StringComparison.OrdinalIgnoreCase) ? plan.SceneVideoCatalogId : null,
             plan.SceneVideoSource.Equals("Custom image", StringComparison.OrdinalIgnoreCase) ? plan.SceneVideoReferenceImagePath : null,
             plan.SceneVideoSource.Equals("Video extension", StringComparison.OrdinalIgnoreCase) ? plan.SceneVideoReferenceVideoPath : null);
@@ -141,9 +141,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // and the resulting plan.
         var candidateScenes = (source.Scenes ?? []).Take(AiProjectCatalogCandidateSearchStep).ToList();
         var hasSceneVideoSource = !string.IsNullOrWhiteSpace(source.SceneVideoSource);
-        var commonSceneSource = AiProjectVideoSourceOptions.Normalize(source.SceneVideoSource, includeSameAsProject: false);
+        var commonSceneSource = AiProjectVideoSourceOptions.Normalize(source.SceneVideoSource, allowSameAsProject: false);
         var candidateSources = candidateScenes
-            .Select(scene => AiProjectVideoSourceOptions.Normalize(scene.VideoSource, includeSameAsProject: false))
+            .Select(scene => AiProjectVideoSourceOptions.Normalize(scene.VideoSource, allowSameAsProject: false))
             .ToList();
         // With no scenes this falls back to "AI generation", but the uniform check below still
         // fails because it requires at least one source.
@@ -213,10 +213,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // source forces every scene to "Same as project" so the scene values are not applied
             // twice; otherwise each scene keeps its own concrete source.
             var sceneSource = hasSceneVideoSource
-                ? AiProjectVideoSourceOptions.Normalize(scene.VideoSource, includeSameAsProject: true)
+                ? AiProjectVideoSourceOptions.Normalize(scene.VideoSource, allowSameAsProject: true)
                 : inferredCommonSource
                     ? "Same as project"
-                    : AiProjectVideoSourceOptions.Normalize(scene.VideoSource, includeSameAsProject: false);
+                    : AiProjectVideoSourceOptions.Normalize(scene.VideoSource, allowSameAsProject: false);
             var sceneViewModel = new AiProjectScenePlanViewModel
             {
                 Id = string.IsNullOrWhiteSpace(scene.Id) ? Guid.NewGuid().ToString("N") : scene.Id,

@@ -506,4 +506,29 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // fetch them.
         SetPortalCreditsSyncing();
     }
+
+    /// <summary>
+    /// Adds an enabled entry for the provider when the preferences have none, and gives an entry
+    /// without an environment variable the named one.
+    /// </summary>
+    private void EnsureProviderPreference(string providerId, string credentialEnvironmentVariable)
+    {
+        var provider = Preferences.Providers.FirstOrDefault(item =>
+            item.ProviderId.Equals(providerId, StringComparison.OrdinalIgnoreCase));
+        if (provider is null)
+        {
+            Preferences.Providers.Add(new ProviderPreference
+            {
+                ProviderId = providerId,
+                IsEnabled = true,
+                CredentialEnvironmentVariable = credentialEnvironmentVariable
+            });
+            return;
+        }
+
+        if (string.IsNullOrWhiteSpace(provider.CredentialEnvironmentVariable))
+        {
+            provider.CredentialEnvironmentVariable = credentialEnvironmentVariable;
+        }
+    }
 }
