@@ -833,6 +833,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (!string.IsNullOrWhiteSpace(value))
             {
                 return value.Trim();
+            }
+        }
+
+        return "";
+    }
 
     private string ResolveSunoApiKey()
     {
