@@ -290,6 +290,31 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// Sends the text to the narration provider's text-to-speech endpoint with the chosen voice and
+    /// writes the returned MP3 to a temporary file named after the asset; the caller imports the
+    /// file and deletes it.
+    /// </summary>
+    private static async Task<string> RequestFishAudioAsync(MediaAsset asset, string text, FishAudioGenerationOptions options)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.fish.audio/v1/tts");
+        request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + options.ApiKey);
+        request.Content = JsonContent.Create(new { text, reference_id = options.VoiceId, format = "mp3" });
+        using var response = await GoogleAiHttpClient.SendAsync(request);
+        if (!response.IsSuccessStatusCode)
+        {
+            throw new HttpRequestException(ExtractGeneratedMediaError(
+                await response.Content.ReadAsStringAsync(),
+                $"The narration service returned HTTP {(int)response.StatusCode}."));
+        }
+
+        var directory = Path.Combine(Path.GetTempPath(), "RentatorFishAudio");
+        Directory.CreateDirectory(directory);
+        var tempPath = Path.Combine(directory, BuildSafeFileName(asset.Name) + "-" + asset.Id + ".mp3");
+        await File.WriteAllBytesAsync(tempPath, await response.Content.ReadAsByteArrayAsync());
+        return tempPath;
+    }
+
     private async Task GenerateSunoMusicInBackgroundAsync(
         IReadOnlyList<MediaAsset> assets,
         string prompt,
