@@ -12,7 +12,8 @@ namespace Rentator.App;
 /// which a class Rentator.App.App would hide.
 /// <para>Normal start: the portal session is restored, or the device sign-in runs in a small window;
 /// then the composition root, the main window and, after sign-in, the local MCP server. Closing the
-/// main window saves the layout, disposes the view model and stops the server.</para>
+/// main window saves the layout, stops the remote generation node, disposes the view model and stops
+/// the server.</para>
 /// <para><c>--visual-qa</c> (with <c>--visual-qa-output &lt;dir&gt;</c>): runs VisualQaRunner without
 /// sign-in and exits with its code (0 passed, 1 failed), writing to the calling console.</para>
 /// </summary>
@@ -22,6 +23,7 @@ public partial class RentatorApplication : Application
     public const string PortalUrlVariable = "RENTATOR_PORTAL_URL";
 
     private const string McpServerProperty = "RentatorMcpServer";
+    private RemoteGenerationPlanExecutor? _generationNode;
     private bool _closing;
 
     /// <summary>The composition root, set before any MainWindow is created (MainWindow builds its view model from it).</summary>
@@ -100,6 +102,14 @@ public partial class RentatorApplication : Application
             return;
         }
 
+        // The remote generation node serves the portal's jobs while its setting (Settings) is on.
+        _generationNode = Services.CreateRemoteGenerationNode(window.ViewModel);
+        window.ViewModel.RemoteGenerationNodeEnabledChanged += OnRemoteGenerationNodeEnabledChanged;
+        if (window.ViewModel.IsRemoteGenerationNodeEnabled)
+        {
+            _generationNode?.Start();
+        }
+
         // The MCP server is available only inside the signed-in session.
         var mcpServer = new McpLocalServer(new McpTokenStore(appDataRoot), ModelingWorkspace.Service);
         await mcpServer.StartAsync();
@@ -122,6 +132,13 @@ public partial class RentatorApplication : Application
         }
         finally
         {
+            // A running job ends canceled and the node is disabled at the portal while the session is still held.
+            window.ViewModel.RemoteGenerationNodeEnabledChanged -= OnRemoteGenerationNodeEnabledChanged;
+            if (_generationNode is not null)
+            {
+                await _generationNode.StopAsync();
+            }
+
             if (Properties[McpServerProperty] is McpLocalServer mcpServer)
             {
                 Properties.Remove(McpServerProperty);
@@ -132,6 +149,23 @@ public partial class RentatorApplication : Application
             window.Close();
             Services.PortalAuthService?.Dispose();
             Shutdown();
+        }
+    }
+
+    private async void OnRemoteGenerationNodeEnabledChanged(object? sender, bool enabled)
+    {
+        if (_generationNode is null)
+        {
+            return;
+        }
+
+        if (enabled)
+        {
+            _generationNode.Start();
+        }
+        else
+        {
+            await _generationNode.StopAsync();
         }
     }
 

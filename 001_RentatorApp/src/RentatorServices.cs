@@ -46,6 +46,22 @@ public sealed class RentatorServices
     public IFileDialogService FileDialog { get; } = new FileDialogService();
     public IThemeService Theme { get; } = new ThemeService();
 
+    /// <summary>
+    /// The remote generation node for a main window's view model, on the signed-in portal session
+    /// (none without a portal). The start switches it with the view model's node setting.
+    /// </summary>
+    public RemoteGenerationPlanExecutor? CreateRemoteGenerationNode(MainWindowViewModel viewModel) => PortalAuthService is null
+        ? null
+        : new RemoteGenerationPlanExecutor(PortalAuthService, new RemoteGenerationNodeHost(
+            () => viewModel.Preferences,
+            viewModel.UpdateRemoteGenerationNodeStatus,
+            viewModel.ApplyRemoteGenerationNodeDisabled,
+            viewModel.ExecuteRemotePlanningAsync,
+            viewModel.ExecuteRemoteGenerationAsync,
+            viewModel.ExecuteRemoteMediaGenerationAsync,
+            viewModel.ExecuteRemoteCatalogCandidateGenerationAsync,
+            viewModel.ExecuteRemoteTikTokDraftPublishAsync));
+
     public MainWindowViewModel CreateMainWindowViewModel() => new(
         ProjectStorage,
         new MediaLibraryService(),

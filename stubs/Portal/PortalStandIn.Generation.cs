@@ -42,6 +42,13 @@ public sealed partial class PortalStandIn
         }
     }
 
+    /// <summary>Portal side: a job as the portal's pages show it (status, progress, result, error).</summary>
+    public JsonObject GetJob(Guid jobId)
+    {
+        lock (_gate)
+            return JsonSerializer.SerializeToNode(_jobs.Single(item => item.Id == jobId).ToJson(), JsonOptions)!.AsObject();
+    }
+
     private void MapGeneration(WebApplication app)
     {
         MapJson(app, "POST", "/api/desktop/generation/nodes/register", (account, body, _) =>

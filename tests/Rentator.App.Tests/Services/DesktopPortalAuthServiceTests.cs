@@ -13,7 +13,7 @@ namespace Rentator.App.Tests.Services;
 /// Windows that save throws PlatformNotSupportedException, so those calls go through
 /// <see cref="UpToDpapiAsync"/> and the test goes on with the in-memory session.
 /// </summary>
-public sealed class DesktopPortalAuthServiceTests : IAsyncLifetime
+public sealed partial class DesktopPortalAuthServiceTests : IAsyncLifetime
 {
     private const string Email = "ana@example.test";
     private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
