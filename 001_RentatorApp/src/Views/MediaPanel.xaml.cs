@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace Rentator.App.Views;
+
+/// <summary>A module panel of the main window; its DataContext is the window's view model.</summary>
+public partial class MediaPanel : UserControl
+{
+    public MediaPanel()
+    {
+        InitializeComponent();
+    }
+}
