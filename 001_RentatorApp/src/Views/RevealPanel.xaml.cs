@@ -1,0 +1,26 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace Rentator.App.Views;
+
+/// <summary>A module panel of the main window; its DataContext is the window's view model.</summary>
+public partial class RevealPanel : UserControl
+{
+    public RevealPanel()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Drags a library item (its item view model as the data) towards the canvas or timeline, whose
+    /// drop handler places it by id.
+    /// </summary>
+    private void OnLibraryItemMouseMove(object sender, MouseEventArgs e)
+    {
+        if (e.LeftButton == MouseButtonState.Pressed && sender is FrameworkElement { DataContext: { } item } element)
+        {
+            DragDrop.DoDragDrop(element, item, DragDropEffects.Copy);
+        }
+    }
+}
