@@ -231,6 +231,22 @@ public partial class MainWindow : Window
         EditorCanvasStage.ReleaseMouseCapture();
     }
 
+    /// <summary>
+    /// Library items dragged from the Studio and Reveal panels (their item view models as the data)
+    /// are placed by id: emoji and effect videos centred on the drop point in canvas pixels at the
+    /// playhead, reveal packs on the selected clip.
+    /// </summary>
+    private void OnCanvasDrop(object sender, DragEventArgs e)
+    {
+        var point = e.GetPosition(LayerItems);
+        e.Handled = e.Data.GetData(typeof(EmojiLottieAssetViewModel)) is EmojiLottieAssetViewModel emoji
+            ? ViewModel.TryAddEmojiLottieById(emoji.Id, null, point.X, point.Y)
+            : e.Data.GetData(typeof(EffectVideoAssetViewModel)) is EffectVideoAssetViewModel effect
+                ? ViewModel.TryAddEffectVideoById(effect.Id, null, point.X, point.Y)
+                : e.Data.GetData(typeof(RevealTransitionAssetViewModel)) is RevealTransitionAssetViewModel reveal
+                  && ViewModel.TryApplyRevealTransitionById(reveal.Id);
+    }
+
     // ---- Timeline ----
 
     private void ScheduleTimelineRender()
