@@ -794,4 +794,412 @@ public sealed partial class MainWindowViewModel : ObservableObject
             preferredTimelineTrackIndex);
         return true;
     }
+
+    /// <summary>
+    /// Imports the picked files into the library the browser shows: the project media or the global
+    /// media, into the open folder. ImportAsync adds to a project's list, so global imports go
+    /// through a holder project and are moved to the global library, also when the import is
+    /// canceled part way (files copied before the cancel stay imported).
+    /// </summary>
+    private async Task ImportMediaAsync()
+    {
+        var files = _fileDialog.OpenMediaFiles();
+        if (files.Length == 0)
+        {
+            StatusMessage = "Import canceled.";
+            return;
+        }
+
+        var isGlobal = IsGlobalMediaScope;
+        var folder = string.IsNullOrWhiteSpace(MediaFolderFilter) ? null : MediaFolderFilter;
+        var target = isGlobal ? new StudioProject() : Project;
+        var existingCount = target.MediaAssets.Count;
+        var completed = false;
+        var cancellation = new CancellationTokenSource();
+        _importCancellation = cancellation;
+        ImportProgress = 0;
+        IsImporting = true;
+        try
+        {
+            await RunBusyAsync($"Importing {files.Length} file(s)...", async () =>
+            {
+                await _mediaLibrary.ImportAsync(
+                    target,
+                    isGlobal ? GlobalMediaStorageRoot() : ProjectFolder,
+                    files,
+                    new Progress<double>(value => ImportProgress = value),
+                    cancellation.Token);
+                completed = true;
+            });
+        }
+        finally
+        {
+            _importCancellation = null;
+            cancellation.Dispose();
+            IsImporting = false;
+        }
+
+        var imported = target.MediaAssets.Skip(existingCount).ToList();
+        foreach (var asset in imported)
+        {
+            _mediaLibrary.SetFolder(asset, folder);
+            if (isGlobal)
+            {
+                Preferences.GlobalMediaAssets.Add(asset);
+            }
+        }
+
+        // The open folder is registered in the same store as the assets, so it stays listed.
+        var folders = isGlobal ? Preferences.GlobalMediaFolders : Project.Settings.Workspace.MediaFolders;
+        if (imported.Count > 0 && folder is not null && !folders.Contains(folder, StringComparer.OrdinalIgnoreCase))
+        {
+            folders.Add(folder);
+        }
+
+        if (isGlobal)
+        {
+            _ = _preferencesService.SavePreferencesAsync(Preferences);
+        }
+        else
+        {
+            DiagnoseProject();
+        }
+
+        RefreshCollections();
+        RaiseMediaAssetCommandStateChanged();
+        // A failed or canceled import keeps the message RunBusyAsync set, with the count of the
+        // files imported before it stopped.
+        StatusMessage = completed
+            ? $"Imported {imported.Count} file(s) into {(isGlobal ? "global" : "project")} media."
+            : $"{StatusMessage} {imported.Count} file(s) were imported before the import stopped.";
+    }
+
+    private void CancelImport()
+    {
+        _importCancellation?.Cancel();
+        StatusMessage = "Canceling import...";
+    }
+
+    private void AddMediaCatalog()
+    {
+        var root = _fileDialog.OpenFolder("Choose a media catalog folder");
+        if (string.IsNullOrWhiteSpace(root))
+        {
+            StatusMessage = "Adding a media catalog was canceled.";
+            return;
+        }
+
+        if (Preferences.MediaCatalogs.FirstOrDefault(item => CatalogRootEquals(item.RootPath, root)) is { } existing)
+        {
+            StatusMessage = $"'{existing.DisplayName}' is already a media catalog.";
+            return;
+        }
+
+        // A blank alias shows the folder name until the catalog is renamed.
+        var catalog = new MediaCatalog { Alias = "", RootPath = NormalizeCatalogRootPath(root) };
+        Preferences.MediaCatalogs.Add(catalog);
+        _ = _preferencesService.SavePreferencesAsync(Preferences);
+        RefreshMediaCatalogs();
+        StatusMessage = $"Added media catalog '{catalog.DisplayName}'.";
+    }
+
+    /// <summary>
+    /// Opens the name dialog in create-folder mode; ConfirmRenameMedia then calls
+    /// ConfirmCreateMediaFolder.
+    /// </summary>
+    private void CreateMediaFolder()
+    {
+        _renamingMediaAsset = null;
+        _renamingMediaFolder = null;
+        _renamingMediaCatalog = null;
+        _isCreatingMediaFolder = true;
+        MediaRenameTitle = "New folder";
+        MediaRenameText = string.Empty;
+        IsRenameMediaDialogOpen = true;
+        StatusMessage = string.IsNullOrWhiteSpace(MediaFolderFilter)
+            ? "Name the new folder."
+            : $"Name the new folder in {DisplayMediaFolderPath(MediaFolderFilter)}.";
+    }
+
+    /// <summary>
+    /// Creates the folder under the open folder of the current scope. Returns false, leaving the
+    /// dialog open, when the name is empty, reserved or already taken there.
+    /// </summary>
+    private bool ConfirmCreateMediaFolder(string name)
+    {
+        var folderName = NormalizeMediaFolderName(name);
+        if (string.IsNullOrWhiteSpace(folderName) ||
+            folderName.Equals("All", StringComparison.OrdinalIgnoreCase))
+        {
+            StatusMessage = "Folder name is invalid or reserved.";
+            return false;
+        }
+
+        var target = CombineMediaFolderPath(MediaFolderFilter, folderName);
+        var folders = IsGlobalMediaScope ? Preferences.GlobalMediaFolders : Project.Settings.Workspace.MediaFolders;
+        if (ActiveMediaAssets().Select(asset => asset.Folder).Concat(folders)
+            .Any(item => IsMediaFolderOrChild(item ?? "", target)))
+        {
+            StatusMessage = $"Folder '{folderName}' already exists here.";
+            return false;
+        }
+
+        folders.Add(target);
+        if (IsGlobalMediaScope)
+        {
+            _ = _preferencesService.SavePreferencesAsync(Preferences);
+        }
+
+        RefreshMediaSearch();
+        StatusMessage = $"Created folder {DisplayMediaFolderPath(target)}.";
+        return true;
+    }
+
+    private void NavigateMediaFolderUp()
+    {
+        MediaFolderFilter = ParentMediaFolderPath(MediaFolderFilter);
+        StatusMessage = string.IsNullOrWhiteSpace(MediaFolderFilter)
+            ? "Media folder: root."
+            : $"Media folder: {DisplayMediaFolderPath(MediaFolderFilter)}.";
+    }
+
+    private void MoveMediaToActiveFolder(object? parameter)
+    {
+        if (parameter is not MediaAsset asset)
+        {
+            return;
+        }
+
+        _mediaLibrary.SetFolder(asset, MediaFolderFilter);
+        // A global asset carries its project copies along and is saved with the preferences.
+        if (Preferences.GlobalMediaAssets.Contains(asset))
+        {
+            UpdateProjectGlobalMediaReferencesFolder(asset.Id, MediaFolderFilter);
+            _ = _preferencesService.SavePreferencesAsync(Preferences);
+        }
+
+        RefreshMediaSearch();
+        StatusMessage = string.IsNullOrWhiteSpace(MediaFolderFilter)
+            ? $"Moved {asset.Name} to the root folder."
+            : $"Moved {asset.Name} to {DisplayMediaFolderPath(MediaFolderFilter)}.";
+    }
+
+    /// <summary>
+    /// Only assets of the library the browser shows can be cut, so a paste never crosses scopes.
+    /// </summary>
+    private bool IsActiveMediaAsset(MediaAsset media) => ActiveMediaAssets().Contains(media);
+
+    private void CutMedia(object? parameter)
+    {
+        if (parameter is not MediaAsset asset || !IsActiveMediaAsset(asset))
+        {
+            return;
+        }
+
+        _mediaClipboardAsset = asset;
+        RaiseMediaAssetCommandStateChanged();
+        StatusMessage = $"Cut {asset.Name}. Open a folder and paste it there.";
+    }
+
+    private bool CanPasteMediaIntoFolder(object? parameter) =>
+        _mediaClipboardAsset is not null && IsActiveMediaAsset(_mediaClipboardAsset);
+
+    /// <summary>
+    /// Moves the cut asset into the folder of a browser folder item, a folder path, or (without a
+    /// parameter) the open folder, and ends the cut.
+    /// </summary>
+    private void PasteMediaIntoFolder(object? parameter)
+    {
+        if (!CanPasteMediaIntoFolder(parameter))
+        {
+            return;
+        }
+
+        var asset = _mediaClipboardAsset;
+        var folder = parameter switch
+        {
+            MediaBrowserItemViewModel item => item.FolderTarget,
+            string path => NormalizeMediaFolderPath(path),
+            _ => MediaFolderFilter
+        };
+        _mediaLibrary.SetFolder(asset, folder);
+        if (Preferences.GlobalMediaAssets.Contains(asset))
+        {
+            UpdateProjectGlobalMediaReferencesFolder(asset.Id, folder);
+            _ = _preferencesService.SavePreferencesAsync(Preferences);
+        }
+
+        _mediaClipboardAsset = null;
+        RefreshMediaSearch();
+        RaiseMediaAssetCommandStateChanged();
+        StatusMessage = string.IsNullOrWhiteSpace(folder)
+            ? $"Moved {asset.Name} to the root folder."
+            : $"Moved {asset.Name} to {DisplayMediaFolderPath(folder)}.";
+    }
+
+    /// <summary>
+    /// The media preview shows images, videos and audio whose file is on disk and whose
+    /// generation has finished.
+    /// </summary>
+    private bool CanPreviewMediaAsset(MediaAsset media) =>
+        media.Kind is AssetKind.Image or AssetKind.Video or AssetKind.Audio
+        && !string.IsNullOrWhiteSpace(media.SourcePath)
+        && IsMediaAssetReadyForCanvas(media)
+        && ResolvePlayableMediaPath(media) is not null;
+
+    private void PreviewMediaAsset(object? parameter)
+    {
+        if (parameter is not MediaAsset asset || !CanPreviewMediaAsset(asset))
+        {
+            return;
+        }
+
+        AiProjectPreviewAsset = asset;
+        StatusMessage = "Previewing " + asset.Name + ".";
+    }
+
+    private bool CanCopyMediaPath(MediaAsset media) => ResolvePlayableMediaPath(media) is not null;
+
+    private void CopyMediaPath(object? parameter)
+    {
+        if (parameter is not MediaAsset asset || ResolvePlayableMediaPath(asset) is not { } path)
+        {
+            return;
+        }
+
+        CopyTextToClipboard(path, $"the path of {asset.Name}");
+    }
+
+    private void CopyTextToClipboard(string text, string label)
+    {
+        try
+        {
+            // The clipboard can be held by another process or unavailable on this thread; both
+            // cases only change the status message.
+            System.Windows.Clipboard.SetText(text);
+            StatusMessage = $"Copied {label} to the clipboard.";
+        }
+        catch (Exception exception) when (exception is ExternalException or InvalidOperationException)
+        {
+            StatusMessage = $"Could not copy {label} to the clipboard.";
+        }
+    }
+
+    /// <summary>
+    /// Finds the generation provider whose status key the asset carries, with that status.
+    /// Assets that were imported rather than generated have none.
+    /// </summary>
+    private static bool TryGetGeneratedMediaStatus(
+        MediaAsset asset,
+        [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out GeneratedMediaStatusDefinition? provider,
+        out string status)
+    {
+        foreach (var definition in GeneratedMediaStatusDefinitions)
+        {
+            if (asset.Metadata.TryGetValue(definition.StatusKey, out var value) && !string.IsNullOrWhiteSpace(value))
+            {
+                provider = definition;
+                status = value.Trim();
+                return true;
+            }
+        }
+
+        provider = null;
+        status = "";
+        return false;
+    }
+
+    /// <summary>
+    /// Imported media is always ready; generated media only once its provider status is "ready".
+    /// </summary>
+    private static bool IsMediaAssetReadyForCanvas(MediaAsset asset) =>
+        !TryGetGeneratedMediaStatus(asset, out _, out var status)
+        || status.Equals("ready", StringComparison.OrdinalIgnoreCase);
+
+    private static string MediaAssetNotReadyMessage(MediaAsset asset)
+    {
+        if (!TryGetGeneratedMediaStatus(asset, out var provider, out var status))
+        {
+            return $"{asset.Name} is ready.";
+        }
+
+        return status.Equals("failed", StringComparison.OrdinalIgnoreCase)
+            ? $"{ProviderNeutralMediaTitle(asset.Name)} failed in the {provider.ProviderName.ToLowerInvariant()}; open its error for details."
+            : $"{ProviderNeutralMediaTitle(asset.Name)} is not ready yet ({status.ToLowerInvariant()}).";
+    }
+
+    /// <summary>
+    /// Shows a media name without the generation service's brand: provider names become "AI".
+    /// A blank name reads "Generated media".
+    /// </summary>
+    private static string ProviderNeutralMediaTitle(string? name)
+    {
+        if (string.IsNullOrWhiteSpace(name))
+        {
+            return "Generated media";
+        }
+
+        var neutral = System.Text.RegularExpressions.Regex.Replace(
+            name,
+            @"\b(Google\s+Veo|Veo|Gemini|ModelsLab|Fish\s*Audio|Suno(API)?|DeepSeek)\b",
+            "AI",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        // "Suno AI music" would otherwise read "AI AI music".
+        neutral = System.Text.RegularExpressions.Regex.Replace(neutral, @"\bAI(\s+AI\b)+", "AI");
+        return System.Text.RegularExpressions.Regex.Replace(neutral, @"\s{2,}", " ").Trim();
+    }
+
+    /// <summary>
+    /// Re-queries the commands whose availability follows an asset's generation state, the media
+    /// scope or the cut asset.
+    /// </summary>
+    private void RaiseMediaAssetCommandStateChanged()
+    {
+        (AddSelectedMediaToCanvasCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (PreviewMediaAssetCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (CopyMediaPathCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (CutMediaCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (PasteMediaIntoFolderCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (RetryGoogleVeoMediaCommand as RelayCommand)?.RaiseCanExecuteChanged();
+    }
+
+    /// <summary>
+    /// Folder paths use "/" between segments with no empty segments and no outer slashes; "\" is
+    /// accepted. Blank input gives "" (the root).
+    /// </summary>
+    private static string NormalizeMediaFolderPath(string? path)
+    {
+        return string.Join('/', (path ?? "").Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+    }
+
+    /// <summary>
+    /// A folder name is one segment: separators split it into words joined by spaces.
+    /// </summary>
+    private static string NormalizeMediaFolderName(string name)
+    {
+        return string.Join(' ', name.Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+    }
+
+    /// <summary>
+    /// "a/b/c" gives "a/b"; a top-level folder gives "" (the root).
+    /// </summary>
+    private static string ParentMediaFolderPath(string path)
+    {
+        var normalized = NormalizeMediaFolderPath(path);
+        var slash = normalized.LastIndexOf('/');
+        return slash < 0 ? "" : normalized[..slash];
+    }
+
+    private static string CombineMediaFolderPath(string parent, string name)
+    {
+        return NormalizeMediaFolderPath(parent + "/" + name);
+    }
+
+    /// <summary>
+    /// "a/b" reads "a / b".
+    /// </summary>
+    private static string DisplayMediaFolderPath(string path)
+    {
+        return string.Join(" / ", NormalizeMediaFolderPath(path).Split('/'));
+    }
 }

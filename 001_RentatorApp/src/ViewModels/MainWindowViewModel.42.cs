@@ -76,6 +76,73 @@ public sealed partial class MainWindowViewModel : ObservableObject
         StatusMessage = $"Rejected {request.Tool} preview without changing project assets.";
     }
 
+    /// <summary>
+    /// Previews generated asset helpers for the AI prompt. With AI tools turned off the request is
+    /// the manual fallback; a refusal (budget) is shown as the status.
+    /// </summary>
+    private void PreviewAssetSuggestions()
+    {
+        try
+        {
+            AiAssistRequest request = Project.Settings.AiAssist.IsEnabled
+                ? _aiTools.CreatePreviewRequest(Project, AiToolKind.AssetSuggestions, AiPrompt ?? "")
+                : _aiTools.CreateDisabledFallbackRequest(Project, AiToolKind.AssetSuggestions, AiPrompt ?? "");
+            RefreshCollections();
+            StatusMessage = $"Asset suggestions preview ({request.AssetProposals.Count} proposal(s)): {request.CostEstimateMessage}";
+        }
+        catch (InvalidOperationException ex)
+        {
+            StatusMessage = ex.Message;
+        }
+    }
+
+    /// <summary>
+    /// Previews a non-destructive cleanup of the selected layer's image; without a selected image
+    /// the service picks the first image asset when the preview is accepted.
+    /// </summary>
+    private void PreviewImageCleanup()
+    {
+        try
+        {
+            AiAssistRequest request = Project.Settings.AiAssist.IsEnabled
+                ? _aiTools.CreatePreviewRequest(Project, AiToolKind.ImageCleanup, AiPrompt ?? "", SelectedLayer?.AssetId)
+                : _aiTools.CreateDisabledFallbackRequest(Project, AiToolKind.ImageCleanup, AiPrompt ?? "");
+            RefreshCollections();
+            StatusMessage = $"Image cleanup preview: {request.CostEstimateMessage}";
+        }
+        catch (InvalidOperationException ex)
+        {
+            StatusMessage = ex.Message;
+        }
+    }
+
+    /// <summary>
+    /// Background removal needs a source: the project asset shown by the selected layer.
+    /// </summary>
+    private void RunBackgroundRemoval()
+    {
+        var source = Project.MediaAssets.FirstOrDefault(item =>
+            string.Equals(item.Id, SelectedLayer?.AssetId, StringComparison.OrdinalIgnoreCase));
+        if (source is null || source.Kind == AssetKind.Audio)
+        {
+            StatusMessage = "Select an image or video layer to remove its background.";
+            return;
+        }
+
+        try
+        {
+            AiAssistRequest request = Project.Settings.AiAssist.IsEnabled
+                ? _aiTools.CreatePreviewRequest(Project, AiToolKind.BackgroundRemoval, AiPrompt ?? "", source.Id)
+                : _aiTools.CreateDisabledFallbackRequest(Project, AiToolKind.BackgroundRemoval, AiPrompt ?? "");
+            RefreshCollections();
+            StatusMessage = $"Background removal preview for {source.Name}: {request.CostEstimateMessage}";
+        }
+        catch (InvalidOperationException ex)
+        {
+            StatusMessage = ex.Message;
+        }
+    }
+
     private void CreateSocialVariant()
     {
         // Prefers the project's own "social-9x16" preset and otherwise takes index 1 of the

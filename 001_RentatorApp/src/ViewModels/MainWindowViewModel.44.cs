@@ -397,4 +397,62 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         Replace(AiProjectSceneVoiceOptions, options);
     }
+
+    /// <summary>
+    /// One preview per audio clip under the playhead on an unmuted track, in track order. The
+    /// media position follows the same rule as the layer previews (in point plus local time
+    /// scaled by speed, held at the out point), and the volume is the clip volume times the
+    /// asset's audio state volume, as in the export mix.
+    /// </summary>
+    private IEnumerable<AudioPlaybackPreviewViewModel> BuildAudioPlaybackPreviews()
+    {
+        var currentTime = Project.TimelineState.CurrentTime;
+        foreach (var track in Project.TimelineTracks.Where(track => !track.IsMuted))
+        {
+            foreach (var clip in track.Clips.Where(IsClipInActiveGroupScope)
+                         .Where(clip => clip.Start <= currentTime && currentTime < clip.Start + clip.Duration))
+            {
+                if (ResolveMediaAsset(clip.AssetId) is not { Kind: AssetKind.Audio } asset ||
+                    ResolvePlayableMediaPath(asset) is not { } mediaPath)
+                    continue;
+
+                var speed = Math.Clamp(clip.Speed, 0.01d, 16d);
+                var position = clip.InPoint + TimeSpan.FromTicks((long)((currentTime - clip.Start).Ticks * speed));
+                if (clip.OutPoint > clip.InPoint && position > clip.OutPoint)
+                    position = clip.OutPoint;
+                var volume = Math.Clamp(clip.Volume, 0d, 1d);
+                if (Project.AudioClips.FirstOrDefault(state => string.Equals(state.SourceAssetId, asset.Id, StringComparison.OrdinalIgnoreCase)) is { } audioState)
+                    volume *= Math.Clamp(audioState.Volume, 0d, 1d);
+                yield return new AudioPlaybackPreviewViewModel(
+                    clip.Id,
+                    ResolvePlayableAudioPath(asset, mediaPath),
+                    position,
+                    volume,
+                    speed,
+                    IsTimelinePlaying);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Generated assets keep a provider-neutral name in the library, so a name that carries a
+    /// generation service's brand is rewritten once. Imported media keeps its file name.
+    /// </summary>
+    private static void NormalizeGeneratedMediaDisplayName(MediaAsset asset)
+    {
+        if (!TryGetGeneratedMediaStatus(asset, out _, out _))
+            return;
+
+        var neutral = ProviderNeutralMediaTitle(asset.Name);
+        if (!string.Equals(neutral, asset.Name, StringComparison.Ordinal))
+            asset.Name = neutral;
+    }
+
+    /// <summary>
+    /// The AI project's speaker is the narration voice it currently uses (the plan's primary voice
+    /// once the plan has one).
+    /// </summary>
+    private bool VoiceMatchesAiProjectSpeaker(GlobalVoiceProfile voice) =>
+        !string.IsNullOrWhiteSpace(AiProjectAudioModelId)
+        && voice.VoiceId.Equals(AiProjectAudioModelId, StringComparison.OrdinalIgnoreCase);
 }

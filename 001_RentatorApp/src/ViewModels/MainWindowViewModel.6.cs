@@ -1110,4 +1110,17 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     public string CaptionSynchronizationPlaybackButtonText =>
         IsCaptionSynchronizationPlaying ? "Pause" : "Play";
+
+    /// <summary>
+    /// Re-queries the voice library and voice preview commands, whose availability follows the
+    /// add dialog, the preview text dialog and a running preview.
+    /// </summary>
+    private void RaiseVoiceLibraryCommandStateChanged()
+    {
+        (ConfirmVoiceLibraryAddCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+        (PlayVoiceLibraryPreviewCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+        (RegenerateVoiceLibraryPreviewCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (ConfirmVoicePreviewTextCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+        (PlayAiProjectPlanVoicePreviewCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+    }
 }
