@@ -191,7 +191,7 @@ public sealed class ProviderCredentialReferenceService
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         }
 
-        var plaintext = ProtectedData.Unprotect(await File.ReadAllBytesAsync(_storePath), Entropy, DataProtectionScope.CurrentUser);
+        var plaintext = ProtectedData.Unprotect(await File.ReadAllBytesAsync(_storePath).ConfigureAwait(false), Entropy, DataProtectionScope.CurrentUser);
         return new Dictionary<string, string>(
             JsonSerializer.Deserialize<Dictionary<string, string>>(plaintext, JsonOptions) ?? [],
             StringComparer.OrdinalIgnoreCase);
