@@ -8,6 +8,7 @@ using NAudio.Wave;
 using Rentator.App.Infrastructure;
 using Rentator.App.Services;
 using Rentator.Core.Studio;
+using Rentator.Persistence.Projects;
 using Rentator.Rendering.Preview;
 
 namespace Rentator.App.ViewModels;
@@ -349,23 +350,79 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        await RunBusyAsync($"Creating {workflow.Title} sample", async () =>
-        {
-            // The sample file is placed next to the current project folder, in its parent
-            // directory, and named after the workflow title.
-            string samplePath = Path.Combine(Path.GetDirectoryName(ProjectFolder)!, $"{workflow.Title}.xzyns");
-            StudioProject sample = SampleProjectFactory.CreateSampleProject(workflow);
-            sample.History.Add($"{DateTimeOffset.UtcNow:O}\tSample\tCreated {workflow.Title} from onboarding sample workflow.");
-            // The sample is saved before it replaces Project, so _projectLocation points at the
-            // new file; if the save throws, the current project stays loaded.
-            _projectLocation = await _projectStorage.SaveAsAsync(sample, samplePath);
-            Project = sample;
-            // The sample id is recorded as a completed step; a repeated sample keeps one entry.
-            OnboardingWorkflow.CompleteStep(OnboardingState, workflow.Id);
-            await _preferencesService.SaveOnboardingAsync(OnboardingState);
-            RefreshCollections();
-            StatusMessage = $"Created sample project from {workflow.Title}.";
-        });
+        await RunBusyAsync($"Creating {workflow.Title} sample", () => CreateSampleProjectAsync(workflow));
+    }
+
+    private async Task CreateSampleProjectAsync(SampleWorkflow workflow)
+    {
+        var project = SampleProjectFactory.CreateSampleProject(workflow);
+        var safeName = FileNameSanitizer.Sanitize(project.Name);
+        // The folder name is suffixed with the first 8 characters of ProjectId, so ProjectId must
+        // have at least 8 characters. The suffix keeps two samples with the same name in separate
+        // folders.
+        var projectFolder = Path.Combine(_projectStorage.ProjectsRoot, $"{safeName}-{project.ProjectId.Substring(0, 8)}");
+        Directory.CreateDirectory(projectFolder);
+        Directory.CreateDirectory(Path.Combine(projectFolder, "Media"));
+        Directory.CreateDirectory(Path.Combine(projectFolder, "Exports"));
+        Directory.CreateDirectory(Path.Combine(projectFolder, "Snapshots"));
+        Directory.CreateDirectory(Path.Combine(projectFolder, "Waveforms"));
+        Directory.CreateDirectory(Path.Combine(projectFolder, "PreviewCache"));
+        Directory.CreateDirectory(Path.Combine(projectFolder, "Packages"));
+        var projectPath = Path.Combine(projectFolder, $"{safeName}.xzynproj");
+        // The location is set before Project is assigned, so anything reacting to the project
+        // change already sees the new folder.
+        _projectLocation = new ProjectLocation(project, projectPath, projectFolder);
+        Project = project;
+        AiProjectPlan = null;
+        ApplyPreferencesToProject();
+        ProjectFactory.SeedEditorCatalogs(Project);
+        EnsureCaptionDocument();
+        // The first save creates the project file before the workspace defaults, package
+        // registration and render queue use the folder.
+        await _projectStorage.SaveAsync(Project, projectPath);
+
+        _workspace.EnsureDefaults(Project);
+        _packageLibrary.RegisterPackage(Project, AssetPackageCatalog.BundledSample());
+        var exportProfile = Project.ExportProfiles.FirstOrDefault(item => item.Id == workflow.ExportProfileId)
+            ?? Project.ExportProfiles.FirstOrDefault()
+            ?? ExportProfileCatalog.Defaults()[0];
+        // The queue is cleared so that the single sample export is the only queued item.
+        Project.RenderQueue.Clear();
+        var queuedItems = _renderQueue.EnqueueBatch(Project, [exportProfile], Path.Combine(ProjectFolder, "Exports"));
+        // The queue is processed to completion before the output path is read. This means a
+        // completed item can be found below.
+        await _renderQueue.ProcessSequentiallyAsync(Project, null, CancellationToken.None, ProjectFolder);
+
+        // The first queued item's path is preferred. Otherwise the last completed item's path is
+        // used, and if neither exists the path is an empty string.
+        SampleOutputPath = queuedItems.FirstOrDefault()?.OutputPath
+            ?? Project.RenderQueue.LastOrDefault(item => item.Status == RenderQueueStatus.Completed)?.OutputPath
+            ?? string.Empty;
+        OnboardingState.LastSampleWorkflowId = workflow.Id;
+        OnboardingWorkflow.CompleteStep(OnboardingState, "choose-sample");
+        OnboardingWorkflow.CompleteStep(OnboardingState, "queue-export");
+        await _preferencesService.SaveOnboardingAsync(OnboardingState);
+        // This second save persists the render queue results and the output path produced after
+        // the first save.
+        await _projectStorage.SaveAsync(Project, projectPath);
+        await _desktopDiagnostics.WriteLogAsync(
+            "Info",
+            "Onboarding",
+            "Sample project created",
+            new Dictionary<string, string>
+            {
+                ["workflowId"] = workflow.Id,
+                ["projectId"] = Project.ProjectId,
+                ["sampleOutputPath"] = SampleOutputPath
+            });
+
+        OnPropertyChanged(nameof(ProjectPath));
+        OnPropertyChanged(nameof(ActiveMediaPreviewRoot));
+        OnPropertyChanged(nameof(OnboardingProgressLabel));
+        OnPropertyChanged(nameof(ShowOnboarding));
+        ActivateEditorWorkspace();
+        RefreshCollections();
+        StatusMessage = $"Created sample '{workflow.Title}' and wrote a deterministic local export artifact.";
     }
 
     private async Task CompleteOnboardingStepAsync(object? parameter)
