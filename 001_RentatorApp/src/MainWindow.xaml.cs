@@ -64,11 +64,15 @@ public partial class MainWindow : Window
     /// <summary>Completes once the view model is initialized and the window has laid out.</summary>
     public Task Ready => _ready.Task;
 
-    /// <summary>Saves the panel sizes (and the project autosave) through the view model.</summary>
+    /// <summary>
+    /// Saves the panel sizes (and the project autosave) through the view model. The sizes are the
+    /// definitions' pixel lengths (the splitters keep them in pixels): while Home hides the editor its
+    /// actual sizes are 0 (never laid out since launch) or those of its last layout.
+    /// </summary>
     public Task SaveLayoutAsync() => ViewModel.SaveLayoutAsync(
-        AssetColumn.ActualWidth,
-        ViewModel.IsInspectorOpen ? InspectorColumn.ActualWidth : _inspectorWidth,
-        TimelineRow.ActualHeight);
+        AssetColumn.Width.Value,
+        ViewModel.IsInspectorOpen ? InspectorColumn.Width.Value : _inspectorWidth,
+        TimelineRow.Height.Value);
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
@@ -139,9 +143,9 @@ public partial class MainWindow : Window
         }
         else
         {
-            if (InspectorColumn.ActualWidth > 0)
+            if (InspectorColumn.Width.Value > 0)
             {
-                _inspectorWidth = InspectorColumn.ActualWidth;
+                _inspectorWidth = InspectorColumn.Width.Value;
             }
 
             InspectorColumn.Width = new GridLength(0);

@@ -39,10 +39,10 @@ public partial class RentatorApplication : Application
         {
             // A WinExe has no console of its own: the report paths go to the console that started it.
             AttachConsole(AttachParentProcess);
-            Services = new RentatorServices(appDataRoot, null, null);
             int exitCode;
             try
             {
+                Services = new RentatorServices(appDataRoot, null, null);
                 exitCode = await VisualQaRunner.RunAsync(e.Args);
             }
             catch (Exception ex)
@@ -83,20 +83,22 @@ public partial class RentatorApplication : Application
             session = signIn.Session;
         }
 
-        Services = new RentatorServices(appDataRoot, portal, session);
-        var window = new MainWindow();
-        MainWindow = window;
-        window.Closing += OnMainWindowClosing;
-        window.Show();
+        MainWindow? window = null;
         try
         {
+            // A failure here (the services, the window's XAML or view model, or its initialization) is shown, not lost in async void.
+            Services = new RentatorServices(appDataRoot, portal, session);
+            window = new MainWindow();
+            MainWindow = window;
+            window.Closing += OnMainWindowClosing;
+            window.Show();
             await window.Ready;
         }
         catch (Exception ex)
         {
             MessageBox.Show(ex.Message, "Rentator could not start", MessageBoxButton.OK, MessageBoxImage.Error);
             _closing = true;
-            window.Close();
+            window?.Close();
             portal.Dispose();
             Shutdown(1);
             return;
@@ -112,8 +114,16 @@ public partial class RentatorApplication : Application
 
         // The MCP server is available only inside the signed-in session.
         var mcpServer = new McpLocalServer(new McpTokenStore(appDataRoot), ModelingWorkspace.Service);
-        await mcpServer.StartAsync();
-        Properties[McpServerProperty] = mcpServer;
+        try
+        {
+            await mcpServer.StartAsync();
+            Properties[McpServerProperty] = mcpServer;
+        }
+        catch (Exception ex)
+        {
+            // The editor runs on without it; its MCP connection command then says the server is unavailable.
+            MessageBox.Show(window, "The local MCP server could not start: " + ex.Message, "Rentator", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async void OnMainWindowClosing(object? sender, System.ComponentModel.CancelEventArgs e)
