@@ -100,14 +100,14 @@ public sealed class DesktopVideoRenderService
         }
     }
 
-    /// <summary>The audible clips of unmuted audio tracks whose source file exists.</summary>
+    /// <summary>The audible clips of unmuted audio tracks whose file exists: the source, else the project copy.</summary>
     private static List<(string Path, TimeSpan Start, TimeSpan InPoint, TimeSpan Duration, double Speed, double Volume)> AudioSources(StudioProject project, string projectFolder) =>
         project.TimelineTracks
             .Where(track => track.Kind == TrackKind.Audio && !track.IsMuted)
             .SelectMany(track => track.Clips)
             .Select(clip => (Clip: clip, Asset: project.MediaAssets.FirstOrDefault(asset => asset.Id == clip.AssetId)))
             .Where(item => item.Asset is not null && item.Clip.Volume > 0 && item.Clip.Duration > TimeSpan.Zero)
-            .Select(item => (Path: Path.IsPathRooted(item.Asset!.SourcePath) ? item.Asset.SourcePath : Path.Combine(projectFolder, item.Asset.SourcePath), item.Clip))
+            .Select(item => (Path: File.Exists(item.Asset!.SourcePath) ? item.Asset.SourcePath : Path.Combine(projectFolder, item.Asset.ProjectRelativePath.Replace('/', Path.DirectorySeparatorChar)), item.Clip))
             .Where(item => File.Exists(item.Path))
             .Select(item => (item.Path, item.Clip.Start, item.Clip.InPoint, item.Clip.Duration, item.Clip.Speed <= 0 ? 1 : item.Clip.Speed, item.Clip.Volume))
             .ToList();
