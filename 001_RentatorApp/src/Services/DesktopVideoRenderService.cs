@@ -50,7 +50,9 @@ public sealed class DesktopVideoRenderService
             for (var frame = 0; frame < frameCount; frame++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                await input.WriteAsync(GlslTransitionExportCompositor.RenderFrame(project, plan, frame / (double)fps), cancellationToken);
+                var time = frame / (double)fps;
+                // Frames are composited off the caller's thread, so the window stays responsive while it exports.
+                await input.WriteAsync(await Task.Run(() => GlslTransitionExportCompositor.RenderFrame(project, plan, time), cancellationToken), cancellationToken);
                 progress?.Report((frame + 1d) / frameCount);
             }
         }, cancellationToken);
@@ -105,11 +107,13 @@ public sealed class DesktopVideoRenderService
         project.TimelineTracks
             .Where(track => track.Kind == TrackKind.Audio && !track.IsMuted)
             .SelectMany(track => track.Clips)
-            .Select(clip => (Clip: clip, Asset: project.MediaAssets.FirstOrDefault(asset => asset.Id == clip.AssetId)))
+            .Select(clip => (Clip: clip, Asset: project.MediaAssets.FirstOrDefault(asset => asset.Id.Equals(clip.AssetId, StringComparison.OrdinalIgnoreCase))))
             .Where(item => item.Asset is not null && item.Clip.Volume > 0 && item.Clip.Duration > TimeSpan.Zero)
             .Select(item => (Path: File.Exists(item.Asset!.SourcePath) ? item.Asset.SourcePath : Path.Combine(projectFolder, item.Asset.ProjectRelativePath.Replace('/', Path.DirectorySeparatorChar)), item.Clip))
             .Where(item => File.Exists(item.Path))
-            .Select(item => (item.Path, item.Clip.Start, item.Clip.InPoint, item.Clip.Duration, item.Clip.Speed <= 0 ? 1 : item.Clip.Speed, item.Clip.Volume))
+            .Select(item => (item.Path, item.Clip.Start, item.Clip.InPoint, item.Clip.Duration, item.Clip.Speed <= 0 ? 1 : item.Clip.Speed,
+                // The clip volume times the asset's audio state volume, each clamped to 0-1, as the audio export mixes them.
+                Math.Clamp(item.Clip.Volume, 0, 1) * Math.Clamp(project.AudioClips.FirstOrDefault(state => item.Clip.AssetId!.Equals(state.SourceAssetId, StringComparison.OrdinalIgnoreCase))?.Volume ?? 1, 0, 1)))
             .ToList();
 }
 
