@@ -115,49 +115,26 @@ public sealed class BackgroundRenderQueueService
         var target = plan.Format == ExportFormat.PngSequence ? Path.Combine(item.OutputPath, "frame_%05d.png") : item.OutputPath;
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
-        var startInfo = new ProcessStartInfo
-        {
-            FileName = MediaLibraryService.ResolveFfmpegPath(),
-            UseShellExecute = false,
-            RedirectStandardInput = true,
-            RedirectStandardError = true,
-            CreateNoWindow = true
-        };
-        foreach (var argument in FfmpegArguments(plan, target))
-        {
-            startInfo.ArgumentList.Add(argument);
-        }
-
-        using var ffmpeg = Process.Start(startInfo) ?? throw new InvalidOperationException("FFmpeg could not be started.");
-        var errorTask = ffmpeg.StandardError.ReadToEndAsync(CancellationToken.None);
         var stopwatch = Stopwatch.StartNew();
         try
         {
-            var frames = ffmpeg.StandardInput.BaseStream;
-            for (var frame = 0; frame < item.TotalFrames; frame++)
+            await DesktopVideoRenderService.RunFfmpegAsync(FfmpegArguments(plan, target), async frames =>
             {
-                cancellationToken.ThrowIfCancellationRequested();
-                var pixels = GlslTransitionExportCompositor.RenderFrame(project, plan, frame / (double)plan.FramesPerSecond);
-                await frames.WriteAsync(pixels, cancellationToken);
-                item.FramesRendered = frame + 1;
-                item.Progress = item.FramesRendered / (double)item.TotalFrames;
-                item.EstimatedRemaining = TimeSpan.FromTicks(stopwatch.Elapsed.Ticks / item.FramesRendered * (item.TotalFrames - item.FramesRendered));
-                progress?.Report(item);
-            }
-
-            frames.Close();
-            await ffmpeg.WaitForExitAsync(cancellationToken);
+                for (var frame = 0; frame < item.TotalFrames; frame++)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    var time = frame / (double)plan.FramesPerSecond;
+                    await frames.WriteAsync(await Task.Run(() => GlslTransitionExportCompositor.RenderFrame(project, plan, time), cancellationToken), cancellationToken);
+                    item.FramesRendered = frame + 1;
+                    item.Progress = item.FramesRendered / (double)item.TotalFrames;
+                    item.EstimatedRemaining = TimeSpan.FromTicks(stopwatch.Elapsed.Ticks / item.FramesRendered * (item.TotalFrames - item.FramesRendered));
+                    progress?.Report(item);
+                }
+            }, cancellationToken);
         }
-        catch (OperationCanceledException)
+        catch (InvalidOperationException exception)
         {
-            ffmpeg.Kill(entireProcessTree: true);
-            throw;
-        }
-
-        var error = await errorTask;
-        if (ffmpeg.ExitCode != 0)
-        {
-            Finish(project, item, RenderQueueStatus.Failed, [.. plan.Diagnostics, "FFmpeg failed: " + error.Trim()]);
+            Finish(project, item, RenderQueueStatus.Failed, [.. plan.Diagnostics, exception.Message]);
             return;
         }
 

@@ -73,7 +73,8 @@ public sealed class DesktopVideoRenderService
             [.. plan.Diagnostics, $"Rendered the media layers at {rendered:0.###} s with the CPU compositor."]);
     }
 
-    private static async Task RunFfmpegAsync(IEnumerable<string> arguments, Func<Stream, Task> writeFrames, CancellationToken cancellationToken)
+    /// <summary>Runs FFmpeg with the arguments, feeds its standard input and throws with its message when it fails.</summary>
+    internal static async Task RunFfmpegAsync(IEnumerable<string> arguments, Func<Stream, Task> writeFrames, CancellationToken cancellationToken)
     {
         var startInfo = new ProcessStartInfo { FileName = MediaLibraryService.ResolveFfmpegPath(), UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true, CreateNoWindow = true };
         foreach (var argument in arguments)
@@ -98,7 +99,7 @@ public sealed class DesktopVideoRenderService
         var error = await errorTask;
         if (ffmpeg.ExitCode != 0)
         {
-            throw new InvalidOperationException("FFmpeg media render failed: " + error.Trim());
+            throw new InvalidOperationException("FFmpeg failed: " + error.Trim());
         }
     }
 
