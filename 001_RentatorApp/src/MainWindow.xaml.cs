@@ -53,6 +53,7 @@ public partial class MainWindow : Window
         DataContext = ViewModel;
         GenerateAiProjectButton.CommandParameter = new NavigationItemViewModel("Generate AI Project", "FaWandMagic", "Plan and generate a video project with AI");
         ViewModel.PropertyChanged += OnViewModelPropertyChanged;
+        ViewModel.LayoutApplied += (_, _) => ApplyLayout();
         ViewModel.TimelineTracks.CollectionChanged += (_, _) => ScheduleTimelineRender();
         _playbackTimer.Tick += OnPlaybackTick;
         Loaded += OnLoaded;
@@ -79,11 +80,7 @@ public partial class MainWindow : Window
         try
         {
             await ViewModel.InitializeAsync();
-            var layout = ViewModel.Project.Settings.Layout;
-            AssetColumn.Width = new GridLength(layout.LeftPanelWidth);
-            TimelineRow.Height = new GridLength(layout.TimelineHeight);
-            _inspectorWidth = layout.InspectorWidth;
-            ApplyInspectorState();
+            ApplyLayout();
             RenderTimeline();
             await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Loaded);
             _ready.TrySetResult();
@@ -130,6 +127,16 @@ public partial class MainWindow : Window
         {
             _playbackTimer.Stop();
         }
+    }
+
+    /// <summary>The project's layout on the panels: widths, timeline height and inspector state.</summary>
+    private void ApplyLayout()
+    {
+        var layout = ViewModel.Project.Settings.Layout;
+        AssetColumn.Width = new GridLength(layout.LeftPanelWidth);
+        TimelineRow.Height = new GridLength(layout.TimelineHeight);
+        _inspectorWidth = layout.InspectorWidth;
+        ApplyInspectorState();
     }
 
     private void ApplyInspectorState()

@@ -315,6 +315,7 @@ public sealed class ProjectStorageService
         });
 
         await SaveAsync(recovered, recoveryPath, cancellationToken);
+        await AddRecentAsync(recoveryPath, cancellationToken);
         return new ProjectLocation(recovered, recoveryPath, recoveryFolder);
     }
 
@@ -585,7 +586,7 @@ public sealed class ProjectStorageService
         }
     }
 
-    private async Task AddRecentAsync(string projectFilePath, CancellationToken cancellationToken)
+    public async Task AddRecentAsync(string projectFilePath, CancellationToken cancellationToken = default)
     {
         Directory.CreateDirectory(AppDataRoot);
         // The entry is removed and reinserted at the front, so the list holds no duplicates

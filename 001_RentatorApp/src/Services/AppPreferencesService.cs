@@ -37,10 +37,10 @@ public sealed class AppPreferencesService
 
     private string OnboardingPath => Path.Combine(AppDataRoot, "onboarding.json");
 
-    /// <summary>Fresh defaults when no preferences were saved yet.</summary>
+    /// <summary>The catalog's defaults (providers, shortcuts, folders under the root) when no preferences were saved yet.</summary>
     public async Task<AppPreferences> LoadPreferencesAsync(CancellationToken cancellationToken = default)
     {
-        return await ReadAsync<AppPreferences>(PreferencesPath, cancellationToken) ?? new AppPreferences();
+        return await ReadAsync<AppPreferences>(PreferencesPath, cancellationToken) ?? DesktopExperienceCatalog.DefaultPreferences(AppDataRoot);
     }
 
     public async Task SavePreferencesAsync(AppPreferences preferences, CancellationToken cancellationToken = default)

@@ -408,6 +408,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             _workspace.EnsureDefaults(Project);
             ProjectFactory.SeedEditorCatalogs(Project);
             EnsureCaptionDocument();
+            ActivateEditorWorkspace();
+            IsHomeVisible = false;
             DiagnoseProject();
             StatusMessage = $"Restored snapshot from {snapshot.CreatedAt:g}; current file was updated.";
         });
@@ -430,7 +432,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Project = _projectLocation.Project;
             RestoreAiProjectComposition();
             _workspace.EnsureDefaults(Project);
+            ActivateEditorWorkspace();
+            IsHomeVisible = false;
             DiagnoseProject();
+            await RefreshRecentProjectsAsync();
             StatusMessage = "Duplicated project into an independent local folder.";
             OnPropertyChanged(nameof(ProjectPath));
             OnPropertyChanged(nameof(ActiveMediaPreviewRoot));
@@ -454,7 +459,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             _workspace.EnsureDefaults(Project);
             ProjectFactory.SeedEditorCatalogs(Project);
             EnsureCaptionDocument();
+            ActivateEditorWorkspace();
+            IsHomeVisible = false;
             DiagnoseProject();
+            await RefreshRecentProjectsAsync();
             StatusMessage = "Recovered latest autosave into a new local project.";
             OnPropertyChanged(nameof(ProjectPath));
             OnPropertyChanged(nameof(ActiveMediaPreviewRoot));

@@ -461,6 +461,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Interval = TimeSpan.FromMilliseconds(35)
         };
         _captionSyncPlaybackTimer.Tick += CaptionSynchronizationPlaybackTimerTick;
+        _autosaveTimer.Tick += AutosaveTimerTick;
         // The default view is shared by every binding to CaptionSynchronizationTexts, so the
         // filter set below applies to all of them. The invert and clear selection commands
         // enumerate this view, so they only act on rows that pass the filter.
@@ -486,6 +487,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             new("Media catalogs", "FaFolder", "Global analyzed video moment catalogs"),
             new("Reveal / Conceal", "FaTransitions", "Reveal and conceal luma matte transitions"),
             new("Scenes", "FaTemplates", "Reusable groups and scene components"),
+            new("Quick tools", "FaBolt", "AI assist requests, canvas presets, batch export and workspace commands"),
+            new("Onboarding", "FaLightbulb", "Guided first steps and sample projects"),
             new("Voices", "FaAudio", "Manage global narration voices"),
             new("Settings", "FaSettings", "Preferences, privacy and providers")
         };

@@ -29,7 +29,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         else
         {
+            // A module is a panel of the editor, so choosing one from Home returns to the open project.
             ActiveModule = module;
+            IsHomeVisible = false;
             StatusMessage = module.Title + ": " + module.Description;
         }
     }

@@ -274,14 +274,25 @@ public sealed partial class MainWindowViewModel : ObservableObject
         StatusMessage = entry is null ? "Nothing to redo." : $"Redid {entry.Name}.";
     }
 
+    /// <summary>Raised when Project.Settings.Layout was replaced; the window re-applies its panel widths.</summary>
+    public event EventHandler? LayoutApplied;
+
     private void RunCommandPaletteAction(object? parameter)
     {
         // A non-string parameter falls back to the export navigation action.
         string actionId = parameter as string ?? "navigate.export";
+        var layout = Project.Settings.Layout;
         string result = _workspace.RunCommandPaletteAction(Project, actionId);
         // The palette action may switch modules through the layout settings; the current module is
         // kept if the stored name matches none.
         ActiveModule = FindModuleByTitleOrAlias(Project.Settings.Layout.ActiveModule) ?? ActiveModule;
+        // A replaced layout (workspace.reset) is applied: the inspector state here, the panel
+        // widths by the window (LayoutApplied).
+        if (!ReferenceEquals(layout, Project.Settings.Layout))
+        {
+            IsInspectorOpen = Project.Settings.Layout.IsInspectorOpen;
+            LayoutApplied?.Invoke(this, EventArgs.Empty);
+        }
         OnPropertyChanged(nameof(WorkspaceSummary));
         RefreshCollections();
         StatusMessage = result;
@@ -405,6 +416,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // This second save persists the render queue results and the output path produced after
         // the first save.
         await _projectStorage.SaveAsync(Project, projectPath);
+        await _projectStorage.AddRecentAsync(projectPath);
         await _desktopDiagnostics.WriteLogAsync(
             "Info",
             "Onboarding",
@@ -421,6 +433,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(OnboardingProgressLabel));
         OnPropertyChanged(nameof(ShowOnboarding));
         ActivateEditorWorkspace();
+        IsHomeVisible = false;
+        await RefreshRecentProjectsAsync();
         RefreshCollections();
         StatusMessage = $"Created sample '{workflow.Title}' and wrote a deterministic local export artifact.";
     }
@@ -464,6 +478,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             ApplyPreferencesToProject();
             PersistAiProjectComposition();
             await _preferencesService.SavePreferencesAsync(Preferences);
+            _autosaveTimer.Interval = TimeSpan.FromSeconds(Preferences.AutosaveIntervalSeconds);
             // A null path is passed through when the project has never been saved to a location.
             await _projectStorage.SaveAutosaveAsync(Project, _projectLocation?.ProjectFilePath);
             await _desktopDiagnostics.WriteLogAsync("Info", "Settings", "Preferences saved", new Dictionary<string, string>

@@ -452,6 +452,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         await RefreshRecentProjectsAsync();
         await RefreshPortalProjectsAsync();
         IsHomeVisible = true;
+        _autosaveTimer.Interval = TimeSpan.FromSeconds(Preferences.AutosaveIntervalSeconds);
+        _autosaveTimer.Start();
         RunFirstLaunchChecks();
         // The integrity check runs on the current project at startup; its result feeds
         // IntegrityReport.

@@ -486,7 +486,28 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     public void Dispose()
     {
+        _autosaveTimer.Stop();
         _timelineAudioPlayback.Dispose();
+    }
+
+    private async void AutosaveTimerTick(object? sender, EventArgs e)
+    {
+        // Only unsaved changes are autosaved, and never while a busy operation replaces or saves
+        // the project.
+        if (!Project.CommandHistory.IsDirty || IsBusy)
+        {
+            return;
+        }
+
+        try
+        {
+            PersistAiProjectComposition();
+            await _projectStorage.SaveAutosaveAsync(Project, _projectLocation?.ProjectFilePath);
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = "Autosave failed: " + ex.Message;
+        }
     }
 
     private async Task NewProjectAsync()
@@ -588,6 +609,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         await RunBusyAsync("Saving project", async () =>
         {
             PersistAiProjectComposition();
+            // The file holds the project as saved: no unsaved changes.
+            Project.CommandHistory.IsDirty = false;
             await _projectStorage.SaveAsync(Project, projectFilePath);
             GenerateProjectPreview(_projectLocation.ProjectFolder);
             await RefreshRecentProjectsAsync();
@@ -635,6 +658,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     OnPropertyChanged(nameof(ProjectName));
                 }
 
+                Project.CommandHistory.IsDirty = false;
                 var newLocation = sourceLocation is null
                     ? await _projectStorage.PromoteDraftAsync(Project, destination, ProjectFolder)
                     : await _projectStorage.SaveAsAsync(Project, destination, sourceLocation.ProjectFolder, sourceLocation.ProjectFilePath);

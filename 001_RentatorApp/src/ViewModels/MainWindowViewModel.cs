@@ -227,6 +227,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private readonly TimelineAudioPlaybackService _timelineAudioPlayback;
     /// <summary>Steps Caption Sync text and voice slices using the editor clock only during active playback.</summary>
     private readonly DispatcherTimer _captionSyncPlaybackTimer;
+    /// <summary>Autosaves a project with unsaved changes every Preferences.AutosaveIntervalSeconds, from startup to close.</summary>
+    private readonly DispatcherTimer _autosaveTimer = new(DispatcherPriority.Background);
     /// <summary>Currently durable local root, or null before first launch setup.</summary>
     private ProjectLocation _projectLocation;
     /// <summary>Backing field for ActiveModule.</summary>

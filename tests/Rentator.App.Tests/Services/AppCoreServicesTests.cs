@@ -72,9 +72,20 @@ public sealed class AppCoreServicesTests : IDisposable
         await service.SaveOnboardingAsync(onboarding);
 
         var loaded = await new AppPreferencesService(_root).LoadPreferencesAsync();
-        Assert.Equal(("Light", "fish-audio"), (loaded.Theme, loaded.Providers.Single().ProviderId));
+        Assert.Equal(("Light", "fish-audio"), (loaded.Theme, loaded.Providers.Last().ProviderId));
         Assert.DoesNotContain("typed-secret", File.ReadAllText(Path.Combine(_root, "preferences.json")));
         Assert.Equal(1, (await service.LoadOnboardingAsync()).Steps.Count(step => step.IsComplete));
+    }
+
+    [Fact]
+    public async Task Preferences_FromAnEmptyDataFolder_AreTheCatalogDefaults()
+    {
+        var loaded = await new AppPreferencesService(_root).LoadPreferencesAsync();
+
+        var defaults = DesktopExperienceCatalog.DefaultPreferences(_root);
+        Assert.Equal(defaults.Providers.Select(item => item.ProviderId), loaded.Providers.Select(item => item.ProviderId));
+        Assert.Equal(defaults.Shortcuts.Select(item => item.Gesture), loaded.Shortcuts.Select(item => item.Gesture));
+        Assert.Equal(Path.Combine(_root, "Projects"), loaded.Storage.ProjectsRoot);
     }
 
     [Fact]
