@@ -2,7 +2,7 @@ using Rentator.App.Services;
 
 namespace Rentator.App.Tests.Services;
 
-/// <summary>The emoji, effect and GLSL transition libraries: the packs the App ships and manifests written here.</summary>
+/// <summary>The emoji, effect, reveal and GLSL transition libraries: the packs the App ships and manifests written here.</summary>
 public sealed class BuiltInAssetLibraryTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("rentator-pack-").FullName;
@@ -35,6 +35,10 @@ public sealed class BuiltInAssetLibraryTests : IDisposable
         Assert.Equal(("Lines", 256, TimeSpan.FromSeconds(2)), (line.CategoryDisplayName, line.Width, line.Duration));
         Assert.True(File.Exists(line.VideoPath));
         Assert.Equal(["all", "overlays"], effects.GetBrowseCategories([line]).Select(category => category.Id));
+
+        var reveal = Assert.Single(new RevealTransitionLibraryService().Load(Shipped("reveal-transitions")));
+        Assert.Equal(("blank-matte", TimeSpan.FromSeconds(1), true), (reveal.Id, reveal.DefaultDuration, reveal.SupportsConceal));
+        Assert.True(File.Exists(reveal.VideoPath));
 
         var shaders = new TransitionShaderLibraryService().Load(Shipped("transitions-glsl"));
         Assert.Equal(8, shaders.Count);
