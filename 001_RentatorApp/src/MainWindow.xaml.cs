@@ -1,11 +1,14 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using Rentator.App.Infrastructure;
 using Rentator.App.ViewModels;
 using Rentator.Core.Studio;
 
@@ -21,6 +24,9 @@ public partial class MainWindow : Window
 {
     private const double RulerHeight = 24;
     private const double EdgeGrip = 8;
+    private static readonly TimelineFilmstripSourceConverter FilmstripSource = new();
+    private static readonly TimelinePreviewFrameBrushConverter PreviewFrameBrush = new();
+    private static readonly WaveformPeakHeightConverter WaveformPeakHeight = new();
 
     private readonly TaskCompletionSource _ready = new();
     private readonly DispatcherTimer _playbackTimer = new(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(1000.0 / 30) };
@@ -45,6 +51,10 @@ public partial class MainWindow : Window
     private int _timelineOriginalTrack;
     private int _timelineTargetTrack;
     private TimeSpan _originalStart, _originalDuration, _originalInPoint, _originalOutPoint;
+    // Timeline drag of a time key, a reveal/conceal band or a transition's length: called with the
+    // offset from the press, then once on release.
+    private Action<TimeSpan>? _timelineDragMove;
+    private Action? _timelineDragEnd;
 
     public MainWindow()
     {
@@ -236,19 +246,43 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Library items dragged from the Studio and Reveal panels (their item view models as the data)
-    /// are placed by id: emoji and effect videos centred on the drop point in canvas pixels at the
-    /// playhead, reveal packs on the selected clip.
+    /// Library items dragged onto the canvas are placed centred on the drop point in canvas pixels at
+    /// the playhead; a reveal pack goes on the clip at the playhead on the selected clip's track.
     /// </summary>
     private void OnCanvasDrop(object sender, DragEventArgs e)
     {
         var point = e.GetPosition(LayerItems);
-        e.Handled = e.Data.GetData(typeof(EmojiLottieAssetViewModel)) is EmojiLottieAssetViewModel emoji
-            ? ViewModel.TryAddEmojiLottieById(emoji.Id, null, point.X, point.Y)
-            : e.Data.GetData(typeof(EffectVideoAssetViewModel)) is EffectVideoAssetViewModel effect
-                ? ViewModel.TryAddEffectVideoById(effect.Id, null, point.X, point.Y)
-                : e.Data.GetData(typeof(RevealTransitionAssetViewModel)) is RevealTransitionAssetViewModel reveal
-                  && ViewModel.TryApplyRevealTransitionById(reveal.Id);
+        e.Handled = DropLibraryItem(e.Data, null, point.X, point.Y, null);
+    }
+
+    /// <summary>
+    /// Library items dragged onto the timeline are placed at the drop time on the lane under the
+    /// drop point (a reveal pack on the clip there).
+    /// </summary>
+    private void OnTimelineDrop(object sender, DragEventArgs e)
+    {
+        var position = e.GetPosition(TimelineCanvas);
+        e.Handled = DropLibraryItem(e.Data, TimeSpan.FromSeconds(Math.Max(0, position.X) / ViewModel.TimelinePixelsPerSecond), null, null,
+            ViewModel.TimelineTrackIndexFromY(position.Y - RulerHeight));
+    }
+
+    /// <summary>
+    /// Places a library item dragged from the Studio, Media, Scenes or Reveal panel (its item view
+    /// model, or the scene group itself, as the data) by id.
+    /// </summary>
+    private bool DropLibraryItem(IDataObject data, TimeSpan? start, double? x, double? y, int? track)
+    {
+        var formats = data.GetFormats();
+        return (formats.Length > 0 ? data.GetData(formats[0]) : null) switch
+        {
+            EmojiLottieAssetViewModel emoji => ViewModel.TryAddEmojiLottieById(emoji.Id, start, x, y, track),
+            EffectVideoAssetViewModel effect => ViewModel.TryAddEffectVideoById(effect.Id, start, x, y, track),
+            MediaBrowserItemViewModel { Asset: { } asset } => ViewModel.TryAddMediaAssetById(asset.Id, start, x, y, track),
+            ReusableGroupTemplate group => ViewModel.TryAddReusableGroupById(group.Id, start, x, y, track),
+            RevealTransitionAssetViewModel reveal => ViewModel.TryApplyRevealTransitionById(reveal.Id, start,
+                track ?? (ViewModel.SelectedClip is { } selected ? ViewModel.TrackIndexForClip(selected) : null)),
+            _ => false
+        };
     }
 
     // ---- Timeline ----
@@ -305,7 +339,7 @@ public partial class MainWindow : Window
                     Tag = clip,
                     Height = ViewModel.TimelineLaneHeight - 8,
                     BorderThickness = new Thickness(clip.IsSelected ? 2 : 1),
-                    Child = new TextBlock { Text = clip.Name, Margin = new Thickness(4, 2, 4, 2), TextTrimming = TextTrimming.CharacterEllipsis }
+                    Child = BuildClipFace(clip, pixelsPerSecond)
                 };
                 element.SetResourceReference(Border.BackgroundProperty, "PanelBrush");
                 element.SetResourceReference(Border.BorderBrushProperty, clip.IsSelected ? "AccentBrush" : "BorderBrush");
@@ -315,11 +349,128 @@ public partial class MainWindow : Window
             }
         }
 
+        foreach (var affordance in ViewModel.TimelineTransitionAffordances)
+        {
+            var box = new Border
+            {
+                Tag = affordance,
+                Width = Math.Max(8, affordance.Width),
+                Height = 20,
+                BorderThickness = new Thickness(1),
+                ToolTip = $"{affordance.Name} {affordance.DurationLabel}: click to choose, drag an edge to change its length",
+                Child = new TextBlock { Text = affordance.IsApplied ? affordance.DurationLabel : "+", FontSize = 10, HorizontalAlignment = HorizontalAlignment.Center }
+            };
+            box.SetResourceReference(Border.BackgroundProperty, affordance.IsApplied ? "AccentBrush" : "PanelAltBrush");
+            box.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
+            Canvas.SetLeft(box, affordance.Left);
+            Canvas.SetTop(box, RulerHeight + affordance.Top);
+            TimelineCanvas.Children.Add(box);
+        }
+
         var playhead = new Rectangle { Width = 2, Height = RulerHeight + ViewModel.TimelineTracks.Count * ViewModel.TimelineLaneStride, IsHitTestVisible = false };
         playhead.SetResourceReference(Shape.FillProperty, "DangerBrush");
         Canvas.SetLeft(playhead, ViewModel.TimelinePlayheadLeft);
         TimelineCanvas.Children.Add(playhead);
         TimelineCanvas.Height = playhead.Height;
+    }
+
+    /// <summary>
+    /// A clip's face: its name; the bands of its reveal (from the start) and conceal (to the end)
+    /// effects and of its motions; a video's filmstrip (placeholder frames until its strip exists) or
+    /// an audio clip's waveform; and on the selected clip the lane of its animation time keys.
+    /// </summary>
+    private Grid BuildClipFace(TimelineClip clip, double pixelsPerSecond)
+    {
+        var face = new Grid();
+        void Add(FrameworkElement part, double top, double height, string? brush = null)
+        {
+            part.VerticalAlignment = VerticalAlignment.Top;
+            part.Margin = new Thickness(part.Margin.Left, top, 0, 0);
+            part.Height = height;
+            if (brush is not null)
+            {
+                part.SetResourceReference(part is Shape ? Shape.FillProperty : Panel.BackgroundProperty, brush);
+            }
+
+            face.Children.Add(part);
+        }
+
+        FrameworkElement Band(object tag, TimeSpan start, TimeSpan length, bool selected, string toolTip) => new Rectangle
+        {
+            Tag = tag,
+            ToolTip = toolTip,
+            Opacity = selected ? 1 : 0.6,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Width = Math.Max(4, length.TotalSeconds * pixelsPerSecond),
+            Margin = new Thickness(start.TotalSeconds * pixelsPerSecond, 0, 0, 0)
+        };
+
+        if (clip.MediaKind == AssetKind.Video)
+        {
+            var strip = FilmstripSource.Convert([clip.PreviewImagePath ?? "", ViewModel.ProjectFolder, clip.Duration, pixelsPerSecond,
+                clip.PreviewFrameWidth, clip.PreviewFrameHeight, clip.PreviewFrameCount], typeof(ImageSource), "26", CultureInfo.InvariantCulture) as ImageSource;
+            var frames = new UniformGrid { Rows = 1 };
+            foreach (var index in strip is null ? ViewModel.TimelinePreviewFrames : [])
+            {
+                frames.Children.Add(new Border { Background = (Brush)PreviewFrameBrush.Convert(index, typeof(Brush), null!, CultureInfo.InvariantCulture) });
+            }
+
+            Add(strip is null ? frames : new Image { Source = strip, Stretch = Stretch.Fill }, 29, 26);
+        }
+        else if (clip.WaveformPeaks.Count > 0)
+        {
+            var peaks = new UniformGrid { Rows = 1 };
+            foreach (var peak in clip.WaveformPeaks)
+            {
+                var bar = new Rectangle { Height = (double)WaveformPeakHeight.Convert(peak, typeof(double), null!, CultureInfo.InvariantCulture) };
+                bar.SetResourceReference(Shape.FillProperty, "AccentBrush");
+                peaks.Children.Add(bar);
+            }
+
+            Add(peaks, 29, 26);
+        }
+
+        Add(new TextBlock { Text = clip.Name, Margin = new Thickness(4, 0, 4, 0), TextTrimming = TextTrimming.CharacterEllipsis }, 1, 16);
+        foreach (var effect in clip.RevealEffects)
+        {
+            if (effect.RevealEnabled)
+            {
+                Add(Band((effect, false), effect.Start, effect.Duration, effect.IsSelected, $"Reveal {effect.Name}: drag to change its length"), 17, 6, "WarningBrush");
+            }
+
+            if (effect.ConcealEnabled)
+            {
+                Add(Band((effect, true), clip.Duration - effect.ConcealDuration, effect.ConcealDuration, effect.IsSelected, $"Conceal {effect.Name}: drag to change its length"), 17, 6, "WarningBrush");
+            }
+        }
+
+        foreach (var motion in clip.Motions)
+        {
+            Add(Band(motion, motion.Start, motion.Duration, motion.IsSelected, $"{motion.Phase} motion {motion.Name}"), 24, 5, "AccentBrush");
+        }
+
+        if (clip.IsSelected)
+        {
+            var keys = new Grid { Tag = "Keys", ToolTip = "Time keys: click to add one, drag one to move it" };
+            Add(keys, 56, 10, "PanelAltBrush");
+            foreach (var key in clip.LayerAnimationTimeKeys)
+            {
+                var marker = new Rectangle
+                {
+                    Tag = key,
+                    Width = 7,
+                    Height = 7,
+                    HorizontalAlignment = HorizontalAlignment.Left,
+                    Margin = new Thickness(key.At.TotalSeconds * pixelsPerSecond - 3.5, 0, 0, 0),
+                    RenderTransformOrigin = new Point(0.5, 0.5),
+                    RenderTransform = new RotateTransform(45)
+                };
+                marker.SetResourceReference(Shape.FillProperty, key.Id == clip.LayerAnimation?.SelectedTimeKeyId ? "AccentBrush" : "TextBrush");
+                keys.Children.Add(marker);
+            }
+        }
+
+        return face;
     }
 
     private static void PlaceClip(Border element, TimelineClip clip, double pixelsPerSecond)
@@ -331,18 +482,23 @@ public partial class MainWindow : Window
     private void OnTimelineMouseDown(object sender, MouseButtonEventArgs e)
     {
         var position = e.GetPosition(TimelineCanvas);
-        var element = FindClipElement(e.OriginalSource as DependencyObject);
-        if (position.Y < RulerHeight || element?.Tag is not TimelineClip clip)
+        var source = e.OriginalSource as DependencyObject;
+        var element = FindTagged<TimelineClip>(source) as Border;
+        _timelineDragStartX = position.X;
+        if (FindTagged<TimelineTransitionAffordanceViewModel>(source)?.Tag is TimelineTransitionAffordanceViewModel affordance)
+        {
+            PressTransition(affordance, position.X);
+        }
+        else if (position.Y < RulerHeight || element?.Tag is not TimelineClip clip)
         {
             _scrubbing = true;
             ViewModel.ScrubTimelineAtPixel(position.X);
         }
-        else
+        else if (!PressClipPart(clip, source, e))
         {
             ViewModel.SelectTimelineClip(clip, Keyboard.Modifiers.HasFlag(ModifierKeys.Control));
             _timelineClip = clip;
             _timelineClipElement = element;
-            _timelineDragStartX = position.X;
             _originalStart = clip.Start;
             _originalDuration = clip.Duration;
             _originalInPoint = clip.InPoint;
@@ -358,12 +514,80 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
+    /// <summary>
+    /// A press on a transition's box: dragging changes its length (with overlap the window ends at
+    /// the boundary, so its left edge sets the length; a centred window grows by twice the drag on
+    /// the side pressed); a click without a drag opens the transition picker on the pair.
+    /// </summary>
+    private void PressTransition(TimelineTransitionAffordanceViewModel affordance, double x)
+    {
+        var factor = affordance.UsesOverlap ? -1 : x < affordance.Left + affordance.Width / 2 ? -2 : 2;
+        var duration = affordance.Duration;
+        _timelineDragMove = delta => ViewModel.SetTimelineTransitionDuration(affordance, duration + delta * factor);
+        _timelineDragEnd = () =>
+        {
+            if (affordance.Duration == duration)
+            {
+                ViewModel.OpenTimelineTransitionPickerCommand.Execute(affordance);
+            }
+            else
+            {
+                ViewModel.CommitTimelineTransitionDuration(affordance, duration);
+            }
+        };
+    }
+
+    /// <summary>
+    /// A press on a part of a clip's face: a time key is selected and dragged along the clip; the
+    /// key lane elsewhere adds a key there; a reveal band's end or a conceal band's start is
+    /// dragged; a motion band is selected. False when the press is on the clip itself.
+    /// </summary>
+    private bool PressClipPart(TimelineClip clip, DependencyObject? source, MouseButtonEventArgs e)
+    {
+        if (FindTagged<LayerAnimationTimeKey>(source)?.Tag is LayerAnimationTimeKey key)
+        {
+            var at = key.At;
+            ViewModel.SelectAnimationTimeKey(clip, key, true);
+            _timelineDragMove = delta => ViewModel.SetAnimationTimeKeyAt(clip, key, at + delta);
+            _timelineDragEnd = () => ViewModel.CommitAnimationTimeKeyMove(clip, key, at);
+        }
+        else if (FindTagged<string>(source) is { Tag: "Keys" } keyLane)
+        {
+            ViewModel.AddAnimationTimeKeyAtPixel(clip, e.GetPosition(keyLane).X);
+        }
+        else if (FindTagged<(RevealEffectInstance, bool)>(source)?.Tag is (RevealEffectInstance effect, bool conceal))
+        {
+            ViewModel.SelectRevealEffect(effect);
+            var (start, duration) = (effect.Start, conceal ? effect.ConcealDuration : effect.Duration);
+            _timelineDragMove = conceal
+                ? delta => ViewModel.SetRevealConcealDuration(clip, effect, duration - delta, "Resize conceal")
+                : delta => ViewModel.SetRevealEffectBounds(clip, effect, start, duration + delta, "Resize reveal");
+            _timelineDragEnd = conceal
+                ? () => ViewModel.CommitRevealConcealDuration(clip, effect, "Resize conceal", duration)
+                : () => ViewModel.CommitRevealEffectBounds(clip, effect, "Resize reveal", start, duration);
+        }
+        else if (FindTagged<MotionInstance>(source)?.Tag is MotionInstance motion)
+        {
+            ViewModel.SelectMotion(motion);
+        }
+        else
+        {
+            return false;
+        }
+
+        return true;
+    }
+
     private void OnTimelineMouseMove(object sender, MouseEventArgs e)
     {
         var position = e.GetPosition(TimelineCanvas);
         if (_scrubbing)
         {
             ViewModel.ScrubTimelineAtPixel(Math.Max(0, position.X));
+        }
+        else if (_timelineDragMove is { } drag)
+        {
+            drag(TimeSpan.FromSeconds((position.X - _timelineDragStartX) / ViewModel.TimelinePixelsPerSecond));
         }
         else if (_timelineClip is { } clip && _timelineClipElement is { } element)
         {
@@ -401,18 +625,22 @@ public partial class MainWindow : Window
             RenderTimeline();
         }
 
+        var dragEnd = _timelineDragEnd;
+        _timelineDragMove = null;
+        _timelineDragEnd = null;
+        dragEnd?.Invoke();
         _scrubbing = false;
         TimelineCanvas.ReleaseMouseCapture();
     }
 
-    private static Border? FindClipElement(DependencyObject? source)
+    private static FrameworkElement? FindTagged<T>(DependencyObject? source)
     {
         for (var current = source; current is not null;
              current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current))
         {
-            if (current is Border { Tag: TimelineClip } border)
+            if (current is FrameworkElement { Tag: T } element)
             {
-                return border;
+                return element;
             }
         }
 

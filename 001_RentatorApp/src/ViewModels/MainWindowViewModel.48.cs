@@ -77,12 +77,12 @@ public sealed partial class MainWindowViewModel
 
     /// <summary>
     /// Restored items are cloned again, so one snapshot can be restored more than once without its
-    /// objects being shared with the clip.
+    /// objects being shared with the clip. The clip gets a new list, so the lists bound to
+    /// SelectedClip.Motions show it when SelectedClip is raised.
     /// </summary>
     private static void RestoreMotions(TimelineClip clip, IEnumerable<MotionInstance> motions)
     {
-        clip.Motions.Clear();
-        clip.Motions.AddRange(motions.Select(CloneMotion));
+        clip.Motions = [.. motions.Select(CloneMotion)];
     }
 
     private static List<RevealEffectInstance> CloneRevealEffects(TimelineClip clip) => [.. clip.RevealEffects.Select(CloneRevealEffect)];
@@ -110,8 +110,7 @@ public sealed partial class MainWindowViewModel
 
     private static void RestoreRevealEffects(TimelineClip clip, IEnumerable<RevealEffectInstance> effects)
     {
-        clip.RevealEffects.Clear();
-        clip.RevealEffects.AddRange(effects.Select(CloneRevealEffect));
+        clip.RevealEffects = [.. effects.Select(CloneRevealEffect)];
     }
 
     private static TransitionInstance CloneTransition(TransitionInstance source) => new()

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace Rentator.App.Views;
 
@@ -8,5 +10,17 @@ public partial class MediaPanel : UserControl
     public MediaPanel()
     {
         InitializeComponent();
+    }
+
+    /// <summary>
+    /// Drags a library item (its item view model as the data) towards the canvas or timeline, whose
+    /// drop handler places it by id.
+    /// </summary>
+    private void OnLibraryItemMouseMove(object sender, MouseEventArgs e)
+    {
+        if (e.LeftButton == MouseButtonState.Pressed && sender is FrameworkElement { DataContext: { } item } element)
+        {
+            DragDrop.DoDragDrop(element, item, DragDropEffects.Copy);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Rentator.App.ViewModels;
 
 namespace Rentator.App.Views;
 
@@ -23,4 +24,7 @@ public partial class RevealPanel : UserControl
             DragDrop.DoDragDrop(element, item, DragDropEffects.Copy);
         }
     }
+
+    /// <summary>A reveal effect's Reveal or Conceal box was toggled: the canvas preview is redrawn.</summary>
+    private void OnRevealEffectToggled(object sender, RoutedEventArgs e) => ((MainWindowViewModel)DataContext).RefreshRevealEffectPreview();
 }
