@@ -196,10 +196,10 @@ public static class LayerAnimationEvaluator
     /// value moves with the later key's easing. Fill colours (#RRGGBB or #AARRGGBB) blend per
     /// channel.
     /// </summary>
-    public static LayerAnimationState Evaluate(Layer layer, TimelineClip clip, TimeSpan offset)
+    public static LayerAnimationState Evaluate(Layer layer, TimelineClip? clip, TimeSpan offset)
     {
         var state = LayerAnimationState.FromLayer(layer);
-        var animation = clip.LayerAnimation;
+        var animation = clip?.LayerAnimation;
         if (animation is not { IsEnabled: true } || animation.EnabledProperties == LayerAnimationProperty.None)
             return state;
 

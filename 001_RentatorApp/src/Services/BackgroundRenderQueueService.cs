@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Globalization;
 using Rentator.Core.Studio;
 using Rentator.Persistence.Projects;
 using Rentator.Rendering.Preview;
@@ -8,14 +7,15 @@ namespace Rentator.App.Services;
 
 /// <summary>
 /// Queues export jobs on the project (Project.RenderQueue, plus an export-history entry through
-/// the Rendering.Preview ExportRenderQueue) and renders them one after another: each frame is
-/// composited on the CPU by GlslTransitionExportCompositor and piped to FFmpeg as raw RGB.
-/// Audio is not mixed into queued renders.
+/// the Rendering.Preview ExportRenderQueue) and renders them one after another through
+/// DesktopVideoRenderService: the background, shape and video layers, with the timeline audio
+/// when the profile mixes it down. Each item records the result's backend, playability and size.
 /// </summary>
 public sealed class BackgroundRenderQueueService
 {
     private readonly ExportRenderQueue _exportQueue = new();
     private readonly ExportPipelineService _pipeline = new();
+    private readonly DesktopVideoRenderService _renderer = new();
     private readonly Dictionary<string, ExportQualityProfile> _profiles = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Queues one render of the project with the profile to the given output file.</summary>
@@ -81,7 +81,7 @@ public sealed class BackgroundRenderQueueService
 
             try
             {
-                await RenderAsync(project, profile, item, progress, cancellationToken);
+                await RenderAsync(project, profile, item, progress, cancellationToken, projectFolder ?? Directory.GetCurrentDirectory());
             }
             catch (OperationCanceledException)
             {
@@ -98,7 +98,7 @@ public sealed class BackgroundRenderQueueService
         }
     }
 
-    private async Task RenderAsync(StudioProject project, ExportQualityProfile profile, RenderQueueItem item, IProgress<RenderQueueItem>? progress, CancellationToken cancellationToken)
+    private async Task RenderAsync(StudioProject project, ExportQualityProfile profile, RenderQueueItem item, IProgress<RenderQueueItem>? progress, CancellationToken cancellationToken, string projectFolder)
     {
         var plan = _pipeline.BuildRenderPlan(project, profile, item.OutputPath);
         if (plan.Width <= 0 || plan.Height <= 0 || plan.FramesPerSecond <= 0)
@@ -109,28 +109,20 @@ public sealed class BackgroundRenderQueueService
 
         item.Status = RenderQueueStatus.Rendering;
         item.StartedAt = DateTimeOffset.UtcNow;
-        item.RenderBackend = "CPU compositor + FFmpeg";
         item.TotalFrames = Math.Max(1, (int)Math.Ceiling(plan.Duration.TotalSeconds * plan.FramesPerSecond));
         item.FramesRendered = 0;
-        var target = plan.Format == ExportFormat.PngSequence ? Path.Combine(item.OutputPath, "frame_%05d.png") : item.OutputPath;
-        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
         var stopwatch = Stopwatch.StartNew();
+        RenderOutputResult result;
         try
         {
-            await DesktopVideoRenderService.RunFfmpegAsync(FfmpegArguments(plan, target), async frames =>
+            result = await _renderer.RenderAsync(project, plan, new FrameProgress(value =>
             {
-                for (var frame = 0; frame < item.TotalFrames; frame++)
-                {
-                    cancellationToken.ThrowIfCancellationRequested();
-                    var time = frame / (double)plan.FramesPerSecond;
-                    await frames.WriteAsync(await Task.Run(() => GlslTransitionExportCompositor.RenderFrame(project, plan, time), cancellationToken), cancellationToken);
-                    item.FramesRendered = frame + 1;
-                    item.Progress = item.FramesRendered / (double)item.TotalFrames;
-                    item.EstimatedRemaining = TimeSpan.FromTicks(stopwatch.Elapsed.Ticks / item.FramesRendered * (item.TotalFrames - item.FramesRendered));
-                    progress?.Report(item);
-                }
-            }, cancellationToken);
+                item.FramesRendered = (int)Math.Round(value * item.TotalFrames);
+                item.Progress = value;
+                item.EstimatedRemaining = TimeSpan.FromTicks((long)(stopwatch.Elapsed.Ticks / Math.Max(value, 1e-6) * (1 - value)));
+                progress?.Report(item);
+            }), cancellationToken, projectFolder);
         }
         catch (InvalidOperationException exception)
         {
@@ -138,12 +130,12 @@ public sealed class BackgroundRenderQueueService
             return;
         }
 
-        item.OutputBytes = plan.Format == ExportFormat.PngSequence
-            ? Directory.EnumerateFiles(item.OutputPath, "*.png").Sum(path => new FileInfo(path).Length)
-            : new FileInfo(item.OutputPath).Length;
-        item.ProducedPlayableOutput = item.OutputBytes > 0;
+        item.RenderBackend = result.Backend;
+        item.OutputBytes = result.Bytes;
+        item.ProducedPlayableOutput = result.IsPlayable;
         item.EstimatedRemaining = TimeSpan.Zero;
-        Finish(project, item, RenderQueueStatus.Completed, [.. plan.Diagnostics, $"Rendered {item.FramesRendered} frame(s) at {plan.Width}x{plan.Height}, {plan.FramesPerSecond} fps ({item.OutputBytes} bytes)."]);
+        Finish(project, item, result.IsPlayable ? RenderQueueStatus.Completed : RenderQueueStatus.Failed,
+            result.IsPlayable ? result.Diagnostics : [.. result.Diagnostics, "FFmpeg could not read the rendered output back."]);
     }
 
     /// <summary>Settles the item and the export-history entry queued with it.</summary>
@@ -171,34 +163,10 @@ public sealed class BackgroundRenderQueueService
         }
     }
 
-    private static IEnumerable<string> FfmpegArguments(RenderPlan plan, string target)
+    /// <summary>Reports on the renderer's thread, so the item holds the progress before the next frame.</summary>
+    private sealed class FrameProgress(Action<double> report) : IProgress<double>
     {
-        string[] input =
-        [
-            "-y", "-v", "error",
-            "-f", "rawvideo", "-pixel_format", "rgb24",
-            "-video_size", $"{plan.Width}x{plan.Height}",
-            "-framerate", plan.FramesPerSecond.ToString(CultureInfo.InvariantCulture),
-            "-i", "-"
-        ];
-        var bitrate = plan.BitrateMbps > 0
-            ? new[] { "-b:v", plan.BitrateMbps.ToString("0.###", CultureInfo.InvariantCulture) + "M" }
-            : [];
-        // yuv420p halves the chroma in both directions, so odd sizes are padded by one pixel.
-        string[] evenSize = ["-vf", "pad=ceil(iw/2)*2:ceil(ih/2)*2"];
-        string[] output = plan.Format switch
-        {
-            ExportFormat.Gif => ["-vf", "split[a][b];[a]palettegen[p];[b][p]paletteuse"],
-            ExportFormat.PngSequence => ["-c:v", "png"],
-            ExportFormat.WebM or ExportFormat.TransparentWebM => [.. evenSize, "-c:v", "libvpx-vp9", "-pix_fmt", "yuv420p", .. bitrate],
-            _ => plan.MotionRenderMethod switch
-            {
-                MotionRenderMethod.Rgb => ["-c:v", "libx264rgb", "-pix_fmt", "rgb24", .. bitrate],
-                MotionRenderMethod.Yuv444 => ["-c:v", "libx264", "-pix_fmt", "yuv444p", .. bitrate],
-                _ => [.. evenSize, "-c:v", "libx264", "-pix_fmt", "yuv420p", .. bitrate]
-            }
-        };
-        return [.. input, .. output, target];
+        public void Report(double value) => report(value);
     }
 
     private static string OutputExtension(ExportFormat format) => format switch

@@ -180,10 +180,10 @@ public sealed partial class MainWindowViewModel : ObservableObject {
             dc.PushTransform(new System.Windows.Media.ScaleTransform((double)width / canvasWidth, (double)height / canvasHeight));
             var scaleX = (double)width / canvasWidth;
             var scaleY = (double)height / canvasHeight;
-            // Shapes and audio layers are never drawn here. Video layers are drawn only when media
-            // is included, or when the layer is the cover image. Otherwise the base render already
-            // carries them and they would appear twice.
-            foreach (var preview in LayersVisibleAtTime(time).Where(layer => layer.Kind is not LayerKind.Shape and not LayerKind.Audio && (includeMedia || layer.Kind != LayerKind.Video || IsAiProjectCoverImageLayer(layer))).Select(layer => BuildLayerPreviewForClip(layer, ActiveClipForLayerAtTime(layer.Id, time), true, null, time)).OrderBy(preview => preview.DisplayZIndex)) DrawLayerPreview(dc, preview, frameQuantizedPath, scaleX, scaleY);
+            // Audio layers are never drawn here. Shapes and video layers are drawn only when media
+            // is included (video layers also when the layer is the cover image). Otherwise the base
+            // render already carries them and they would appear twice.
+            foreach (var preview in LayersVisibleAtTime(time).Where(layer => layer.Kind is not LayerKind.Audio && (includeMedia || layer.Kind is not (LayerKind.Shape or LayerKind.Video) || layer.Kind == LayerKind.Video && IsAiProjectCoverImageLayer(layer))).Select(layer => BuildLayerPreviewForClip(layer, ActiveClipForLayerAtTime(layer.Id, time), true, null, time)).OrderBy(preview => preview.DisplayZIndex)) DrawLayerPreview(dc, preview, frameQuantizedPath, scaleX, scaleY);
             // Transitions are drawn inside the scale transform, so their rectangle is given in
             // canvas units, not output pixels.
             foreach (var transition in BuildTimelineTransitionPreviews(time)) dc.DrawImage(transition.ImageSource, new System.Windows.Rect(0, 0, canvasWidth, canvasHeight));

@@ -25,7 +25,7 @@ public sealed class AppCoreServicesTests : IDisposable
     [Fact]
     public async Task MediaLibrary_ImportsIntoTheProjectAndTheGlobalLibrary_AndEditsEntries()
     {
-        var video = MakeMedia("intro.mp4", "testsrc=size=64x36:rate=25");
+        var video = MakeMedia("intro.mp4", "color=red:size=64x36:rate=25");
         var image = MakeMedia("logo.png", "color=red:size=40x20");
         var projectFolder = Path.Combine(_root, "project");
         var project = ProjectFactory.CreateBlankProject();
@@ -112,6 +112,37 @@ public sealed class AppCoreServicesTests : IDisposable
         var probe = Process.Start(new ProcessStartInfo("ffprobe", ["-v", "error", "-show_entries", "stream=codec_type", "-of", "csv=p=0", plan.OutputPath]) { RedirectStandardOutput = true })!;
         Assert.Equal(["video", "audio"], probe.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries));
         Assert.Equal((plan.Duration.TotalSeconds, true), (frame.RenderedTimeSeconds, frame.Bytes > 0));
+    }
+
+    [Fact]
+    public async Task VideoRender_PaintsTheVideoFramesAndShapes_LeavesTextToTheOverlay_AndTheQueueRendersTheSameProject()
+    {
+        var project = ProjectFactory.CreateBlankProject("Media Demo");
+        project.Scenes[0].Duration = TimeSpan.FromSeconds(1);
+        var asset = new MediaAsset { Name = "red", Kind = AssetKind.Video, SourcePath = MakeMedia("red.mp4", "testsrc=size=64x36:rate=25") };
+        project.MediaAssets.Add(asset);
+        var video = new Layer { Kind = LayerKind.Video, AssetId = asset.Id, X = 100, Y = 100, Width = 600, Height = 400 };
+        var circle = new Layer { Kind = LayerKind.Shape, X = 900, Y = 100, Width = 400, Height = 400, Metadata = { ["rentator.shape.type"] = "circle", ["previewFill"] = "#00FF00" } };
+        var text = new Layer { Kind = LayerKind.Text, Text = "Hello", X = 100, Y = 600, Width = 1000, Height = 250, Metadata = { ["previewFill"] = "#FFFFFF" } };
+        project.Scenes[0].Layers.AddRange([video, circle, text]);
+        project.TimelineTracks[0].Clips.Add(new TimelineClip { LayerId = video.Id, AssetId = asset.Id, Duration = TimeSpan.FromSeconds(1), InPoint = TimeSpan.FromSeconds(0.2), Speed = 0.5 });
+        var profile = new ExportQualityProfile { Id = "small", Name = "Small", Format = ExportFormat.Mp4, Width = 192, Height = 108, FramesPerSecond = 5 };
+        var plan = new ExportPipelineService().BuildRenderPlan(project, profile, Path.Combine(_root, "base.mp4"));
+
+        var frame = await new DesktopVideoRenderService().RenderFrameImageAsync(project, plan, 0.5, Path.Combine(_root, "frame.png"), CancellationToken.None, _root);
+
+        var decode = Process.Start(new ProcessStartInfo("ffmpeg", ["-v", "error", "-i", frame.OutputPath, "-f", "rawvideo", "-pix_fmt", "rgb24", "-"]) { RedirectStandardOutput = true })!;
+        var pixels = new byte[192 * 108 * 3];
+        decode.StandardOutput.BaseStream.ReadExactly(pixels);
+        (int R, int G, int B) Pixel(int x, int y) => (pixels[(y * 192 + x) * 3], pixels[(y * 192 + x) * 3 + 1], pixels[(y * 192 + x) * 3 + 2]);
+        Assert.True(Pixel(40, 30) is { R: > 200, G: < 60, B: < 60 }, $"video {Pixel(40, 30)}");
+        Assert.Equal([(0, 255, 0), (0x11, 0x18, 0x27), (0x11, 0x18, 0x27)], [Pixel(110, 30), Pixel(91, 11), Pixel(60, 72)]);
+
+        var queue = new BackgroundRenderQueueService();
+        var item = Assert.Single(queue.EnqueueBatch(project, [profile], Path.Combine(_root, "Exports")));
+        await queue.ProcessSequentiallyAsync(project, null, CancellationToken.None, _root);
+        Assert.Equal((RenderQueueStatus.Completed, true, "FFmpeg media compositor"), (item.Status, item.ProducedPlayableOutput, item.RenderBackend));
+        Assert.Equal(new FileInfo(item.OutputPath).Length, item.OutputBytes);
     }
 
     [Fact]
