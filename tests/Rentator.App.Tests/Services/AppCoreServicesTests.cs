@@ -25,7 +25,7 @@ public sealed class AppCoreServicesTests : IDisposable
     [Fact]
     public async Task MediaLibrary_ImportsIntoTheProjectAndTheGlobalLibrary_AndEditsEntries()
     {
-        var video = MakeMedia("intro.mp4", "color=red:size=64x36:rate=25");
+        var video = MakeMedia("intro.mp4", "testsrc=size=64x36:rate=25");
         var image = MakeMedia("logo.png", "color=red:size=40x20");
         var projectFolder = Path.Combine(_root, "project");
         var project = ProjectFactory.CreateBlankProject();
@@ -119,7 +119,7 @@ public sealed class AppCoreServicesTests : IDisposable
     {
         var project = ProjectFactory.CreateBlankProject("Media Demo");
         project.Scenes[0].Duration = TimeSpan.FromSeconds(1);
-        var asset = new MediaAsset { Name = "red", Kind = AssetKind.Video, SourcePath = MakeMedia("red.mp4", "testsrc=size=64x36:rate=25") };
+        var asset = new MediaAsset { Name = "red", Kind = AssetKind.Video, SourcePath = MakeMedia("red.mp4", "color=red:size=64x36:rate=25") };
         project.MediaAssets.Add(asset);
         var video = new Layer { Kind = LayerKind.Video, AssetId = asset.Id, X = 100, Y = 100, Width = 600, Height = 400 };
         var circle = new Layer { Kind = LayerKind.Shape, X = 900, Y = 100, Width = 400, Height = 400, Metadata = { ["rentator.shape.type"] = "circle", ["previewFill"] = "#00FF00" } };
