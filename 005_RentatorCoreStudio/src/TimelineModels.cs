@@ -194,12 +194,12 @@ public static class LayerAnimationEvaluator
     /// each property the clip's enabled animation keys taken from its keys. Before the first key
     /// holding a value the first value applies, after the last the last; between two keys the
     /// value moves with the later key's easing. Fill colours (#RRGGBB or #AARRGGBB) blend per
-    /// channel.
+    /// channel. A layer without a clip keeps its own values.
     /// </summary>
-    public static LayerAnimationState Evaluate(Layer layer, TimelineClip clip, TimeSpan offset)
+    public static LayerAnimationState Evaluate(Layer layer, TimelineClip? clip, TimeSpan offset)
     {
         var state = LayerAnimationState.FromLayer(layer);
-        var animation = clip.LayerAnimation;
+        var animation = clip?.LayerAnimation;
         if (animation is not { IsEnabled: true } || animation.EnabledProperties == LayerAnimationProperty.None)
             return state;
 

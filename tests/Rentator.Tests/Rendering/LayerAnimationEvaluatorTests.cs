@@ -37,6 +37,13 @@ public sealed class LayerAnimationEvaluatorTests
     }
 
     [Fact]
+    public void ALayerWithoutAClipKeepsItsOwnValues()
+    {
+        var layer = new Layer { X = 7, Y = 9, Rotation = 15, Opacity = 0.8 };
+        Assert.Equal(LayerAnimationState.FromLayer(layer), LayerAnimationEvaluator.Evaluate(layer, null, TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
     public void KeysAreLabelledByTime_AndOnlyInnerKeysCanBeDeleted()
     {
         var inner = new LayerAnimationTimeKey { At = TimeSpan.FromMilliseconds(65_430) };
