@@ -117,6 +117,10 @@ public partial class MainWindow : Window
             case nameof(MainWindowViewModel.IsInspectorOpen):
                 ApplyInspectorState();
                 break;
+            case nameof(MainWindowViewModel.ShowCanvasSafeZoneOverlay):
+                // Raised with every change of the canvas's safe zones (presets, variants, their undo).
+                SafeZoneItems.GetBindingExpression(ItemsControl.ItemsSourceProperty)?.UpdateTarget();
+                break;
         }
 
         ScheduleTimelineRender();
@@ -174,8 +178,10 @@ public partial class MainWindow : Window
 
     private void OnCanvasMouseDown(object sender, MouseButtonEventArgs e)
     {
-        var layer = (e.OriginalSource as FrameworkElement)?.DataContext is LayerPreviewViewModel preview ? preview.Layer : null;
-        if (layer is null)
+        // With the Hand tool a drag pans the view, over a layer too.
+        var preview = ViewModel.ActiveViewportTool == "Hand" ? null : (e.OriginalSource as FrameworkElement)?.DataContext as LayerPreviewViewModel;
+        var layer = preview?.Layer;
+        if (preview is null || layer is null)
         {
             _canvasPanning = true;
             _canvasDragStart = e.GetPosition(EditorCanvasStage);
@@ -186,10 +192,12 @@ public partial class MainWindow : Window
             _canvasLayer = layer;
             _canvasOriginal = ViewModel.SnapshotCanvasTransform(layer);
             _canvasDragStart = e.GetPosition(LayerItems);
-            // A press near the layer's bottom-right corner resizes; anywhere else moves.
+            // A press near the layer's bottom-right corner as drawn (scaled about its centre) resizes, or
+            // scales a text layer's text; anywhere else moves.
             var grip = EdgeGrip / Math.Max(0.05, ViewModel.CanvasZoom);
-            var nearCorner = _canvasDragStart.X >= layer.X + layer.Width - grip && _canvasDragStart.Y >= layer.Y + layer.Height - grip;
-            _canvasOperation = nearCorner ? "Resize" : "Move";
+            var nearCorner = _canvasDragStart.X >= preview.DisplayX + preview.Width * (1 + preview.DisplayScaleX) / 2 - grip
+                && _canvasDragStart.Y >= preview.DisplayY + preview.Height * (1 + preview.DisplayScaleY) / 2 - grip;
+            _canvasOperation = !nearCorner ? "Move" : layer.Kind == LayerKind.Text ? "Scale text" : "Resize";
         }
 
         EditorCanvasStage.CaptureMouse();
@@ -209,7 +217,11 @@ public partial class MainWindow : Window
             var position = e.GetPosition(LayerItems);
             var deltaX = position.X - _canvasDragStart.X;
             var deltaY = position.Y - _canvasDragStart.Y;
-            if (_canvasOperation == "Resize")
+            if (_canvasOperation == "Scale text")
+            {
+                ViewModel.ApplyCanvasTextScaleTransform(layer, original, "SouthEast", deltaX, deltaY);
+            }
+            else if (_canvasOperation == "Resize")
             {
                 ViewModel.ApplyCanvasMouseTransform(layer, original.X, original.Y, Math.Max(1, original.Width + deltaX), Math.Max(1, original.Height + deltaY),
                     original.Rotation, "Resize", "SouthEast", original: original);
