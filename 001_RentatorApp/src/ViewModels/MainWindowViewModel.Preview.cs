@@ -413,9 +413,9 @@ public sealed partial class MainWindowViewModel
         double outputScaleX = 1d,
         double outputScaleY = 1d)
     {
-        // Layers that are invisible or have zero size draw nothing and push no state, so there is
-        // nothing to pop.
-        if (preview.DisplayOpacity <= 0 || preview.Width <= 0 || preview.Height <= 0)
+        // Hidden layers (Isolate / Show all), fully transparent ones and those of zero size draw
+        // nothing and push no state, so there is nothing to pop.
+        if (!preview.IsVisible || preview.DisplayOpacity <= 0 || preview.Width <= 0 || preview.Height <= 0)
         {
             return;
         }
