@@ -2,11 +2,11 @@ namespace Rentator.Core.Studio;
 
 // The project file stores enums as numbers: members are only ever added at the end.
 
-public enum LayerKind { Text, Shape, Media, Image, Video, Audio, Character, Group, Camera, Color, Model, SceneInstance, Vector }
+public enum LayerKind { Text, Shape, Media, Image, Video, Audio, Character, Group, Camera, Color, Model, SceneInstance }
 
 public enum AssetKind { Unknown, Image, Gif, Video, CapturedVideo, Audio, Font, Vector, Caption, Archive, Live2DModel, Character, Template, Package, Lottie, Animation, Text, Script, Data, Avatar }
 
-public enum TrackKind { Visual, Audio, Caption, Video, Character }
+public enum TrackKind { Visual, Audio, Caption, Character }
 
 public enum EffectKind { Shadow, Glow, ColorAdjust, Feather, Mask, Crop, ClipSpeed, Opacity, BackgroundRemovalResult, Blur }
 

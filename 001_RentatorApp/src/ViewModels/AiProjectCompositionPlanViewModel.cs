@@ -193,6 +193,7 @@ public sealed class AiProjectCompositionPlanViewModel : ObservableObject
         set
         {
             if (!SetProperty(ref _selectedMusicJobId, value)) return;
+            OnPropertyChanged(nameof(SelectedMusicJob));
             foreach (var job in MusicJobs)
                 job.IsSelectedForProject = string.Equals(job.Id, value, StringComparison.OrdinalIgnoreCase);
         }

@@ -453,8 +453,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        // Also deletes the owned file and detaches the layers and clips that use it.
-        var result = _mediaLibrary.DeleteAsset(Project, asset, ProjectFolder, deleteOwnedFile: true);
+        // Also deletes the owned file and detaches the layers and clips that use it. A global asset
+        // leaves the global library with its file there; a project copy of one leaves that shared
+        // file alone.
+        var isGlobal = Preferences.GlobalMediaAssets.Contains(asset);
+        var result = _mediaLibrary.DeleteAsset(Project, asset, MediaStorageRootForAsset(asset), deleteOwnedFile: isGlobal || !IsGlobalMediaReference(asset), isGlobal ? Preferences.GlobalMediaAssets : null);
+        if (isGlobal)
+        {
+            _ = _preferencesService.SavePreferencesAsync(Preferences);
+        }
+
         DiagnoseProject();
         RefreshCollections();
         StatusMessage = $"Removed {asset.Name}; {result.RemovedLayers} layer(s) and {result.RemovedClips} clip(s) were detached.";
@@ -476,7 +484,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         await RunBusyAsync("Relinking asset", async () =>
         {
-            var relinked = _mediaLibrary.Relink(asset, replacement, ProjectFolder);
+            var relinked = _mediaLibrary.Relink(asset, replacement, MediaStorageRootForAsset(asset));
+            if (relinked && Preferences.GlobalMediaAssets.Contains(asset))
+            {
+                await _preferencesService.SavePreferencesAsync(Preferences);
+            }
+
             // The project is saved only after a successful relink of a project that has a location
             // on disk.
             if (relinked && _projectLocation is not null)
@@ -499,7 +512,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        var path = _mediaLibrary.BuildRevealInExplorerPath(asset, ProjectFolder);
+        var path = _mediaLibrary.BuildRevealInExplorerPath(asset, MediaStorageRootForAsset(asset));
         StatusMessage = File.Exists(path)
             ? $"Reveal path: {path}"
             : $"Asset file is missing; expected {path}.";

@@ -441,11 +441,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return tracks.Count;
         }
 
-        // Non-audio tracks go right after the last video track, or at index 0 when there are none.
-        // Example: with kinds [Video, Video, Audio], the result is 2.
+        // Non-audio tracks go right after the last visual track, or at index 0 when there are none.
+        // Example: with kinds [Visual, Visual, Audio], the result is 2.
         var lastVideoIndex = tracks
             .Select((track, index) => new { track, index })
-            .Where(item => item.track.Kind == TrackKind.Video)
+            .Where(item => item.track.Kind == TrackKind.Visual)
             .Select(item => item.index + 1)
             .DefaultIfEmpty(0)
             .Max();

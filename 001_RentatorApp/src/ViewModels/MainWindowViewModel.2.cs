@@ -587,7 +587,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // A media asset is accepted only if it is ready for the canvas. Assets still generating or
         // failed are excluded by IsMediaAssetReadyForCanvas.
         AddSelectedMediaToCanvasCommand = new RelayCommand(AddSelectedMediaToCanvas, parameter => parameter is MediaAsset media && IsMediaAssetReadyForCanvas(media));
-        MoveMediaToActiveFolderCommand = new RelayCommand(MoveMediaToActiveFolder, parameter => parameter is MediaAsset);
+        MoveMediaToActiveFolderCommand = new RelayCommand(MoveMediaToActiveFolder, parameter => parameter is MediaAsset asset && !string.Equals(NormalizeMediaFolderPath(asset.Folder), MediaFolderFilter, StringComparison.OrdinalIgnoreCase));
         PreviewMediaAssetCommand = new RelayCommand(PreviewMediaAsset, parameter => parameter is MediaAsset media && CanPreviewMediaAsset(media));
         CopyMediaPathCommand = new RelayCommand(CopyMediaPath, parameter => parameter is MediaAsset media && CanCopyMediaPath(media));
         CutMediaCommand = new RelayCommand(CutMedia, parameter => parameter is MediaAsset media && IsActiveMediaAsset(media));
@@ -805,11 +805,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OpenSceneGeneratorCommand = new RelayCommand(OpenSceneGenerator, () => !IsSceneGeneratorPlanLoading && !IsSceneGeneratorMediaGenerating);
         CloseSceneGeneratorCommand = new RelayCommand(CloseSceneGenerator, () => !IsSceneGeneratorPlanLoading && !IsSceneGeneratorMediaGenerating);
         GenerateScenePlanCommand = new AsyncRelayCommand(GenerateSceneGeneratorPlanAsync, () => !IsSceneGeneratorPlanLoading && !IsSceneGeneratorMediaGenerating);
-        GenerateSceneMediaCommand = new AsyncRelayCommand(GenerateSceneGeneratorMediaAsync, () => SceneGeneratorPlan is not null && !IsSceneGeneratorPlanLoading && !IsSceneGeneratorMediaGenerating);
+        GenerateSceneMediaCommand = new AsyncRelayCommand(GenerateSceneGeneratorMediaAsync, () => IsSceneGeneratorPlanEditable);
         AddSceneGeneratorToProjectCommand = new RelayCommand(AddSceneGeneratorToProject, () => SceneGeneratorPlan?.CanAddToProject == true && !IsSceneGeneratorPlanLoading && !IsSceneGeneratorMediaGenerating);
         PreviewSceneGeneratorElementCommand = new RelayCommand(PreviewSceneGeneratorElement, parameter => parameter is SceneGeneratorElementViewModel { Job.CanPreview: true });
         SelectSceneGeneratorElementCommand = new RelayCommand(SelectSceneGeneratorElement, parameter => parameter is SceneGeneratorElementViewModel);
-        GenerateSceneGeneratorElementMediaCommand = new AsyncRelayCommand(GenerateSceneGeneratorElementFromPlanAsync, parameter => parameter is SceneGeneratorElementViewModel && SceneGeneratorPlan is not null && !IsSceneGeneratorPlanLoading && !IsSceneGeneratorMediaGenerating);
+        GenerateSceneGeneratorElementMediaCommand = new AsyncRelayCommand(GenerateSceneGeneratorElementFromPlanAsync, parameter => parameter is SceneGeneratorElementViewModel && IsSceneGeneratorPlanEditable);
         PreviewSceneBuilderCommand = new RelayCommand(OpenAiProjectComposer);
         GenerateAiProjectPlanCommand = new AsyncRelayCommand(GenerateAiProjectPlanAsync, () => !IsAiProjectPlanLoading && !IsAiProjectMediaGenerating);
         SelectAiProjectSceneCommand = new RelayCommand(SelectAiProjectScene, parameter => parameter is AiProjectScenePlanViewModel);

@@ -496,9 +496,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (existing is null)
         {
             existing = new TimelineTrack { Name = "Text and graphics", Kind = TrackKind.Visual };
-            // A new row is placed above the first video or audio row, or at the end when there is
+            // A new row is placed above the first visual or audio row, or at the end when there is
             // none, so that graphics stay above media.
-            var insert = Project.TimelineTracks.FindIndex(item => item.Kind is TrackKind.Video or TrackKind.Audio);
+            var insert = Project.TimelineTracks.FindIndex(item => item.Kind is TrackKind.Visual or TrackKind.Audio);
             Project.TimelineTracks.Insert(insert < 0 ? Project.TimelineTracks.Count : insert, existing);
             createdTrack = true;
             return existing;

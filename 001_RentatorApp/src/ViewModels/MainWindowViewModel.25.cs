@@ -266,14 +266,14 @@ public sealed partial class MainWindowViewModel
         // the order of newly appended definitions; a layer at Y 10 comes before one at Y 40
         // whatever its X.
         var childLayers = ActiveScene.Layers
-            .Where(layer => IsDirectChildOfGroup(layer, group.Id) && layer.Kind == LayerKind.Vector)
+            .Where(layer => IsDirectChildOfGroup(layer, group.Id) && layer.Kind == LayerKind.Text)
             .OrderBy(layer => layer.Y)
             .ThenBy(layer => layer.X)
             .ThenBy(layer => ActiveScene.Layers.IndexOf(layer))
             .ToList();
         var validLayerIds = childLayers.Select(layer => layer.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-        // Ids of layers that were deleted, moved out of the group or are no longer vector are
+        // Ids of layers that were deleted, moved out of the group or are no longer text are
         // pruned, and a definition left with no layers is dropped.
         definitions = definitions
             .Select(definition =>
@@ -287,7 +287,7 @@ public sealed partial class MainWindowViewModel
             .Where(definition => definition.LayerIds.Count > 0 && definition.Kind is "Text" or "Box")
             .ToList();
 
-        // Every direct vector child always ends up with at least one Text and one Box definition,
+        // Every direct text child always ends up with at least one Text and one Box definition,
         // so hiding or linking never loses a layer's property; new ones are appended after the
         // stored order.
         foreach (var layer in childLayers)

@@ -283,7 +283,9 @@ namespace Rentator.App.ViewModels
                 // The first element's role is forced to "base-background" whatever the response
                 // said. Later elements fall back to "subject".
                 string role = index == 0 ? "base-background" : CompactAiProjectText(source.Role, "subject");
-                string prompt = source.Prompt.Trim();
+                // The base plate is generated from the director's master prompt, which the
+                // motion designer was asked to reuse there.
+                string prompt = index == 0 ? CompactAiProjectText(direction.MasterPrompt, source.Prompt.Trim()) : source.Prompt.Trim();
                 var element = new SceneGeneratorElementViewModel
                 {
                     Name = name,

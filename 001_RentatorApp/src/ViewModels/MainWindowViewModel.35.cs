@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         double width = Math.Round(canvasWidth * element.WidthRatio, 3);
         double height = Math.Round(canvasHeight * element.HeightRatio, 3);
 
-        var media = Project.MediaAssets.FirstOrDefault(asset => Path.GetFullPath(asset.SourcePath) == Path.GetFullPath(element.Job.Asset!.SourcePath));
+        var media = element.Job.Asset;
         if (element.RequiresAlpha && media?.Width is > 0 && media.Height is > 0)
         {
             double scale = Math.Min(width / media.Width!.Value, height / media.Height!.Value);
@@ -94,8 +94,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             ];
         var resolvedTimeKeys = sourceKeys.Select(key => (
             Source: key,
-            X: Math.Round(centerX + (canvasWidth * key.OffsetXRatio), 3),
-            Y: Math.Round(centerY + (canvasHeight * key.OffsetYRatio), 3)
+            X: Math.Round(centerX - (width / 2) + (canvasWidth * key.OffsetXRatio), 3),
+            Y: Math.Round(centerY - (height / 2) + (canvasHeight * key.OffsetYRatio), 3)
         )).ToList();
         var firstTimeKey = resolvedTimeKeys[0];
 

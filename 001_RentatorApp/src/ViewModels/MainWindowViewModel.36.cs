@@ -32,7 +32,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 }
                 // Only assets carrying the generator's prompt metadata are treated as generated.
                 // Clips whose asset id does not resolve, and untagged clips, are skipped.
-                if (track.Kind == TrackKind.Video && asset.Metadata.ContainsKey(GoogleVeoPromptMetadataKey))
+                if (track.Kind == TrackKind.Visual && asset.Metadata.ContainsKey(GoogleVeoPromptMetadataKey))
                 {
                     videoPlacements.Add(new RecoveredAiProjectMediaPlacement(track, clip, asset));
                     continue;

@@ -172,9 +172,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     DurationSeconds = NormalizeAiProjectDuration(detail.DurationSeconds)
                 };
                 // Narration falls back to the description and then to the brief. This text is only
-                // used when the detail request produced no usable messages.
+                // used when neither the detail request nor the scene's must-show facts give usable
+                // messages.
                 var plannedText = CompactAiProjectText(scene.Narration, CompactAiProjectText(scene.Description, prompt));
-                var messages = ExtractAiProjectMessageSegments(detail.Messages);
+                var messages = ExtractAiProjectMessageSegments(detail.Messages is { Count: > 0 } ? detail.Messages : scene.MustShowFacts);
                 // Guarantees at least one message per scene, so every scene has text to narrate
                 // and caption.
                 if (messages.Count == 0)

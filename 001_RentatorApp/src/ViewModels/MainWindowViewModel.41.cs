@@ -20,17 +20,17 @@ public sealed partial class MainWindowViewModel : ObservableObject
             .Select(clip => clip.Start + clip.Duration)
             .DefaultIfEmpty(TimeSpan.Zero)
             .Max();
-        var coverTextTrackIndex = EnsureAiProjectTrack("AI cover text", TrackKind.Video, 0);
+        var coverTextTrackIndex = EnsureAiProjectTrack("AI cover text", TrackKind.Visual, 0);
         var captionTrackIndex = EnsureAiProjectTrack(
             "AI captions",
             TrackKind.Caption,
             1);
         var sceneLineEffectTrackIndex = EnsureAiProjectTrack(
             "AI scene line effects",
-            TrackKind.Video,
+            TrackKind.Visual,
             preferredInsertIndex: 2);
-        var coverImageTrackIndex = EnsureAiProjectTrack("AI cover image", TrackKind.Video, preferredInsertIndex: 3);
-        var sceneTrackIndex = EnsureAiProjectTrack("AI generated scenes", TrackKind.Video, preferredInsertIndex: 4);
+        var coverImageTrackIndex = EnsureAiProjectTrack("AI cover image", TrackKind.Visual, preferredInsertIndex: 3);
+        var sceneTrackIndex = EnsureAiProjectTrack("AI generated scenes", TrackKind.Visual, preferredInsertIndex: 4);
         var narrationTrackIndex = EnsureAiProjectTrack("AI narration", TrackKind.Audio);
         var musicTrackIndex = EnsureAiProjectTrack("AI instrumental music", TrackKind.Audio);
         var captionTrack = Project.TimelineTracks[captionTrackIndex];
@@ -741,7 +741,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return existing;
         }
 
-        var track = new TimelineTrack { Name = name, Kind = TrackKind.Video };
+        var track = new TimelineTrack { Name = name, Kind = TrackKind.Visual };
         // The new lane goes directly after the anchor, so a lane created later sits closer to the
         // anchor than earlier ones. If the anchor is not in the list, IndexOf gives -1 and the
         // lane goes to the top.

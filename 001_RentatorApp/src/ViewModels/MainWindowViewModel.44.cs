@@ -267,7 +267,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             ? assets.Where(item => string.IsNullOrWhiteSpace(item.Folder))
             : assets.Where(item => string.Equals(NormalizeMediaFolderPath(item.Folder), MediaFolderFilter, StringComparison.OrdinalIgnoreCase));
 
-        var filtered = _mediaLibrary.Search(browsableAssets, SearchQuery, null, false, null, null);
+        // A typed search looks through every folder of the scope, so "Move here" can fetch what
+        // it finds elsewhere.
+        var filtered = _mediaLibrary.Search(string.IsNullOrWhiteSpace(SearchQuery) ? browsableAssets : assets, SearchQuery, null, false, null, null);
         Replace(MediaAssets, filtered);
         var browserItems = new List<MediaBrowserItemViewModel>();
         var childFolders = folderPaths

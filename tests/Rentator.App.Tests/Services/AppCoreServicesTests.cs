@@ -60,6 +60,27 @@ public sealed class AppCoreServicesTests : IDisposable
     }
 
     [Fact]
+    public void MediaLibrary_DeletesAGlobalAsset_FromTheGlobalLibraryAndItsRoot_LeavingTheProjectFileOfTheSamePath()
+    {
+        var globalRoot = Path.Combine(_root, "GlobalMedia");
+        var projectFolder = Path.Combine(_root, "project");
+        foreach (var root in new[] { globalRoot, projectFolder })
+        {
+            Directory.CreateDirectory(Path.Combine(root, "Media"));
+            File.WriteAllText(Path.Combine(root, "Media", "logo.png"), "");
+        }
+        var global = new MediaAsset { Name = "Logo", Kind = AssetKind.Image, ProjectRelativePath = "Media/logo.png" };
+        var globalLibrary = new List<MediaAsset> { global };
+
+        // As the view model deletes in Global scope: the asset's own root and library.
+        new MediaLibraryService().DeleteAsset(ProjectFactory.CreateBlankProject(), global, globalRoot, deleteOwnedFile: true, globalLibrary);
+
+        Assert.Empty(globalLibrary);
+        Assert.False(File.Exists(Path.Combine(globalRoot, "Media", "logo.png")));
+        Assert.True(File.Exists(Path.Combine(projectFolder, "Media", "logo.png")));
+    }
+
+    [Fact]
     public async Task Preferences_AndOnboarding_AreSavedAndLoadedBack_WithoutTypedKeys()
     {
         var service = new AppPreferencesService(_root);
