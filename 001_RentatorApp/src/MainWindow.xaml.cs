@@ -376,7 +376,7 @@ public partial class MainWindow : Window
                 Width = Math.Max(8, affordance.Width),
                 Height = 20,
                 BorderThickness = new Thickness(1),
-                ToolTip = $"{affordance.Name} {affordance.DurationLabel}: click to choose, drag an edge to change its length",
+                ToolTip = $"{affordance.Name} {affordance.DurationLabel}: click to choose" + (affordance.IsApplied ? ", drag an edge to change its length" : ""),
                 Child = new TextBlock { Text = affordance.IsApplied ? affordance.DurationLabel : "+", FontSize = 10, HorizontalAlignment = HorizontalAlignment.Center }
             };
             box.SetResourceReference(Border.BackgroundProperty, affordance.IsApplied ? "AccentBrush" : "PanelAltBrush");
