@@ -6,7 +6,7 @@ public enum LayerKind { Text, Shape, Media, Image, Video, Audio, Character, Grou
 
 public enum AssetKind { Unknown, Image, Gif, Video, CapturedVideo, Audio, Font, Vector, Caption, Archive, Live2DModel, Character, Template, Package, Lottie, Animation, Text, Script, Data, Avatar }
 
-public enum TrackKind { Visual, Audio, Caption, Character }
+public enum TrackKind { Visual, Audio, Caption, Character = 4 }
 
 public enum EffectKind { Shadow, Glow, ColorAdjust, Feather, Mask, Crop, ClipSpeed, Opacity, BackgroundRemovalResult, Blur }
 
