@@ -31,10 +31,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public bool IsSettingsModuleActive => IsSettingsDialogOpen;
     public bool IsVoiceLibraryModuleActive => ActiveModule?.Title is "Voices" or "Audio";
     /// <summary>
-    /// Quick tools is the fallback, shown whenever none of the named modules is active, including
-    /// onboarding and an unrecognised or null module.
+    /// Quick tools is the fallback, shown whenever none of the named modules (onboarding included)
+    /// is active, including an unrecognised or null module.
     /// </summary>
     public bool IsQuickToolsModuleActive => !IsStudioModuleActive
+        && !IsOnboardingModuleActive
         && !IsRevealModuleActive
         && !IsMediaModuleActive
         && !IsMediaCatalogsModuleActive
