@@ -142,6 +142,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (!string.IsNullOrWhiteSpace(destinationPath))
         {
             var normalized = NormalizeProjectFilePath(Path.GetFullPath(destinationPath));
+            Project.CommandHistory.IsDirty = false;
             // A draft has no location yet, so it is promoted from its temporary folder; a saved
             // project is copied from its existing folder instead.
             var location = _projectLocation is null
@@ -153,6 +154,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         else if (_projectLocation is not null)
         {
+            // As Save and Save As: the file holds the project as saved, no unsaved changes.
+            Project.CommandHistory.IsDirty = false;
             await _projectStorage.SaveAsync(Project, _projectLocation.ProjectFilePath);
         }
         else
