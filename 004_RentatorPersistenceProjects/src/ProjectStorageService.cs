@@ -314,6 +314,8 @@ public sealed class ProjectStorageService
             ConflictNotes = "Recovered into a new project folder so the user can compare it with the original."
         });
 
+        // The recovery file holds the autosaved changes: saved, so no longer unsaved.
+        recovered.CommandHistory.IsDirty = false;
         await SaveAsync(recovered, recoveryPath, cancellationToken);
         await AddRecentAsync(recoveryPath, cancellationToken);
         return new ProjectLocation(recovered, recoveryPath, recoveryFolder);

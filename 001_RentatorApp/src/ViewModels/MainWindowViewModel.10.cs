@@ -236,7 +236,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 PersistAiProjectComposition();
                 // The imported project lives in a draft workspace until this point; promoting
                 // copies it to the chosen destination. The file existence check below turns a
-                // silent save failure into an exception that triggers the rollback.
+                // silent save failure into an exception that triggers the rollback. As a first save
+                // (Save As), the file holds the project with no unsaved changes.
+                Project.CommandHistory.IsDirty = false;
                 var saved = await _projectStorage.PromoteDraftAsync(Project, destination, ProjectFolder);
                 if (!File.Exists(saved.ProjectFilePath))
                     throw new IOException("Rentator could not verify the imported project file: " + saved.ProjectFilePath);
