@@ -612,9 +612,18 @@ public sealed partial class MainWindowViewModel : ObservableObject
         await RunBusyAsync("Saving project", async () =>
         {
             PersistAiProjectComposition();
-            // The file holds the project as saved: no unsaved changes.
+            // The file holds the project as saved: no unsaved changes (unless the save fails).
             Project.CommandHistory.IsDirty = false;
-            await _projectStorage.SaveAsync(Project, projectFilePath);
+            try
+            {
+                await _projectStorage.SaveAsync(Project, projectFilePath);
+            }
+            catch
+            {
+                Project.CommandHistory.IsDirty = true;
+                throw;
+            }
+
             GenerateProjectPreview(_projectLocation.ProjectFolder);
             await RefreshRecentProjectsAsync();
             DiagnoseProject();
@@ -693,10 +702,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                // On failure the name is reverted and shown to the user, then rethrown so
+                // On failure the name is reverted (the changes stay unsaved) and shown to the user, then rethrown so
                 // RunBusyAsync still sees the error.
                 Project.Name = originalProjectName;
                 OnPropertyChanged(nameof(ProjectName));
+                Project.CommandHistory.IsDirty = true;
                 _fileDialog.ShowError(
                     "Could not save project",
                     $"Rentator could not create the project file at:\n{destination}\n\n{ex.Message}");
