@@ -148,7 +148,7 @@ public sealed class DesktopVideoRenderService
         var canvas = new Placement(Math.Max(1, project.Canvas.Width), Math.Max(1, project.Canvas.Height), width, height, Math.Max(1, plan.FramesPerSecond));
         var layers = scene.Layers
             .Select((layer, layerIndex) => (Layer: layer, LayerIndex: layerIndex, Clips: clips.Where(item => item.Clip.LayerId!.Equals(layer.Id, StringComparison.OrdinalIgnoreCase)).ToList()))
-            .Where(item => item.Layer.IsVisible && (item.Layer.Kind == LayerKind.Shape || item.Layer.Kind == LayerKind.Video && !IsCoverImageLayer(item.Layer)))
+            .Where(item => item.Layer.IsVisible && PaintsLayer(project, item.Layer))
             .Where(item => string.IsNullOrWhiteSpace(item.Layer.ParentGroupId) && string.IsNullOrWhiteSpace(item.Layer.GroupId))
             .Select(item => (item.Layer, item.LayerIndex, item.Clips, Active: item.Clips
                 .Where(candidate => candidate.Clip.Start <= time && time < candidate.Clip.Start + candidate.Clip.Duration)
@@ -324,6 +324,15 @@ public sealed class DesktopVideoRenderService
     }
 
     private static bool IsCoverImageLayer(Layer layer) => layer.Metadata.TryGetValue("role", out var role) && role.Equals("ai-cover-image", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Whether the base paints the layer: a shape, or a video layer (a Video layer, or a Media or
+    /// Image layer whose project asset is a video, as the editor places imported clips) that is
+    /// not the AI cover image. The video export's overlay draws every other layer.
+    /// </summary>
+    internal static bool PaintsLayer(StudioProject project, Layer layer) =>
+        layer.Kind == LayerKind.Shape || !IsCoverImageLayer(layer) && (layer.Kind == LayerKind.Video || layer.Kind is LayerKind.Media or LayerKind.Image
+            && project.MediaAssets.Any(asset => asset.Kind == AssetKind.Video && asset.Id.Equals(layer.AssetId, StringComparison.OrdinalIgnoreCase)));
 
     /// <summary>The asset's file: its source, else the project copy under ProjectRelativePath; null when neither exists.</summary>
     private static string? MediaFile(MediaAsset asset, string projectFolder)

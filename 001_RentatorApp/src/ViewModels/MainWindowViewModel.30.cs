@@ -180,10 +180,10 @@ public sealed partial class MainWindowViewModel : ObservableObject {
             dc.PushTransform(new System.Windows.Media.ScaleTransform((double)width / canvasWidth, (double)height / canvasHeight));
             var scaleX = (double)width / canvasWidth;
             var scaleY = (double)height / canvasHeight;
-            // Audio layers are never drawn here. Shapes and video layers are drawn only when media
-            // is included (video layers also when the layer is the cover image). Otherwise the base
+            // Audio layers are never drawn here. The layers the base paints (shapes and video
+            // layers but the cover image) are drawn only when media is included. Otherwise the base
             // render already carries them and they would appear twice.
-            foreach (var preview in LayersVisibleAtTime(time).Where(layer => layer.Kind is not LayerKind.Audio && (includeMedia || layer.Kind is not (LayerKind.Shape or LayerKind.Video) || layer.Kind == LayerKind.Video && IsAiProjectCoverImageLayer(layer))).Select(layer => BuildLayerPreviewForClip(layer, ActiveClipForLayerAtTime(layer.Id, time), true, null, time)).OrderBy(preview => preview.DisplayZIndex)) DrawLayerPreview(dc, preview, frameQuantizedPath, scaleX, scaleY);
+            foreach (var preview in LayersVisibleAtTime(time).Where(layer => layer.Kind is not LayerKind.Audio && (includeMedia || !DesktopVideoRenderService.PaintsLayer(Project, layer))).Select(layer => BuildLayerPreviewForClip(layer, ActiveClipForLayerAtTime(layer.Id, time), true, null, time)).OrderBy(preview => preview.DisplayZIndex)) DrawLayerPreview(dc, preview, frameQuantizedPath, scaleX, scaleY);
             // Transitions are drawn inside the scale transform, so their rectangle is given in
             // canvas units, not output pixels.
             foreach (var transition in BuildTimelineTransitionPreviews(time)) dc.DrawImage(transition.ImageSource, new System.Windows.Rect(0, 0, canvasWidth, canvasHeight));
@@ -197,7 +197,6 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         var pixels = new byte[Math.Max(1, width * height * 4)]; converted.CopyPixels(pixels, width * 4, 0); return pixels;
     }
 
-    private static bool IsAiProjectCoverImageLayer(Layer layer) => layer.Metadata.TryGetValue("role", out var role) && role.Equals("ai-cover-image", StringComparison.OrdinalIgnoreCase);
     /// <summary>
     /// Only IO and access errors are ignored. Any other exception still propagates.
     /// </summary>

@@ -153,7 +153,7 @@ public sealed class AppCoreServicesTests : IDisposable
         project.Scenes[0].Duration = TimeSpan.FromSeconds(1);
         var asset = new MediaAsset { Name = "red", Kind = AssetKind.Video, SourcePath = MakeMedia("red.mp4", "color=red:size=64x36:rate=25") };
         project.MediaAssets.Add(asset);
-        var video = new Layer { Kind = LayerKind.Video, AssetId = asset.Id, X = 100, Y = 100, Width = 600, Height = 400 };
+        var video = new Layer { Kind = LayerKind.Media, AssetId = asset.Id, X = 100, Y = 100, Width = 600, Height = 400 };
         var circle = new Layer { Kind = LayerKind.Shape, X = 900, Y = 100, Width = 400, Height = 400, Metadata = { ["rentator.shape.type"] = "circle", ["previewFill"] = "#00FF00" } };
         var text = new Layer { Kind = LayerKind.Text, Text = "Hello", X = 100, Y = 600, Width = 1000, Height = 250, Metadata = { ["previewFill"] = "#FFFFFF" } };
         project.Scenes[0].Layers.AddRange([video, circle, text]);
