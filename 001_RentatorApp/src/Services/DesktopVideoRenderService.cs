@@ -466,8 +466,9 @@ public sealed class DesktopVideoRenderService
                 (_start, _speed, _fps, _width, _height) = (start, speed, fps, width, height);
                 _next = new byte[checked(width * height * 4)];
                 var startInfo = new ProcessStartInfo { FileName = MediaLibraryService.ResolveFfmpegPath(), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
-                // The frame is cropped to the layer's aspect about its centre, then scaled to the layer's size.
-                var filter = string.Format(CultureInfo.InvariantCulture, "setpts=(PTS-STARTPTS)/{0:0.####},fps={1},crop='min(iw,ih*{2:0.######})':'min(ih,iw/{2:0.######})',scale={3}:{4}", speed, fps, aspect, width, height);
+                // Each output frame holds the last source frame at or before its time (round=up); the
+                // frame is cropped to the layer's aspect about its centre, then scaled to the layer's size.
+                var filter = string.Format(CultureInfo.InvariantCulture, "setpts=(PTS-STARTPTS)/{0:0.####},fps={1}:round=up,crop='min(iw,ih*{2:0.######})':'min(ih,iw/{2:0.######})',scale={3}:{4}", speed, fps, aspect, width, height);
                 foreach (var argument in new[] { "-v", "error", "-ss", start.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture), "-i", path, "-an", "-vf", filter, "-f", "rawvideo", "-pix_fmt", "rgba", "-" })
                 {
                     startInfo.ArgumentList.Add(argument);
