@@ -167,7 +167,7 @@ public sealed class DesktopVideoRenderService
 
     /// <summary>
     /// Places the layer as the preview does: its animated position plus keyframes and motions,
-    /// its opacity, its scale (shapes keep scale 1) and rotation about its centre. A shape is
+    /// its opacity, its scale (shapes keep scale 1), skew and rotation about its centre. A shape is
     /// filled by type (rectangle, circle, triangle, square) with its solid, linear or radial fill;
     /// a video layer shows its media file's frame at the clip's in-point plus the elapsed time at
     /// the clip's speed (held at the out-point), filling the layer box with the frame's aspect kept.
@@ -190,7 +190,8 @@ public sealed class DesktopVideoRenderService
             state.X + KeyframeValue(clip, "x", local, 0) + motion.X + layer.Width / 2,
             state.Y + KeyframeValue(clip, "y", local, 0) + motion.Y + layer.Height / 2,
             layer.Width, layer.Height, scaleX, scaleY,
-            (state.Rotation + KeyframeValue(clip, "rotation", local, 0) + motion.Rotation) * Math.PI / 180);
+            (state.Rotation + KeyframeValue(clip, "rotation", local, 0) + motion.Rotation) * Math.PI / 180,
+            Math.Tan(motion.SkewX * Math.PI / 180), Math.Tan(motion.SkewY * Math.PI / 180));
         if (isShape)
         {
             Paint(frame, canvas, box, opacity, ShapeSampler(layer, state.FillColor));
@@ -274,14 +275,16 @@ public sealed class DesktopVideoRenderService
 
     /// <summary>
     /// Blends the sampled colours into the frame over the layer's box on the output: each output
-    /// pixel inside the box's bounds is taken back through the rotation and scale to a point of the
-    /// box (0-1 on both axes) and sampled there.
+    /// pixel inside the box's bounds is taken back through the rotation, skew and scale to a point
+    /// of the box (0-1 on both axes) and sampled there.
     /// </summary>
     private static void Paint(byte[] frame, Placement canvas, LayerBox box, double opacity, Func<double, double, Rgba?> sample)
     {
         var (cos, sin) = (Math.Cos(box.Rotation), Math.Sin(box.Rotation));
-        var halfWidth = Math.Abs(box.Width * box.ScaleX) / 2;
-        var halfHeight = Math.Abs(box.Height * box.ScaleY) / 2;
+        // The skewed box's bounds, before rotation.
+        var halfWidth = (Math.Abs(box.Width * box.ScaleX) + Math.Abs(box.SkewX * box.Height * box.ScaleY)) / 2;
+        var halfHeight = (Math.Abs(box.Height * box.ScaleY) + Math.Abs(box.SkewY * box.Width * box.ScaleX)) / 2;
+        var skewDeterminant = 1 - box.SkewX * box.SkewY;
         var reachX = Math.Abs(halfWidth * cos) + Math.Abs(halfHeight * sin);
         var reachY = Math.Abs(halfWidth * sin) + Math.Abs(halfHeight * cos);
         var left = Math.Max(0, (int)Math.Floor((box.CenterX - reachX) * canvas.ScaleX));
@@ -294,8 +297,9 @@ public sealed class DesktopVideoRenderService
             for (var x = left; x < right; x++)
             {
                 var dx = (x + 0.5) / canvas.ScaleX - box.CenterX;
-                var u = (dx * cos + dy * sin) / (box.Width * box.ScaleX) + 0.5;
-                var v = (-dx * sin + dy * cos) / (box.Height * box.ScaleY) + 0.5;
+                var (rx, ry) = (dx * cos + dy * sin, -dx * sin + dy * cos);
+                var u = (rx - box.SkewX * ry) / skewDeterminant / (box.Width * box.ScaleX) + 0.5;
+                var v = (ry - box.SkewY * rx) / skewDeterminant / (box.Height * box.ScaleY) + 0.5;
                 if (u < 0 || u >= 1 || v < 0 || v >= 1 || sample(u, v) is not { } color)
                 {
                     continue;
@@ -372,8 +376,8 @@ public sealed class DesktopVideoRenderService
         public double ScaleY => (double)Height / CanvasHeight;
     }
 
-    /// <summary>A layer's box in canvas units: its centre, size, scale and rotation in radians.</summary>
-    private readonly record struct LayerBox(double CenterX, double CenterY, double Width, double Height, double ScaleX, double ScaleY, double Rotation);
+    /// <summary>A layer's box in canvas units: its centre, size, scale, rotation in radians and the tangents of its skew angles.</summary>
+    private readonly record struct LayerBox(double CenterX, double CenterY, double Width, double Height, double ScaleX, double ScaleY, double Rotation, double SkewX, double SkewY);
 
     /// <summary>Runs FFmpeg with the arguments, feeds its standard input and throws with its message when it fails.</summary>
     internal static async Task RunFfmpegAsync(IEnumerable<string> arguments, Func<Stream, Task> writeFrames, CancellationToken cancellationToken)
