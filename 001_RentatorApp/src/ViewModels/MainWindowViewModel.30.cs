@@ -20,10 +20,11 @@ public sealed partial class MainWindowViewModel : ObservableObject {
             var progress = new Progress<double>(value => { ExportProgress = 0.04 + Math.Clamp(value, 0, 1) * 0.34; ExportProgressStatus = "Compositing media and audio..."; });
             // The base render goes to a temporary file with the same extension as the final
             // output, so the container matches the format of the final encode.
-            await new DesktopVideoRenderService().RenderAsync(Project, basePlan with { OutputPath = baseOutputPath }, progress, CancellationToken.None, ProjectFolder);
+            var baseResult = await new DesktopVideoRenderService().RenderAsync(Project, basePlan with { OutputPath = baseOutputPath }, progress, CancellationToken.None, ProjectFolder);
+            if (!baseResult.IsPlayable) throw new InvalidOperationException("FFmpeg could not read the rendered media base back: " + string.Join(" ", baseResult.Diagnostics));
             await CompositeCanvasOverlayOntoVideoAsync(baseOutputPath, outputPath, basePlan);
             ExportProgress = 1; ExportProgressStatus = "Export complete."; StatusMessage = "Exported video to " + outputPath + ".";
-            AddDirectExportHistory("Video", outputPath, "Exported with the shared WPF canvas layer renderer and FFmpeg media/audio encoding.");
+            AddDirectExportHistory("Video", outputPath, $"Exported with the shared WPF canvas layer renderer over the {baseResult.Backend} base ({baseResult.Bytes} bytes) and FFmpeg media/audio encoding.");
         }
         finally {
             // Cleanup failures are swallowed so they cannot replace an export exception or a
