@@ -401,6 +401,15 @@ public sealed class DesktopVideoRenderService
             ffmpeg.Kill(entireProcessTree: true);
             throw;
         }
+        catch (IOException exception)
+        {
+            // FFmpeg closed its input early because it failed; its own message below tells why.
+            await ffmpeg.WaitForExitAsync(cancellationToken);
+            if (ffmpeg.ExitCode == 0)
+            {
+                throw new InvalidOperationException("FFmpeg stopped reading the frames.", exception);
+            }
+        }
 
         var error = await errorTask;
         if (ffmpeg.ExitCode != 0)
