@@ -61,7 +61,7 @@ public sealed class RentatorMcpTools
     /// Video formats return a job id before rendering finishes, so callers must poll
     /// GetExportStatusAsync rather than treat this result as completion.
     /// </summary>
-    [McpServerTool, Description("Export using a project profile. MP4/MOV/WebM use the same frame-by-frame canvas renderer as the Export dialog, honoring motionRenderMethod, size, FPS, bitrate and audio. Returns a job id immediately; poll get_export_status until Completed or Failed. Existing output files are never overwritten. Other formats retain the legacy synchronous exporter.")]
+    [McpServerTool, Description("Export using a project profile. MP4/MOV/WebM use the same frame-by-frame canvas renderer as the Export dialog, honoring motionRenderMethod, size, FPS, bitrate and audio. Returns a job id immediately; poll get_export_status until Completed or Failed. Existing output files are never overwritten. Other formats (GIF, PNG sequence, transparent WebM) render synchronously through the render queue with the media base only: canvas background, shape layers, video layers' frames and the audio mix, no text, image or other layers.")]
     public Task<string> ExportProjectAsync(string? profileId = null, string? outputPath = null) => _bridge.InvokeAsync(vm => vm.ExportMcpProjectAsync(profileId, outputPath));
 
     /// <summary>
@@ -71,7 +71,7 @@ public sealed class RentatorMcpTools
     [McpServerTool, Description("Read an export job's status, progress, framesRendered/totalFrames, output path and diagnostics. Only Completed with producedPlayableOutput=true confirms a video was exported. Running/Queued are not completion. Available while rendering; jobId is returned by export_project.")]
     public Task<string> GetExportStatusAsync(string jobId) => _bridge.InvokeAsync(vm => vm.GetMcpExportStatusAsync(jobId), requireDocument: true);
 
-    [McpServerTool, Description("Render a composited PNG for a timeline time in seconds. This uses Rentator's FFmpeg timeline-media export pipeline, not a screenshot of the editor. profileId is optional; outputPath is optional and must end in .png. The operation does not modify the project.")]
+    [McpServerTool, Description("Render a PNG of the video export's media base for a timeline time in seconds: the canvas background, shape layers and video layers' frames decoded by FFmpeg, without the text, image and other layers the export lays over it (render_preview_frame shows all layers). profileId is optional; outputPath is optional and must end in .png. The operation does not modify the project.")]
     public Task<string> RenderFrameAsync(double timeSeconds, string? profileId = null, string? outputPath = null) => _bridge.InvokeAsync(vm => vm.RenderMcpFrameAsync(timeSeconds, profileId, outputPath));
 
     [McpServerTool, Description("Render a fast PNG from Rentator's editor-preview compositor at a timeline time in seconds. Use this for ordinary composition validation: layer order, overscan, foreground occlusion, captions, and approximate property animation. outputPath is optional and must end in .png. This does not modify the project and is faster than render_frame, which uses the final FFmpeg pipeline.")]
