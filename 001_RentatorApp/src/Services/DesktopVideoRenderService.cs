@@ -28,7 +28,7 @@ public sealed class DesktopVideoRenderService
         // A PNG sequence is a folder of numbered frames; GIF and PNG frames carry no audio.
         var target = plan.Format == ExportFormat.PngSequence ? Path.Combine(plan.OutputPath, "frame_%05d.png") : plan.OutputPath;
         var sources = plan.MixdownAudio && plan.Format is not (ExportFormat.Gif or ExportFormat.PngSequence) ? AudioSources(project, projectFolder) : [];
-        var arguments = new List<string> { "-y", "-v", "error", "-f", "rawvideo", "-pixel_format", "rgb24", "-video_size", $"{plan.Width}x{plan.Height}", "-framerate", fps.ToString(CultureInfo.InvariantCulture), "-i", "-" };
+        var arguments = new List<string> { "-y", "-v", "error", "-f", "rawvideo", "-pixel_format", "rgba", "-video_size", $"{plan.Width}x{plan.Height}", "-framerate", fps.ToString(CultureInfo.InvariantCulture), "-i", "-" };
         foreach (var source in sources)
         {
             arguments.AddRange(["-i", source.Path]);
@@ -88,7 +88,7 @@ public sealed class DesktopVideoRenderService
             pixels = RenderFrame(project, plan, rendered, media, projectFolder);
         }
 
-        await RunFfmpegAsync(["-y", "-v", "error", "-f", "rawvideo", "-pixel_format", "rgb24", "-video_size", $"{plan.Width}x{plan.Height}", "-i", "-", "-frames:v", "1", "-c:v", "png", outputPath],
+        await RunFfmpegAsync(["-y", "-v", "error", "-f", "rawvideo", "-pixel_format", "rgba", "-video_size", $"{plan.Width}x{plan.Height}", "-i", "-", "-frames:v", "1", "-c:v", "png", outputPath],
             input => input.WriteAsync(pixels, cancellationToken).AsTask(), cancellationToken);
         return new RenderFrameImageResult(outputPath, timeSeconds, rendered, plan.Width, plan.Height, new FileInfo(outputPath).Length,
             [.. plan.Diagnostics, $"Rendered the background, shape and video layers at {rendered:0.###} s."]);
@@ -106,7 +106,7 @@ public sealed class DesktopVideoRenderService
         {
             ExportFormat.Gif => ["-vf", "split[a][b];[a]palettegen[p];[b][p]paletteuse"],
             ExportFormat.PngSequence => ["-c:v", "png"],
-            ExportFormat.WebM or ExportFormat.TransparentWebM => [.. evenSize, "-c:v", "libvpx-vp9", "-pix_fmt", "yuv420p", .. bitrate],
+            ExportFormat.WebM or ExportFormat.TransparentWebM => [.. evenSize, "-c:v", "libvpx-vp9", "-pix_fmt", plan.Format == ExportFormat.TransparentWebM ? "yuva420p" : "yuv420p", .. bitrate],
             _ => plan.MotionRenderMethod switch
             {
                 MotionRenderMethod.Rgb => ["-c:v", "libx264rgb", "-pix_fmt", "rgb24", .. bitrate],
@@ -117,7 +117,7 @@ public sealed class DesktopVideoRenderService
     }
 
     /// <summary>
-    /// One frame of the base as RGB bytes: the canvas background (black for a transparent plan),
+    /// One frame of the base as RGBA bytes: the canvas background (clear for a transparent plan),
     /// then the visible top-level shape and video layers of the first scene in the preview's
     /// stacking order. A layer with timeline clips shows while one of them is active; a layer
     /// without clips always shows. Video layers with the AI cover-image role are left to the
@@ -127,11 +127,11 @@ public sealed class DesktopVideoRenderService
     {
         var width = Math.Max(1, plan.Width);
         var height = Math.Max(1, plan.Height);
-        var frame = new byte[checked(width * height * 3)];
-        var background = plan.TransparentBackground ? new Rgba(0, 0, 0, 1) : ParseColor(project.Canvas.Background) ?? new Rgba(17, 24, 39, 1);
-        for (var index = 0; index < frame.Length; index += 3)
+        var frame = new byte[checked(width * height * 4)];
+        var background = plan.TransparentBackground ? new Rgba(0, 0, 0, 0) : ParseColor(project.Canvas.Background) ?? new Rgba(17, 24, 39, 1);
+        for (var index = 0; index < frame.Length; index += 4)
         {
-            (frame[index], frame[index + 1], frame[index + 2]) = (background.R, background.G, background.B);
+            (frame[index], frame[index + 1], frame[index + 2], frame[index + 3]) = (background.R, background.G, background.B, (byte)(plan.TransparentBackground ? 0 : 255));
         }
 
         var scene = project.Scenes.FirstOrDefault();
@@ -305,11 +305,20 @@ public sealed class DesktopVideoRenderService
                     continue;
                 }
 
+                // Straight alpha "over": on an opaque pixel a plain blend, on a clear one the colour itself.
                 var alpha = Math.Clamp(color.A * opacity, 0, 1);
-                var index = (y * canvas.Width + x) * 3;
-                frame[index] = (byte)Math.Round(frame[index] + (color.R - frame[index]) * alpha);
-                frame[index + 1] = (byte)Math.Round(frame[index + 1] + (color.G - frame[index + 1]) * alpha);
-                frame[index + 2] = (byte)Math.Round(frame[index + 2] + (color.B - frame[index + 2]) * alpha);
+                var index = (y * canvas.Width + x) * 4;
+                var below = frame[index + 3] / 255d * (1 - alpha);
+                var coverage = alpha + below;
+                if (coverage <= 0)
+                {
+                    continue;
+                }
+
+                frame[index] = (byte)Math.Round((color.R * alpha + frame[index] * below) / coverage);
+                frame[index + 1] = (byte)Math.Round((color.G * alpha + frame[index + 1] * below) / coverage);
+                frame[index + 2] = (byte)Math.Round((color.B * alpha + frame[index + 2] * below) / coverage);
+                frame[index + 3] = (byte)Math.Round(coverage * 255);
             }
         }
     }
