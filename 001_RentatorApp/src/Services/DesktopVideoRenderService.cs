@@ -28,7 +28,7 @@ public sealed class DesktopVideoRenderService
         // A PNG sequence is a folder of numbered frames; GIF and PNG frames carry no audio.
         var target = plan.Format == ExportFormat.PngSequence ? Path.Combine(plan.OutputPath, "frame_%05d.png") : plan.OutputPath;
         var sources = plan.MixdownAudio && plan.Format is not (ExportFormat.Gif or ExportFormat.PngSequence) ? AudioSources(project, projectFolder) : [];
-        var arguments = new List<string> { "-y", "-v", "error", "-f", "rawvideo", "-pixel_format", "rgb24", "-video_size", $"{plan.Width}x{plan.Height}", "-framerate", fps.ToString(CultureInfo.InvariantCulture), "-i", "-" };
+        var arguments = new List<string> { "-y", "-v", "error", "-f", "rawvideo", "-pixel_format", "rgba", "-video_size", $"{plan.Width}x{plan.Height}", "-framerate", fps.ToString(CultureInfo.InvariantCulture), "-i", "-" };
         foreach (var source in sources)
         {
             arguments.AddRange(["-i", source.Path]);
@@ -88,7 +88,7 @@ public sealed class DesktopVideoRenderService
             pixels = RenderFrame(project, plan, rendered, media, projectFolder);
         }
 
-        await RunFfmpegAsync(["-y", "-v", "error", "-f", "rawvideo", "-pixel_format", "rgb24", "-video_size", $"{plan.Width}x{plan.Height}", "-i", "-", "-frames:v", "1", "-c:v", "png", outputPath],
+        await RunFfmpegAsync(["-y", "-v", "error", "-f", "rawvideo", "-pixel_format", "rgba", "-video_size", $"{plan.Width}x{plan.Height}", "-i", "-", "-frames:v", "1", "-c:v", "png", outputPath],
             input => input.WriteAsync(pixels, cancellationToken).AsTask(), cancellationToken);
         return new RenderFrameImageResult(outputPath, timeSeconds, rendered, plan.Width, plan.Height, new FileInfo(outputPath).Length,
             [.. plan.Diagnostics, $"Rendered the background, shape and video layers at {rendered:0.###} s."]);
@@ -106,7 +106,7 @@ public sealed class DesktopVideoRenderService
         {
             ExportFormat.Gif => ["-vf", "split[a][b];[a]palettegen[p];[b][p]paletteuse"],
             ExportFormat.PngSequence => ["-c:v", "png"],
-            ExportFormat.WebM or ExportFormat.TransparentWebM => [.. evenSize, "-c:v", "libvpx-vp9", "-pix_fmt", "yuv420p", .. bitrate],
+            ExportFormat.WebM or ExportFormat.TransparentWebM => [.. evenSize, "-c:v", "libvpx-vp9", "-pix_fmt", plan.Format == ExportFormat.TransparentWebM ? "yuva420p" : "yuv420p", .. bitrate],
             _ => plan.MotionRenderMethod switch
             {
                 MotionRenderMethod.Rgb => ["-c:v", "libx264rgb", "-pix_fmt", "rgb24", .. bitrate],
@@ -117,7 +117,7 @@ public sealed class DesktopVideoRenderService
     }
 
     /// <summary>
-    /// One frame of the base as RGB bytes: the canvas background (black for a transparent plan),
+    /// One frame of the base as RGBA bytes: the canvas background (clear for a transparent plan),
     /// then the visible top-level shape and video layers of the first scene in the preview's
     /// stacking order. A layer with timeline clips shows while one of them is active; a layer
     /// without clips always shows. Video layers with the AI cover-image role are left to the
@@ -127,11 +127,11 @@ public sealed class DesktopVideoRenderService
     {
         var width = Math.Max(1, plan.Width);
         var height = Math.Max(1, plan.Height);
-        var frame = new byte[checked(width * height * 3)];
-        var background = plan.TransparentBackground ? new Rgba(0, 0, 0, 1) : ParseColor(project.Canvas.Background) ?? new Rgba(17, 24, 39, 1);
-        for (var index = 0; index < frame.Length; index += 3)
+        var frame = new byte[checked(width * height * 4)];
+        var background = plan.TransparentBackground ? new Rgba(0, 0, 0, 0) : ParseColor(project.Canvas.Background) ?? new Rgba(17, 24, 39, 1);
+        for (var index = 0; index < frame.Length; index += 4)
         {
-            (frame[index], frame[index + 1], frame[index + 2]) = (background.R, background.G, background.B);
+            (frame[index], frame[index + 1], frame[index + 2], frame[index + 3]) = (background.R, background.G, background.B, (byte)(plan.TransparentBackground ? 0 : 255));
         }
 
         var scene = project.Scenes.FirstOrDefault();
@@ -148,7 +148,7 @@ public sealed class DesktopVideoRenderService
         var canvas = new Placement(Math.Max(1, project.Canvas.Width), Math.Max(1, project.Canvas.Height), width, height, Math.Max(1, plan.FramesPerSecond));
         var layers = scene.Layers
             .Select((layer, layerIndex) => (Layer: layer, LayerIndex: layerIndex, Clips: clips.Where(item => item.Clip.LayerId!.Equals(layer.Id, StringComparison.OrdinalIgnoreCase)).ToList()))
-            .Where(item => item.Layer.IsVisible && (item.Layer.Kind == LayerKind.Shape || item.Layer.Kind == LayerKind.Video && !IsCoverImageLayer(item.Layer)))
+            .Where(item => item.Layer.IsVisible && PaintsLayer(project, item.Layer))
             .Where(item => string.IsNullOrWhiteSpace(item.Layer.ParentGroupId) && string.IsNullOrWhiteSpace(item.Layer.GroupId))
             .Select(item => (item.Layer, item.LayerIndex, item.Clips, Active: item.Clips
                 .Where(candidate => candidate.Clip.Start <= time && time < candidate.Clip.Start + candidate.Clip.Duration)
@@ -167,7 +167,7 @@ public sealed class DesktopVideoRenderService
 
     /// <summary>
     /// Places the layer as the preview does: its animated position plus keyframes and motions,
-    /// its opacity, its scale (shapes keep scale 1) and rotation about its centre. A shape is
+    /// its opacity, its scale (shapes keep scale 1), skew and rotation about its centre. A shape is
     /// filled by type (rectangle, circle, triangle, square) with its solid, linear or radial fill;
     /// a video layer shows its media file's frame at the clip's in-point plus the elapsed time at
     /// the clip's speed (held at the out-point), filling the layer box with the frame's aspect kept.
@@ -190,7 +190,8 @@ public sealed class DesktopVideoRenderService
             state.X + KeyframeValue(clip, "x", local, 0) + motion.X + layer.Width / 2,
             state.Y + KeyframeValue(clip, "y", local, 0) + motion.Y + layer.Height / 2,
             layer.Width, layer.Height, scaleX, scaleY,
-            (state.Rotation + KeyframeValue(clip, "rotation", local, 0) + motion.Rotation) * Math.PI / 180);
+            (state.Rotation + KeyframeValue(clip, "rotation", local, 0) + motion.Rotation) * Math.PI / 180,
+            Math.Tan(motion.SkewX * Math.PI / 180), Math.Tan(motion.SkewY * Math.PI / 180));
         if (isShape)
         {
             Paint(frame, canvas, box, opacity, ShapeSampler(layer, state.FillColor));
@@ -274,14 +275,16 @@ public sealed class DesktopVideoRenderService
 
     /// <summary>
     /// Blends the sampled colours into the frame over the layer's box on the output: each output
-    /// pixel inside the box's bounds is taken back through the rotation and scale to a point of the
-    /// box (0-1 on both axes) and sampled there.
+    /// pixel inside the box's bounds is taken back through the rotation, skew and scale to a point
+    /// of the box (0-1 on both axes) and sampled there.
     /// </summary>
     private static void Paint(byte[] frame, Placement canvas, LayerBox box, double opacity, Func<double, double, Rgba?> sample)
     {
         var (cos, sin) = (Math.Cos(box.Rotation), Math.Sin(box.Rotation));
-        var halfWidth = Math.Abs(box.Width * box.ScaleX) / 2;
-        var halfHeight = Math.Abs(box.Height * box.ScaleY) / 2;
+        // The skewed box's bounds, before rotation.
+        var halfWidth = (Math.Abs(box.Width * box.ScaleX) + Math.Abs(box.SkewX * box.Height * box.ScaleY)) / 2;
+        var halfHeight = (Math.Abs(box.Height * box.ScaleY) + Math.Abs(box.SkewY * box.Width * box.ScaleX)) / 2;
+        var skewDeterminant = 1 - box.SkewX * box.SkewY;
         var reachX = Math.Abs(halfWidth * cos) + Math.Abs(halfHeight * sin);
         var reachY = Math.Abs(halfWidth * sin) + Math.Abs(halfHeight * cos);
         var left = Math.Max(0, (int)Math.Floor((box.CenterX - reachX) * canvas.ScaleX));
@@ -294,18 +297,28 @@ public sealed class DesktopVideoRenderService
             for (var x = left; x < right; x++)
             {
                 var dx = (x + 0.5) / canvas.ScaleX - box.CenterX;
-                var u = (dx * cos + dy * sin) / (box.Width * box.ScaleX) + 0.5;
-                var v = (-dx * sin + dy * cos) / (box.Height * box.ScaleY) + 0.5;
+                var (rx, ry) = (dx * cos + dy * sin, -dx * sin + dy * cos);
+                var u = (rx - box.SkewX * ry) / skewDeterminant / (box.Width * box.ScaleX) + 0.5;
+                var v = (ry - box.SkewY * rx) / skewDeterminant / (box.Height * box.ScaleY) + 0.5;
                 if (u < 0 || u >= 1 || v < 0 || v >= 1 || sample(u, v) is not { } color)
                 {
                     continue;
                 }
 
+                // Straight alpha "over": on an opaque pixel a plain blend, on a clear one the colour itself.
                 var alpha = Math.Clamp(color.A * opacity, 0, 1);
-                var index = (y * canvas.Width + x) * 3;
-                frame[index] = (byte)Math.Round(frame[index] + (color.R - frame[index]) * alpha);
-                frame[index + 1] = (byte)Math.Round(frame[index + 1] + (color.G - frame[index + 1]) * alpha);
-                frame[index + 2] = (byte)Math.Round(frame[index + 2] + (color.B - frame[index + 2]) * alpha);
+                var index = (y * canvas.Width + x) * 4;
+                var below = frame[index + 3] / 255d * (1 - alpha);
+                var coverage = alpha + below;
+                if (coverage <= 0)
+                {
+                    continue;
+                }
+
+                frame[index] = (byte)Math.Round((color.R * alpha + frame[index] * below) / coverage);
+                frame[index + 1] = (byte)Math.Round((color.G * alpha + frame[index + 1] * below) / coverage);
+                frame[index + 2] = (byte)Math.Round((color.B * alpha + frame[index + 2] * below) / coverage);
+                frame[index + 3] = (byte)Math.Round(coverage * 255);
             }
         }
     }
@@ -324,6 +337,15 @@ public sealed class DesktopVideoRenderService
     }
 
     private static bool IsCoverImageLayer(Layer layer) => layer.Metadata.TryGetValue("role", out var role) && role.Equals("ai-cover-image", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Whether the base paints the layer: a shape, or a video layer (a Video layer, or a Media or
+    /// Image layer whose project asset is a video, as the editor places imported clips) that is
+    /// not the AI cover image. The video export's overlay draws every other layer.
+    /// </summary>
+    internal static bool PaintsLayer(StudioProject project, Layer layer) =>
+        layer.Kind == LayerKind.Shape || !IsCoverImageLayer(layer) && (layer.Kind == LayerKind.Video || layer.Kind is LayerKind.Media or LayerKind.Image
+            && project.MediaAssets.Any(asset => asset.Kind == AssetKind.Video && asset.Id.Equals(layer.AssetId, StringComparison.OrdinalIgnoreCase)));
 
     /// <summary>The asset's file: its source, else the project copy under ProjectRelativePath; null when neither exists.</summary>
     private static string? MediaFile(MediaAsset asset, string projectFolder)
@@ -363,8 +385,8 @@ public sealed class DesktopVideoRenderService
         public double ScaleY => (double)Height / CanvasHeight;
     }
 
-    /// <summary>A layer's box in canvas units: its centre, size, scale and rotation in radians.</summary>
-    private readonly record struct LayerBox(double CenterX, double CenterY, double Width, double Height, double ScaleX, double ScaleY, double Rotation);
+    /// <summary>A layer's box in canvas units: its centre, size, scale, rotation in radians and the tangents of its skew angles.</summary>
+    private readonly record struct LayerBox(double CenterX, double CenterY, double Width, double Height, double ScaleX, double ScaleY, double Rotation, double SkewX, double SkewY);
 
     /// <summary>Runs FFmpeg with the arguments, feeds its standard input and throws with its message when it fails.</summary>
     internal static async Task RunFfmpegAsync(IEnumerable<string> arguments, Func<Stream, Task> writeFrames, CancellationToken cancellationToken)
@@ -387,6 +409,15 @@ public sealed class DesktopVideoRenderService
         {
             ffmpeg.Kill(entireProcessTree: true);
             throw;
+        }
+        catch (IOException exception)
+        {
+            // FFmpeg closed its input early because it failed; its own message below tells why.
+            await ffmpeg.WaitForExitAsync(cancellationToken);
+            if (ffmpeg.ExitCode == 0)
+            {
+                throw new InvalidOperationException("FFmpeg stopped reading the frames.", exception);
+            }
         }
 
         var error = await errorTask;
@@ -457,8 +488,9 @@ public sealed class DesktopVideoRenderService
                 (_start, _speed, _fps, _width, _height) = (start, speed, fps, width, height);
                 _next = new byte[checked(width * height * 4)];
                 var startInfo = new ProcessStartInfo { FileName = MediaLibraryService.ResolveFfmpegPath(), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
-                // The frame is cropped to the layer's aspect about its centre, then scaled to the layer's size.
-                var filter = string.Format(CultureInfo.InvariantCulture, "setpts=(PTS-STARTPTS)/{0:0.####},fps={1},crop='min(iw,ih*{2:0.######})':'min(ih,iw/{2:0.######})',scale={3}:{4}", speed, fps, aspect, width, height);
+                // Each output frame holds the last source frame at or before its time (round=up); the
+                // frame is cropped to the layer's aspect about its centre, then scaled to the layer's size.
+                var filter = string.Format(CultureInfo.InvariantCulture, "setpts=(PTS-STARTPTS)/{0:0.####},fps={1}:round=up,crop='min(iw,ih*{2:0.######})':'min(ih,iw/{2:0.######})',scale={3}:{4}", speed, fps, aspect, width, height);
                 foreach (var argument in new[] { "-v", "error", "-ss", start.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture), "-i", path, "-an", "-vf", filter, "-f", "rawvideo", "-pix_fmt", "rgba", "-" })
                 {
                     startInfo.ArgumentList.Add(argument);
