@@ -417,6 +417,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         NotifySelectedTextFormattingProperties();
         NotifySelectedImageTransparentColorProperties();
         NotifyLayerAnimationProperties();
+        NotifyCameraPreviewProperties();
         OnPropertyChanged(nameof(GroupEasyEditSummary));
         OnPropertyChanged(nameof(SelectedClip));
         OnPropertyChanged(nameof(IsSelectedClipPlayableMedia));

@@ -165,6 +165,7 @@ public sealed partial class MainWindowViewModel
         OnPropertyChanged(nameof(TimelinePlayheadLeft));
         OnPropertyChanged(nameof(TimelineCurrentTimeLabel));
         OnPropertyChanged(nameof(TimelineScrubSeconds));
+        NotifyCameraPreviewProperties();
         // Without a selection change, only the timeline and playhead properties are raised. The
         // inspector and tree refresh only when the selection changes.
         if (!selectionChanged)
@@ -184,7 +185,6 @@ public sealed partial class MainWindowViewModel
         NotifySelectedTextFormattingProperties();
         NotifySelectedImageTransparentColorProperties();
         NotifyLayerAnimationProperties();
-        NotifyCameraPreviewProperties();
         OnPropertyChanged(nameof(SelectedClip));
         OnPropertyChanged(nameof(IsSelectedClipPlayableMedia));
         OnPropertyChanged(nameof(SelectedClipPlaybackSpeed));
