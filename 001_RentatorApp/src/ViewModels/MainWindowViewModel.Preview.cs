@@ -414,8 +414,9 @@ public sealed partial class MainWindowViewModel
         double outputScaleY = 1d)
     {
         // Hidden layers (Isolate / Show all), fully transparent ones and those of zero size draw
-        // nothing and push no state, so there is nothing to pop.
-        if (!preview.IsVisible || preview.DisplayOpacity <= 0 || preview.Width <= 0 || preview.Height <= 0)
+        // nothing and push no state, so there is nothing to pop. The camera is the view, not
+        // content: the canvas shows its frame and the image draws nothing for it.
+        if (!preview.IsVisible || preview.IsCameraLayer || preview.DisplayOpacity <= 0 || preview.Width <= 0 || preview.Height <= 0)
         {
             return;
         }
