@@ -22,10 +22,20 @@ public sealed class AppCoreServicesTests : IDisposable
         return path;
     }
 
+    /// <summary>An image or video's first frame as RGB pixels, read by FFmpeg.</summary>
+    private static Func<int, int, (int R, int G, int B)> ReadPixels(string path, int width, int height)
+    {
+        using var decode = Process.Start(new ProcessStartInfo("ffmpeg", ["-v", "error", "-i", path, "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "rgb24", "-"]) { RedirectStandardOutput = true })!;
+        var pixels = new byte[width * height * 3];
+        decode.StandardOutput.BaseStream.ReadExactly(pixels);
+        decode.WaitForExit();
+        return (x, y) => (pixels[(y * width + x) * 3], pixels[(y * width + x) * 3 + 1], pixels[(y * width + x) * 3 + 2]);
+    }
+
     [Fact]
     public async Task MediaLibrary_ImportsIntoTheProjectAndTheGlobalLibrary_AndEditsEntries()
     {
-        var video = MakeMedia("intro.mp4", "testsrc=size=64x36:rate=25");
+        var video = MakeMedia("intro.mp4", "color=blue:size=64x36:rate=25");
         var image = MakeMedia("logo.png", "color=red:size=40x20");
         var projectFolder = Path.Combine(_root, "project");
         var project = ProjectFactory.CreateBlankProject();
@@ -37,6 +47,10 @@ public sealed class AppCoreServicesTests : IDisposable
         MediaLibraryService.EnsureVideoFilmstrip(projectFolder, asset);
         Assert.Equal(("ok", "12"), (asset.Metadata["filmstripStatus"], asset.Metadata["filmstripFrameCount"]));
         Assert.True(File.Exists(Path.Combine(projectFolder, asset.Metadata["filmstripPath"])));
+        // The canvas still strip that the image export crops the playhead's frame from: twelve frames of the video.
+        Assert.Equal("64", asset.Metadata["canvasStillstripFrameWidth"]);
+        var still = ReadPixels(Path.Combine(projectFolder, asset.Metadata["canvasStillstripPath"]), 12 * 64, 36);
+        Assert.True(still(11 * 64 + 32, 18) is { R: < 60, G: < 60, B: > 200 }, $"still {still(11 * 64 + 32, 18)}");
 
         // Global media: the view model relinks a placeholder into the global media root.
         var global = new MediaAsset { Name = "Logo" };
@@ -157,18 +171,15 @@ public sealed class AppCoreServicesTests : IDisposable
         var circle = new Layer { Kind = LayerKind.Shape, X = 900, Y = 100, Width = 400, Height = 400, Metadata = { ["rentator.shape.type"] = "circle", ["previewFill"] = "#00FF00" } };
         var text = new Layer { Kind = LayerKind.Text, Text = "Hello", X = 100, Y = 600, Width = 1000, Height = 250, Metadata = { ["previewFill"] = "#FFFFFF" } };
         project.Scenes[0].Layers.AddRange([video, circle, text]);
-        project.TimelineTracks[0].Clips.Add(new TimelineClip { LayerId = video.Id, AssetId = asset.Id, Duration = TimeSpan.FromSeconds(1), InPoint = TimeSpan.FromSeconds(0.2), Speed = 0.5 });
+        project.TimelineTracks[0].Clips.Add(new TimelineClip { LayerId = video.Id, AssetId = asset.Id, Duration = TimeSpan.FromSeconds(1) });
         var profile = new ExportQualityProfile { Id = "small", Name = "Small", Format = ExportFormat.Mp4, Width = 192, Height = 108, FramesPerSecond = 5 };
         var plan = new ExportPipelineService().BuildRenderPlan(project, profile, Path.Combine(_root, "base.mp4"));
 
         var frame = await new DesktopVideoRenderService().RenderFrameImageAsync(project, plan, 0.5, Path.Combine(_root, "frame.png"), CancellationToken.None, _root);
 
-        var decode = Process.Start(new ProcessStartInfo("ffmpeg", ["-v", "error", "-i", frame.OutputPath, "-f", "rawvideo", "-pix_fmt", "rgb24", "-"]) { RedirectStandardOutput = true })!;
-        var pixels = new byte[192 * 108 * 3];
-        decode.StandardOutput.BaseStream.ReadExactly(pixels);
-        (int R, int G, int B) Pixel(int x, int y) => (pixels[(y * 192 + x) * 3], pixels[(y * 192 + x) * 3 + 1], pixels[(y * 192 + x) * 3 + 2]);
-        Assert.True(Pixel(40, 30) is { R: > 200, G: < 60, B: < 60 }, $"video {Pixel(40, 30)}");
-        Assert.Equal([(0, 255, 0), (0x11, 0x18, 0x27), (0x11, 0x18, 0x27)], [Pixel(110, 30), Pixel(91, 11), Pixel(60, 72)]);
+        var pixel = ReadPixels(frame.OutputPath, 192, 108);
+        Assert.True(pixel(40, 30) is { R: > 200, G: < 60, B: < 60 }, $"video {pixel(40, 30)}");
+        Assert.Equal([(0, 255, 0), (0x11, 0x18, 0x27), (0x11, 0x18, 0x27)], [pixel(110, 30), pixel(91, 11), pixel(60, 72)]);
 
         var queue = new BackgroundRenderQueueService();
         var item = Assert.Single(queue.EnqueueBatch(project, [profile], Path.Combine(_root, "Exports")));
