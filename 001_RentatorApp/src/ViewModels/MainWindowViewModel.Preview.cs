@@ -166,8 +166,8 @@ public sealed partial class MainWindowViewModel
         OnPropertyChanged(nameof(TimelineCurrentTimeLabel));
         OnPropertyChanged(nameof(TimelineScrubSeconds));
         NotifyCameraPreviewProperties();
-        // Without a selection change, only the timeline, playhead and camera preview properties are
-        // raised. The inspector and tree refresh only when the selection changes.
+        // Without a selection change, only the timeline, playhead, canvas overlay and camera preview
+        // properties are raised. The inspector and tree refresh only when the selection changes.
         if (!selectionChanged)
         {
             return;
