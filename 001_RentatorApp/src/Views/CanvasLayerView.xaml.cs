@@ -39,6 +39,8 @@ public partial class CanvasLayerView : UserControl
             VideoPlayer.Source = null;
             SyncVideoPlayer();
         };
+        // Hiding or showing the layer (Isolate, Show all) stops or gives back its sound and frame.
+        VideoPlayer.IsVisibleChanged += (_, _) => SyncVideoPlayer();
     }
 
     private static void OnVideoStateChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs args)
@@ -47,13 +49,13 @@ public partial class CanvasLayerView : UserControl
     }
 
     /// <summary>
-    /// Gives the player the file of a video layer that is not frame-driven (no other layer's file),
-    /// plays it while the timeline plays, and otherwise rests it on the frame at the playhead's
-    /// media position.
+    /// Gives the player the file of a shown video layer that is not frame-driven (no other layer's
+    /// file, and a hidden layer is not heard), plays it while the timeline plays, and otherwise
+    /// rests it on the frame at the playhead's media position.
     /// </summary>
     private void SyncVideoPlayer()
     {
-        var source = DataContext is LayerPreviewViewModel { IsVideoMediaLayer: true, IsFrameDrivenVideoMediaLayer: false }
+        var source = DataContext is LayerPreviewViewModel { IsVisible: true, IsVideoMediaLayer: true, IsFrameDrivenVideoMediaLayer: false }
             ? (Uri?)GetValue(VideoSourceProperty)
             : null;
         if (!Equals(VideoPlayer.Source, source))
