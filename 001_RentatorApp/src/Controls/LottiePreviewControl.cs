@@ -76,7 +76,17 @@ public sealed class LottiePreviewControl : Image
         };
         _timer.Tick += (_, _) => RenderActiveFrame();
 
-        Loaded += (_, _) => QueueStillFrameRender();
+        Loaded += (_, _) =>
+        {
+            if (IsAnimationActive)
+            {
+                StartAnimation();
+            }
+            else
+            {
+                QueueStillFrameRender();
+            }
+        };
         // The animation is disposed on unload; the cached still frame stays in Source.
         Unloaded += (_, _) => StopAnimation(restoreRestingFrame: false);
         SizeChanged += (_, _) => QueueStillFrameRender();
@@ -108,10 +118,17 @@ public sealed class LottiePreviewControl : Image
         }
 
         // The old animation belongs to the previous path, so it is dropped before the new file's
-        // still frame is rendered.
+        // still frame is rendered or its playback starts.
         control.StopAnimation(restoreRestingFrame: false);
         control._restingSource = null;
-        control.QueueStillFrameRender();
+        if (control.IsAnimationActive)
+        {
+            control.StartAnimation();
+        }
+        else
+        {
+            control.QueueStillFrameRender();
+        }
     }
 
     private static void OnIsAnimationActiveChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs args)
