@@ -132,6 +132,10 @@ internal sealed class GlslTransitionShaderFrameRenderer : IDisposable
                 LastError = "The OpenGL GLSL export renderer became unavailable.";
                 return false;
             }
+            finally
+            {
+                _window?.Context.MakeNoneCurrent();
+            }
         }
     }
 
@@ -184,6 +188,7 @@ internal sealed class GlslTransitionShaderFrameRenderer : IDisposable
             _neutralTexture = GL.GenTexture();
         }
 
+        _window.MakeCurrent();
         EnsureTarget(width, height);
     }
 
@@ -554,6 +559,7 @@ internal sealed class GlslTransitionShaderFrameRenderer : IDisposable
     {
         lock (_sync)
         {
+            _window?.MakeCurrent();
             // GL objects are deleted before the window so the context still exists when they are
             // freed.
             foreach (var program in _programs.Values)

@@ -55,10 +55,19 @@ namespace OpenTK.Windowing.Desktop
         public string Title { get; set; } = "OpenTK Window";
     }
 
+    /// <summary>The calling thread's hold on a window's OpenGL context.</summary>
+    public sealed class GLFWGraphicsContext
+    {
+        /// <summary>Releases the context from the calling thread, so another thread can make it current.</summary>
+        public void MakeNoneCurrent() => GLFW.MakeContextCurrent(IntPtr.Zero);
+    }
+
     /// <summary>A GLFW window owning an OpenGL context; made current on the creating thread.</summary>
     public class NativeWindow : IDisposable
     {
         private IntPtr _handle;
+
+        public GLFWGraphicsContext Context { get; } = new();
 
         public NativeWindow(NativeWindowSettings settings)
         {

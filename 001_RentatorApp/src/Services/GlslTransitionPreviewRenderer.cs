@@ -134,6 +134,10 @@ public sealed class GlslTransitionPreviewRenderer : IDisposable
                 LastError = "The OpenGL transition renderer became unavailable.";
                 return null;
             }
+            finally
+            {
+                _window?.Context.MakeNoneCurrent();
+            }
         }
     }
 
@@ -187,6 +191,7 @@ public sealed class GlslTransitionPreviewRenderer : IDisposable
             _neutralTexture = GL.GenTexture();
         }
 
+        _window.MakeCurrent();
         EnsureTarget(width, height);
     }
 
@@ -657,6 +662,7 @@ public sealed class GlslTransitionPreviewRenderer : IDisposable
     {
         lock (_sync)
         {
+            _window?.MakeCurrent();
             foreach (var program in _programs.Values)
             {
                 if (program.Handle > 0)
