@@ -443,7 +443,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // sent as an empty string.
         var payload = new
         {
-            Instrumental = true,
+            Instrumental = options.Instrumental,
             GenerateInstrumentalOnly = options.Instrumental,
             Model = options.Model,
             CallbackUrl = "https://example.com/rentator-suno-callback",
