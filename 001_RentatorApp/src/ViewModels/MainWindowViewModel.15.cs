@@ -46,7 +46,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var targetPath = Path.Combine(
             outputDirectory,
             BuildSafeFileName(string.IsNullOrWhiteSpace(match.VideoName) ? "catalog-video" : Path.GetFileNameWithoutExtension(match.VideoName))
-            + "-" + (string.IsNullOrWhiteSpace(fileId) ? Guid.NewGuid().ToString("N") : fileId) + extension);
+            + "-" + (string.IsNullOrWhiteSpace(fileId) ? Guid.NewGuid().ToString("N") : BuildSafeFileName(fileId)) + extension);
         // Drive downloads go to the direct-download host with confirm=t so that the video bytes
         // come back rather than a preview page. The id is escaped because it may come from an
         // unescaped URL segment.
