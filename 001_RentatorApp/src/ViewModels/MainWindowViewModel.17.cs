@@ -240,9 +240,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // wait cannot deadlock on a full pipe.
             if (!process.WaitForExit((int)TimeSpan.FromSeconds(30).TotalMilliseconds))
             {
-                // On timeout a partial target file may remain on disk. Its write time may then
-                // satisfy the cache check on the next call.
+                // On timeout the partial target file is removed, so the cache check cannot pick
+                // it up on the next call.
                 process.Kill(entireProcessTree: true);
+                process.WaitForExit();
+                File.Delete(targetPath);
                 asset.Metadata[$"{metadataPrefix}Status"] = "ffmpeg-timeout";
                 return sourcePath;
             }
