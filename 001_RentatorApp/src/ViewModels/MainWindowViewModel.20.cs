@@ -36,22 +36,34 @@ public sealed partial class MainWindowViewModel : ObservableObject
             ["{{voiceover}}"] = "Manual narration"
         };
         Scene? importedScene = null;
-        // importedScene is set inside the do action and read by the undo action through the
-        // closure.
+        var trackIdsBeforeImport = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var clipsBeforeImport = new HashSet<TimelineClip>();
+        // importedScene and the pre-import track and clip sets are set inside the do action and
+        // read by the undo action through the closure.
         _commandHistory.Execute(
             Project,
             "Import template " + template.Name,
             EditorCommandScope.Project,
-            () => importedScene = _templateLibraryService.ImportIntoCurrentProject(Project, template.Id, replacements),
+            () =>
+            {
+                trackIdsBeforeImport = Project.TimelineTracks.Select(track => track.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                clipsBeforeImport = Project.TimelineTracks.SelectMany(track => track.Clips).ToHashSet();
+                importedScene = _templateLibraryService.ImportIntoCurrentProject(Project, template.Id, replacements);
+            },
             () =>
             {
                 // If the import returned no scene, undo changes nothing.
                 if (importedScene is not null)
                 {
                     Project.Scenes.Remove(importedScene);
-                    // Undo removes every track holding a clip sourced from this template, together
-                    // with any other clips on those tracks.
-                    Project.TimelineTracks.RemoveAll(track => track.Clips.Any(clip => clip.SourceTemplateId == template.Id));
+                    // Undo removes only the clips this import added, then any track the import
+                    // created that is left empty.
+                    foreach (var track in Project.TimelineTracks)
+                    {
+                        foreach (var clip in track.Clips.Where(clip => clip.SourceTemplateId == template.Id && !clipsBeforeImport.Contains(clip)).ToList())
+                            track.Clips.Remove(clip);
+                    }
+                    Project.TimelineTracks.RemoveAll(track => !trackIdsBeforeImport.Contains(track.Id) && !track.Clips.Any());
                 }
             },
             $"{Project.Scenes.Count} scenes before template import.",
