@@ -289,7 +289,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 {
                     Name = layer.Name,
                     LayerId = layer.Id,
-                    ContentKind = LayerKind.Camera,
+                    ContentKind = LayerKind.Text,
                     Start = Project.TimelineState.CurrentTime,
                     Duration = TimeSpan.FromSeconds(4)
                 };
