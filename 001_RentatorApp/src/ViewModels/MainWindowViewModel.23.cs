@@ -476,9 +476,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private static TimeSpan ClampTimelineTransitionDuration(TimelineClip fromClip, TimelineClip toClip, TimeSpan requested)
     {
-        // The cap is twice the shorter clip's length, so with clips of 3s and 5s the transition
-        // can reach 6s; a clip shorter than half the minimum still gets the minimum.
-        var maxAllowed = TimeSpan.FromTicks(Math.Min(fromClip.Duration.Ticks, toClip.Duration.Ticks) * 2);
+        // The cap is the shorter clip's length, so with clips of 3s and 5s the transition
+        // can reach 3s; a clip shorter than the minimum still gets the minimum.
+        var maxAllowed = TimeSpan.FromTicks(Math.Min(fromClip.Duration.Ticks, toClip.Duration.Ticks));
         if (maxAllowed < MinimumTimelineTransitionDuration)
         {
             maxAllowed = MinimumTimelineTransitionDuration;
