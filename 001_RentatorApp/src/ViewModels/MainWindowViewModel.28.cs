@@ -693,7 +693,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        var textLayer = ActiveLayer() ?? ActiveScene.Layers.FirstOrDefault(item => item.Kind == LayerKind.Text);
+        var textLayer = ActiveLayer() is { Kind: LayerKind.Text } activeText
+            ? activeText
+            : ActiveScene.Layers.FirstOrDefault(item => item.Kind == LayerKind.Text);
         if (textLayer is null)
         {
             // If no layer is found, a text layer is created first, so the style always has a
