@@ -75,6 +75,7 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         else if (motionRenderMethod == MotionRenderMethod.Rgb) {
             // libx264rgb is lossless and keeps RGB data without YUV conversion.
             startInfo.ArgumentList.Add("libx264rgb"); startInfo.ArgumentList.Add("-pix_fmt"); startInfo.ArgumentList.Add("bgr0");
+            startInfo.ArgumentList.Add("-qp"); startInfo.ArgumentList.Add("0");
         }
         else {
             startInfo.ArgumentList.Add("libx264"); startInfo.ArgumentList.Add("-pix_fmt"); startInfo.ArgumentList.Add(motionRenderMethod == MotionRenderMethod.Yuv444 ? "yuv444p" : "yuv420p");
