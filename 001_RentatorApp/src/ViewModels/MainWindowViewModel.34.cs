@@ -47,7 +47,7 @@ namespace Rentator.App.ViewModels
             {
                 // Landscape case: height is 0.5625 (16:9) of the width, clamped to 448..640. A
                 // width of 1024 gives 576 tall.
-                width = Math.Min(1024, Math.Max(768, baseOptions.Height));
+                width = Math.Min(1024, Math.Max(768, baseOptions.Width));
                 height = Math.Min(640, Math.Max(448, (int) Math.Round(width * 0.5625d)));
             }
 
@@ -466,8 +466,8 @@ namespace Rentator.App.ViewModels
             string normalized = role.ToLowerInvariant();
             if (normalized.Contains("foreground")) return 0.18d;
             if (normalized.Contains("subject")) return 0.075d;
-            if (normalized.Contains("ground")) return 0.09d;
             if (normalized.Contains("midground")) return 0.055d;
+            if (normalized.Contains("ground")) return 0.09d;
             if (normalized.Contains("distant")) return 0.025d;
             return 0.012d;
         }
@@ -510,6 +510,7 @@ namespace Rentator.App.ViewModels
                 Scale = source.Scale,
                 Opacity = source.Opacity,
                 Rotation = source.Rotation,
+                BlurRadius = source.BlurRadius,
                 Easing = source.Easing
             };
         }
@@ -669,6 +670,7 @@ namespace Rentator.App.ViewModels
             string normalized = role.ToLowerInvariant();
             if (normalized.Contains("distant")) return 9d;
             if (normalized.Contains("midground")) return 6d;
+            if (normalized.Contains("foreground")) return 0d;
             if (normalized.Contains("ground")) return 3d;
             return 0d;
         }
