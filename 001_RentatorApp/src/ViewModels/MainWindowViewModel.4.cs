@@ -283,6 +283,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
 
             SetShapeLayerFill(layer, color);
+            Project.CommandHistory.IsDirty = true;
             RefreshSelectedVisualPropertiesPreview();
         }
     }
@@ -315,6 +316,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // Both keys are written so readers of either key see the same colour.
             layer.Metadata["rentator.shape.fill.secondary"] = normalized;
             layer.Metadata["previewAccent"] = normalized;
+            Project.CommandHistory.IsDirty = true;
             RefreshSelectedVisualPropertiesPreview();
         }
     }
@@ -339,6 +341,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
 
             layer.Metadata["rentator.shape.fill.kind"] = normalized;
+            Project.CommandHistory.IsDirty = true;
             RefreshSelectedVisualPropertiesPreview();
         }
     }
@@ -369,6 +372,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // Up to three decimals are kept in invariant culture, so stored values parse the same
             // way under any locale.
             layer.Metadata["rentator.shape.fill.gradientAngle"] = normalized.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+            Project.CommandHistory.IsDirty = true;
             RefreshSelectedVisualPropertiesPreview();
         }
     }
