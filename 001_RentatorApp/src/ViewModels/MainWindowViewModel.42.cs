@@ -178,8 +178,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             beforeSummary: $"{oldWidth} x {oldHeight} canvas.",
             afterSummary: $"{preset.Width} x {preset.Height} canvas with safe zones and adaptation checklist.");
 
-        OnPropertyChanged(nameof(CanvasSizeLabel));
-        RefreshCollections();
+        NotifyCanvasResolutionChanged();
         StatusMessage = $"Created {preset.Name} variant without dropping project data.";
     }
 
