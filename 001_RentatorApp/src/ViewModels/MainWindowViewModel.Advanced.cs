@@ -73,18 +73,31 @@ public sealed partial class MainWindowViewModel
             EditorCommandScope.ClipProperty,
             () =>
             {
-                ApplyMotionBounds(clip, motion, finalStart, finalDuration);
-                _timelineEditingService.SelectClip(Project, clip.Id);
+                var (currentClip, currentMotion) = ResolveMotion(clip, motion);
+                ApplyMotionBounds(currentClip, currentMotion, finalStart, finalDuration);
+                _timelineEditingService.SelectClip(Project, currentClip.Id);
             },
             () =>
             {
-                ApplyMotionBounds(clip, motion, originalStart, originalDuration);
-                _timelineEditingService.SelectClip(Project, clip.Id);
+                var (currentClip, currentMotion) = ResolveMotion(clip, motion);
+                ApplyMotionBounds(currentClip, currentMotion, originalStart, originalDuration);
+                _timelineEditingService.SelectClip(Project, currentClip.Id);
             },
             $"{motion.Name}: {originalStart:mm\\:ss\\.ff}, duration {originalDuration:mm\\:ss\\.ff}.",
             $"{motion.Name}: {finalStart:mm\\:ss\\.ff}, duration {finalDuration:mm\\:ss\\.ff}.");
         RefreshCollections();
         StatusMessage = $"{operation} {motion.Name}: {finalStart:mm\\:ss\\.ff}, duration {finalDuration:mm\\:ss\\.ff}.";
+    }
+
+    /// <summary>
+    /// Finds the motion with the same id in the current project, and the clip that now holds it,
+    /// because timeline snapshots replace tracks with new objects.
+    /// </summary>
+    private (TimelineClip Clip, MotionInstance Motion) ResolveMotion(TimelineClip clip, MotionInstance motion)
+    {
+        var current = Project.TimelineTracks.SelectMany(track => track.Clips).SelectMany(item => item.Motions)
+            .FirstOrDefault(item => item.Id == motion.Id) ?? motion;
+        return (ClipForMotion(current) ?? clip, current);
     }
 
     /// <summary>
