@@ -1092,8 +1092,8 @@ public static class GlslTransitionExportCompositor
     /// </summary>
     private static PixelRect ClampRect(PixelRect rect, int width, int height)
     {
-        var x = Math.Clamp(rect.X, 0, Math.Max(0, width - 1));
-        var y = Math.Clamp(rect.Y, 0, Math.Max(0, height - 1));
+        var x = Math.Clamp(rect.X, 0, Math.Max(0, width));
+        var y = Math.Clamp(rect.Y, 0, Math.Max(0, height));
         var right = Math.Clamp(rect.X + rect.Width, 0, width);
         var bottom = Math.Clamp(rect.Y + rect.Height, 0, height);
         return new PixelRect(x, y, Math.Max(0, right - x), Math.Max(0, bottom - y));
