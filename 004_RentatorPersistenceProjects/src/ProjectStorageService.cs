@@ -267,7 +267,7 @@ public sealed class ProjectStorageService
         {
             Reason = "Autosave",
             ProjectFilePath = autosavePath,
-            ProjectRelativePath = sourceProjectPath ?? autosavePath,
+            ProjectRelativePath = autosavePath,
             ConflictNotes = sourceProjectPath is null
                 ? "Draft autosave has no source project path."
                 : $"Autosave captured unsaved changes from {Path.GetFileName(sourceProjectPath)}."

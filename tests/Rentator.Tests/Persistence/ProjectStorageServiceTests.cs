@@ -120,6 +120,8 @@ public sealed class ProjectStorageServiceTests : IDisposable
         Assert.StartsWith(Path.Combine(_storage.ProjectsRoot, "Autosaved (Recovered)-"), recovered.ProjectFolder);
         Assert.Equal(new[] { "Autosave", "Recovered autosave" }, recovered.Project.Snapshots.Select(snapshot => snapshot.Reason));
         Assert.True(File.Exists(recovered.ProjectFilePath));
+        var restored = await _storage.RestoreSnapshotAsync(created.Project.Snapshots[^1], created.ProjectFolder, created.ProjectFilePath);
+        Assert.Equal("Unsaved edit", restored.Project.Scenes[0].Name);
     }
 
     [Fact]
