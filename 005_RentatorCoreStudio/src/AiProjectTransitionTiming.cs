@@ -11,8 +11,8 @@ namespace Rentator.Core.Studio
                 return TimeSpan.Zero;
             }
 
-            // Overlap may reach twice the shorter clip, e.g. clips of 3s and 5s allow 6s.
-            TimeSpan maximum = TimeSpan.FromTicks(Math.Min(fromPresentationDuration.Ticks, toPresentationDuration.Ticks) * 2);
+            // Overlap may reach the shorter clip's length, e.g. clips of 3s and 5s allow 3s.
+            TimeSpan maximum = TimeSpan.FromTicks(Math.Min(fromPresentationDuration.Ticks, toPresentationDuration.Ticks));
             if (maximum < minimumDuration)
             {
                 maximum = minimumDuration;

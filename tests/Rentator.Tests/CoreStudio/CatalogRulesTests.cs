@@ -77,7 +77,7 @@ public class CatalogRulesTests
 
     [Theory]
     [InlineData(3, 5, 1, 10, .2, 1)]
-    [InlineData(3, 5, 8, 10, .2, 6)] // twice the shorter clip
+    [InlineData(3, 5, 8, 10, .2, 3)] // the shorter clip
     [InlineData(3, 5, .1, 10, .2, .2)] // raised to the minimum
     [InlineData(3, 5, 2, 1.5, .2, 1.5)] // capped by the gap
     [InlineData(.05, 5, 1, 10, .2, .2)] // minimum wins over a tiny clip
