@@ -68,6 +68,8 @@ public sealed class CaptionWorkflowService
         // Every occurrence of WEBVTT is removed, and dot millisecond separators become commas so
         // the SRT parser can read the cues.
         var normalized = content.Replace("WEBVTT", "", StringComparison.OrdinalIgnoreCase).Trim();
+        normalized = Regex.Replace(normalized, @"(-->[ \t]*\S+)[^\r\n]*", "$1");
+        normalized = Regex.Replace(normalized, @"(?<![\d:])(\d{2}:\d{2}\.\d{3})", "00:$1");
         normalized = Regex.Replace(normalized, @"(\d{2}:\d{2}:\d{2})\.(\d{3})", "$1,$2");
         return ImportSrt(name, normalized);
     }
@@ -76,11 +78,15 @@ public sealed class CaptionWorkflowService
     {
         var segment = document.Segments.First(item => item.Id == segmentId);
         if (at <= segment.Start || at >= segment.End) throw new InvalidOperationException("Caption split must be inside the segment.");
-        // The second half keeps the full text and gets fresh evenly spread word timings; the first
-        // half's words are not rebuilt.
-        var second = BuildSegment(at, segment.End, segment.Text);
+        // The words are divided in proportion to the split point, and both halves get fresh evenly
+        // spread word timings.
+        var tokens = segment.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var cut = (int)Math.Round(tokens.Length * (at - segment.Start).TotalMilliseconds / (segment.End - segment.Start).TotalMilliseconds);
+        var second = BuildSegment(at, segment.End, string.Join(" ", tokens.Skip(cut)));
         second.StyleId = segment.StyleId;
         segment.End = at;
+        segment.Text = string.Join(" ", tokens.Take(cut));
+        segment.Words = BuildWords(segment.Start, segment.End, segment.Text);
         var index = document.Segments.IndexOf(segment);
         document.Segments.Insert(index + 1, second);
         return second;

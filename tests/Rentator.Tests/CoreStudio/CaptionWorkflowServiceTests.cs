@@ -41,6 +41,9 @@ public class CaptionWorkflowServiceTests
         Assert.Equal(["first line", "next"], document.Segments.Select(item => item.Text));
         Assert.Equal(TimeSpan.FromSeconds(2.5), document.Segments[0].End);
         Assert.Throws<FormatException>(() => _captions.ImportSrt("x", "1\n0:00:01,000 --> 00:00:02,000\nbad"));
+        // WebVTT may leave out the hours and put cue settings after the end time.
+        var cue = Assert.Single(_captions.ImportVtt("v", "WEBVTT\n\n00:01.000 --> 00:02.500 align:start\nshort\n").Segments);
+        Assert.Equal((TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2.5), "short"), (cue.Start, cue.End, cue.Text));
     }
 
     [Fact]
@@ -51,10 +54,11 @@ public class CaptionWorkflowServiceTests
 
         var second = _captions.Split(document, first.Id, TimeSpan.FromMilliseconds(450));
         Assert.Equal((TimeSpan.FromMilliseconds(450), TimeSpan.FromMilliseconds(450), 3), (first.End, second.Start, document.Segments.Count));
+        Assert.Equal(("one two", "three"), (first.Text, second.Text));
         Assert.Throws<InvalidOperationException>(() => _captions.Split(document, first.Id, TimeSpan.FromMilliseconds(450)));
 
         _captions.Merge(document, second.Id, document.Segments[2].Id);
-        Assert.Equal(("one two three four", TimeSpan.FromSeconds(2.5), 4), (second.Text, second.End, second.Words.Count));
+        Assert.Equal(("three four", TimeSpan.FromSeconds(2.5), 2), (second.Text, second.End, second.Words.Count));
 
         _captions.AdjustTiming(first, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
         Assert.Equal(TimeSpan.FromMilliseconds(1100), first.End);
