@@ -32,15 +32,24 @@ public sealed class CharacterLibraryService
 
     public Layer AddCharacterToScene(StudioProject project, Scene scene, CharacterAssetDefinition definition)
     {
-        // First throws if the definition has no actions; Actions here is shared with the
-        // definition, not copied.
+        // First throws if the definition has no actions; Actions here is copied from the
+        // definition, not shared.
         var avatar = new CharacterAvatar
         {
             Name = definition.Name,
             AssetPackageId = project.CharacterPackages.FirstOrDefault(package => package.Characters.Any(item => item.Id == definition.Id))?.Id ?? "",
             RigKind = definition.RigKind,
             ActiveActionId = definition.Actions.First().Id,
-            Actions = definition.Actions
+            Actions = definition.Actions.Select(action => new CharacterActionDefinition
+            {
+                Id = action.Id,
+                Name = action.Name,
+                ActionKind = action.ActionKind,
+                DefaultDuration = action.DefaultDuration,
+                SmoothTransition = action.SmoothTransition,
+                PreviewPath = action.PreviewPath,
+                PreviewKeyframes = action.PreviewKeyframes.Select(frame => new Keyframe { At = frame.At, Property = frame.Property, Value = frame.Value, Easing = frame.Easing }).ToList()
+            }).ToList()
         };
         project.Characters.Add(avatar);
         var layer = new Layer
