@@ -19,9 +19,7 @@ public sealed class LayerTreeService
         // ToDictionary throws if two group layers share an id.
         var groups = scene.Layers.Where(layer => layer.Kind == LayerKind.Group).ToDictionary(layer => layer.Id);
         return scene.Layers
-            .Where(layer => string.IsNullOrWhiteSpace(query)
-                || layer.Name.Contains(query, StringComparison.OrdinalIgnoreCase)
-                || layer.Kind.ToString().Contains(query, StringComparison.OrdinalIgnoreCase))
+            .Where(layer => string.IsNullOrWhiteSpace(query) || Matches(layer, scene, query))
             .Where(layer => !groups.ContainsKey(layer.ParentGroupId ?? "") && !groups.ContainsKey(layer.GroupId ?? ""))
             .Select(layer => BuildNode(layer, scene, selection, 0))
             .ToList();
@@ -154,6 +152,13 @@ public sealed class LayerTreeService
                 .Select(child => BuildNode(child, scene, selection, depth + 1))
                 .ToList(),
         };
+    }
+
+    private static bool Matches(Layer layer, Scene scene, string query)
+    {
+        return layer.Name.Contains(query, StringComparison.OrdinalIgnoreCase)
+            || layer.Kind.ToString().Contains(query, StringComparison.OrdinalIgnoreCase)
+            || scene.Layers.Any(child => (child.ParentGroupId == layer.Id || child.GroupId == layer.Id) && Matches(child, scene, query));
     }
 
     private static Layer Clone(Layer source)

@@ -51,6 +51,7 @@ public class LayerTreeServiceTests
 
         Assert.Equal("Group", Assert.Single(nodes).Name);
         Assert.Equal("Member", Assert.Single(nodes[0].Children).Name);
+        Assert.Equal("Group", Assert.Single(_tree.Build(scene, query: "member")).Name);
     }
 
     [Fact]
