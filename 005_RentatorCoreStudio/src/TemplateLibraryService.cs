@@ -212,6 +212,11 @@ namespace Rentator.Core.Studio
                         layer.Text = value;
                         layer.Metadata["placeholderPreservedAnimations"] = placeholder.PreservesAnimation.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     }
+                    else if (targetMatches && layer.Kind is LayerKind.Image or LayerKind.Video && placeholder.Kind.Equals(layer.Kind.ToString(), StringComparison.OrdinalIgnoreCase))
+                    {
+                        layer.AssetId = value;
+                        layer.Metadata["placeholderPreservedAnimations"] = placeholder.PreservesAnimation.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    }
                 }
             }
         }
