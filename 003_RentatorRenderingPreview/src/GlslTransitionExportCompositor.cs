@@ -620,13 +620,13 @@ public static class GlslTransitionExportCompositor
             using var zlib = new ZLibStream(compressed, CompressionMode.Decompress);
             using var raw = new MemoryStream();
             zlib.CopyTo(raw);
-            var data2 = raw.ToArray();
+            var inflated = raw.ToArray();
             // checked turns an oversized IHDR width into an OverflowException, which the catch
             // clause below turns into a false return.
             var stride = checked(width * filterChannels);
             // Each scanline is one filter-type byte followed by width * channels bytes. Example: a
             // 4x2 RGB strip needs at least (12 + 1) * 2 = 26 decoded bytes.
-            if (data2.Length < (stride + 1) * height)
+            if (inflated.Length < (stride + 1) * height)
             {
                 return false;
             }
@@ -639,8 +639,8 @@ public static class GlslTransitionExportCompositor
             var offset = 0;
             for (var y = 0; y < height; y++)
             {
-                var filter = data2[offset++];
-                Array.Copy(data2, offset, current, 0, stride);
+                var filter = inflated[offset++];
+                Array.Copy(inflated, offset, current, 0, stride);
                 offset += stride;
                 UnfilterPngScanline(current, previous, filterChannels, filter);
 
