@@ -399,11 +399,11 @@ public static class GlslTransitionExportCompositor
                 // Conceal runs over the last concealDuration of the clip, with alpha going from 1
                 // down to 0. Example: a 5 s clip with a 1 s conceal at local time 4.25 s gives
                 // alpha 0.75.
-                var revealStart = clip.Duration - concealDuration;
-                if (localTime >= revealStart && localTime <= clip.Duration)
+                var concealStart = clip.Duration - concealDuration;
+                if (localTime >= concealStart && localTime <= clip.Duration)
                 {
                     var progressInWindow = Math.Clamp(
-                        (localTime - revealStart).TotalMilliseconds / Math.Max(1, concealDuration.TotalMilliseconds),
+                        (localTime - concealStart).TotalMilliseconds / Math.Max(1, concealDuration.TotalMilliseconds),
                         0,
                         1);
                     return CreateRevealMaskSample(effect, 1 - progressInWindow);
