@@ -313,7 +313,7 @@ public sealed class TikTokPublishingService
         return await GetConnectionSnapshotAsync(cancellationToken);
     }
 
-    private async Task<TProtected?> PostPortalPollAsync<TProtected>(string url, string pollToken, CancellationToken cancellationToken)
+    private async Task<TResponse?> PostPortalPollAsync<TResponse>(string url, string pollToken, CancellationToken cancellationToken)
     {
         using var response = await _httpClient.PostAsJsonAsync(url, new OAuthRelayPollRequest(pollToken), JsonOptions, cancellationToken);
         // A 404 is mapped to null so callers can tell "request gone" apart from other portal
@@ -329,7 +329,7 @@ public sealed class TikTokPublishingService
             throw new InvalidOperationException($"Rentator Portal returned {response.StatusCode} while polling TikTok OAuth.");
         }
 
-        return JsonSerializer.Deserialize<TProtected>(body, JsonOptions);
+        return JsonSerializer.Deserialize<TResponse>(body, JsonOptions);
     }
 
     private async Task<TikTokProtectedToken> EnsureAccessTokenAsync(TikTokPublishingConfiguration configuration, CancellationToken cancellationToken)
