@@ -145,7 +145,7 @@ public sealed class TikTokPublishingService
         };
 
         return new TikTokOAuthStart(
-            QueryHelpers(TikTokAuthorizationUrl, parameters),
+            AppendQueryString(TikTokAuthorizationUrl, parameters),
             created.State,
             created.PollToken,
             created.CallbackUrl,
@@ -743,7 +743,7 @@ public sealed class TikTokPublishingService
         return baseUrl.TrimEnd('/') + "/" + path.TrimStart('/');
     }
 
-    private static string QueryHelpers(string baseUrl, IReadOnlyDictionary<string, string> values)
+    private static string AppendQueryString(string baseUrl, IReadOnlyDictionary<string, string> values)
     {
         var builder = new StringBuilder(baseUrl);
         builder.Append(baseUrl.Contains('?') ? '&' : '?');
