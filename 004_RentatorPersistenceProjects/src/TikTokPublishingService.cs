@@ -564,11 +564,10 @@ public sealed class TikTokPublishingService
         {
             cancellationToken.ThrowIfCancellationRequested();
             latest = await FetchPublishStatusAsync(accessToken, publishId, cancellationToken);
-            var displayStatus = latest.Status;
             // Each poll advances progress by 0.004 from 0.86, so 30 polls reach about 0.976; the
             // 0.98 cap keeps the bar short of complete.
             var progressValue = Math.Min(0.98, 0.86 + attempt * 0.004);
-            progress?.Report(new TikTokPublishProgress(progressValue, $"TikTok status: {displayStatus}."));
+            progress?.Report(new TikTokPublishProgress(progressValue, $"TikTok status: {latest.Status}."));
             if (latest.Status.Equals("SEND_TO_USER_INBOX", StringComparison.OrdinalIgnoreCase)
                 || latest.Status.Equals("PUBLISH_COMPLETE", StringComparison.OrdinalIgnoreCase)
                 || latest.Status.Equals("FAILED", StringComparison.OrdinalIgnoreCase))
