@@ -140,8 +140,8 @@ public sealed class TimelineEditingService
     {
         // Moves the clip and every clip after it in list order; starts pushed below zero are
         // pinned to zero, which can make clips overlap.
-        var start = track.Clips.IndexOf(clip);
-        foreach (var item in track.Clips.Skip(start))
+        var startIndex = track.Clips.IndexOf(clip);
+        foreach (var item in track.Clips.Skip(startIndex))
         {
             item.Start += delta;
             if (item.Start < TimeSpan.Zero) item.Start = TimeSpan.Zero;
