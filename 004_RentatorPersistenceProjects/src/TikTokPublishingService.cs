@@ -145,7 +145,7 @@ public sealed class TikTokPublishingService
         };
 
         return new TikTokOAuthStart(
-            QueryHelpers(TikTokAuthorizationUrl, parameters),
+            AppendQueryString(TikTokAuthorizationUrl, parameters),
             created.State,
             created.PollToken,
             created.CallbackUrl,
@@ -313,7 +313,7 @@ public sealed class TikTokPublishingService
         return await GetConnectionSnapshotAsync(cancellationToken);
     }
 
-    private async Task<TProtected?> PostPortalPollAsync<TProtected>(string url, string pollToken, CancellationToken cancellationToken)
+    private async Task<TResponse?> PostPortalPollAsync<TResponse>(string url, string pollToken, CancellationToken cancellationToken)
     {
         using var response = await _httpClient.PostAsJsonAsync(url, new OAuthRelayPollRequest(pollToken), JsonOptions, cancellationToken);
         // A 404 is mapped to null so callers can tell "request gone" apart from other portal
@@ -329,7 +329,7 @@ public sealed class TikTokPublishingService
             throw new InvalidOperationException($"Rentator Portal returned {response.StatusCode} while polling TikTok OAuth.");
         }
 
-        return JsonSerializer.Deserialize<TProtected>(body, JsonOptions);
+        return JsonSerializer.Deserialize<TResponse>(body, JsonOptions);
     }
 
     private async Task<TikTokProtectedToken> EnsureAccessTokenAsync(TikTokPublishingConfiguration configuration, CancellationToken cancellationToken)
@@ -564,11 +564,10 @@ public sealed class TikTokPublishingService
         {
             cancellationToken.ThrowIfCancellationRequested();
             latest = await FetchPublishStatusAsync(accessToken, publishId, cancellationToken);
-            var displayStatus = latest.Status;
             // Each poll advances progress by 0.004 from 0.86, so 30 polls reach about 0.976; the
             // 0.98 cap keeps the bar short of complete.
             var progressValue = Math.Min(0.98, 0.86 + attempt * 0.004);
-            progress?.Report(new TikTokPublishProgress(progressValue, $"TikTok status: {displayStatus}."));
+            progress?.Report(new TikTokPublishProgress(progressValue, $"TikTok status: {latest.Status}."));
             if (latest.Status.Equals("SEND_TO_USER_INBOX", StringComparison.OrdinalIgnoreCase)
                 || latest.Status.Equals("PUBLISH_COMPLETE", StringComparison.OrdinalIgnoreCase)
                 || latest.Status.Equals("FAILED", StringComparison.OrdinalIgnoreCase))
@@ -743,7 +742,7 @@ public sealed class TikTokPublishingService
         return baseUrl.TrimEnd('/') + "/" + path.TrimStart('/');
     }
 
-    private static string QueryHelpers(string baseUrl, IReadOnlyDictionary<string, string> values)
+    private static string AppendQueryString(string baseUrl, IReadOnlyDictionary<string, string> values)
     {
         var builder = new StringBuilder(baseUrl);
         builder.Append(baseUrl.Contains('?') ? '&' : '?');
