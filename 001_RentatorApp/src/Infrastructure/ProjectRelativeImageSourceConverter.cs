@@ -21,7 +21,7 @@ public sealed class ProjectRelativeImageSourceConverter : IMultiValueConverter
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) =>
-        targetTypes.Select(_ => (object)Binding.DoNothing).ToArray();
+        targetTypes.Select(_ => Binding.DoNothing).ToArray();
 }
 
 public sealed class TransparentColorImageSourceConverter : IMultiValueConverter
@@ -40,7 +40,7 @@ public sealed class TransparentColorImageSourceConverter : IMultiValueConverter
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) =>
-        targetTypes.Select(_ => (object)Binding.DoNothing).ToArray();
+        targetTypes.Select(_ => Binding.DoNothing).ToArray();
 
     private static bool ReadBool(object? value) => value switch
     {
@@ -170,7 +170,7 @@ public sealed class ProjectRelativeImageAspectWidthConverter : IMultiValueConver
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) =>
-        targetTypes.Select(_ => (object)Binding.DoNothing).ToArray();
+        targetTypes.Select(_ => Binding.DoNothing).ToArray();
 
     private static double ReadDouble(object? value, double fallback) => value switch
     {
