@@ -455,8 +455,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         // With no selection, this falls back to the first track that has clips. When no track has
         // clips, both values are null despite the non-nullable tuple types.
-        var readyToUse = Project.TimelineTracks.FirstOrDefault(item => item.Clips.Count > 0);
-        return (readyToUse!, readyToUse?.Clips.FirstOrDefault()!);
+        var firstTrackWithClips = Project.TimelineTracks.FirstOrDefault(item => item.Clips.Count > 0);
+        return (firstTrackWithClips!, firstTrackWithClips?.Clips.FirstOrDefault()!);
     }
 
     private (TimelineTrack? Track, TimelineClip? Clip) SelectedTrackAndClip()
