@@ -409,12 +409,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var wasPlaying = PauseTimelinePlaybackForNavigation();
             _timelineEditingService.Scrub(Project, TimeSpan.FromSeconds(value));
             // A clip is picked at the new time, while the active selection is kept where possible.
-            var selectedClip = SelectTimelineClipAtCurrentTimePreservingActiveSelection();
+            var selectionChanged = SelectTimelineClipAtCurrentTimePreservingActiveSelection();
             // The frame and status are refreshed only when the time actually changed or playback
             // was stopped. Scrubbing to the same spot while paused does nothing visible.
             if (previousTime != Project.TimelineState.CurrentTime || wasPlaying)
             {
-                RefreshPlaybackFrame(selectedClip);
+                RefreshPlaybackFrame(selectionChanged);
                 StatusMessage = wasPlaying
                     ? $"Paused playback and scrubbed playhead to {Project.TimelineState.CurrentTime:mm\\:ss\\.ff}."
                     : $"Scrubbed playhead to {Project.TimelineState.CurrentTime:mm\\:ss\\.ff}.";
