@@ -361,8 +361,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // past the end renders the last moment; e.g. 90 s on a 60 s timeline renders 60 s and
         // reports both values.
         var duration = Math.Max(0d, TimelineContentDurationSeconds);
-        var timeline = Math.Clamp(timeSeconds, 0d, duration);
-        var defaultName = FileNameSanitizer.Sanitize(Project.Name) + "-preview-" + timeline.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture).Replace('.', '-') + ".png";
+        var renderedSeconds = Math.Clamp(timeSeconds, 0d, duration);
+        var defaultName = FileNameSanitizer.Sanitize(Project.Name) + "-preview-" + renderedSeconds.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture).Replace('.', '-') + ".png";
         var destination = string.IsNullOrWhiteSpace(outputPath)
             ? Path.Combine(ProjectFolder, "Frame previews", defaultName)
             : Path.GetFullPath(outputPath);
@@ -388,7 +388,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var originalTime = Project.TimelineState.CurrentTime;
         try
         {
-            Project.TimelineState.CurrentTime = TimeSpan.FromSeconds(timeline);
+            Project.TimelineState.CurrentTime = TimeSpan.FromSeconds(renderedSeconds);
             var render = RenderCurrentCanvasFrame(Project.Canvas.Width, Project.Canvas.Height);
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(render));
@@ -406,7 +406,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             status = "Completed",
             outputPath = destination,
             requestedTimeSeconds = timeSeconds,
-            renderedTimeSeconds = timeline,
+            renderedTimeSeconds = renderedSeconds,
             width = Project.Canvas.Width,
             height = Project.Canvas.Height,
             bytes = info.Length,
