@@ -672,11 +672,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 name = voiceId;
             var tags = ReadVoiceModelTags(root);
             var suggestedPreviewText = FindFirstJsonStringProperty(root, "default_text").Trim();
-            var visibility = FindFirstJsonStringProperty(root, "state");
+            var state = FindFirstJsonStringProperty(root, "state");
             // A non-ready state is kept as a tag so the library shows voices that are not yet
             // usable.
-            if (!string.IsNullOrWhiteSpace(visibility) && !visibility.Equals("ready", StringComparison.OrdinalIgnoreCase))
-                tags.Add(visibility);
+            if (!string.IsNullOrWhiteSpace(state) && !state.Equals("ready", StringComparison.OrdinalIgnoreCase))
+                tags.Add(state);
             Preferences.GlobalVoiceProfiles.Add(new GlobalVoiceProfile
             {
                 VoiceId = voiceId,
