@@ -483,7 +483,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         GenerateVideoHeight = Project.Canvas.Height;
         // Every reset starts from a 4-second clip and the default model, with the resolution
         // derived from the canvas size.
-        GenerateVideoDurationSeconds = 4;
+        GenerateVideoDurationSeconds = GoogleVeoDefaultDurationSeconds;
         GenerateVideoModel = GoogleVeoDefaultModel;
         GenerateVideoResolution = BuildGoogleVeoCanvasOptions(Project.Canvas.Width, Project.Canvas.Height).Resolution;
         NotifyGenerateVideoOptionsChanged();

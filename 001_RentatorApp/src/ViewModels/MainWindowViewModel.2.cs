@@ -112,7 +112,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// <summary>
     /// The default clip length in whole seconds, sent together with the resolution and model below.
     /// </summary>
-    private int _generateVideoDurationSeconds = 4;
+    private int _generateVideoDurationSeconds = GoogleVeoDefaultDurationSeconds;
     private string _generateVideoResolution = "720p";
     private string _generateVideoModel = "gemini-omni-1.2-flash";
     private string _aiProjectPrompt = "";

@@ -209,7 +209,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (!string.IsNullOrWhiteSpace(trimmed) && !string.IsNullOrWhiteSpace(_generateVideoReferenceVideoPath))
             {
                 _generateVideoReferenceVideoPath = "";
-                _generateVideoDurationSeconds = 4;
+                _generateVideoDurationSeconds = GoogleVeoDefaultDurationSeconds;
                 OnPropertyChanged(nameof(GenerateVideoReferenceVideoPath));
                 OnPropertyChanged(nameof(GenerateVideoDurationSeconds));
                 OnPropertyChanged(nameof(IsGenerateVideoExtensionMode));
@@ -240,12 +240,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     _generateVideoReferenceImagePath = "";
                     OnPropertyChanged(nameof(GenerateVideoReferenceImagePath));
                 }
-                _generateVideoDurationSeconds = 7;
+                _generateVideoDurationSeconds = GoogleVeoExtensionDurationSeconds;
                 OnPropertyChanged(nameof(GenerateVideoDurationSeconds));
             }
             else if (previousVideoReference)
             {
-                _generateVideoDurationSeconds = 4;
+                _generateVideoDurationSeconds = GoogleVeoDefaultDurationSeconds;
                 OnPropertyChanged(nameof(GenerateVideoDurationSeconds));
             }
             // These are raised on every change, even empty to empty-after-trim cases that pass
@@ -274,10 +274,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // In extension mode the stored value is ignored and 7 is always reported. Otherwise the
         // stored value is normalized against the current resolution, so a stale value never
         // reaches bindings.
-        get => IsGenerateVideoExtensionMode ? 7 : NormalizeGoogleVeoDuration(_generateVideoDurationSeconds, GenerateVideoResolution);
+        get => IsGenerateVideoExtensionMode ? GoogleVeoExtensionDurationSeconds : NormalizeGoogleVeoDuration(_generateVideoDurationSeconds, GenerateVideoResolution);
         // The value is normalized before storing. A request that normalizes to the current value
         // raises no change and no option refresh.
-        set { var normalized = IsGenerateVideoExtensionMode ? 7 : NormalizeGoogleVeoDuration(value, GenerateVideoResolution); if (SetProperty(ref _generateVideoDurationSeconds, normalized)) NotifyGenerateVideoOptionsChanged(); }
+        set { var normalized = IsGenerateVideoExtensionMode ? GoogleVeoExtensionDurationSeconds : NormalizeGoogleVeoDuration(value, GenerateVideoResolution); if (SetProperty(ref _generateVideoDurationSeconds, normalized)) NotifyGenerateVideoOptionsChanged(); }
     }
     public string GenerateVideoResolution
     {
@@ -313,7 +313,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// the getter already does, so the price matches the duration actually sent.
     /// </summary>
     public string GenerateVideoEstimatedCostLabel => IsGenerateVideoExtensionMode
-        ? $"Estimated cost: ${EstimateGoogleVeoCostUsd(GenerateVideoModel, GenerateVideoResolution, 7):0.00} USD (7s extension)"
+        ? $"Estimated cost: ${EstimateGoogleVeoCostUsd(GenerateVideoModel, GenerateVideoResolution, GoogleVeoExtensionDurationSeconds):0.00} USD (7s extension)"
         : $"Estimated cost: ${EstimateGoogleVeoCostUsd(GenerateVideoModel, GenerateVideoResolution, NormalizeGoogleVeoDuration(GenerateVideoDurationSeconds, GenerateVideoResolution)):0.00} USD";
     public string GenerateVideoResolutionLabel
     {
