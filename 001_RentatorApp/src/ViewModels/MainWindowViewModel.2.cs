@@ -137,7 +137,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// The largest number of catalog candidates fetched per search for a scene. "Add more" requests
     /// further batches until the candidate list is marked exhausted.
     /// </summary>
-    private int _aiProjectCatalogCandidateSearchLimit = 12;
+    private int _aiProjectCatalogCandidateSearchLimit = AiProjectCatalogCandidateSearchStep;
     private string _aiProjectMessageEditText = "";
     private string _aiProjectCatalogCandidateStatus = "";
     private string _aiProjectVoiceSearchQuery = "";
