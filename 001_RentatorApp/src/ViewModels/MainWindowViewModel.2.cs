@@ -90,20 +90,20 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// Default model identifiers for each generation dialog. Each is sent as written, so it has to
     /// match an identifier the provider accepts.
     /// </summary>
-    private string _generateImageModel = "z-image-turbo";
+    private string _generateImageModel = ModelsLabDefaultModel;
     private string _generateAudioText = "";
     /// <summary>
     /// The default voice for generated audio. The AI project composer starts with the same
     /// identifier, so both paths begin with one voice.
     /// </summary>
-    private string _generateAudioVoiceId = "8b26da9579d2454c91467a4870896193";
+    private string _generateAudioVoiceId = FishAudioDefaultVoiceId;
     private string _generateVideoPrompt = "";
     private string _generateVideoReferenceImagePath = "";
     private string _generateVideoReferenceVideoPath = "";
     private string _generateMusicPrompt = "";
     private string _generateMusicStyle = "";
     private string _generateMusicTitle = "";
-    private string _generateMusicModel = "V4_5ALL";
+    private string _generateMusicModel = SunoDefaultModel;
     /// <summary>
     /// Music generation defaults to instrumental, so no lyrics are requested unless the user turns
     /// this off.
@@ -114,13 +114,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private int _generateVideoDurationSeconds = GoogleVeoDefaultDurationSeconds;
     private string _generateVideoResolution = "720p";
-    private string _generateVideoModel = "gemini-omni-1.2-flash";
+    private string _generateVideoModel = GoogleVeoDefaultModel;
     private string _aiProjectPrompt = "";
     private bool _aiProjectGenerateMusic = true;
     private bool _aiProjectGenerateVideos = true;
     private bool _aiProjectGenerateAudio = true;
     private bool _aiProjectGenerateCoverImage = true;
-    private string _aiProjectAudioModelId = "8b26da9579d2454c91467a4870896193";
+    private string _aiProjectAudioModelId = FishAudioDefaultVoiceId;
     private bool _aiProjectReplaceGeneratedMedia = true;
     /// <summary>
     /// Seconds of silence placed between generated scenes. With the default of 0.5, three scenes
