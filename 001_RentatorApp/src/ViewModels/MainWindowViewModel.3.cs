@@ -177,10 +177,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public string ProjectName => Project.Name;
     public string CurrentTheme => Project.Settings.Theme;
     /// <summary>
-    /// Derived from the caption outline thickness scaled by the accessibility text scale, then held
-    /// to 11.5..16 points.
+    /// A 12-point base size scaled by the accessibility text scale, then held to 11.5..16 points.
     /// </summary>
-    public double AccessibleFontSize => Math.Clamp(AiProjectCaptionOutlineThickness * Preferences.Accessibility.TextScale, 11.5, 16.0);
+    public double AccessibleFontSize => Math.Clamp(12 * Preferences.Accessibility.TextScale, 11.5, 16.0);
     public double AccessibleControlMinHeight => Preferences.Accessibility.LargeControls ? 34 : 28;
     public string CanvasSizeLabel => $"{Project.Canvas.Width} x {Project.Canvas.Height}";
 
