@@ -742,10 +742,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (y + 1 < height) EnqueueIfSky(pixelIndex + width);
         }
 
-        var foregroundCount = histogramCount;
         // Nothing is removed when the connected sky is under 2% or over 82% of the visible pixels.
         // Example: with 10,000 visible pixels, 200 through 8,200 pixels must be found.
-        if (queueEnd < foregroundCount * 0.02 || queueEnd > foregroundCount * 0.82)
+        if (queueEnd < histogramCount * 0.02 || queueEnd > histogramCount * 0.82)
         {
             return;
         }
