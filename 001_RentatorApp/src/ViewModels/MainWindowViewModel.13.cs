@@ -768,7 +768,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 (y + 1 < height && connectedSky[i + width]);
             if (touchesRemovedSky)
             {
-                pixels[i * 4 + 3] = (byte)Math.Min(Alpha(i), (byte)144);
+                pixels[i * 4 + 3] = Math.Min(Alpha(i), (byte)144);
             }
         }
     }
