@@ -37,22 +37,22 @@ public sealed partial class MainWindowViewModel : ObservableObject
     }
     private void SelectStudioCategory(object parameter)
     {
-        StudioCategoryViewModel e = parameter as StudioCategoryViewModel;
-        if (e == null)
+        StudioCategoryViewModel category = parameter as StudioCategoryViewModel;
+        if (category == null)
         {
             return;
         }
 
         // "3D Creator" opens its own workspace and never becomes the active studio category.
-        if (e.Title == "3D Creator")
+        if (category.Title == "3D Creator")
         {
             Modeling.ModelingWorkspace.Show(null);
             StatusMessage = "3D Creator: editable models, PBR materials and web export.";
         }
         else
         {
-            ActiveStudioCategory = e;
-            StatusMessage = "Studio: " + e.Title;
+            ActiveStudioCategory = category;
+            StatusMessage = "Studio: " + category.Title;
         }
     }
     private void ShowStudioCategories()
@@ -73,47 +73,47 @@ public sealed partial class MainWindowViewModel : ObservableObject
     }
     private void ToggleEmojiLottieFavorite(object parameter)
     {
-        EmojiLottieAssetViewModel e = parameter as EmojiLottieAssetViewModel;
-        if (e == null)
+        EmojiLottieAssetViewModel emoji = parameter as EmojiLottieAssetViewModel;
+        if (emoji == null)
         {
             return;
         }
 
-        e.IsFavorite = !e.IsFavorite;
-        StatusMessage = e.IsFavorite ? "Favorite emoji: " + e.Name + "." : "Removed favorite emoji: " + e.Name + ".";
+        emoji.IsFavorite = !emoji.IsFavorite;
+        StatusMessage = emoji.IsFavorite ? "Favorite emoji: " + emoji.Name + "." : "Removed favorite emoji: " + emoji.Name + ".";
     }
     private void ToggleEffectVideoFavorite(object parameter)
     {
-        EffectVideoAssetViewModel e = parameter as EffectVideoAssetViewModel;
-        if (e == null)
+        EffectVideoAssetViewModel effect = parameter as EffectVideoAssetViewModel;
+        if (effect == null)
         {
             return;
         }
 
-        e.IsFavorite = !e.IsFavorite;
-        StatusMessage = e.IsFavorite ? "Favorite effect: " + e.Name + "." : "Removed favorite effect: " + e.Name + ".";
+        effect.IsFavorite = !effect.IsFavorite;
+        StatusMessage = effect.IsFavorite ? "Favorite effect: " + effect.Name + "." : "Removed favorite effect: " + effect.Name + ".";
     }
     private void ToggleTransitionShaderFavorite(object parameter)
     {
-        TransitionShaderAssetViewModel e = parameter as TransitionShaderAssetViewModel;
-        if (e == null)
+        TransitionShaderAssetViewModel shader = parameter as TransitionShaderAssetViewModel;
+        if (shader == null)
         {
             return;
         }
 
-        e.IsFavorite = !e.IsFavorite;
-        StatusMessage = e.IsFavorite ? "Favorite transition: " + e.Name + "." : "Removed favorite transition: " + e.Name + ".";
+        shader.IsFavorite = !shader.IsFavorite;
+        StatusMessage = shader.IsFavorite ? "Favorite transition: " + shader.Name + "." : "Removed favorite transition: " + shader.Name + ".";
     }
     private void ToggleRevealTransitionFavorite(object parameter)
     {
-        RevealTransitionAssetViewModel e = parameter as RevealTransitionAssetViewModel;
-        if (e == null)
+        RevealTransitionAssetViewModel reveal = parameter as RevealTransitionAssetViewModel;
+        if (reveal == null)
         {
             return;
         }
 
-        e.IsFavorite = !e.IsFavorite;
-        StatusMessage = e.IsFavorite ? "Favorite reveal: " + e.Name + "." : "Removed favorite reveal: " + e.Name + ".";
+        reveal.IsFavorite = !reveal.IsFavorite;
+        StatusMessage = reveal.IsFavorite ? "Favorite reveal: " + reveal.Name + "." : "Removed favorite reveal: " + reveal.Name + ".";
     }
     private NavigationItemViewModel FindModuleByTitleOrAlias(string title)
     {
