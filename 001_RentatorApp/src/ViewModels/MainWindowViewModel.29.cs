@@ -605,18 +605,18 @@ public sealed partial class MainWindowViewModel : ObservableObject
     }
     private void BrowseExportOutput()
     {
-        var initialStatus = _fileDialog.SaveExportFile(
+        var selectedPath = _fileDialog.SaveExportFile(
             Project.Name,
             ResolveExportFileExtension(),
             ResolveExportFormatLabel(),
             ExportOutputPath);
         // An empty result means the save dialog was cancelled, so the path and the dirty flag are
         // left untouched.
-        if (string.IsNullOrWhiteSpace(initialStatus))
+        if (string.IsNullOrWhiteSpace(selectedPath))
         {
             return;
         }
-        ExportOutputPath = NormalizeExportOutputPath(initialStatus);
+        ExportOutputPath = NormalizeExportOutputPath(selectedPath);
         Project.LastExportOutputPath = ExportOutputPath;
         Project.CommandHistory.IsDirty = true;
     }
