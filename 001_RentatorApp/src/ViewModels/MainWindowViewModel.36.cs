@@ -134,9 +134,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var musicReference = placement is null
                 ? CreateRecoveredAiProjectMediaReference(music, SunoStatusMetadataKey, SunoErrorMetadataKey, music.Name)
                 : CreateRecoveredAiProjectMediaReference(new RecoveredAiProjectMediaPlacement(placement.track, placement.clip, music), SunoStatusMetadataKey, SunoErrorMetadataKey, music.Name);
-            var phaseAudioClip = Project.AudioClips.FirstOrDefault(clip =>
+            var musicAudioClip = Project.AudioClips.FirstOrDefault(clip =>
                 string.Equals(clip.SourceAssetId, music.Id, StringComparison.OrdinalIgnoreCase));
-            musicReference.AudioClipId = phaseAudioClip?.Id;
+            musicReference.AudioClipId = musicAudioClip?.Id;
             recovered.Music.Add(musicReference);
         }
         return recovered;
