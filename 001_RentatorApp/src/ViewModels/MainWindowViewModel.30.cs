@@ -309,8 +309,8 @@ public sealed partial class MainWindowViewModel : ObservableObject {
         if (!string.IsNullOrWhiteSpace(asset.ProjectRelativePath)) {
             // Stored relative paths use '/' and are converted to the platform separator before
             // being combined with the project folder.
-            var relativePath = Path.Combine(ProjectFolder, asset.ProjectRelativePath.Replace('/', Path.DirectorySeparatorChar));
-            if (File.Exists(relativePath)) return relativePath;
+            var projectAssetPath = Path.Combine(ProjectFolder, asset.ProjectRelativePath.Replace('/', Path.DirectorySeparatorChar));
+            if (File.Exists(projectAssetPath)) return projectAssetPath;
         }
         return null;
     }
