@@ -91,12 +91,12 @@ namespace Rentator.App.ViewModels
                 TimelineMediaPlacement? placement = AddMediaAssetToCanvas(
                     asset,
                     start,
-                    (double?) null,
-                    (double?) null,
+                    null,
+                    null,
                     true,
-                    (int?) null,
+                    null,
                     true,
-                    (int?) trackSlot);
+                    trackSlot);
                 if (placement is null)
                     continue;
 
