@@ -432,7 +432,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     var canvas = BuildGoogleVeoCanvasOptions(Project.Canvas.Width, Project.Canvas.Height, "");
                     // Video extension always uses 7 seconds. Other sources use the normalized
                     // scene duration.
-                    var durationSeconds = referenceVideo is null ? NormalizeAiProjectDuration(item.DurationSeconds) : 7;
+                    var durationSeconds = referenceVideo is null ? NormalizeAiProjectDuration(item.DurationSeconds) : GoogleVeoExtensionDurationSeconds;
                     var model = SelectedVideoModelOption();
                     var options = new GoogleVeoGenerationOptions(
                         model.Transport.Equals("vertex-veo", StringComparison.OrdinalIgnoreCase) ? "" : veoApiKey,
