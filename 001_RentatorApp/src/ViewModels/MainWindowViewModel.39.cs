@@ -805,7 +805,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// <summary>
     /// Scene videos last 4, 6 or 8 seconds; any other value becomes 4, as on the scene itself.
     /// </summary>
-    private static int NormalizeAiProjectDuration(int durationSeconds) => durationSeconds is 6 or 8 ? durationSeconds : 4;
+    private static int NormalizeAiProjectDuration(int durationSeconds) => durationSeconds is 6 or 8 ? durationSeconds : GoogleVeoDefaultDurationSeconds;
 
     /// <summary>
     /// Accepts an opaque six-digit hex colour with or without "#" and returns it as upper-case
