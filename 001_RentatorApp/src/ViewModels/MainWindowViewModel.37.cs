@@ -216,7 +216,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 cancellationToken.ThrowIfCancellationRequested();
                 // At most three candidates are produced; matches that fail to prepare do not
                 // count, so later matches can fill the slots.
-                if (mediaFiles.Count >= 3)
+                if (mediaFiles.Count >= AiProjectCatalogCandidateBatchSize)
                 {
                     break;
                 }
