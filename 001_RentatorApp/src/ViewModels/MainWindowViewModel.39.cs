@@ -432,7 +432,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     var canvas = BuildGoogleVeoCanvasOptions(Project.Canvas.Width, Project.Canvas.Height, "");
                     // Video extension always uses 7 seconds. Other sources use the normalized
                     // scene duration.
-                    var durationSeconds = referenceVideo is null ? NormalizeAiProjectDuration(item.DurationSeconds) : 7;
+                    var durationSeconds = referenceVideo is null ? NormalizeAiProjectDuration(item.DurationSeconds) : GoogleVeoExtensionDurationSeconds;
                     var model = SelectedVideoModelOption();
                     var options = new GoogleVeoGenerationOptions(
                         model.Transport.Equals("vertex-veo", StringComparison.OrdinalIgnoreCase) ? "" : veoApiKey,
@@ -805,7 +805,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// <summary>
     /// Scene videos last 4, 6 or 8 seconds; any other value becomes 4, as on the scene itself.
     /// </summary>
-    private static int NormalizeAiProjectDuration(int durationSeconds) => durationSeconds is 6 or 8 ? durationSeconds : 4;
+    private static int NormalizeAiProjectDuration(int durationSeconds) => durationSeconds is 6 or 8 ? durationSeconds : GoogleVeoDefaultDurationSeconds;
 
     /// <summary>
     /// Accepts an opaque six-digit hex colour with or without "#" and returns it as upper-case
