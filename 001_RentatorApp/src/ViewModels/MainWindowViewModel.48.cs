@@ -325,7 +325,7 @@ public sealed partial class MainWindowViewModel
 
     private static readonly IReadOnlyList<int> GoogleVeoExtensionDurationOptions =
     [
-        7
+        GoogleVeoExtensionDurationSeconds
     ];
 
     private static void AppendGeneratedVideo(
