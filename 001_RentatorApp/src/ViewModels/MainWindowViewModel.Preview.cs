@@ -594,7 +594,7 @@ public sealed partial class MainWindowViewModel
 
         context.PushTransform(new System.Windows.Media.TranslateTransform(offsetX, offsetY));
         context.PushTransform(new System.Windows.Media.ScaleTransform(scale, scale));
-        context.DrawEllipse(accent, null, new System.Windows.Point(130, 66), TimelineTransitionRowOffset, TimelineTransitionRowOffset);
+        context.DrawEllipse(accent, null, new System.Windows.Point(130, 66), 44, 44);
         context.DrawRoundedRectangle(BrushWithOpacity(accent, 0.78), null, new System.Windows.Rect(55, 155, 150, 185), 58, 58);
         context.DrawEllipse(BrushFromString("#F8FAFC", "#F8FAFC"), null, new System.Windows.Point(102, 61), 9, 9);
         context.DrawEllipse(BrushFromString("#F8FAFC", "#F8FAFC"), null, new System.Windows.Point(158, 61), 9, 9);
