@@ -15,7 +15,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         // The AI project is appended after everything already on the timeline: this is the latest
         // clip end across all tracks. With no clips at all, DefaultIfEmpty makes it zero.
-        var timelineStartSeconds = Project.TimelineTracks
+        var timelineStart = Project.TimelineTracks
             .SelectMany(track => track.Clips)
             .Select(clip => clip.Start + clip.Duration)
             .DefaultIfEmpty(TimeSpan.Zero)
@@ -55,9 +55,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         narrationTrackIndex = Project.TimelineTracks.IndexOf(narrationTrack);
         musicTrackIndex = Project.TimelineTracks.IndexOf(musicTrack);
 
-        var currentStart = timelineStartSeconds;
+        var currentStart = timelineStart;
         TimelineClip? previousSceneClip = null;
-        var previousSceneGapSeconds = TimeSpan.Zero;
+        var previousSceneGap = TimeSpan.Zero;
         TimeSpan? finalVideoStart = null;
         var scenes = plan.Scenes.ToList();
         var sceneLineEffectSequence = BuildAiProjectSceneLineEffectSequence(scenes.Count);
@@ -104,7 +104,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                                 sceneTrack,
                                 previousSceneClip,
                                 currentSceneClip,
-                                previousSceneGapSeconds);
+                                previousSceneGap);
                             // Pull the scene start back by the transition overlap. The line
                             // effect, marker and narration below then begin where the clip
                             // actually becomes visible. Because currentStart is later taken from
@@ -187,7 +187,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
 
             currentStart = sceneEventEnd;
-            previousSceneGapSeconds = sceneGap;
+            previousSceneGap = sceneGap;
         }
 
         if (finalVideo is not null)
@@ -244,11 +244,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // With a final video, music stops where the final video begins, so it plays only under
             // the composed scenes. Otherwise it runs to the end of the last scene.
             var timelineEnd = finalVideoStart ?? currentStart;
-            var musicDuration = timelineEnd - timelineStartSeconds;
+            var musicDuration = timelineEnd - timelineStart;
             // Keep music aligned with the complete composed scene track.
             var musicPlacement = AddMediaAssetToCanvas(
                 music,
-                timelineStartSeconds,
+                timelineStart,
                 null,
                 null,
                 false,
@@ -257,7 +257,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 TrimGeneratedTimelineClip(
                     music.Id,
-                    timelineStartSeconds,
+                    timelineStart,
                     music.Duration is { } musicAssetDuration && musicAssetDuration < musicDuration ? musicAssetDuration : musicDuration);
                 var musicClip = FindTimelineClip(musicPlacement.TrackId, musicPlacement.ClipId);
                 if (musicClip is not null)
@@ -331,10 +331,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // 118) = 118. Wrapping uses 932, which keeps a 40-unit margin inside that span.
         var maximumHeadlineWidth = Math.Max(180.0, sceneWidth * 0.9);
         var headlineBasePointSize = Math.Clamp(sceneWidth * 0.195, 78.0, 118.0);
-        var contentInset = Math.Max(80.0, maximumHeadlineWidth - 40.0);
+        var headlineWrapWidth = Math.Max(80.0, maximumHeadlineWidth - 40.0);
         var sourceHeadlineLines = SplitAiProjectCoverLines(
             plan.CoverHeadline,
-            contentInset,
+            headlineWrapWidth,
             headlineBasePointSize);
         var headlineLineHeight = Math.Max(48.0, sceneHeight * 0.12);
         var nextHeadlineY = headlineLineHeight;

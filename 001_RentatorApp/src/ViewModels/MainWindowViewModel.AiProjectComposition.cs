@@ -352,8 +352,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         // The line effect starts 30% into the scene, so a 10 s scene gets it at 3 s with 7 s left;
         // a zero or negative scene duration leaves nothing and the method returns.
-        var effectualStart = TimeSpan.FromTicks((long)(Math.Max(0, sceneDuration.Ticks) * 0.30));
-        var remaining = sceneDuration - effectualStart;
+        var effectStartOffset = TimeSpan.FromTicks((long)(Math.Max(0, sceneDuration.Ticks) * 0.30));
+        var remaining = sceneDuration - effectStartOffset;
         if (remaining <= TimeSpan.Zero)
         {
             return;
@@ -361,7 +361,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         var placement = AddEffectVideoToCanvas(
             effect,
-            sceneStart + effectualStart,
+            sceneStart + effectStartOffset,
             Project.Canvas.Width / 2,
             Project.Canvas.Height / 2,
             preferredTrackIndex,
