@@ -777,7 +777,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         IReadOnlyList<DesktopGenerationModelDefinition> videoModels = GenerationModels("video");
         if (videoModels.Count > 0)
         {
-            IReadOnlyList<GoogleVeoModelOption> models = videoModels
+            return videoModels
                 .Select(model => new GoogleVeoModelOption(
                     model.ModelId,
                     model.DisplayName,
@@ -789,7 +789,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     model.Resolutions,
                     model.DurationsSeconds))
                 .ToList();
-            return models;
         }
 
         // Built-in options are used whenever the configuration holds no enabled video models.

@@ -47,8 +47,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private TimelineClip ActiveClipForLayer(string layerId)
     {
-        var now = Project.TimelineState.CurrentTime;
-        return ActiveClipForLayerAtTime(layerId, now);
+        return ActiveClipForLayerAtTime(layerId, Project.TimelineState.CurrentTime);
     }
 
     private Layer? LayerForClip(TimelineClip clip)
