@@ -60,7 +60,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             _aiProjectCatalogCandidateQuery = await BuildCatalogPromptSearchQueryAsync(
                 scene.VideoPrompt,
                 NormalizeAiProjectDuration(scene.DurationSeconds));
-            await AddAiProjectCatalogCandidateBatchAsync(3);
+            await AddAiProjectCatalogCandidateBatchAsync(AiProjectCatalogCandidateBatchSize);
         }
         catch (Exception ex) when (ex is DesktopPortalAuthException or IOException or JsonException or InvalidOperationException or HttpRequestException or TaskCanceledException)
         {
@@ -96,7 +96,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         IsAiProjectCatalogCandidateLoading = true;
         try
         {
-            await AddAiProjectCatalogCandidateBatchAsync(3);
+            await AddAiProjectCatalogCandidateBatchAsync(AiProjectCatalogCandidateBatchSize);
         }
         catch (Exception ex) when (ex is DesktopPortalAuthException or IOException or JsonException or InvalidOperationException or HttpRequestException or TaskCanceledException)
         {

@@ -316,7 +316,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Extending a reference video always requests 7 seconds, ignoring the chosen duration.
         int duration = referenceVideo is null
             ? NormalizeGoogleVeoDuration(GenerateVideoDurationSeconds, resolution)
-            : 7;
+            : GoogleVeoExtensionDurationSeconds;
         // The vertex-veo transport gets an empty API key and is expected to use Vertex extension
         // credentials instead.
         string apiKey = modelOption.Transport.Equals("vertex-veo", StringComparison.OrdinalIgnoreCase)
@@ -357,7 +357,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Regenerating from an asset reuses its stored request settings. Missing metadata falls
         // back to 720p, 4 seconds and the project canvas size.
         string resolution = NormalizeGoogleVeoResolution(asset.Metadata.TryGetValue(GoogleVeoResolutionMetadataKey, out string? storedResolution) ? storedResolution : "720p");
-        int duration = NormalizeGoogleVeoDuration(ReadGoogleVeoMetadataInt(asset, "rentator.googleVeo.durationSeconds", 4), resolution);
+        int duration = NormalizeGoogleVeoDuration(ReadGoogleVeoMetadataInt(asset, "rentator.googleVeo.durationSeconds", GoogleVeoDefaultDurationSeconds), resolution);
         string model = NormalizeGoogleVeoModel(asset.Metadata.TryGetValue(GoogleVeoModelMetadataKey, out string? storedModel) ? storedModel : GoogleVeoDefaultModel);
         // A stored model that is no longer listed falls back to the currently selected model
         // option.
@@ -384,10 +384,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             model,
             aspectRatio,
             canvasOptions.Resolution,
-            referenceVideo is null ? duration : 7,
+            referenceVideo is null ? duration : GoogleVeoExtensionDurationSeconds,
             width,
             height,
-            EstimateGoogleVeoCostUsd(model, resolution, referenceVideo is null ? duration : 7),
+            EstimateGoogleVeoCostUsd(model, resolution, referenceVideo is null ? duration : GoogleVeoExtensionDurationSeconds),
             Preferences.GlobalMediaAssets.Contains(asset) ? GlobalMediaStorageRoot() : ProjectFolder,
             Preferences.GlobalMediaAssets.Contains(asset),
             referenceVideo is null ? referenceImage : null,
