@@ -33,14 +33,14 @@ public sealed partial class MainWindowViewModel : Rentator.App.Infrastructure.Ob
         if (parameter is not TimelineTrack source) return;
         // Two separate clones are made. The edit is built on the "after" copy, so the live tracks
         // stay unchanged until the command applies the snapshot.
-        var before_snapshot = CloneTimelineTracks(Project.TimelineTracks);
-        var after_snapshot = CloneTimelineTracks(Project.TimelineTracks);
+        var beforeTracks = CloneTimelineTracks(Project.TimelineTracks);
+        var afterTracks = CloneTimelineTracks(Project.TimelineTracks);
         // A source row that is not in the project puts the new row at the end.
-        var sourceIndex = Project.TimelineTracks.IndexOf(source); if (sourceIndex < 0) sourceIndex = after_snapshot.Count;
+        var sourceIndex = Project.TimelineTracks.IndexOf(source); if (sourceIndex < 0) sourceIndex = afterTracks.Count;
         var insertIndex = before ? sourceIndex : sourceIndex + 1;
         var kind = source.Kind;
-        after_snapshot.Insert(Math.Clamp(insertIndex, 0, after_snapshot.Count), new TimelineTrack { Name = "Timeline row", Kind = kind });
-        ApplyTimelineTrackSnapshotCommand(before_snapshot, after_snapshot, before ? "Add Track Above" : "Add Track Below", $"Added timeline row {(before ? "above" : "below")}.");
+        afterTracks.Insert(Math.Clamp(insertIndex, 0, afterTracks.Count), new TimelineTrack { Name = "Timeline row", Kind = kind });
+        ApplyTimelineTrackSnapshotCommand(beforeTracks, afterTracks, before ? "Add Track Above" : "Add Track Below", $"Added timeline row {(before ? "above" : "below")}.");
     }
 
     private void RemoveTimelineTrack(object parameter)
@@ -48,34 +48,34 @@ public sealed partial class MainWindowViewModel : Rentator.App.Infrastructure.Ob
         // The project must always keep at least one row. A non-track parameter also shows this
         // message.
         if (parameter is not TimelineTrack track || Project.TimelineTracks.Count <= 1) { StatusMessage = "At least one timeline row must remain."; return; }
-        var before_snapshot = CloneTimelineTracks(Project.TimelineTracks);
-        var after_snapshot = CloneTimelineTracks(Project.TimelineTracks);
+        var beforeTracks = CloneTimelineTracks(Project.TimelineTracks);
+        var afterTracks = CloneTimelineTracks(Project.TimelineTracks);
         var index = Project.TimelineTracks.IndexOf(track);
-        if (index < 0 || index >= after_snapshot.Count) return;
-        var removed = after_snapshot[index];
-        after_snapshot.RemoveAt(index);
+        if (index < 0 || index >= afterTracks.Count) return;
+        var removed = afterTracks[index];
+        afterTracks.RemoveAt(index);
         // Clips from the removed row are re-placed in start order, with the search starting at the
         // row that took its place. If the last row was removed, the search starts at the new last
         // row.
-        foreach (var clip in removed.Clips.OrderBy(item => item.Start).ToList()) PlaceClipInFirstAvailableTrack(after_snapshot, clip, Math.Clamp(index, 0, Math.Max(0, after_snapshot.Count - 1)));
-        ApplyTimelineTrackSnapshotCommand(before_snapshot, after_snapshot, "Remove Track", removed.Clips.Count == 0 ? "Removed empty timeline row." : "Removed timeline row and preserved its clips in available rows.");
+        foreach (var clip in removed.Clips.OrderBy(item => item.Start).ToList()) PlaceClipInFirstAvailableTrack(afterTracks, clip, Math.Clamp(index, 0, Math.Max(0, afterTracks.Count - 1)));
+        ApplyTimelineTrackSnapshotCommand(beforeTracks, afterTracks, "Remove Track", removed.Clips.Count == 0 ? "Removed empty timeline row." : "Removed timeline row and preserved its clips in available rows.");
     }
 
     private void RemoveExcessTimelineTracks()
     {
-        var before_snapshot = CloneTimelineTracks(Project.TimelineTracks);
-        var after_snapshot = CloneTimelineTracks(Project.TimelineTracks);
+        var beforeTracks = CloneTimelineTracks(Project.TimelineTracks);
+        var afterTracks = CloneTimelineTracks(Project.TimelineTracks);
         // The loop walks backwards, so RemoveAt does not shift indexes that have not been visited
         // yet.
-        for (var index = after_snapshot.Count - 1; index >= 0; index--)
+        for (var index = afterTracks.Count - 1; index >= 0; index--)
         {
             // This stops before removing the last remaining row, even if that row is empty.
-            if (after_snapshot.Count == 1) break;
-            if (after_snapshot[index].Clips.Count == 0) after_snapshot.RemoveAt(index);
+            if (afterTracks.Count == 1) break;
+            if (afterTracks[index].Clips.Count == 0) afterTracks.RemoveAt(index);
         }
         // If nothing was removed, no undo entry is recorded.
-        if (before_snapshot.Count == after_snapshot.Count) { StatusMessage = "No excess empty timeline rows to remove."; return; }
-        ApplyTimelineTrackSnapshotCommand(before_snapshot, after_snapshot, "Remove Excess Tracks", "Removed empty timeline rows.");
+        if (beforeTracks.Count == afterTracks.Count) { StatusMessage = "No excess empty timeline rows to remove."; return; }
+        ApplyTimelineTrackSnapshotCommand(beforeTracks, afterTracks, "Remove Excess Tracks", "Removed empty timeline rows.");
     }
 
     private bool SelectedLayerAnimationHas(LayerAnimationProperty property)
