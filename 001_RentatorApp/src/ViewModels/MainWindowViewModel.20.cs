@@ -116,7 +116,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         var layerIds = CollectGroupDescendantLayerIds(group.Id);
         var savedLayerIds = layerIds.Append(group.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var firstHit = Project.TimelineTracks
+        var groupClip = Project.TimelineTracks
             .SelectMany(track => track.Clips)
             .FirstOrDefault(clip => string.Equals(clip.LayerId, group.Id, StringComparison.OrdinalIgnoreCase));
 
@@ -126,10 +126,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             .ToList();
         // The group's own clip sets the origin; without one, the earliest clip among the saved
         // layers is used, and zero when no clip exists.
-        var start = firstHit?.Start ?? originalClips.Select(clip => clip.Start).DefaultIfEmpty(TimeSpan.Zero).Min();
+        var start = groupClip?.Start ?? originalClips.Select(clip => clip.Start).DefaultIfEmpty(TimeSpan.Zero).Min();
         // A group clip's duration is kept as is; otherwise the span is measured from the chosen
         // start to the latest clip end.
-        var originalDuration = firstHit?.Duration ?? ResolveReusableGroupDuration(originalClips, start);
+        var originalDuration = groupClip?.Duration ?? ResolveReusableGroupDuration(originalClips, start);
         var clonedLayers = CloneLayers(ActiveScene.Layers.Where(layer => savedLayerIds.Contains(layer.Id)));
 
         // The reusable group owns its internal arrangement going forward, so child layers
