@@ -357,10 +357,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             // The "global" location uses the host without a region prefix. Every other location is
             // prefixed, for example us-central1-aiplatform.googleapis.com.
-            var hostPrefix = extension.Location.Equals("global", StringComparison.OrdinalIgnoreCase)
+            var host = extension.Location.Equals("global", StringComparison.OrdinalIgnoreCase)
                 ? "aiplatform.googleapis.com"
                 : $"{extension.Location}-aiplatform.googleapis.com";
-            return $"https://{hostPrefix}/v1/projects/{Uri.EscapeDataString(extension.ProjectId)}/locations/{Uri.EscapeDataString(extension.Location)}/publishers/google/models/{Uri.EscapeDataString(modelId)}:{method}";
+            return $"https://{host}/v1/projects/{Uri.EscapeDataString(extension.ProjectId)}/locations/{Uri.EscapeDataString(extension.Location)}/publishers/google/models/{Uri.EscapeDataString(modelId)}:{method}";
         }
 
         private static string BuildGoogleVeoExtensionInputGcsUri(string storageUri, MediaAsset asset)
@@ -387,11 +387,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         private static string CombineGoogleCloudStorageUri(string root, params string[] segments)
         {
-            var builder = EnsureTrailingSlash(root.Trim());
+            var normalizedRoot = EnsureTrailingSlash(root.Trim());
             var cleanSegments = string.Join("/", segments
                 .Select(segment => segment.Trim().Trim('/'))
                 .Where(segment => !string.IsNullOrWhiteSpace(segment)));
-            return string.IsNullOrWhiteSpace(cleanSegments) ? builder : builder + cleanSegments;
+            return string.IsNullOrWhiteSpace(cleanSegments) ? normalizedRoot : normalizedRoot + cleanSegments;
         }
 
         private static string EnsureTrailingSlash(string value)
