@@ -741,7 +741,7 @@ Use only visible concepts. Do not invent proper names. Keep every array under 10
         var apiKey = ResolveProviderCredential(provider);
         if (string.IsNullOrWhiteSpace(apiKey))
         {
-            apiKey = ResolveGoogleAiSetting(new[] { provider?.CredentialEnvironmentVariable ?? "", "RENTATOR_DEEPSEEK_API_KEY", "DEEPSEEK_API_KEY" }
+            apiKey = ResolveEnvironmentSetting(new[] { provider?.CredentialEnvironmentVariable ?? "", "RENTATOR_DEEPSEEK_API_KEY", "DEEPSEEK_API_KEY" }
                 .Where(name => !string.IsNullOrWhiteSpace(name))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToArray());

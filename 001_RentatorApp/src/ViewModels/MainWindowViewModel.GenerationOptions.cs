@@ -632,7 +632,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             "GOOGLE_API_KEY"
         ]);
 
-        string apiKey = ResolveGoogleAiSetting(candidates.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
+        string apiKey = ResolveEnvironmentSetting(candidates.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
         if (string.IsNullOrWhiteSpace(apiKey))
         {
             throw new InvalidOperationException("The video provider API key was not found. Configure the video provider in Settings.");
@@ -661,7 +661,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             "MODELSLAB_API_KEY"
         ]);
 
-        string apiKey = ResolveGoogleAiSetting(candidates.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
+        string apiKey = ResolveEnvironmentSetting(candidates.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
         if (string.IsNullOrWhiteSpace(apiKey))
         {
             throw new InvalidOperationException("The image provider API key was not found. Configure the image provider in Settings.");
@@ -691,7 +691,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             "FISH_AUDIO_API_KEY"
         ]);
 
-        string apiKey = ResolveGoogleAiSetting(candidates.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
+        string apiKey = ResolveEnvironmentSetting(candidates.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
         if (string.IsNullOrWhiteSpace(apiKey))
         {
             throw new InvalidOperationException("The narration AI key was not found. Configure the audio provider in Settings.");
@@ -822,7 +822,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// On Windows the user's stored variables are read after the process environment, so a key
     /// set after the app started is still found.
     /// </summary>
-    private static string ResolveGoogleAiSetting(params string[] names)
+    private static string ResolveEnvironmentSetting(params string[] names)
     {
         foreach (string name in names)
         {
@@ -861,7 +861,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             "SUNO_API_KEY"
         ]);
 
-        string apiKey = ResolveGoogleAiSetting(candidates.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
+        string apiKey = ResolveEnvironmentSetting(candidates.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
         if (string.IsNullOrWhiteSpace(apiKey))
         {
             throw new InvalidOperationException("The music generation key was not found. Configure the music provider in Settings.");

@@ -291,7 +291,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         private GoogleVeoVertexExtensionOptions ResolveGoogleVeoVertexExtensionOptions()
         {
             var serviceAccountProjectId = ResolveGoogleCloudServiceAccountProjectId();
-            var projectId = ResolveGoogleAiSetting(
+            var projectId = ResolveEnvironmentSetting(
                 "RENTATOR_VIDEO_EXTENSION_PROJECT_ID",
                 "RENTATOR_GOOGLE_CLOUD_PROJECT",
                 "RENTATOR_VERTEX_PROJECT_ID",
@@ -309,7 +309,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 throw new InvalidOperationException("Configure a video extension cloud project before extending a video.");
             }
 
-            var storageUri = ResolveGoogleAiSetting(
+            var storageUri = ResolveEnvironmentSetting(
                 "RENTATOR_VIDEO_EXTENSION_STORAGE_URI",
                 "RENTATOR_GOOGLE_VEO_STORAGE_URI",
                 "RENTATOR_VERTEX_OUTPUT_GCS_URI",
@@ -326,7 +326,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 throw new InvalidOperationException("Configure a video extension storage URI in gs://bucket/prefix format before extending a video.");
             }
 
-            var location = ResolveGoogleAiSetting(
+            var location = ResolveEnvironmentSetting(
                 "RENTATOR_VIDEO_EXTENSION_LOCATION",
                 "RENTATOR_GOOGLE_CLOUD_LOCATION",
                 "RENTATOR_VERTEX_LOCATION",
@@ -469,7 +469,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // A token set in configuration wins outright and is returned without caching or an
             // expiry check. Whoever supplies it is responsible for keeping it valid for the whole
             // job.
-            var configuredToken = ResolveGoogleAiSetting(
+            var configuredToken = ResolveEnvironmentSetting(
                 "RENTATOR_VIDEO_EXTENSION_ACCESS_TOKEN",
                 "RENTATOR_GOOGLE_CLOUD_ACCESS_TOKEN",
                 "GOOGLE_OAUTH_ACCESS_TOKEN",
@@ -532,7 +532,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         private static string ResolveGoogleCloudServiceAccountCredentialPath()
         {
-            var configuredPath = ResolveGoogleAiSetting(
+            var configuredPath = ResolveEnvironmentSetting(
                 "RENTATOR_VIDEO_EXTENSION_CREDENTIALS_PATH",
                 "RENTATOR_GOOGLE_CLOUD_CREDENTIALS_PATH",
                 "GOOGLE_APPLICATION_CREDENTIALS");
