@@ -505,10 +505,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Audio clips have no spatial presence, so they get a small fixed footprint.
         if (asset.Kind == AssetKind.Audio)
         {
-            // The width scales with the canvas by the music volume factor but never goes past 520.
-            // The height is always 70.
+            // The width is 55% of the canvas but never goes past 520. The height is always 70.
             return (
-                Width: Math.Min(520, canvasWidth * AiProjectMusicTimelineVolume),
+                Width: Math.Min(520, canvasWidth * 0.55d),
                 Height: 70);
         }
 

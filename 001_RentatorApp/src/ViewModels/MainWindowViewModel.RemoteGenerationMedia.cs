@@ -197,7 +197,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         progress?.Report(new RemoteGenerationExecutionProgress(
             "GeneratingAssets",
-            AiProjectCatalogCandidateSearchStep,
+            12m,
             $"Searching {catalog.DisplayName} for the best matching segments."));
         var searchIntent = await BuildCatalogPromptSearchQueryAsync(
             scene.VideoPrompt,
