@@ -40,16 +40,7 @@ public sealed class CharacterLibraryService
             AssetPackageId = project.CharacterPackages.FirstOrDefault(package => package.Characters.Any(item => item.Id == definition.Id))?.Id ?? "",
             RigKind = definition.RigKind,
             ActiveActionId = definition.Actions.First().Id,
-            Actions = definition.Actions.Select(action => new CharacterActionDefinition
-            {
-                Id = action.Id,
-                Name = action.Name,
-                ActionKind = action.ActionKind,
-                DefaultDuration = action.DefaultDuration,
-                SmoothTransition = action.SmoothTransition,
-                PreviewPath = action.PreviewPath,
-                PreviewKeyframes = action.PreviewKeyframes.Select(frame => new Keyframe { At = frame.At, Property = frame.Property, Value = frame.Value, Easing = frame.Easing }).ToList()
-            }).ToList()
+            Actions = definition.Actions.Select(CharacterPackageCatalog.CloneAction).ToList()
         };
         project.Characters.Add(avatar);
         var layer = new Layer

@@ -49,7 +49,7 @@ namespace Rentator.Core.Studio
         /// Copies keyframes one by one; reusing the list would share keyframe objects between
         /// characters.
         /// </summary>
-        private static CharacterActionDefinition CloneAction(CharacterActionDefinition action) => new()
+        internal static CharacterActionDefinition CloneAction(CharacterActionDefinition action) => new()
         {
             Id = action.Id,
             Name = action.Name,
