@@ -161,10 +161,10 @@ public sealed class AiAssistedToolService
             throw new InvalidOperationException("The request is not a background-removal request.");
         }
 
-        EnsureAcceptedSpend(project, request);
-        // Background removal has no fallback source. A request without a matching SourceAssetId
-        // throws after the budget has already been charged.
+        // Background removal has no fallback source. The source is found before the budget is
+        // charged, so a request without a matching SourceAssetId throws without charging.
         var source = project.MediaAssets.FirstOrDefault(item => item.Id == request.SourceAssetId) ?? throw new InvalidOperationException("Source asset was not found.");
+        EnsureAcceptedSpend(project, request);
         var result = new MediaAsset
         {
             Name = source.Name + " - background removed",
@@ -200,12 +200,12 @@ public sealed class AiAssistedToolService
             throw new InvalidOperationException("The request is not an image-cleanup request.");
         }
 
-        EnsureAcceptedSpend(project, request);
         // If the requested asset is missing, cleanup falls back to the first image, GIF or vector
         // asset in the library, which may not be the one the user previewed.
         var source = project.MediaAssets.FirstOrDefault(item => item.Id == request.SourceAssetId)
             ?? project.MediaAssets.FirstOrDefault(item => item.Kind is AssetKind.Image or AssetKind.Gif or AssetKind.Vector)
             ?? throw new InvalidOperationException("Image cleanup needs an image, GIF, or vector asset.");
+        EnsureAcceptedSpend(project, request);
         var result = new MediaAsset
         {
             Name = source.Name + " - cleaned",
@@ -367,8 +367,8 @@ public sealed class AiAssistedToolService
                 throw new InvalidOperationException("AI-assisted action exceeds the configured monthly budget.");
             }
 
-            // This runs before any asset or scene is inserted. If a later step throws, the credits
-            // stay charged while the request stays unaccepted.
+            // This runs before any asset or scene is inserted, after the accept methods have found
+            // their source.
             project.Settings.AiAssist.CurrentMonthSpend += request.EstimatedCredits;
         }
     }

@@ -61,6 +61,19 @@ public sealed class AiAssistedToolTests
     }
 
     [Fact]
+    public void AcceptWithoutASourceChargesNothing()
+    {
+        var project = ProjectFactory.CreateStarterProject();
+        project.MediaAssets.RemoveAll(asset => asset.Kind is AssetKind.Image or AssetKind.Gif or AssetKind.Vector);
+        var cleanup = _service.CreatePreviewRequest(project, AiToolKind.ImageCleanup, "Sharpen edges");
+        cleanup.UserConfirmedSpend = true;
+
+        Assert.Throws<InvalidOperationException>(() => _service.AcceptImageCleanup(project, cleanup));
+        Assert.Throws<InvalidOperationException>(() => _service.AcceptImageCleanup(project, cleanup));
+        Assert.Equal((false, 0m), (cleanup.Accepted, project.Settings.AiAssist.CurrentMonthSpend));
+    }
+
+    [Fact]
     public void SuggestionsAreInsertedAndRejectKeepsTheRequest()
     {
         var project = ProjectFactory.CreateStarterProject();
