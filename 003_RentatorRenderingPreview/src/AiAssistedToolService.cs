@@ -367,8 +367,7 @@ public sealed class AiAssistedToolService
                 throw new InvalidOperationException("AI-assisted action exceeds the configured monthly budget.");
             }
 
-            // This runs before any asset or scene is inserted, after the accept methods have found
-            // their source.
+            // This runs before any asset or scene is inserted.
             project.Settings.AiAssist.CurrentMonthSpend += request.EstimatedCredits;
         }
     }
